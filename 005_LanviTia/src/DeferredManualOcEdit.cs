@@ -1,0 +1,15 @@
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using Task = System.Threading.Tasks.Task;
+using TaskCanceled = System.Threading.Tasks.TaskCanceledException;
+
+namespace LanviTia;
+
+/// <summary>
+/// Record equality compares Changes by list reference, not by the settings inside.
+/// </summary>
+public sealed record DeferredManualOcEdit(long Revision, List<GpuOcSetting> Changes);
