@@ -13,15 +13,15 @@ public sealed class ControlPipeClient(string name)
     {
         await using NamedPipeClientStream pipe = new(".", name, PipeDirection.InOut, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
         await pipe.ConnectAsync(cancellation).ConfigureAwait(false);
-        await PipeFrame.WriteAsync(pipe, request, cancellation).ConfigureAwait(false);
+        await ControlFraming.WriteAsync(pipe, request, cancellation).ConfigureAwait(false);
         sent?.Invoke();
-        ControlResponse response = await PipeFrame.ReadAsync<ControlResponse>(pipe, cancellation).ConfigureAwait(false);
+        ControlResponse response = await ControlFraming.ReadAsync<ControlResponse>(pipe, cancellation).ConfigureAwait(false);
         // A reply carrying another request's Id is rejected rather than returned.
         if (response.Id != request.Id) throw new IOException("response_mismatch");
         return response;
     }
 }
-public static class PipeFrame
+public static class ControlFraming
 {
     const int MaxBytes = 1024 * 1024;
     public static async Task<T> ReadAsync<T>(Stream stream, CancellationToken cancellation)

@@ -32,17 +32,20 @@ public sealed record ControlRequest(
     string Action,
     LaunchPlan? Launch = null,
     RunIntent? Pause = null,
-    JsonElement? Payload = null);
+    JsonElement? Payload = null)
+{
+    public int Api { get; init; } = Torvovo.ControlProtocol.ControlProtocol.Api;
+}
 
 public sealed record ControlResponse(
     string Id,
-    bool Ok,
-    RuntimeSnapshot State,
+    bool Ok = true,
+    RuntimeSnapshot State = null!,
     string? Error = null)
 {
     /// <summary>
     /// Stays 1 when the incoming JSON has no Api field.
     /// </summary>
     public int Api { get; init; } = 1;
-    public JsonElement? Payload { get; init; }
+    public JsonElement? Payload { get; set; }
 }
