@@ -63,10 +63,11 @@ internal class Program
             Directory.CreateDirectory(Path.GetDirectoryName(stateFile)!);
             // The lock file opened with FileShare.None acts as a single-instance lease. A second
             // host fails to open it with a sharing violation (32) or lock violation (33) in the
-            // low word of HResult, and exits 0 rather than as an error.
+            // low word of HResult (on Linux the lock refusal EWOULDBLOCK, 11), and exits 0 rather
+            // than as an error.
             lease = new FileStream(stateFile + ".host.lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         }
-        catch (IOException error) when ((error.HResult & 0xFFFF) is 32 or 33)
+        catch (IOException error) when ((error.HResult & 0xFFFF) is 32 or 33 || !OperatingSystem.IsWindows() && error.HResult == 11)
         {
             return 0;
         }
@@ -91,9 +92,9 @@ internal class Program
                 {
                     // A negative stored revision is clamped to 0.
                     restoredRevision = Math.Max(0, savedIntent.Revision);
-                    // A saved Restoring intent is not adopted and the default intent is kept. Only
+                    // A saved Exiting intent is not adopted and the default intent is kept. Only
                     // its revision carries over, so later saves still count up from it.
-                    if (savedIntent.Intent != RunIntent.Restoring)
+                    if (savedIntent.Intent != RunIntent.Exiting)
                     {
                         restoredIntent = savedIntent.Intent;
                         saved = savedIntent.Launch;

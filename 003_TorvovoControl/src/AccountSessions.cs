@@ -57,7 +57,7 @@ public sealed class AccountCredential
 public interface IAccountSessionStorage
 {
     AccountCredential? Load();
-    bool Save(AccountCredential session, string portableToken);
+    bool Save(AccountCredential session, string? portableToken = null);
     /// False when a credential file exists but could not be removed.
     bool SignOut();
 

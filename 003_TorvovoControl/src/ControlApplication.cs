@@ -41,6 +41,10 @@ public sealed class ControlApplication : IAsyncDisposable {
     public HostSystemSettingsService SystemSettings { get; }
     public HostDriverCrashService DriverCrash { get; }
     public HostFleetService? Fleet { get; private set; }
+    /// <summary>Builds every host service from the product options; written with the full application.</summary>
+    public ControlApplication(ControlProductOptions options, Func<RuntimeCheckpoint, CancellationToken, Task> persistCheckpoint,
+        RunIntent restoredIntent, long restoredRevision, LaunchPlan? restoredPlan, BackendProcessOwner? backend)
+        => throw new NotImplementedException("control_application_pending");
     public void RegisterFleet(AccountSessionService accounts, IHostFleetExecution execution, string executedPath) { RegisterFleetAsync(accounts, execution, executedPath).GetAwaiter().GetResult(); }
     public async Task RegisterFleetAsync(AccountSessionService accounts, IHostFleetExecution execution, string executedPath, CancellationToken cancellation = default) {
         await _domainsLifecycle.WaitAsync(cancellation);
@@ -144,9 +148,9 @@ public sealed class ControlApplication : IAsyncDisposable {
             var snapshot = Runtime.Snapshot;
             // Resume only if nothing has changed the intent since startup and no start or stop is
             // in progress.
-            if (snapshot.IntentRevision != _startupRevision || snapshot.Intent is RunIntent.Starting or RunIntent.Stopping)
+            if (snapshot.IntentRevision != _startupRevision || snapshot.Execution == ExecutionState.Starting || snapshot.Intent != RunIntent.Running && snapshot.MinerPid is not null)
                 return snapshot;
-            if (_restoreCheckpointOnly && snapshot.Intent != RunIntent.Mining)
+            if (_restoreCheckpointOnly && snapshot.Intent != RunIntent.Running)
                 return snapshot;
             var mode = NetbarPolicy.ParseMode(settings.NetbarMode);
             // Max throws on an empty list, so no crash reboots gives null.
@@ -166,16 +170,16 @@ public sealed class ControlApplication : IAsyncDisposable {
             if (exitedForUpdate)
                 Settings.Update(settings => settings.ExitedForUpdate = false, "update-resumed");
             var restore = _restoreCheckpointOnly
-                ? snapshot.Intent == RunIntent.Mining
+                ? snapshot.Intent == RunIntent.Running
                 : MiningStartupIntentPolicy.ShouldRestore(
-                    snapshot.Intent == RunIntent.Mining || settings.ExpectedMining,
+                    snapshot.Intent == RunIntent.Running || settings.ExpectedMining,
                     skipManualStart,
                     automaticMine);
             // When not restoring, a saved Mining intent is paused to Idle, so it is not resumed
             // later.
             if (!restore)
-                return snapshot.Intent == RunIntent.Mining
-                    ? await Runtime.PauseAsync(RunIntent.Idle, cancellation)
+                return snapshot.Intent == RunIntent.Running
+                    ? await Runtime.PauseAsync(RunIntent.Stopped, cancellation)
                     : snapshot;
             // Without a wallet there is nothing to recover, and the snapshot is returned
             // unchanged.

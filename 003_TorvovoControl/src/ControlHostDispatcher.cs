@@ -187,9 +187,9 @@ public sealed class ControlHostDispatcher
             }
             case "exit":
             {
-                // The runtime is paused with ExitHost first; a throw from BeforeUserExit becomes a
+                // The runtime is paused with Exiting first; a throw from BeforeUserExit becomes a
                 // fault event and does not change the successful reply.
-                var paused = await _runtime.PauseAsync(RunIntent.ExitHost, cancellation);
+                var paused = await _runtime.PauseAsync(RunIntent.Exiting, cancellation);
                 try { BeforeUserExit(); }
                 catch { _events.Publish("fault", "exit_settings_save_failed", null, true); }
                 return new(request.Id, true, paused);
@@ -214,9 +214,9 @@ public sealed class ControlHostDispatcher
         {
             "start" when request.Launch is not null => await _runtime.StartAsync(request.Launch, cancellation),
             "stop" => await _runtime.PauseAsync(RunIntent.Stopped, cancellation),
-            "pause" when request.Pause is RunIntent.StopBackend or RunIntent.TemporaryGpuRelease =>
+            "pause" when request.Pause is RunIntent.Resting or RunIntent.Yielded =>
                 await _runtime.PauseAsync(request.Pause!.Value, cancellation),
-            "resume" when request.Pause is RunIntent.StopBackend or RunIntent.TemporaryGpuRelease =>
+            "resume" when request.Pause is RunIntent.Resting or RunIntent.Yielded =>
                 await _runtime.ResumeAsync(request.Pause!.Value, cancellation),
             _ => null
         };

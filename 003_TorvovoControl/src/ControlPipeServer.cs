@@ -61,7 +61,12 @@ public sealed class ControlPipeServer(string name, ControlRuntime runtime, Actio
                 await ControlFraming.WriteAsync(pipe, new ControlResponse(
                     request.Id, false, _runtime.Snapshot, "unsupported_api"), cancellation);
             else
-                await ControlFraming.WriteAsync(pipe, await DispatchAsync(request, cancellation), cancellation);
+            {
+                var response = await DispatchAsync(request, cancellation);
+                await ControlFraming.WriteAsync(pipe, response, cancellation);
+                // A granted exit stops the host once its reply is on the pipe.
+                if (request.Action == "exit" && response.Ok) _exit();
+            }
         }
         catch (UnauthorizedAccessException ex)
         {
@@ -144,11 +149,11 @@ public sealed class ControlPipeServer(string name, ControlRuntime runtime, Actio
             "start" when request.Launch is not null =>
                 await _runtime.StartAsync(request.Launch, cancellation),
             "stop" => await _runtime.PauseAsync(RunIntent.Stopped, cancellation),
-            "pause" when request.Pause is RunIntent.StopBackend or RunIntent.TemporaryGpuRelease =>
+            "pause" when request.Pause is RunIntent.Resting or RunIntent.Yielded =>
                 await _runtime.PauseAsync(request.Pause!.Value, cancellation),
-            "resume" when request.Pause is RunIntent.StopBackend or RunIntent.TemporaryGpuRelease =>
+            "resume" when request.Pause is RunIntent.Resting or RunIntent.Yielded =>
                 await _runtime.ResumeAsync(request.Pause!.Value, cancellation),
-            "exit" => await _runtime.PauseAsync(RunIntent.ExitHost, cancellation),
+            "exit" => await _runtime.PauseAsync(RunIntent.Exiting, cancellation),
             _ => throw new ArgumentException("unsupported_action")
         };
         return new(request.Id, true, snapshot);

@@ -75,7 +75,7 @@ public sealed class ControlRuntime : IAsyncDisposable
         // A Running intent starts as Stopped execution, showing that the miner should run but does
         // not yet.
         _snapshot = new(0, initialIntent,
-            initialIntent is RunIntent.Running ? ExecutionState.Stopped : ExecutionState.Idle, null, 0, null)
+            initialIntent is RunIntent.Running ? ExecutionState.Recovering : ExecutionState.Idle, null, 0, null)
         { IntentRevision = _intentRevision, PersistedIntentRevision = _persistedRevision };
     }
 
@@ -258,7 +258,7 @@ public sealed class ControlRuntime : IAsyncDisposable
             if (Snapshot.Intent != RunIntent.Running)
             {
                 QueueIntent(RunIntent.Running);
-                Publish(RunIntent.Running, ExecutionState.Stopped);
+                Publish(RunIntent.Running, ExecutionState.Recovering);
             }
             return Snapshot;
         }
@@ -329,7 +329,7 @@ public sealed class ControlRuntime : IAsyncDisposable
             if (Snapshot.Intent != RunIntent.Running || _miner.IsAlive) return Snapshot;
             if (_plan is null)
             {
-                Publish(RunIntent.Running, ExecutionState.Faulted, "launch_plan_missing");
+                Publish(RunIntent.Running, ExecutionState.Failed, "launch_plan_missing");
                 return Snapshot;
             }
             task = _launchTask is { IsCompleted: false } ? _launchTask : BeginLaunchLocked(cancellation);
@@ -378,14 +378,14 @@ public sealed class ControlRuntime : IAsyncDisposable
                 return Snapshot;
             if (failure is not null)
             {
-                Publish(RunIntent.Running, ExecutionState.Faulted,
+                Publish(RunIntent.Running, ExecutionState.Failed,
                     failure is OperationCanceledException
                         ? "miner_start_cancelled" : "miner_start_failed");
                 ExceptionDispatchInfo.Capture(failure).Throw();
             }
             // A completed start does not prove the process stayed up, so execution follows
             // IsAlive.
-            Publish(RunIntent.Running, _miner.IsAlive ? ExecutionState.Running : ExecutionState.Stopped);
+            Publish(RunIntent.Running, _miner.IsAlive ? ExecutionState.Running : ExecutionState.Recovering);
             return Snapshot;
         }
         finally { _serial.Release(); }
@@ -406,7 +406,7 @@ public sealed class ControlRuntime : IAsyncDisposable
     }
     async Task<RuntimeSnapshot> PauseCoreAsync(RunIntent intent, long? expectedRevision, CancellationToken cancellation, string? diagnosis = null)
     {
-        if (intent is not RunIntent.Stopped and not RunIntent.Crashed and not RunIntent.HardStopped and not RunIntent.Exiting)
+        if (intent is not RunIntent.Stopped and not RunIntent.Yielded and not RunIntent.Resting and not RunIntent.Exiting)
             throw new ArgumentOutOfRangeException(nameof(intent));
         long? recovery = null;
         var managed = _miner as HardwareManagedMiningExecution;
@@ -423,13 +423,13 @@ public sealed class ControlRuntime : IAsyncDisposable
                 // HardStopped escalating to Crashed. They never override a Stopped or Exiting
                 // intent.
                 if (!(Snapshot.Intent == RunIntent.Running || Snapshot.Intent == intent ||
-                        (Snapshot.Intent == RunIntent.HardStopped && intent == RunIntent.Crashed)) ||
+                        (Snapshot.Intent == RunIntent.Resting && intent == RunIntent.Yielded)) ||
                         Snapshot.Intent is RunIntent.Stopped or RunIntent.Exiting)
                     return Snapshot;
             }
             // Crash and hard-stop pauses never replace a Stopped intent, even without a revision
             // check.
-            if ((intent is RunIntent.Crashed or RunIntent.HardStopped) && Snapshot.Intent == RunIntent.Stopped)
+            if ((intent is RunIntent.Yielded or RunIntent.Resting) && Snapshot.Intent == RunIntent.Stopped)
                 return Snapshot;
             _launchOperation++;
             _launchCancellation?.Cancel();
@@ -444,7 +444,7 @@ public sealed class ControlRuntime : IAsyncDisposable
                     recovery = await managed.StopProcessAsync(CancellationToken.None);
                 else await _miner.StopAsync(CancellationToken.None);
             }
-            catch { Publish(intent, ExecutionState.Faulted, "miner_stop_failed"); throw; }
+            catch { Publish(intent, ExecutionState.Failed, "miner_stop_failed"); throw; }
             Publish(intent, intent == RunIntent.Exiting ? ExecutionState.Exited : ExecutionState.Idle, diagnosis);
             stopped = Snapshot;
         }
@@ -472,7 +472,7 @@ public sealed class ControlRuntime : IAsyncDisposable
         LaunchPlan? preparedPlan = null)
     {
         // Resume only undoes Crashed and HardStopped; a Stopped intent is not resumed here.
-        if (expectedPause is not (RunIntent.Crashed or RunIntent.HardStopped))
+        if (expectedPause is not (RunIntent.Yielded or RunIntent.Resting))
             throw new ArgumentOutOfRangeException(nameof(expectedPause));
         await _serial.WaitAsync(cancellation);
         Task<RuntimeSnapshot> launch;
@@ -502,7 +502,7 @@ public sealed class ControlRuntime : IAsyncDisposable
             // Starting is not flagged.
             if (Snapshot.Intent == RunIntent.Running && !_miner.IsAlive &&
                     Snapshot.Execution == ExecutionState.Running)
-                Publish(RunIntent.Running, ExecutionState.Stopped, "miner_exited");
+                Publish(RunIntent.Running, ExecutionState.Recovering, "miner_exited");
             else if (_miner.IsAlive && Snapshot.MinerPid != _miner.Pid)
                 Publish(Snapshot.Intent, Snapshot.Execution, Snapshot.FaultCode);
             return Snapshot;
@@ -539,7 +539,7 @@ public sealed class ControlRuntime : IAsyncDisposable
             // With a revision given and allowPaused false, crashed and hard-stopped states are
             // left running as they are. Without a revision they are stopped too.
             if (Snapshot.Intent == RunIntent.Exiting || (expectedRevision is not null && !allowPaused
-                    && Snapshot.Intent is RunIntent.Crashed or RunIntent.HardStopped))
+                    && Snapshot.Intent is RunIntent.Yielded or RunIntent.Resting))
                 return Snapshot;
             _launchOperation++;
             _launchCancellation?.Cancel();
@@ -579,7 +579,7 @@ public sealed class ControlRuntime : IAsyncDisposable
             // Stopped execution, and RecoverInitialAsync relaunches from that.
             QueueIntent(RunIntent.Running);
             try { await _miner.StopAsync(CancellationToken.None); }
-            catch { Publish(RunIntent.Stopped, ExecutionState.Faulted, "miner_stop_failed"); throw; }
+            catch { Publish(RunIntent.Stopped, ExecutionState.Failed, "miner_stop_failed"); throw; }
             Publish(RunIntent.Stopped, ExecutionState.Idle, "reboot_pending");
             return Snapshot;
         }

@@ -188,15 +188,15 @@ public sealed record ConfirmedCloudOcApply(
 public sealed class HostCloudProfileUnavailableException : IOException
 {
     public HostCloudProfileUnavailableException(LanviTia.CloudOcProfile? lastConfirmedProfile = null,
-        Exception? inner = null, bool hasConfirmedSelection = false,
-        string code = "cloud_oc_read_unavailable") : base("cloud_oc_read_unavailable", inner)
+        Exception? error = null, bool hasConfirmedSelection = false,
+        string reason = "cloud_oc_read_unavailable") : base("cloud_oc_read_unavailable", error)
     {
         LastConfirmedProfile = lastConfirmedProfile;
         // Passing a profile always implies a confirmed selection.
         HasConfirmedSelection = hasConfirmedSelection || lastConfirmedProfile is not null;
         // An unrecognised code falls back to the default. The message is always the default.
-        Code = LanviTia.OcFailurePresentation.IsCloudReadError(code)
-            ? code : "cloud_oc_read_unavailable";
+        Code = LanviTia.OcFailurePresentation.IsCloudReadError(reason)
+            ? reason : "cloud_oc_read_unavailable";
     }
     public LanviTia.CloudOcProfile? LastConfirmedProfile { get; }
     public bool HasConfirmedSelection { get; }

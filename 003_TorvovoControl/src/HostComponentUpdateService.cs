@@ -143,6 +143,27 @@ public sealed partial class HostComponentUpdateService(
             var receiptPath = Path.Combine(
                 stateDirectory, "component-update-receipts", id + ".json");
             bool pendingCreated = File.Exists(path);
+            // A request or receipt file belongs to this request when its id field names this id
+            // and the operation, digest and revision it records, where present, are this call's.
+            bool RequestFileMatches(string file, string idField)
+            {
+                try
+                {
+                    using var document = JsonDocument.Parse(File.ReadAllBytes(file));
+                    var root = document.RootElement;
+                    // A field the file does not record matches; a recorded null matches only null.
+                    bool Same(string name, string? value) => !root.TryGetProperty(name, out var field)
+                        || (field.ValueKind == JsonValueKind.Null ? value is null
+                            : field.ValueKind == JsonValueKind.String && field.GetString() == value);
+                    return root.TryGetProperty(idField, out var named) && named.ValueKind == JsonValueKind.String
+                        && named.GetString() == id && Same("Operation", operation)
+                        && Same("ExpectedDigest", expectedDigest)
+                        && (!root.TryGetProperty("ExpectedRevision", out var revision)
+                            || (revision.ValueKind == JsonValueKind.Null ? expectedRevision is null
+                                : revision.TryGetInt64(out var value) && value == expectedRevision));
+                }
+                catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException) { return false; }
+            }
             // An existing request file that RequestFileMatches rejects under Id stops the request
             // instead of being reused.
             if (pendingCreated && !RequestFileMatches(path, "Id"))

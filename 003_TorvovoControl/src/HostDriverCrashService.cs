@@ -149,7 +149,7 @@ public sealed class HostDriverCrashService : IAsyncDisposable
             }
             // Active is handled like Stopped: the run ends and its kernel history and cached
             // evidence are discarded.
-            if (runtime.Intent is RunIntent.Stopped or RunIntent.Active && !ownTransition && !diagnosisCode)
+            if (runtime.Intent is RunIntent.Stopped or RunIntent.Exiting && !ownTransition && !diagnosisCode)
             {
                 _wants = false;
                 _gaveUp = 0;
@@ -183,7 +183,7 @@ public sealed class HostDriverCrashService : IAsyncDisposable
                 }
                 _wasPaused = false;
             }
-            else if (runtime.Intent is RunIntent.Paused or RunIntent.YieldedToCustomer) _wasPaused = true;
+            else if (runtime.Intent is RunIntent.Resting or RunIntent.Yielded) _wasPaused = true;
             if (diagnosisCode && _wants && _gaveUp == 0) _gaveUp = Math.Max(1, _now());
             _previous = runtime;
         }
@@ -298,7 +298,7 @@ public sealed class HostDriverCrashService : IAsyncDisposable
             {
                 Enabled = settings.AutoRebootOnDriverCrash, UserWantsMining = _wants,
                 SecondsSinceKernelGaveUp = _gaveUp != 0 ? (now - _gaveUp) / 1000.0 : null,
-                NetbarYielded = _runtime.Snapshot.Intent is RunIntent.Paused or RunIntent.YieldedToCustomer,
+                NetbarYielded = _runtime.Snapshot.Intent is RunIntent.Resting or RunIntent.Yielded,
                 SuppressedByCancel = _suppressed, HadPositiveHashrate = _hadPositive,
                 ActiveSeconds = _activeSince == 0 ? 0 : (now - _activeSince) / 1000.0,
                 ZeroSeconds = LanviTia.DriverCrashPolicy.ZeroSeconds(now, _activeSince, lastProof, _belowPeak),
@@ -484,7 +484,7 @@ public sealed class HostDriverCrashService : IAsyncDisposable
         lock (_state)
         {
             runtime = _runtime.Snapshot;
-            if (!_wants || _scheduled || runtime.Intent is RunIntent.Active or RunIntent.Paused or RunIntent.YieldedToCustomer)
+            if (!_wants || _scheduled || runtime.Intent is RunIntent.Exiting or RunIntent.Resting or RunIntent.Yielded)
                 return false;
             // RebootAvailable takes _state again; Monitor locks are reentrant.
             action = LanviTia.KernelFaultPolicy.Decide(_kernel, _utc(), RebootAvailable());

@@ -133,7 +133,7 @@ public sealed class HostFleetHardwareActions {
                     RuntimeSnapshot now = app.Runtime.Snapshot;
                     return now.IntentRevision == revision
                         && now.MinerPid == null
-                        && now.Intent != RunIntent.Stopping
+                        && !(now.Intent != RunIntent.Running && now.MinerPid != null)
                         && now.Execution != ExecutionState.Starting
                         && now.FaultCode != "miner_stop_failed";
                 }

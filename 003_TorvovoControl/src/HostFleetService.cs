@@ -198,10 +198,10 @@ public sealed class HostFleetService : IControlDomain, IAsyncDisposable
         var payload = new Dictionary<string, object?>
         {
             ["device_uuid"] = lease.Credential.DeviceId, ["command_id"] = commandId,
-            [packed.Gzipped ? "gzip_b64" : "plain_b64"] = packed.Data, ["lines"] = packed.Lines, ["truncated"] = packed.Truncated
+            [packed.Gzip ? "gzip_b64" : "plain_b64"] = packed.Packed, ["lines"] = packed.Lines, ["truncated"] = packed.Truncated
         };
         var r = await SendAsync("/v1/client/account/log-upload", payload, cancellation, lease);
-        return r.IsOk ? new HostFleetActionResult(Message: $"uploaded {packed.Lines} lines{(packed.Truncated ? " (truncated)" : "")}")
+        return r.IsOk ? new HostFleetActionResult(null, Detail: $"uploaded {packed.Lines} lines{(packed.Truncated ? " (truncated)" : "")}")
             : new HostFleetActionResult($"upload failed: {r.Status}");
     }
 
@@ -239,7 +239,7 @@ public sealed class HostFleetService : IControlDomain, IAsyncDisposable
                     AckAsync,
                     new HostFleetActions(_execution, _accountLifetime.Token),
                     _executed,
-                    AckUnknownAsync: AckUnknownAsync);
+                    ackUnknown: AckUnknownAsync);
             }
             var outcome = await _poll.RunOnceAsync(BatchCurrent);
             // A result from a superseded lease must not overwrite the state AccountChanged reset.

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using LanviTia;
-using LanviTia.GpuService;
+using static LanviTia.GpuService;
 
 namespace Torvovo.Control;
 

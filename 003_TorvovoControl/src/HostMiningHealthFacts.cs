@@ -40,9 +40,9 @@ public sealed class HostMiningHealthFacts
     {
         // An exit counts only when a mining run with a live PID drops to no PID while still meant
         // to mine and sitting in Prepared or FaultLatched.
-        if (_lastRuntime?.Intent == RunIntent.Mining && _lastRuntime.MinerPid is not null
-            && state.Intent == RunIntent.Mining && state.MinerPid is null
-            && state.Execution is ExecutionState.Prepared or ExecutionState.FaultLatched) _unexpectedExits++;
+        if (_lastRuntime?.Intent == RunIntent.Running && _lastRuntime.MinerPid is not null
+            && state.Intent == RunIntent.Running && state.MinerPid is null
+            && state.Execution is ExecutionState.Recovering or ExecutionState.Failed) _unexpectedExits++;
         _lastRuntime = state;
     }
 
@@ -95,7 +95,7 @@ public sealed class HostMiningHealthFacts
         // Monotonic milliseconds are placed on UnixEpoch, not wall time: 5000 ms becomes UnixEpoch
         // plus 5 s. Negative ticks clamp to the epoch itself.
         var checkedAt = DateTime.UnixEpoch.AddMilliseconds(Math.Max(0, now));
-        var mining = state.MinerPid is not null && state.Intent == RunIntent.Mining;
+        var mining = state.MinerPid is not null && state.Intent == RunIntent.Running;
         // A new launch restarts every zero timer; the initial -1 forces this on the first read.
         if (_generation != state.LaunchGeneration)
         {

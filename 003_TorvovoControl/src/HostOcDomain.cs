@@ -45,15 +45,16 @@ public sealed class HostOcDomain : IControlDomain
         var revision = runtime.Snapshot.IntentRevision;
         // Only Starting, Recovering and Stopping defer; any other intent applies changes to the
         // hardware immediately.
-        var deferred = runtime.Snapshot.Intent is RunIntent.Starting or RunIntent.Recovering or RunIntent.Stopping;
+        var deferred = runtime.Snapshot.Execution is ExecutionState.Starting or ExecutionState.Recovering || Stopping();
         var savedOnly = false; var deferredClockEdit = false; long? preferenceRevision = null;
         // A null list means all buses; duplicates are removed and each element must be a JSON
         // integer.
         int[]? buses = Field(request.Payload, "buses") is { ValueKind: JsonValueKind.Array } b ? [.. b.EnumerateArray().Select(v => v.GetInt32()).Distinct()] : null;
         // Current() holds while the intent revision is unchanged and the miner is not stopping, so
         // Starting and Recovering still pass; Mutable() also rejects those two.
-        bool Current() => runtime.Snapshot.IntentRevision == revision && runtime.Snapshot.Intent != RunIntent.Stopping;
-        bool Mutable() => Current() && runtime.Snapshot.Intent is not (RunIntent.Starting or RunIntent.Recovering or RunIntent.Stopping);
+        bool Stopping() => runtime.Snapshot is { Intent: not RunIntent.Running, MinerPid: not null };
+        bool Current() => runtime.Snapshot.IntentRevision == revision && !Stopping();
+        bool Mutable() => Current() && runtime.Snapshot.Execution is not (ExecutionState.Starting or ExecutionState.Recovering);
         HostOcSnapshot result;
         switch (request.Action)
         {

@@ -8,7 +8,7 @@ using System.Net.Sockets;
 using System.Runtime.Versioning;
 using System.Text.Json;
 using System.Threading.Tasks;
-using ControlProtocol;
+using Torvovo.ControlProtocol;
 using Microsoft.Win32.SafeHandles;
 using LanviTia;
 

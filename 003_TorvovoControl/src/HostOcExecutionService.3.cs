@@ -337,7 +337,7 @@ public sealed partial class HostOcExecutionService
 
     private LanviTia.SmartOcPolicy.FaultOutcome NoteSmartFaultLocked(
         IEnumerable<int> buses, LanviTia.OcHealthSignals? health, string reason,
-        Func<int, int?>? indexToBus)
+        Func<int, int?>? indexToBus = null)
     {
         var outcome = LanviTia.SmartOcPolicy.OnFault(_working.SmartOc, buses, health,
             indexToBus ?? (_ => null), DateTime.UtcNow, reason, recordMachine: true);

@@ -4,7 +4,7 @@ namespace Torvovo.Control;
 
 public sealed partial class HostOcExecutionService
 {
-	public async Task LockClocksAsync(
+	public async Task ApplyAfterStartAsync(
 		Func<bool> current,
 		CancellationToken cancellation = default)
 	{

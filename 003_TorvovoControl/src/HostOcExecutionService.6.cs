@@ -5,10 +5,10 @@ namespace Torvovo.Control;
 
 public sealed partial class HostOcExecutionService
 {
-    public async Task<HostOcSnapshot> ApplyAsync(
-        IEnumerable<GpuOcSetting> requested, CancellationToken cancellation,
+    public async Task<HostOcSnapshot> ApplyManualAsync(
+        IEnumerable<GpuOcSetting> requested,
         Func<bool> callerCurrent,
-        bool mining = true, string origin = OcTrialPolicy.OriginDevice)
+        bool mining = true, string origin = OcTrialPolicy.OriginDevice, CancellationToken cancellation = default)
     {
         // The generation is read before waiting for the lock, so a change to _generation while
         // this call waits or runs makes every later Current() check fail.

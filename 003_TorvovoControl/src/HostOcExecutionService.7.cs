@@ -11,7 +11,7 @@ namespace Torvovo.Control
 {
     public sealed partial class HostOcExecutionService
     {
-        public async Task ApplyAsync(IReadOnlyList<LocalGpu> cards, IReadOnlyList<GpuService.GpuRow> rows, bool applyPower, bool applyFan, IReadOnlyCollection<int> buses, Func<bool> current, bool drift = false)
+        public async Task ApplyPowerFanLockedAsync(IReadOnlyList<GpuService.GpuRow> rows, IReadOnlyList<LocalGpu> cards, Func<bool> current, IReadOnlyCollection<int> buses = null, bool applyPower = true, bool applyFan = true, bool drift = false)
         {
             await _hardware.WaitAsync();
             try
@@ -32,7 +32,7 @@ namespace Torvovo.Control
                     // then an enabled per-GPU tune, then the global preset.
                     double target = cloud?.PowerPercent ?? (_working.SmartOc.Enabled ? 100
                         : (perGpu && tune != null && tune.Enabled ? tune.TargetPercent : pct));
-                    var row = rows.SingleOrDefault(r => r.bus == card.Bus);
+                    var row = rows.SingleOrDefault(r => OcHelperClient.BusFromPciId(r.busId) == card.Bus);
                     // A per-GPU tune that is present but disabled skips power; a missing tune does
                     // not. With drift set, the card is rewritten only when DriftNeedsReapply
                     // reports its current watts off the resolved target.
@@ -65,7 +65,7 @@ namespace Torvovo.Control
                         }
                         else if (int.TryParse(fan, out int fr))
                         {
-                            if (!_fans.ApplyManual(cards, card.Bus, fr, _driver.ApplyFan, current))
+                            if (!_fans.ApplyManual(cards, card.Bus, fr, _driver.WriteFan, current))
                                 Fault(new OcRecoveryFault("fans", "driver_fan_failed", card.Bus, _fans.LastFailure));
                         }
                     }
@@ -74,7 +74,7 @@ namespace Torvovo.Control
             finally { _hardware.Release(); }
         }
 
-        public async Task ConfigureSmartAsync(Func<bool> current)
+        public async Task ApplySmartLockedAsync(Func<bool> current)
         {
             if (!ConfigureSmart()) { Fault(new OcRecoveryFault("smart", "smart_parameters_unavailable", null, null)); return; }
             var miningSelection = Volatile.Read(ref _miningSelection);

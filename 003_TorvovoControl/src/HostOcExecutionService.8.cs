@@ -6,7 +6,7 @@ namespace Torvovo.Control;
 /// <summary>Shared local OC owner for automation, startup recovery and offsets.</summary>
 public sealed partial class HostOcExecutionService
 {
-    public async Task RecoverPreviousProcessAsync(Func<bool> current, bool startup)
+    public async Task RestoreLockedAsync(Func<bool> current, bool startup = false)
     {
         _cloudActive = false;
         var before = _working.CloudOcRecovery;
@@ -134,7 +134,7 @@ public sealed partial class HostOcExecutionService
             // A bus whose writer is not ready is skipped without a fault and stays applied.
             if (!HardwareWriterReady(card.Bus)) continue;
             var matching = offsetQuery.Ok
-                ? offsetQuery.Cards.Where(c => c.UniqueId == card.UniqueId).Take(2).ToArray()
+                ? offsetQuery.Cards.Where(c => c.Bus == card.Bus).Take(2).ToArray()
                 : Array.Empty<HostOcOffsetCard>();
             if (matching.Length != 1)
             {
@@ -174,9 +174,9 @@ public sealed partial class HostOcExecutionService
                 }
             }
             var after = await _driver.ReadOffsetsAsync();
-            // SingleOrDefault throws if more than one card shares the UniqueId.
+            // SingleOrDefault throws if more than one card shares the bus.
             var afterOffset = after.Cards.SingleOrDefault(
-                c => c.UniqueId == card.UniqueId);
+                c => c.Bus == card.Bus);
             if (after.Ok && afterOffset != null
                 && (!knownIdentity.CoreSet || afterOffset.Core == 0)
                 && (!knownIdentity.MemSet || afterOffset.Memory == 0))
@@ -213,37 +213,5 @@ public sealed partial class HostOcExecutionService
         }
         _recoveryPending = !offsetRecovery || _working.CloudOcRecovery != null;
         _status = _recoveryPending ? "reset_pending" : "idle";
-    }
-
-    /// <summary>
-    /// Returns false at the first target that is not current, has no single card matching both bus
-    /// and UUID, or fails a write or lock; later targets are not attempted.
-    /// </summary>
-    private async Task<bool> WriteTargetsLockedAsync(
-        IEnumerable<GpuOcSetting> targets, Func<bool> current)
-    {
-        var final = await _driver.ReadInventoryAsync();
-        foreach (var target in targets)
-        {
-            if (!current() || !final.Complete) return false;
-            var set = final.Cards.Where(
-                c => c.Bus == target.Bus && c.UniqueId == target.Uuid).Take(2).ToArray();
-            var offsetQuery = await _driver.ReadOffsetsAsync();
-            var matches = offsetQuery.Cards.Where(
-                c => c.UniqueId == target.Uuid).Take(2).ToArray();
-            if (set.Length != 1 || matches.Length != 1) return false;
-            if (target.CoreSet && (matches[0].Core != target.CoreMHz
-                || matches[0].Core == 0)) return false;
-            if (target.MemSet && (matches[0].Memory != target.MemMHz
-                || matches[0].Memory == 0)) return false;
-            var write = await _driver.WriteOffsetsAsync(
-                target.Bus,
-                target.CoreSet ? target.CoreMHz : null,
-                target.MemSet ? target.MemMHz : null);
-            if (!write.Ok) return false;
-            var locks = await _driver.LockClocksAsync(target.Bus, null);
-            if (!locks.Ok || !current()) return false;
-        }
-        return HardwareLayoutDenominatorComplete(final);
     }
 }

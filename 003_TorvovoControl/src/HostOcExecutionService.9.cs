@@ -4,7 +4,7 @@ namespace Torvovo.Control;
 
 public sealed partial class HostOcExecutionService
 {
-    public async Task<bool> ApplyAsync(IEnumerable<GpuOcSetting> targets, Func<bool> current)
+    private async Task<bool> WriteTargetsLockedAsync(IEnumerable<GpuOcSetting> targets, Func<bool> current)
     {
         var inventory = await _driver.ReadInventoryAsync();
         var complete = true;

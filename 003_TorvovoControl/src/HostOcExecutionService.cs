@@ -23,7 +23,6 @@ public sealed partial class HostOcExecutionService
     private IReadOnlyList<HostOcOffsetCard> _offsets = Array.Empty<HostOcOffsetCard>();
     private IReadOnlyList<HostOcClockSample> _liveClockSamples = Array.Empty<HostOcClockSample>();
     private double _trialMinedSeconds; private int _smartSteadyTicks;
-    enum Selection { None, Gpu, Cloud, Both }
     private Selection _miningSelection;
     public async Task SampleMiningDefaultsAsync(Func<bool> current, CancellationToken cancellation = default)
     {

@@ -72,7 +72,7 @@ public sealed class NativeHostOcDriver(Func<HostOcHelperBinding?> helper, Action
         return new HostOcWriteResult(result.Item1, result.Item2);
     }
 
-    public async Task<(bool Ok, string Error)> RestorePowerAsync(LanviTia.GpuService.GpuRow card, Func<bool> current)
+    public async Task<(bool Ok, string? Detail)> RestorePowerAsync(LanviTia.GpuService.GpuRow card, Func<bool> current)
         => await Task.Run(() => current() ? LanviTia.GpuService.RestoreDefaultPowerByUuid(card.uuid, card.defW) : (false, "cancelled"));
 
     public bool WriteFan(int bus, int percent, Func<bool> beforeWrite) => LanviTia.NvapiFanControl.TrySetFanPercentForBus(bus, percent, beforeWrite);

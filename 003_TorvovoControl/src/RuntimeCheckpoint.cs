@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using Buffer = Torvovo.ControlProtocol.Buffer;
 
 namespace Torvovo.Control;
 
