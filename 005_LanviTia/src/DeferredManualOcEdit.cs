@@ -1,9 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net.Http;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
 using Task = System.Threading.Tasks.Task;
 using TaskCanceled = System.Threading.Tasks.TaskCanceledException;
 

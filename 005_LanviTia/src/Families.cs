@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
 
 namespace LanviTia
 {
@@ -17,6 +15,9 @@ namespace LanviTia
         }
 
         internal bool HasTargets => _owned.HasTargets;
+        internal string? LastFailure => _owned.LastFailure;
+        private readonly List<(int? Bus, string Detail)> _restoreFailures = new();
+        internal IReadOnlyList<(int? Bus, string Detail)> RestoreFailures => _restoreFailures.ToArray();
 
         internal bool ApplyManual(IReadOnlyList<LocalGpu> cards, int? bus, int percent, Func<int, int, Func<bool>, bool> write, Func<bool> current)
         {
@@ -36,10 +37,12 @@ namespace LanviTia
 
         internal bool Restore(IReadOnlyList<LocalGpu> cards, int? bus, Func<int, Func<bool>, bool> write, Func<bool> current)
         {
+            _restoreFailures.Clear();
             if (!_owned.Loaded) return false;
             bool well(string uuid)
             {
                 LocalGpu? card = ResolveByUuid(cards, uuid);
+                if (card == null) _restoreFailures.Add((_owned.RecordedBusOf(uuid), "fan_target_unresolved"));
                 return card != null && RestoreTarget(card, write, current);
             }
             if (bus.HasValue)
@@ -66,7 +69,11 @@ namespace LanviTia
             return match == null ? null : Resolve(cards, match.Bus);
         }
         private bool RestoreTarget(LocalGpu card, Func<int, Func<bool>, bool> write, Func<bool> current)
-            => current() && write(card.Bus, current) && _owned.Complete(card.Uuid);
+        {
+            if (!current()) return false;
+            if (!write(card.Bus, current)) { _restoreFailures.Add((card.Bus, "fan_auto_not_confirmed")); return false; }
+            return _owned.Complete(card.Uuid);
+        }
 
         private static LocalGpu? Resolve(IReadOnlyList<LocalGpu> cards, int bus)
         {

@@ -21,20 +21,29 @@ internal static class NetbarDefaultRestore
         string uuid,
         Func<GpuService.GpuRow, int, Task<bool>> apply,
         Func<bool> current,
-        Func<Task<IEnumerable<GpuService.GpuRow>>> readBack)
+        Func<Task<IEnumerable<GpuService.GpuRow>>> readBack,
+        Action<string>? fault = null)
     {
         GpuService.GpuRow? original;
+        if (!current()) return false;
         // Fails without applying anything if the target card cannot be identified uniquely.
-        if (!current() || (original = ResolvePowerTarget(rows, uuid)) is null) return false;
+        if ((original = ResolvePowerTarget(rows, uuid)) is null) { fault?.Invoke("power_target_unresolved"); return false; }
 
         // Skips apply when the limit is already at default, but still verifies through a fresh
-        // read.
-        if (!IsDefaultWall(original) && (!await apply(original, 100) || !current())) return false;
+        // read. apply gets the card's bus.
+        if (!IsDefaultWall(original) && !await apply(original, OcHelperClient.BusFromPciId(original.busId)))
+        {
+            if (current()) fault?.Invoke("power_default_not_applied");
+            return false;
+        }
+        if (!current()) return false;
 
         var freshRow = ResolvePowerTarget(await readBack(), uuid);
-        return current() && freshRow is not null
+        bool restored = current() && freshRow is not null
             && Math.Abs(freshRow.defW - original.defW) <= .015
             && IsDefaultWall(freshRow);
+        if (!restored && current()) fault?.Invoke("power_default_not_confirmed");
+        return restored;
     }
 
     /// <summary>芯片读数必须有限且落到 100%；浮点比较保留厘瓦级容差。</summary>

@@ -1,0 +1,3 @@
+namespace LanviTia;
+
+internal enum UpdateDownloadOutcomeKind { Unavailable, Downloaded, RetryAfter }
