@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace LanviTia;
+
+public partial class App : System.Windows.Application
+{
+}
