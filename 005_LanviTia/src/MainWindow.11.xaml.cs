@@ -22,7 +22,6 @@ namespace LanviTia;
 
 public partial class MainWindow : Window
 {
-    private enum OcResetWhy { MiningStopped, LockError, AppExit, OfferDecline, VerifyFailed, UrlNegotiationFailed }
 
     /// <summary>
     /// Returns null only when offsets are back to defaults and recorded. Returns "cancelled" as

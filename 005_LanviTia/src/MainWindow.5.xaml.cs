@@ -51,7 +51,6 @@ public partial class MainWindow : Window
     private sealed record CloudOcIssue(string code, long revision, int? bus);
     internal sealed class CloudOcWalPersistenceException : Exception;
     internal sealed record F2Card(double? Balance, double? Paid, double HashrateHs, int Online);
-    internal readonly record struct ShortMiningFault(string Side, string Reason, string Transport, int ElapsedMs, bool? KernelRunning);
 
     /// <summary>
     /// A value that is blank or only "-" after trimming is treated as unknown.

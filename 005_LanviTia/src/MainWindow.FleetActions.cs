@@ -220,11 +220,6 @@ public partial class MainWindow
             }
         }
 
-        /// <summary>Exact live snapshot used to seat and roll back a miner-config transaction.</summary>
-        private sealed record SelectionSnapshot(string Coin, string Family, string Pool, string Miner,
-            string Version, string Wallet, bool? WalletLocked, Settings Settings,
-            Dictionary<string, string> Wallets, bool WasStarting);
-
         private int MiningReconnectGeneration() => _w._miningReconnectGeneration;
         /// <summary>
         /// Reconnect is allowed only when the app is not exiting, resting or in a silent pause.
