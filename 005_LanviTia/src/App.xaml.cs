@@ -781,7 +781,7 @@ public partial class MainWindow
             var healthTask = this.TryGetJsonAsync<HealthResponse>("/healthz");
             var sessionsTask = this.TryGetJsonAsync<SessionsResponse>("/v1/sessions");
             var poolsTask = this.TryGetJsonAsync<PoolsResponse>("/v1/pools");
-            var controlTask = this.TryGetJsonAsync<ControlResponse>("/v1/control");
+            var controlTask = this.TryGetJsonAsync<ServerControlResponse>("/v1/control");
             var remoteControlTask = TryGetRemoteControlAsync();
 
             var sessions = await sessionsTask;

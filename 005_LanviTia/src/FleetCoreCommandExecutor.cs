@@ -79,7 +79,7 @@ internal sealed class FleetCoreCommandExecutor
         // Authorised: execute exactly the prepared + daemon-owned-signed payload;
         // the EFFECTIVE outcome is then terminally acknowledged under the same ticket.
         bool ok; string message;
-        try { (ok, message) = await FleetCommandExecutor.ExecuteAsync(command.Action, actions, expiryClock(), retainTrigger: true); }
+        try { (ok, message) = await FleetCommandExecutor.ExecuteAsync(command.Action, actions, expiryClock(), propagateActionExceptions: true); }
         catch { return await CompleteAsync(ticket!, "unknown", "执行结果待确认，请核对矿机实际状态后再操作。"); }
         return await CompleteAsync(ticket!, ok ? "ok" : "failed", message);
     }

@@ -111,7 +111,17 @@ internal sealed class FleetExecutedLog : IFleetExecutedStore
         }
     }
 
-    public bool Complete(string id, bool ok)
+    public FleetLegacyExecution Reserve(string id, out string? cloudFailure)
+    {
+        lock (_lock)
+        {
+            var outcome = Reserve(id);
+            cloudFailure = outcome == FleetLegacyExecution.Failed && _entries.TryGetValue(id, out Entry entry) ? entry.CloudFailure : null;
+            return outcome;
+        }
+    }
+
+    public bool Complete(string id, bool ok, string? cloudFailure = null)
     {
         lock (_lock)
         {
@@ -120,7 +130,7 @@ internal sealed class FleetExecutedLog : IFleetExecutedStore
                 || pending.Outcome != FleetLegacyExecution.Unknown || pending.AckConfirmed)
                 return false;
             var next = new Dictionary<string, Entry>(_entries, StringComparer.Ordinal);
-            next[id] = new Entry(ok ? FleetLegacyExecution.Ok : FleetLegacyExecution.Failed, false);
+            next[id] = new Entry(ok ? FleetLegacyExecution.Ok : FleetLegacyExecution.Failed, false, ok ? null : cloudFailure);
             return TryCommit(next);
         }
     }
@@ -138,7 +148,7 @@ internal sealed class FleetExecutedLog : IFleetExecutedStore
         }
     }
 
-    private readonly record struct Entry(FleetLegacyExecution Outcome, bool AckConfirmed);
+    private readonly record struct Entry(FleetLegacyExecution Outcome, bool AckConfirmed, string? CloudFailure = null);
 
     /// <summary>
     /// Writes, flushes to disk and renames before updating memory, so the in-memory state never

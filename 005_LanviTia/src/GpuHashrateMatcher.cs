@@ -21,7 +21,7 @@ internal static class GpuHashrateMatcher
             // overwrites the earlier one.
             if (TryParseGpuIndex(kv.Key, out var idx))
             {
-                byIndex[idx] = SessionRow.ParseHashrateHps(kv.Value);
+                byIndex[idx] = MiningHashrate.ParseHashrateValue(kv.Value).Value;
             }
         }
 

@@ -119,7 +119,7 @@ public partial class MainWindow
         RefreshThermalUi();
     }
 
-    private async Task<ControlResponse?> FetchCloudControlAsync()
+    private async Task<ServerControlResponse?> FetchCloudControlAsync()
     {
         if (_cachedRemoteControl?.VerifiedUntilUtc is DateTime until && until <= DateTime.UtcNow) _cachedRemoteControl = null;
         if (DateTime.UtcNow - _lastRemoteControlFetchUtc < TimeSpan.FromSeconds(30)) return _cachedRemoteControl;
@@ -148,7 +148,7 @@ public partial class MainWindow
                 using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cts.Token);
                 response.EnsureSuccessStatusCode();
                 var data = await UnifiedBroadcastCache.ReadResponseAsync(response, 128 * 1024, cts.Token);
-                _cachedRemoteControl = JsonSerializer.Deserialize<ControlResponse>(data, _json);
+                _cachedRemoteControl = JsonSerializer.Deserialize<ServerControlResponse>(data, _json);
                 return _cachedRemoteControl;
             }
             catch { /* try next candidate */ }
