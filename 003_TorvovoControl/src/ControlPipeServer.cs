@@ -72,7 +72,7 @@ public sealed class ControlPipeServer(string name, ControlRuntime runtime, Actio
         {
             _fault("peer_identity", ex);
         }
-        catch (InvalidDataException ex) { _fault("frame", ex); }
+        catch (Exception ex) when (ex is InvalidDataException or JsonException or IOException { Message: "invalid_frame" }) { _fault("frame", ex); }
         catch (OperationCanceledException) when (!cancellation.IsCancellationRequested) { _fault("timeout", new OperationCanceledException()); }
         catch (Exception ex) { _fault("pipe", ex); }
     }

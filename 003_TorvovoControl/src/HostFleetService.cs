@@ -77,7 +77,7 @@ public sealed class HostFleetService : IControlDomain, IAsyncDisposable
             // With no lease, a Ready session reports a 401 not-signed-in body; otherwise status 0
             // "unavailable".
             return Task.FromResult(_accounts.Snapshot.Ready
-                ? new FleetClient.Result(401, JsonSerializer.SerializeToElement(new { status = 401, error = "account_not_signed_in" }))
+                ? new FleetClient.Result(401, JsonSerializer.SerializeToElement(new { status = 401, error = "account_not_signed_in" }), null)
                 : new FleetClient.Result(0, null, "unavailable"));
         }
 
@@ -115,7 +115,7 @@ public sealed class HostFleetService : IControlDomain, IAsyncDisposable
             return new FleetClient.Result(503, null, "account_changed");
 
         var lease = _accounts.CaptureFleetLease();
-        if (lease is null) return new FleetClient.Result(401, null);
+        if (lease is null) return new FleetClient.Result(401, null, null);
 
         var result = await _accounts.SendFleetAsync(lease, path, body, cancellation);
         if (observePoll && _accounts.IsCurrentFleetLease(lease)) ObservePoll(result, lease);
@@ -145,7 +145,7 @@ public sealed class HostFleetService : IControlDomain, IAsyncDisposable
         // _batch is set before sending so acks and BatchCurrent use this poll's lease; a null
         // lease clears it.
         _batch = lease;
-        if (lease is null) return new FleetClient.Result(401, null);
+        if (lease is null) return new FleetClient.Result(401, null, null);
         var payload = new Dictionary<string, object?> { ["device_uuid"] = lease.Credential.DeviceId };
         // Without state the poll carries only the device id. Client state and payout identity are
         // sent together.
@@ -369,7 +369,7 @@ public sealed class HostFleetService : IControlDomain, IAsyncDisposable
         }
         catch (AccountRequestException delivered)
         {
-            var result = new FleetClient.Result(delivered.Status, delivered.Response);
+            var result = new FleetClient.Result(delivered.Status, delivered.Response, null);
             // The server's error text is used when present, else "http_" and the status, e.g.
             // "http_404".
             return new ControlResponse(request.Id, false, null, result.ErrorText()

@@ -121,8 +121,8 @@ internal static class HostLocalMiningTelemetry
                     var parsed = MiningHashrate.ParseHashrateValue(Text(gpu, "hashrate"));
                     // Zero, negative or non-finite rates stay out of the total, but the card is
                     // still listed.
-                    if (parsed.Rate > 0 && double.IsFinite(parsed.Rate))
-                        rates.Add((parsed.Rate, parsed.Unit, Text(gpu, "hashrate")));
+                    if (parsed.Value > 0 && double.IsFinite(parsed.Value))
+                        rates.Add((parsed.Value, parsed.Unit, Text(gpu, "hashrate")));
                     perGpu.Add(new
                     {
                         id = Text(gpu, "id") is { Length: > 0 } id ? id : property.Name,

@@ -51,7 +51,7 @@ public sealed partial class HostOcExecutionService
         var offsetsReadable = offsetQuery.Ok;
         foreach (var g in pending)
         {
-            var card = LanviTia.OcOffsetOwnership.ResolvePhysicalCard(g, inventory.Cards);
+            var card = LanviTia.OcOffsetOwnership.ResolvePhysicalCard(g, inventory.Cards, false);
             if (card is null)
             {
                 missing.Add(g.Bus);
@@ -146,7 +146,7 @@ public sealed partial class HostOcExecutionService
         if (!current() || !query.Ok || !inventory.Complete) return false;
         foreach (var target in targets)
         {
-            var card = LanviTia.OcOffsetOwnership.ResolvePhysicalCard(target, inventory.Cards);
+            var card = LanviTia.OcOffsetOwnership.ResolvePhysicalCard(target, inventory.Cards, false);
             if (card is null) return false;
             var rows = query.Cards.Where(row => row.Bus == card.Bus).Take(2).ToArray();
             // A target confirms only on exactly one row whose set domains equal the target values
@@ -377,7 +377,7 @@ public sealed partial class HostOcExecutionService
         var rows = await _driver.ReadPowerAsync();
         var outcome = NoteSmartFaultLocked(failing.Pending.Select(g => g.Bus), health, reason,
             index => rows.FirstOrDefault(g => g.idx == index) is { } row
-                ? BusFromPciId(row.busId) : null);
+                ? LanviTia.OcHelperClient.BusFromPciId(row.busId) : null);
         if (!current()) return;
         if (outcome.StopAll) { await GiveUpSmartLockedAsync(current); return; }
         // When no step leaves a card still tuning, including when there are no steps, the trial is
@@ -399,7 +399,7 @@ public sealed partial class HostOcExecutionService
         var rows = await _driver.ReadPowerAsync();
         var buses = LanviTia.SmartOcAttribution.CardBuses(health, index =>
                 rows.FirstOrDefault(g => g.idx == index) is { } row
-                    ? BusFromPciId(row.busId) : null, false)
+                    ? LanviTia.OcHelperClient.BusFromPciId(row.busId) : null, false)
             .Where(bus => !_working.SmartOc.Cards.Any(card => card.Bus == bus
                 && card.Stage == LanviTia.SmartOcStage.GaveUp))
             .ToArray();
@@ -410,7 +410,7 @@ public sealed partial class HostOcExecutionService
             && _working.SmartOc.Cards.All(card => health.MismatchBuses.Contains(card.Bus));
         var outcome = NoteSmartFaultLocked(buses, machine ? null : health,
             "smart steady-state GPU fault", index => rows.FirstOrDefault(g => g.idx == index) is { } row
-                ? BusFromPciId(row.busId) : null);
+                ? LanviTia.OcHelperClient.BusFromPciId(row.busId) : null);
         if (outcome.StopAll)
         {
             await GiveUpSmartLockedAsync(current);

@@ -141,7 +141,7 @@ public sealed partial class HostOcExecutionService
 						: _working.GpuOcKnownGood)
 					{
 						var live = OcOffsetOwnership.ResolvePhysicalCard(
-							source, inventory.Cards);
+							source, inventory.Cards, false);
 						if (live == null)
 						{
 							Fault(new OcRecoveryFault(

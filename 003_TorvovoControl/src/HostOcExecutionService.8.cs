@@ -124,7 +124,7 @@ public sealed partial class HostOcExecutionService
                 continue;
             }
             var card = OcOffsetOwnership.ResolvePhysicalCard(
-                knownIdentity, inventory.Cards, strict: false);
+                knownIdentity, inventory.Cards, true);
             if (card == null)
             {
                 Fault(new OcRecoveryFault("offsets",
