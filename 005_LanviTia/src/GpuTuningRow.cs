@@ -233,7 +233,7 @@ public sealed class GpuTuningRow : INotifyPropertyChanged
     /// </summary>
     public string Key => string.IsNullOrWhiteSpace(Uuid) ? $"{Vendor}:{BusId}:{Index}" : Uuid;
     public string DisplayIndex => Index.ToString(CultureInfo.InvariantCulture);
-    public string ShortName => MainWindow.ShortGpuModel(Name);
+    public string ShortName => ShortGpuModel(Name);
     /// <summary>
     /// Uses the first 12 characters of the uuid. A uuid of 12 characters or fewer, or a missing
     /// one, falls back to the full Key.
@@ -356,4 +356,13 @@ public sealed class GpuTuningRow : INotifyPropertyChanged
     /// Handlers run synchronously on whichever thread called the setter.
     /// </summary>
     private void Notify(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+
+    /// <summary>The model without vendor and brand words, e.g. "NVIDIA GeForce RTX 3080" gives "RTX 3080".</summary>
+    internal static string ShortGpuModel(string? name)
+    {
+        var text = System.Text.RegularExpressions.Regex.Replace(name ?? "",
+            @"(?i)\b(NVIDIA|GeForce|AMD|ATI|Radeon|Intel)\b|\((TM|R)\)", " ");
+        text = string.Join(' ', text.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+        return text.Length > 0 ? text : (name ?? "").Trim();
+    }
 }

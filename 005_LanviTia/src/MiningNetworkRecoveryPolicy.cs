@@ -109,7 +109,7 @@ internal static class MiningNetworkRecoveryPolicy
             }
             if (IsPermanentFailure(line))
                 kind = MiningExitKind.PermanentFailure;
-            else if (MainWindow.IsActivelyHashing(line) ||
+            else if (IsActivelyHashing(line) ||
                      line.Contains("share accepted", StringComparison.OrdinalIgnoreCase))
             {
                 malformed = false;
@@ -173,4 +173,9 @@ internal static class MiningNetworkRecoveryPolicy
         return IsTransientFailure(error.Message)
                || error.InnerException is not null && IsTransientFailure(error.InnerException);
     }
+
+    /// <summary>A miner line that reports a hashrate above zero.</summary>
+    internal static bool IsActivelyHashing(string line)
+        => Regex.IsMatch(line, @"(?i)hashrate|speed|\b[kmgtpe]?h/s\b|\b[km]?g/s\b")
+           && MiningHashrate.ParseHashrateValue(line).Value > 0;
 }

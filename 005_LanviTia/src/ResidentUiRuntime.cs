@@ -11,15 +11,15 @@ internal static class ResidentUiRuntime
     /// RebootPending flag is set.
     /// </summary>
     internal static ControlRuntimeFacts Facts(RuntimeSnapshot state, bool recoveryPending = false) => new(
-        MinerRunning: state.MinerPid is > 0,
-        Intended: state.Intent is RunIntent.RunRequested or RunIntent.ShutdownPending or RunIntent.RegrabPending || state.RebootPending,
-        Idle: state.Intent == RunIntent.Stopped && !state.RebootPending && string.IsNullOrEmpty(state.FaultCode),
-        RebootPending: state.Intent == RunIntent.RebootPending,
-        Finished: state.Execution == ExecutionState.Completed,
-        Expired: state.Execution == ExecutionState.Expired,
-        ShutdownPending: state.Intent == RunIntent.ShutdownPending,
-        DriverRestartPending: state.MinerPid is > 0 && state.Intent is RunIntent.Stopped or RunIntent.ShutdownPending or RunIntent.RegrabPending or RunIntent.RebootPending,
-        RegrabPending: state.Intent == RunIntent.RegrabPending,
+        ProcessRunning: state.MinerPid is > 0,
+        ExpectedMining: state.Intent is RunIntent.Running or RunIntent.Yielded or RunIntent.Resting || state.RebootPending,
+        UserStopped: state.Intent == RunIntent.Stopped && !state.RebootPending && string.IsNullOrEmpty(state.FaultCode),
+        Starting: state.RebootPending || state.Execution == ExecutionState.Starting,
+        Exiting: state.Execution == ExecutionState.Exited || state.Intent == RunIntent.Exiting,
+        Reconnecting: state.Execution == ExecutionState.Recovering,
+        YieldRequested: state.Intent == RunIntent.Yielded,
+        StopPending: state.MinerPid is > 0 && (state.Intent is RunIntent.Stopped or RunIntent.Yielded or RunIntent.Resting || state.RebootPending),
+        Resting: state.Intent == RunIntent.Resting,
         RecoveryPending: recoveryPending);
 
     internal static ControlRuntimeFacts FromHost(ControlHostSnapshot state) => Facts(state.Runtime) with
