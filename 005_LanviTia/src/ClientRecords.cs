@@ -1,7 +1,7 @@
 namespace LanviTia;
 
-/// <summary>Outcome of a compatibility test run: a status code, the exit code and the evidence.</summary>
-internal sealed record TestResult(string Status, int ExitCode, string Detail);
+/// <summary>Outcome of a compatibility test run: a status code, the exit code and the output line that shows it.</summary>
+internal sealed record TestResult(string Status, int ExitCode, string Evidence);
 
 /// <summary>Outcome of one enrolment-core command: whether it ran, whether completion was
 /// confirmed, and the reported status ("ok", "failed", "unknown", "unavailable").</summary>

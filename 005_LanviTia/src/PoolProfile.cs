@@ -66,6 +66,10 @@ public sealed class PoolProfile
     [JsonPropertyName("username_only")]
     public bool UsernameOnly { get; set; }
 
+    [JsonPropertyName("dashboard_url")]
+    public string? DashboardUrl { get; set; }
+
+    /// <summary>A dashboard link with a {wallet} placeholder.</summary>
     [JsonPropertyName("dashboard_wallet_url_template")]
     public string DashboardWalletUrlTemplate { get; set; } = "";
 }
