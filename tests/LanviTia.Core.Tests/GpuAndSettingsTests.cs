@@ -141,4 +141,37 @@ public class GpuAndSettingsTests
         Assert.Equal("70", LocalGpuBinding.MatchTuning(rows, new(Uuid2, 2, "rtx 3080", ""))!.Fan);
         Assert.Null(LocalGpuBinding.MatchTuning(rows, new(Uuid2, 2, "RTX 3090", "")));
     }
+
+    sealed class FakeDriver(string powerUuid, LocalGpu fanCard) : IOcHardwareRecoveryDriver
+    {
+        public double CurW = 180;
+        public Task<IReadOnlyList<GpuService.GpuRow>> ReadPowerAsync() => Task.FromResult<IReadOnlyList<GpuService.GpuRow>>(
+            [new(0, "nvidia", "RTX 3070", true, 80, CurW, 220, 100, 60, 50, 1800, 7000, "ok", true, "0000:05:00.0", 150, powerUuid)]);
+        public Task<IReadOnlyList<LocalGpu>> ReadFanCardsAsync() => Task.FromResult<IReadOnlyList<LocalGpu>>([fanCard]);
+        public Task<(bool Ok, string? Detail)> RestorePowerAsync(GpuService.GpuRow card, Func<bool> current)
+        {
+            CurW = card.defW;
+            return Task.FromResult<(bool, string?)>((true, null));
+        }
+        public bool RestoreFanAuto(int bus, Func<bool> current) => false;
+    }
+
+    [Fact]
+    public async Task RecoveryRestoresOwedPowerAndReportsAFanThatWouldNotGoBackToAuto()
+    {
+        var power = new HardwareOwnershipTargets();
+        var fans = new OwnedFanControls();
+        var fanCard = new LocalGpu(Uuid2, 7, "RTX 3080", "");
+        Assert.True(power.TryBeginWrite(Uuid1, 5, () => true));
+        Assert.True(fans.ApplyManual([fanCard], null, 60, (_, _, claim) => claim(), () => true));
+        var service = new OcHardwareRecoveryService(power, fans, new SemaphoreSlim(1, 1), new FakeDriver(Uuid1, fanCard));
+
+        var result = await service.RestoreAsync(new OcRecoveryRequest(() => true, Settings.Default,
+            () => Task.CompletedTask, () => Task.CompletedTask, () => false));
+
+        Assert.True(result is { ClocksConfirmed: true, PowerConfirmed: true, FansConfirmed: false, Complete: false });
+        Assert.Empty(power.SnapshotUuids()!);
+        Assert.Contains(new OcRecoveryFault("fans", "fan_auto_recovery_failed", 7, "fan_auto_not_confirmed"), result.Faults);
+        Assert.True(fans.HasTargets);
+    }
 }
