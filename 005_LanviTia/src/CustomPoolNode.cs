@@ -29,6 +29,7 @@ public sealed class CustomPoolNode
     public string ServerName { get; set; } = "";
 
     /// <summary>host:port, with an IPv6 host in brackets.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
     public string Address => (Host.Contains(':') ? "[" + Host + "]" : Host) + ":"
         + Port.ToString(CultureInfo.InvariantCulture);
 
