@@ -128,6 +128,35 @@ public sealed class FleetTests : IDisposable
         Assert.Contains("\"status\":\"ok\"", local[1].Body);
     }
 
+    [Fact]
+    public async Task ClientStateIsSentWhenDueAndLeftOutWhileUnchanged()
+    {
+        var (actions, _) = RecordingActions.Create();
+        var sent = new List<bool>();
+        var status = 200;
+        var now = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        var loop = new FleetPollLoop(state =>
+            {
+                sent.Add(state is not null);
+                return Task.FromResult(status == 200 ? Ok(new { poll_seconds = 10 }) : new FleetClient.Result(status, null, null));
+            },
+            (_, _, _) => throw new InvalidOperationException(), actions,
+            new FleetExecutedLog(Path.Combine(_dir, "s.json")), () => now);
+
+        await loop.RunOnceAsync();
+        await loop.RunOnceAsync();
+        status = 401;
+        await loop.RunOnceAsync();
+        status = 200;
+        await loop.RunOnceAsync();
+        now = now.AddMinutes(6);
+        await loop.RunOnceAsync();
+        now = now.AddMinutes(1);
+        await loop.RunOnceAsync();
+        // First poll, then unchanged, refused, resent after the refusal, refreshed, unchanged again.
+        Assert.Equal([true, false, false, true, true, false], sent);
+    }
+
     [Theory]
     [InlineData("""{"server_time":"2026-01-01T00:00:00Z","commands":[]}""", true)]
     [InlineData("""{"server_time":"2026-01-01T00:00:00Z","poll_seconds":5,"poll_seconds":600}""", false)]
