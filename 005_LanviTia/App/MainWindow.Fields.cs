@@ -1,0 +1,295 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Text;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using Torvovo.Control;
+
+namespace LanviTia;
+
+// The window's state, shared by the MainWindow files of src/.
+public partial class MainWindow
+{
+    private Settings _settings = Settings.Default();
+    private readonly string _root = ClientRootDir();
+    private static readonly JsonSerializerOptions _json = new() { PropertyNameCaseInsensitive = true };
+
+    // Window and startup
+    private bool _loading = true;
+    private bool _allowExit;
+    private bool _exitCleanupExpired;
+    private string _activeMode = "mining";
+    private bool _isInBackgroundMode;
+    private bool _installChecked;
+    private List<string>? _installMissing;
+    private bool _startupHardwareRecoveryPending = true;
+    private bool _startupAuthFailed;
+    private bool _relatedSitesBuilt;
+    private bool _refreshInProgress;
+    private int _apiRefreshFailStreak;
+    private int _priceTick;
+    private Window? _floatOverlay;
+    private readonly DispatcherTimer _saveTimer = new() { Interval = TimeSpan.FromMilliseconds(600) };
+    private readonly DispatcherTimer _pollTimer = new() { Interval = TimeSpan.FromSeconds(5) };
+    private readonly DispatcherTimer _poolStatsTimer = new() { Interval = TimeSpan.FromSeconds(60) };
+    private readonly DispatcherTimer _overlayTimer = new() { Interval = TimeSpan.FromSeconds(1) };
+    private readonly DispatcherTimer _uptimeTimer = new() { Interval = TimeSpan.FromSeconds(1) };
+    private DispatcherTimer? _manualApplyTimer;
+
+    // Mining choices
+    private Dictionary<string, PoolProfile> _allPools = new(StringComparer.OrdinalIgnoreCase);
+    private List<PoolRow> _pools = new();
+    private string _selectedCoin = "";
+    private readonly Dictionary<string, string> _walletByCoin = new(StringComparer.OrdinalIgnoreCase);
+    private bool _updatingChoices;
+    private bool _poolChoicesDirty;
+    private string _lastPoolCatalogSig = "";
+    private ComboBoxItem? _kernelAutomaticVersionItem;
+    private bool _refreshingCustomKernelUi;
+    private bool _customKernelImportBusy;
+    private LocalGpuCompatibility _localGpu = LocalGpuCompatibility.Unknown();
+    private (string En, string Zh)? _f2HintLabel;
+    private bool _poolSharesNa;
+    private readonly PoolStatsRequestGate _poolStatsRequests = new();
+    private DirectPoolRuntimePayload? _directPoolRuntime;
+    private DateTime _directPoolOwnerStartedUtc;
+    private string? _backendUserProxyAtLaunch;
+    private readonly SemaphoreSlim _backendLaunchGate = new(1, 1);
+    private Process? _serverProcess;
+    private List<SessionRow> _sessions = new();
+    private Dictionary<int, double> _latestGpuHashrates = new();
+
+    // Mining run
+    private bool _isMining;
+    private bool _startingMining;
+    private bool _restartPending;
+    private bool _isTesting;
+    private bool _userRequestedStop;
+    private DateTime _userClickedStartUtc;
+    private DateTime? _miningStartedUtc;
+    private int _miningReconnectGeneration;
+    private int _activeMiningStartGeneration;
+    private int _malformedStartupRetryCount;
+    private Process? _minerProcess;
+    private JobObjectGuard? _miningJob;
+    private string _localMiningError = "";
+    private string _sessionKeepProfile = "";
+    private string _sessionMiner = "";
+    private string _sessionCoin = "";
+    private readonly Dictionary<int, int> _minerSlotBus = new();
+    private readonly Queue<string> _wrapperRawTail = new();
+    private bool _netWatchPaused;
+    private bool _silentPauseInProgress;
+    private bool _silentPausedByActivity;
+    private bool _applyingSilentPrerequisites;
+    private NetbarOwnedProcessSet? _netbarStopSet;
+    private JobObjectGuard? _netbarStopJob;
+    private int _netbarYieldTicks;
+    private readonly NetbarPowerTargets _netbarPowerTargets = new();
+    private MinerResidencyMonitor? _residency;
+    private readonly KernelRunTracker _kfTracker = new();
+    private long _kfLastOutputMs;
+    private bool _kfGpuFaultLogged;
+    private DateTime _kfRestartRemindedUtc;
+    private readonly GuardBacklogRecovery _guardRecovery = new();
+    private int _guardGeneration;
+    private bool _guardIntentActive;
+
+    // Idle/fault heartbeat helpers and fault reports
+    private Process? _idleHeartbeatProcess;
+    private JobObjectGuard? _idleHeartbeatJob;
+    private int _idleHeartbeatPid;
+    private DateTime _lastIdleHeartbeatStartUtc;
+    private Process? _faultHeartbeatProcess;
+    private JobObjectGuard? _faultHeartbeatJob;
+    private int _faultHeartbeatPid;
+    private int _faultHeartbeatGeneration;
+    private bool _faultHeartbeatStarting;
+    private DateTime _lastFaultHeartbeatStartUtc;
+    private string? _lastFaultHeartbeatFailure;
+    private BoundedProcessOutput? _faultHeartbeatOutput;
+    private readonly StringBuilder _faultProcessOutput = new();
+    private int _faultOutputBytes;
+    private bool _faultOutputTruncated;
+    private readonly SemaphoreSlim _faultQueueLock = new(1, 1);
+    private int _faultUploadRunning;
+    private DateTimeOffset _faultUploadAfter;
+    private int _updaterFaultImportRunning;
+    private readonly Dictionary<string, DateTime> _loggedFaults = new();
+    private readonly Dictionary<string, (int Count, int MinMs, int MaxMs, DateTime FirstUtc, DateTime LastUtc)> _shortMiningFaults = new();
+    private DispatcherTimer? _shortMiningFaultTimer;
+    private DateTimeOffset _nextLocalServiceFault;
+    private DateTimeOffset _nextResidentStatisticsFault;
+    private readonly DebouncedWriter _faultWrites = new();
+    private int _componentCheckPid;
+    private int _updateDownloadPid;
+
+    // Driver crash watch
+    private DispatcherTimer? _dcTimer;
+    private bool _dcUserWantsMining;
+    private bool _dcRebootScheduled;
+    private bool _dcBusy;
+    private bool _dcSuppressed;
+    private bool _dcHadPositive;
+    private bool _dcLoopLogged;
+    private bool _dcTooSoonLogged;
+    private bool _dcCountdownBusy;
+    private bool _dcMiningWantedBeforeReboot;
+    private bool _dcGpuReaderPrimed;
+    private int _dcSession;
+    private int _dcPeakPositiveGpus;
+    private long _dcActiveSinceMs;
+    private long _dcLastAnyPositiveMs;
+    private long _dcBelowPeakSinceMs;
+    private long _dcGaveUpMs;
+    private long _dcLastTickMs;
+    private long _dcRetryNotBeforeMs;
+    private long _dcScheduledMs;
+    private long _dcWaitLoggedMs;
+    private long _dcEvidenceReadMs;
+    private bool? _dcEvidence;
+    private string _dcEvidenceEn = "";
+    private string _dcEvidenceZh = "";
+    private DateTime _dcScheduledRebootUtc;
+    private DriverCrashPolicy.AdapterBaseline? _dcBaseline;
+    private GpuUsageReader? _dcGpuReader;
+    private DispatcherTimer? _dcCountdownTimer;
+    private Window? _dcNoticeWindow;
+
+    // GPU power, fan and overclock
+    private readonly List<GpuTuningRow> _gpuTuningRows = new();
+    private List<GpuService.GpuRow>? _powerCaps;
+    private DateTimeOffset? _powerCapsSampledAt;
+    private DispatcherTimer? _gpuCapsTimer;
+    private bool _gpuCapsBusy;
+    private bool _gpuCapsRerunKick;
+    private bool _gpuDriftBusy;
+    private bool _driftColdLoaded;
+    private DateTime _lastDriftAdminLogUtc;
+    private bool _perGpuProgrammatic;
+    private bool _perfTelemetryBusy;
+    private bool _performanceBusy;
+    private readonly HashSet<int> _gpuMgmtLostNotified = new();
+    private readonly SemaphoreSlim _fanApplyLock = new(1, 1);
+    private int _fanApplyGen;
+    private readonly OwnedFanControls _ownedFanControls = new();
+    private readonly SemaphoreSlim _ocGate = new(1, 1);
+    private List<OcHelperClient.GpuInfo>? _ocLastQuery;
+    private string? _ocLastQueryError;
+    private Dictionary<int, GpuClockCaps> _ocClockCaps = new();
+    private bool _baseCapsTried;
+    private readonly Dictionary<int, string> _busUuid = new();
+    private readonly Dictionary<int, (int Core, int Mem, int Util, DateTime AtUtc)> _liveClocks = new();
+    private bool _loadingOcUi;
+    private bool _ocDropTyped;
+    private bool _ocDefaultResetPending;
+    private bool _ocNeedsReapplyOnStart;
+    private Task _ocStopTask = Task.CompletedTask;
+    private readonly HashSet<int> _ocAppliedThisSession = new();
+    private readonly Dictionary<int, string> _ocLockErrors = new();
+    private readonly Dictionary<int, string> _ocMemLockUnstable = new();
+    private readonly HashSet<int> _ocStoppedGpuIndexes = new();
+    private readonly HashSet<int> _ocSuspectSlots = new();
+    private readonly OcTrialWatch _ocTrialWatch = new();
+    private DateTime _lastOcIdentityWarningUtc;
+    private DispatcherTimer? _memLockTimer;
+    private readonly MemLockStability _memLockWatch = new();
+    private DateTime _memLockSince;
+    private bool _memLockTickBusy;
+    private SelfHealOrchestrator? _selfHeal;
+
+    // Cloud overclock
+    private bool _cloudOcActive;
+    private CloudOcProfile? _cloudOcProfile;
+    private string _cloudOcStatus = "";
+    private CloudOcIssue? _cloudOcIssue;
+    private bool _cloudOcPartialControls;
+    private bool _cloudOcHandledStart;
+    private List<GpuOcSetting> _cloudOcClockPlan = [];
+    private string? _cloudOcReadFailure;
+    private long _cloudOcRevision;
+    private string? _cloudOcDeviceId;
+    private FleetSessionData? _cloudOcSourceSession;
+
+    // Thermal
+    private List<ThermalCardState>? _thermalState;
+    private DispatcherTimer? _thermalTimer;
+    private DispatcherTimer? _thermalAutoSaveTimer;
+    private bool _thermalBusy;
+    private bool _thermalForceApply;
+    private bool _loadingThermalUi;
+    private int _thermalTickCount;
+    private DateTime _thermalLastAdminLogUtc;
+
+    // Fleet
+    private FleetSessionData? _fleetSession;
+    private FleetSessionData? _fleetVerificationSession;
+    private string? _accountFleetDeviceId;
+    private bool _fleetBusy;
+    private string _authMode = "login";
+    private DateTime _recoverCodeSentUtc = DateTime.MinValue;
+    private DateTime _regCodeSentUtc = DateTime.MinValue;
+    private DispatcherTimer? _recoverTimer;
+    private DispatcherTimer? _regCodeTimer;
+    private readonly SemaphoreSlim _fleetAccountSessionChange = new(1, 1);
+    private FleetClient? _fleetClient;
+    private FleetPollLoop? _fleetLoop;
+    private bool _fleetLoopRunning;
+    private bool _fleetLoopIsDevice;
+    private DispatcherTimer? _fleetTimer;
+    private string _fleetPollStatus = "";
+    private FleetDeviceChannel? _fleetDeviceChannel;
+    private int _fleetChannelGeneration;
+    private Func<bool>? _fleetBatchCurrent;
+    private FleetExecutedLog? _fleetExecuted;
+    private Func<object, Task<FleetNegotiatedPoll>>? _fleetExitPoll;
+    private bool _fleetExitSent;
+    private bool _fleetFaultReportsSupported = true;
+    private readonly FleetDeviceIdentityGate _fleetIdentity = new();
+    private FleetControlModeCache? _fleetControlModes;
+    private List<FleetLiveGpu> _fleetLiveGpus = new();
+    private bool _telegramBound;
+    private bool _telegramBoundHooked;
+    private DateTime _telegramBoundCheckedUtc;
+    private ServerControlResponse? _cachedRemoteControl;
+    private DateTime _lastRemoteControlFetchUtc;
+    private string? _noticeReadId;
+    private readonly DeviceSignRelaunch _deviceSignRelaunch = new();
+    private bool _deviceSignRelaunchRunning;
+
+    // Control host (resident presentation)
+    private ControlHostUiConnection? _controlHost;
+    private ControlHostSnapshot? _residentState;
+    private ControlSettingsSnapshot? _residentSettings;
+    private ControlSettingsSnapshot? _residentUiDraft;
+    private (string Epoch, long Revision)? _renderedResidentSettings;
+    private string _residentEpoch = "";
+    private readonly object _residentSettingsGate = new();
+    private int _residentSettingsQueued;
+    private ControlSettingsPatch? _residentUnsentPatch;
+    private string? _residentSaveFailure;
+    private bool _residentSaveRejected;
+    private bool _residentMiningSettingsRejected;
+    private Task<bool>? _residentSaveTask;
+    private Func<Settings, bool>? _residentSettingsSink;
+    private readonly ResidentFleetAccountProjection _residentFleetAccount = new();
+    private string? _residentLastFleetFaultText;
+    private long _residentLocalActionGeneration;
+    private bool _residentExitPending;
+    private bool _residentExitConfirmed;
+    private bool _residentUiReplacement;
+    private bool _residentStartupVisibilityPending;
+    private bool _presentingResidentEvent;
+    private readonly SemaphoreSlim _residentRefreshGate = new(1, 1);
+    private readonly SemaphoreSlim _residentOptionalRefreshGate = new(1, 1);
+    private bool _residentStatisticsRefreshInProgress;
+    private bool _residentPriceRefreshInProgress;
+    private DateTimeOffset _residentPriceNextRefresh;
+    private DateTimeOffset? _residentDriverNoticeAt;
+
+    // Updates
+    private SeamlessUpdateController? _updates;
+    private WriteCoreIntentRun? _engineRun;
+}
