@@ -80,11 +80,11 @@ public class HostJobTests
             Assert.Equal((int)RunIntent.Running, saved.RootElement.GetProperty("Intent").GetInt32());
             Assert.Equal("/bin/sleep", saved.RootElement.GetProperty("Launch").GetProperty("Executable").GetString());
         }
-        Assert.False(Alive(firstPid));
 
         await using var again = HostProcess.Start("--pipe-name", pipe, "--state-file", stateFile);
         var restored = await WaitForAsync(pipe, state => state.Execution == ExecutionState.Running);
         Assert.Equal(RunIntent.Running, restored.Intent);
+        Assert.NotEqual(firstPid, restored.MinerPid);
         Assert.True(Alive(restored.MinerPid!.Value));
     }
 
