@@ -168,7 +168,7 @@ public partial class MainWindow
         WalletBox.BorderBrush = result.IsValid || string.IsNullOrWhiteSpace(WalletBox.Text)
             ? (System.Windows.Media.Brush)FindResource("BorderBrushSoft")
             : System.Windows.Media.Brushes.IndianRed;
-        WalletBox.ToolTip = result.IsValid ? WalletBox.ToolTip : result.Message(IsZh);
+        WalletBox.ToolTip = result.IsValid ? WalletBox.ToolTip : (IsZh ? result.Chinese : result.English);
     }
 
     /// <summary>Shows which coin, pool and wallet the pool statistics belong to.</summary>

@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
+using Torvovo.Control;
 
 namespace LanviTia;
 
@@ -37,7 +38,7 @@ public partial class MainWindow : Window
         _poolStatsTimer.Tick += async (_, _) =>
         {
             _poolStatsTimer.Interval = TimeSpan.FromSeconds(60);
-            await RefreshF2PoolStatsAsync();
+            await RefreshPoolStatsAsync();
         };
         _uptimeTimer.Tick += (_, _) => UpdateUptimeDisplay();
         Closing += MainWindow_Closing;
@@ -389,7 +390,7 @@ public partial class MainWindow : Window
 
     private void DisableProxyForChildProcess(ProcessStartInfo psi) => ToolEnv.DisableProxyForChildProcess(psi, _settings);
 
-    private static void TakeAndDisposeJob(ref Torvovo.Control.JobObjectGuard? job)
+    private static void TakeAndDisposeJob(ref JobObjectGuard? job)
     {
         var taken = Interlocked.Exchange(ref job, null);
         taken?.Dispose();

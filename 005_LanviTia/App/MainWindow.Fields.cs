@@ -272,7 +272,7 @@ public partial class MainWindow
     private string? _residentSaveFailure;
     private bool _residentSaveRejected;
     private bool _residentMiningSettingsRejected;
-    private Task<bool>? _residentSaveTask;
+    private Task<bool>? _residentSaveTask = Task.FromResult(true);
     private Func<Settings, bool>? _residentSettingsSink;
     private readonly ResidentFleetAccountProjection _residentFleetAccount = new();
     private string? _residentLastFleetFaultText;

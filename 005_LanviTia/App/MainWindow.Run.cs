@@ -45,7 +45,7 @@ public partial class MainWindow
         var profile = CurrentProfileForSave();
         var validation = ValidateCurrentMiningConfiguration();
         if (!validation.IsValid)
-            throw new InvalidOperationException(validation.Message(IsZh));
+            throw new InvalidOperationException((IsZh ? validation.Chinese : validation.English));
         if (!ValidatePoolMinerSelection(profile, ComboValue(MinerBox, "auto"), out var miner, out var selectionError))
             throw new InvalidOperationException(selectionError);
         var wrapper = ResolveToolPath("obvitor-wrapper.exe");

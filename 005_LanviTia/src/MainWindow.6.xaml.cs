@@ -155,7 +155,7 @@ namespace LanviTia
                     () => _w._miningReconnectGeneration == stoppedGeneration &&
                           !_w._isMining && !_w._startingMining,
                     async () => await _w.CompleteCloudOcFlushAsync(expectedCloudOcPolicyKey),
-                    async () => await _w.StartMiningAsync(),
+                    async () => await _w.StartMiningAsync(false, MiningStartSource.Remote, expectedCloudOcPolicyKey),
                     // cancelled: 等待期间客户端已不归当前 generation 所有。
                     "cancelled");
             }
@@ -189,7 +189,7 @@ namespace LanviTia
 
             /// <summary>一条命令的两种形态:buses == null → 整机;
             /// 否则只动这些总线号的卡。</summary>
-            public async Task<(string Status, string Changed)> SetFanAsync(IReadOnlyList<int> buses, string fan)
+            public async Task<(string? Error, string Detail)> SetFanAsync(IReadOnlyList<int> buses, string fan)
             {
                 var pauseError = HardwarePauseError;
                 if (pauseError != null) return (pauseError, "");
@@ -429,7 +429,7 @@ namespace LanviTia
                 return Task.FromResult((string)null);
             }
 
-            public Task<(string Status, string Message)> ShowNoticeAsync(string commandId, string preset, string text)
+            public Task<(string? Error, string Detail)> ShowNoticeAsync(string commandId, string preset, string text)
                 => Task.FromResult(_w.ShowOperatorNotice(commandId, preset, text));
             public Task<string> SetAutomineAsync(bool enabled)
             {
@@ -519,11 +519,11 @@ namespace LanviTia
             /// wallet copy keeps the case-insensitive comparer.
             /// </summary>
             private SelectionSnapshot TakeSelection() => new(
-                _w.ComboValue(_w.CoinBox),
-                _w.ComboValue(_w.PoolFamilyBox),
-                _w.ComboValue(_w.PoolBox),
-                _w.ComboValue(_w.MinerBox),
-                _w.ComboValue(_w.SrbVersionBox),
+                _w.ComboValue(_w.CoinBox, ""),
+                _w.ComboValue(_w.PoolFamilyBox, ""),
+                _w.ComboValue(_w.PoolBox, ""),
+                _w.ComboValue(_w.MinerBox, ""),
+                _w.ComboValue(_w.SrbVersionBox, ""),
                 _w.WalletBox.Text ?? "",
                 _w.WalletLockToggle?.IsChecked,
                 JsonSerializer.Deserialize<Settings>(JsonSerializer.Serialize(_w._settings)),

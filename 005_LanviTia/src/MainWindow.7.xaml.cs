@@ -54,7 +54,7 @@ public partial class MainWindow
                 "内核 → " + kernel + (version != null ? " " + version : ""));
         }
 
-        public async Task<(string? Error, string Details)> UploadLogsAsync(string commandId, int hours)
+        public async Task<(string? Error, string Detail)> UploadLogsAsync(string commandId, int hours)
         {
             string? deviceUuid = _w.Fleet.UsesAccountControl
                 ? Volatile.Read(ref _w._accountFleetDeviceId)

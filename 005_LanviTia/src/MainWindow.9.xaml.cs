@@ -2,9 +2,9 @@ using System;
 using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Linq;
-    using ControlProtocol;
+    using Torvovo.ControlProtocol;
     using Microsoft.Win32;
-    using OcHelperClient;
+    using static LanviTia.OcHelperClient;
     using System.Net.Http;
     using System.Net.WebSockets;
     using System.Security.Cryptography;
@@ -88,7 +88,7 @@ namespace LanviTia
         {
             if (IsControlHostUi)
             {
-                return await SendResidentOcAsync("oc.advanced", new ax<bool>(OcAdvancedToggle?.IsChecked == true));
+                return await SendResidentOcAsync("oc.advanced", new { enabled = OcAdvancedToggle?.IsChecked == true });
             }
             string? result;
             if (OcAdvancedToggle?.IsChecked != true)

@@ -371,7 +371,7 @@ namespace LanviTia
                 if (response.Payload is JsonElement payload)
                     ApplyResidentDriverCrashProjection(payload);
                 // Forced refresh so the rest of the UI reflects the new setting at once.
-                await RequestHostStateRefreshAsync(force: true);
+                await RequestHostStateRefreshAsync(includeOptional: true);
             }
             catch (Exception)
             {

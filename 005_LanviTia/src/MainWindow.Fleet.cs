@@ -319,7 +319,7 @@ public partial class MainWindow
                     "已登录:" + FleetUiUsername));
                 CloseAuthOverlay();
                 RefreshTelegramBoundAsync(force: true);
-                RequestHostStateRefreshAsync(force: true);
+                RequestHostStateRefreshAsync(includeOptional: true);
                 return;
             }
             if (Fleet.UsesAccountControl)
@@ -431,7 +431,7 @@ public partial class MainWindow
             CloseAuthOverlay();
             RenderFleetState(noticeText);
             RefreshTelegramBoundAsync(force: true);
-            StartFleetPolling(verificationOnly: false);
+            StartFleetPolling(retryStartupSession: false);
         }
         catch (Exception ex)
         {

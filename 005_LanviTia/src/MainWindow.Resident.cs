@@ -84,7 +84,7 @@ namespace LanviTia
             _refreshInProgress = true;
             try
             {
-                await RequestHostStateRefreshAsync(force: true);
+                await RequestHostStateRefreshAsync(includeOptional: true);
             }
             catch
             {
@@ -174,7 +174,7 @@ namespace LanviTia
                     ExpectedIntentRevision = before.Runtime.IntentRevision,
                     LocalClickStamp = localClickStamp,
                 });
-                await RequestHostStateRefreshAsync(force: true);
+                await RequestHostStateRefreshAsync(includeOptional: true);
             }
             catch (ControlUiRequestException error) when (error.Code == "start_superseded")
             {
@@ -187,7 +187,7 @@ namespace LanviTia
                 // The state is refreshed after a failure so the controls show what the host
                 // actually did. A failed refresh is recorded only as a client fault, because the
                 // user already has a log line.
-                try { await RequestHostStateRefreshAsync(force: true); }
+                try { await RequestHostStateRefreshAsync(includeOptional: true); }
                 catch (Exception refreshError)
                 {
                     RecordClientFault("ui-control-refresh", "communication_unavailable", refreshError.GetType().Name);
@@ -201,7 +201,7 @@ namespace LanviTia
             try
             {
                 await HostSendAsync("mining.stop", TimeSpan.FromMinutes(2));
-                await RequestHostStateRefreshAsync(force: false);
+                await RequestHostStateRefreshAsync(includeOptional: false);
             }
             catch (Exception error)
             {

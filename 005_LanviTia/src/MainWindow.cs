@@ -54,7 +54,7 @@ namespace LanviTia
                 InvalidatePoolStatsSelection();
                 ClearTelegramBound();
             }
-            RenderFleetState();
+            RenderFleetState(null);
         }
         /// <summary>Projects the host snapshot's account and fleet status into the fleet poll text.</summary>
         private void ApplyResidentFleetProjection(JsonElement snapshot)
