@@ -200,20 +200,21 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Writes the settings through the authority rules; a failed write throws.</summary>
-    private void SaveSettings(Settings candidate)
+    private bool SaveSettings(Settings candidate)
     {
         if (IsControlHostUi)
         {
             if (!(_residentSettingsSink ?? SaveResidentSettings)(candidate))
                 throw new IOException(Txt("Settings could not be saved.", "设置无法保存。"));
             _settings = candidate;
-            return;
+            return true;
         }
         Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath())!);
         Directory.CreateDirectory(Path.GetDirectoryName(LocalSettingsPath())!);
         var synchronized = PersistAuthoritativeSettings(candidate, SettingsPath(), LocalSettingsPath());
         _settings = candidate;
         ReportSettingsBackupPending(synchronized);
+        return true;
     }
 
     /// <summary>Saves settings whose loss only costs a later retry; a failure is logged.</summary>
@@ -429,7 +430,19 @@ public partial class MainWindow : Window
 
     private Task<bool> IsBackendOnlineAsync() => _backend.IsOnlineAsync();
 
-    private Task<bool> EnsureBackendReadyAsync() => _backend.EnsureReadyAsync();
+    /// <summary>Starts the local service when it is not online; one launch at a time.</summary>
+    private async Task<bool> EnsureBackendReadyAsync()
+    {
+        await _backendLaunchGate.WaitAsync();
+        try { return await EnsureBackendReadyCoreAsync(); }
+        finally { _backendLaunchGate.Release(); }
+    }
+
+    private Task<bool> EnsureBackendReadyCoreAsync()
+    {
+        _backendUserProxyAtLaunch = MiningNetworkSettings.EffectiveProxy(_settings);
+        return _backend.EnsureReadyAsync();
+    }
 
     private async Task<T?> GetJsonAsync<T>(string pathAndQuery)
     {

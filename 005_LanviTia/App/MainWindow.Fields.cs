@@ -59,7 +59,7 @@ public partial class MainWindow
     private readonly SemaphoreSlim _backendLaunchGate = new(1, 1);
     private Process? _serverProcess;
     private List<SessionRow> _sessions = new();
-    private Dictionary<int, double> _latestGpuHashrates = new();
+    private Dictionary<string, string> _latestGpuHashrates = new();
 
     // Mining run
     private bool _isMining;
@@ -87,7 +87,7 @@ public partial class MainWindow
     private NetbarOwnedProcessSet? _netbarStopSet;
     private JobObjectGuard? _netbarStopJob;
     private int _netbarYieldTicks;
-    private readonly NetbarPowerTargets _netbarPowerTargets = new();
+    private readonly HardwareOwnershipTargets _netbarPowerTargets = new();
     private MinerResidencyMonitor? _residency;
     private readonly KernelRunTracker _kfTracker = new();
     private long _kfLastOutputMs;

@@ -145,9 +145,9 @@ public partial class MainWindow
     }
 
     /// <summary>Where the pool numbers come from ("refreshing…", "unavailable"); null hides it.</summary>
-    private void SetPoolSource(string? en, string? zh)
+    private void SetPoolSource(string? en, string? zh = null)
     {
-        PoolStatsGrid.ToolTip = en == null ? null : Txt("Pool data: " + en, "矿池数据：" + zh);
+        PoolStatsGrid.ToolTip = en == null ? null : Txt("Pool data: " + en, "矿池数据：" + (zh ?? en));
     }
 
     /// <summary>The unit the miner reports for this coin (H/s or g/s), read from the latest sessions.</summary>

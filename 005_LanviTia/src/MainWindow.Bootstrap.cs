@@ -390,7 +390,7 @@ public partial class MainWindow
             || after.Runtime.LaunchGeneration != before.Runtime.LaunchGeneration
             || after.Runtime.MinerPid != before.Runtime.MinerPid))
             return null;
-        var mining = after?.Runtime?.Intent == Torvovo.Control.RunIntent.Run
+        var mining = after?.Runtime?.Intent == Torvovo.Control.RunIntent.Running
             ? after.Mining
             : null;
         if (mining is not null && sessions?.Sessions != null)
@@ -416,7 +416,7 @@ public partial class MainWindow
     private static bool SuppressResidentMiningStatistics(Torvovo.Control.ControlHostSnapshot state) =>
         state is { } snapshot &&
         (ResidentUiRuntime.MiningHasStopped(snapshot.Runtime) ||
-        snapshot.Runtime is { Intent: Torvovo.Control.RunIntent.Run, MinerPid: not > 0 });
+        snapshot.Runtime is { Intent: Torvovo.Control.RunIntent.Running, MinerPid: not > 0 });
 
     private void ApplyLocalSessionSnapshot(SessionsResponse sessions)
     {
