@@ -124,7 +124,7 @@ public partial class MainWindow : Window
 
     private static bool IsZh => ClientI18n.Current == "zh";
 
-    private static string Txt(string en, string zh) => ClientI18n.Current == "zh" ? zh : ClientI18n.Tr(en);
+    private string Txt(string en, string zh) => ClientI18n.Current == "zh" ? zh : ClientI18n.Tr(en);
 
     /// <summary>Switches the whole window to the saved language.</summary>
     private void ApplyLanguage()
@@ -181,7 +181,7 @@ public partial class MainWindow : Window
         AppendLog(line);
     }
 
-    private static string FailUi(string en, string zh, Exception error) =>
+    private string FailUi(string en, string zh, Exception error) =>
         Txt(en + ": " + error.Message, zh + "：" + error.Message);
 
     // ---- settings

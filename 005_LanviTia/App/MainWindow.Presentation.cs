@@ -219,4 +219,44 @@ public partial class MainWindow
     {
         if (MiningNetworkRecoveryPolicy.IsActivelyHashing(line)) NoteDriverWatchPositiveLine();
     }
+
+    // ---- server control and price
+
+    private async Task<ServerControlResponse?> TryGetRemoteControlAsync()
+    {
+        try { return await FetchCloudControlAsync(); }
+        catch { return null; }
+    }
+
+    /// <summary>
+    /// A server "resume_mining" request with a new id restarts mining once on a machine that
+    /// was meant to mine but is not running; a remote request counts only when its signature was
+    /// verified.
+    /// </summary>
+    private void ApplyServerControl(ServerControlResponse? control, string source)
+    {
+        if (control?.ResumeMining is not { ValueKind: JsonValueKind.Object } resume) return;
+        if (source == "remote" && !control.SignatureVerified) return;
+        var id = ReadString(resume, "id");
+        if (string.IsNullOrWhiteSpace(id) || id == _settings.ResumeMiningOnceId) return;
+        _settings.ResumeMiningOnceId = id;
+        TrySaveOptionalSettings();
+        if (IsControlHostUi || !_settings.ExpectedMining || _userRequestedStop || _isMining || _startingMining || _restartPending) return;
+        AppendLog(Txt("The server asked to resume mining.", "服务器请求恢复挖矿。"));
+        StartMining(MiningStartSource.Remote);
+    }
+
+    /// <summary>The coin price from the local service; true when a current price was shown.</summary>
+    private async Task<bool> RefreshPriceAsync()
+    {
+        var coin = CurrentSelectedCoin();
+        var price = await TryGetJsonAsync<PriceResponse>("/api/pool/price?coin=" + Uri.EscapeDataString(coin));
+        if (price is null || !string.IsNullOrWhiteSpace(price.Error) || price.PriceUsdt <= 0)
+        {
+            PoolBalanceValue.ToolTip = null;
+            return false;
+        }
+        PoolBalanceValue.ToolTip = $"1 {coin} ≈ {price.PriceUsdt.ToString("0.######", System.Globalization.CultureInfo.InvariantCulture)} USDT ({price.Source})";
+        return true;
+    }
 }

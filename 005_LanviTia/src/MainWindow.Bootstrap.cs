@@ -23,6 +23,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
+using Torvovo.Control;
 using Path = System.Windows.Shapes.Path;
 
 namespace LanviTia;
