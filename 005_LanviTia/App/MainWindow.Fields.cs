@@ -118,7 +118,7 @@ public partial class MainWindow
     private DateTimeOffset _faultUploadAfter;
     private int _updaterFaultImportRunning;
     private readonly Dictionary<string, DateTime> _loggedFaults = new();
-    private readonly Dictionary<string, (int Count, int MinMs, int MaxMs, DateTime FirstUtc, DateTime LastUtc)> _shortMiningFaults = new();
+    private readonly Dictionary<(string Side, string Reason, string Transport, bool? KernelRunning), (int Count, int Minimum, int Maximum, DateTimeOffset First, DateTimeOffset Last)> _shortMiningFaults = new();
     private DispatcherTimer? _shortMiningFaultTimer;
     private DateTimeOffset _nextLocalServiceFault;
     private DateTimeOffset _nextResidentStatisticsFault;
