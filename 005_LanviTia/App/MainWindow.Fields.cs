@@ -117,7 +117,7 @@ public partial class MainWindow
     private int _faultUploadRunning;
     private DateTimeOffset _faultUploadAfter;
     private int _updaterFaultImportRunning;
-    private readonly Dictionary<string, DateTime> _loggedFaults = new();
+    private readonly Dictionary<string, DateTimeOffset> _loggedFaults = new();
     private readonly Dictionary<(string Side, string Reason, string Transport, bool? KernelRunning), (int Count, int Minimum, int Maximum, DateTimeOffset First, DateTimeOffset Last)> _shortMiningFaults = new();
     private DispatcherTimer? _shortMiningFaultTimer;
     private DateTimeOffset _nextLocalServiceFault;

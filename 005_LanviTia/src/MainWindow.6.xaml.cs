@@ -155,7 +155,7 @@ namespace LanviTia
                     () => _w._miningReconnectGeneration == stoppedGeneration &&
                           !_w._isMining && !_w._startingMining,
                     async () => await _w.CompleteCloudOcFlushAsync(expectedCloudOcPolicyKey),
-                    async () => await _w.StartMiningAsync(false, MiningStartSource.Remote, expectedCloudOcPolicyKey),
+                    async () => await StartAsync(expectedCloudOcPolicyKey),
                     // cancelled: 等待期间客户端已不归当前 generation 所有。
                     "cancelled");
             }
@@ -536,7 +536,7 @@ namespace LanviTia
                 {
                     // Only reselects boxes that differ, so an unchanged box raises no selection
                     // change.
-                    if (!Same(_w.ComboValue(box), value))
+                    if (!Same(_w.ComboValue(box, ""), value))
                         _w.SelectComboText(box, value);
                 }
                 // Restored parent first (coin, family, pool, miner, version), since each list

@@ -216,7 +216,7 @@ public partial class MainWindow
                     (runCancel, controler) => _fleetDeviceChannel.ExitOnceAsync(req, runCancel, controler));
             // A null result from the channel becomes 502 in core-command mode and 503 otherwise.
             return result ?? new FleetClient.Result(
-                Fleet.UsesCoreCommands ? 502 : 503, null);
+                Fleet.UsesCoreCommands ? 502 : 503, null, "unavailable");
         };
         _fleetLoop = new FleetPollLoop(
             state => Task.FromResult(new FleetClient.Result(503, null, "unavailable")),
@@ -291,7 +291,7 @@ public partial class MainWindow
             {
                 // An account session polls with its bearer. Without one, the device-identity probe
                 // is used.
-                if (session != null) return await Fleet.PollAsync(session.Token, id);
+                if (session != null) return await Fleet.PollAsync(session.Token, id, null, Fleet.UsesCoreCommands);
                 var (probe, heartbeat, poll) = FleetDeviceBindings.Device(Fleet.UsesCoreCommands);
                 var req = (CancellationToken cancel) => probe(id, "poll", null, cancel);
                 var result = _fleetDeviceChannel == null
@@ -299,7 +299,7 @@ public partial class MainWindow
                     : await _fleetDeviceChannel.RequestAsync(
                         (runCancel, controler) => _fleetDeviceChannel.PollAsync(req, runCancel, controler));
                 return result ?? new FleetClient.Result(
-                    Fleet.UsesCoreCommands ? 502 : 503, null);
+                    Fleet.UsesCoreCommands ? 502 : 503, null, "unavailable");
             },
             null
         );
