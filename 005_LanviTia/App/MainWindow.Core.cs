@@ -29,6 +29,8 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         _backend = new BackendService(_root);
+        PerformanceGpuGrid.ItemsSource = _gpuTuningRows;
+        PerformanceGpuCards.ItemsSource = _gpuTuningRows;
         _saveTimer.Tick += (_, _) =>
         {
             _saveTimer.Stop();

@@ -159,7 +159,7 @@ public partial class MainWindow
     private Window? _dcNoticeWindow;
 
     // GPU power, fan and overclock
-    private readonly List<GpuTuningRow> _gpuTuningRows = new();
+    private readonly System.Collections.ObjectModel.ObservableCollection<GpuTuningRow> _gpuTuningRows = new();
     private List<GpuService.GpuRow>? _powerCaps;
     private DateTimeOffset? _powerCapsSampledAt;
     private DispatcherTimer? _gpuCapsTimer;

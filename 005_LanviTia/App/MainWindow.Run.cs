@@ -55,7 +55,10 @@ public partial class MainWindow
             return;
         StopIdleHeartbeat();
         if (!await EnsureBackendReadyAsync())
+        {
+            ReportLocalStartupServiceUnavailable();
             throw new InvalidOperationException(Txt("The local mining service did not start.", "本地挖矿服务未能启动。"));
+        }
         if (_activeMiningStartGeneration != _miningReconnectGeneration || StartCancelledByStopRequest()) return;
 
         var settings = ReadSettingsFromUi();
