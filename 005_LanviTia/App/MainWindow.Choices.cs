@@ -34,7 +34,10 @@ public partial class MainWindow
     private void PoolBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (_loading || _updatingChoices) return;
-        UpdateMinerForPoolSelection(CurrentProfileForSave(), ComboValue(MinerBox, "auto"));
+        var wasUpdating = _updatingChoices;
+        _updatingChoices = true;
+        try { UpdateMinerForPoolSelection(CurrentProfileForSave(), ComboValue(MinerBox, "auto")); }
+        finally { _updatingChoices = wasUpdating; }
         UpdateRunButtonsForCompatibility();
         SaveSettingsFromUi(false);
     }
@@ -79,11 +82,14 @@ public partial class MainWindow
     {
         var family = ComboValue(PoolFamilyBox, "");
         var miner = ComboValue(MinerBox, "auto");
+        // A chosen pool wins; a node or the automatic choice runs on the family's best pool.
+        var node = PoolBox.SelectedItem != null ? ComboValue(PoolBox, "") : "";
+        var preferred = node.Length > 0 ? node : _settings.Profile ?? "";
         var visible = _pools.Where(p => !p.Hidden && IsSinglePoolVisible(p) && IsPoolCompatibleWithMiner(p, miner));
-        var chosen = SelectPoolForCoinFamilyMiner(visible, CurrentSelectedCoin(), family, miner, _settings.Profile ?? "");
+        var chosen = SelectPoolForCoinFamilyMiner(visible, CurrentSelectedCoin(), family, miner, preferred);
         if (chosen.Length == 0 && !miner.Equals("auto", StringComparison.OrdinalIgnoreCase))
             chosen = SelectPoolForCoinFamilyMiner(_pools.Where(p => !p.Hidden && IsSinglePoolVisible(p)),
-                CurrentSelectedCoin(), family, "auto", _settings.Profile ?? "");
+                CurrentSelectedCoin(), family, "auto", preferred);
         return chosen;
     }
 
@@ -239,8 +245,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Lists the pool families of the coin that the miner can run, then the nodes of the chosen
-    /// family for the chosen connection ("" = automatic node).
+    /// Lists the pool families of the coin that the miner can run, then the pools and nodes of the
+    /// chosen family for the chosen connection ("" = automatic choice).
     /// </summary>
     private void PopulatePoolChoices(string miner)
     {
@@ -264,9 +270,13 @@ public partial class MainWindow
 
             var selectedFamily = ComboValue(PoolFamilyBox, "");
             var relay = ComboValue(TransportBox, "direct") == "relay";
+            // The pools and nodes of the family, as far as the miner and the connection can use
+            // them; "" is the automatic choice.
             var nodes = _pools.Where(p => CoinMatches(p) && p.PoolFamily.Equals(selectedFamily, StringComparison.OrdinalIgnoreCase)
-                    && IsSinglePoolVisible(p) && (p.NodeOnly || CustomPoolNode.IsCustomId(p.Id))
-                    && NodeMatchesCurrentDialect(p, miner))
+                    && !p.Hidden && IsSinglePoolVisible(p)
+                    && (p.NodeOnly || CustomPoolNode.IsCustomId(p.Id)
+                        ? NodeMatchesCurrentDialect(p, miner)
+                        : IsPoolCompatibleWithMiner(p, miner) && (relay || p.UpstreamTls == SelectedDirectTls)))
                 .ToList();
             var keepNode = ComboValue(PoolBox, "");
             if (PoolBox.Items.Count == 0 && string.IsNullOrWhiteSpace(keepNode)) keepNode = _settings.UiNode ?? "";
@@ -274,8 +284,7 @@ public partial class MainWindow
             PoolBox.Items.Add(new ComboBoxItem { Content = Txt("Automatic selection", "自动选择"), Tag = "" });
             foreach (var node in nodes.OrderBy(n => NodeSortKey(n.Id)).ThenBy(n => n.Id, StringComparer.OrdinalIgnoreCase))
                 PoolBox.Items.Add(new ComboBoxItem { Content = $"{node.Id}  {node.Endpoint}", Tag = node.Id });
-            var node0 = MiningNodeChoices.ResolvePoolNodeChoice(nodes, _pools, keepNode, "", automaticFallback: true);
-            SelectComboText(PoolBox, node0);
+            SelectComboText(PoolBox, MiningNodeChoices.ResolvePoolNodeChoice(nodes, _pools, keepNode, "", automaticFallback: true));
             if (PoolBox.SelectedIndex < 0) PoolBox.SelectedIndex = 0;
             PoolBox.IsEnabled = !relay;
         }

@@ -174,11 +174,10 @@ public partial class MainWindow : Window
         LogBox.ScrollToEnd();
     }
 
-    /// <summary>Miner output: error lines also go to the local fault record.</summary>
+    /// <summary>A line of miner output: checked for kernel faults, then shown in the log.</summary>
     private void Log(string? line, bool isError)
     {
         if (string.IsNullOrWhiteSpace(line)) return;
-        NoteDriverWatchPositiveLine();
         NoteKernelFaultOutput(line, null);
         AppendLog(line);
     }
