@@ -44,6 +44,11 @@ public partial class MainWindow : Window
         };
         _uptimeTimer.Tick += (_, _) => UpdateUptimeDisplay();
         Closing += MainWindow_Closing;
+        // With "minimize to tray" a minimized window goes to the tray icon.
+        StateChanged += (_, _) =>
+        {
+            if (WindowState == WindowState.Minimized && _settings.MinimizeToTray) EnterBackgroundMode();
+        };
         // Controls stay disabled until the saved settings are in them.
         IsEnabled = false;
         Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(async () => await StartWindowAsync()));
@@ -80,7 +85,10 @@ public partial class MainWindow : Window
             _loading = false;
             IsEnabled = true;
             SetMiningState(false);
-            if (!IsVisible) Show();
+            UpdateHotkeyRegistration();
+            if (ShouldStartHiddenForNetbar()) EnterBackgroundMode();
+            else if (!IsVisible) Show();
+            StartNotices();
             _pollTimer.Start();
             _poolStatsTimer.Interval = TimeSpan.FromSeconds(1);
             _poolStatsTimer.Start();
