@@ -74,4 +74,25 @@ public partial class MainWindow
         PerfTargetPercentColumn.Visibility = perGpu ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         foreach (var row in _gpuTuningRows) row.ManualEditable = perGpu;
     }
+
+    // ---- GPU table status column
+
+    /// <summary>Sets the status of one row (by key), or of every row when key is "".</summary>
+    private void SetGpuTuningStatus(string key, string text)
+    {
+        foreach (var row in _gpuTuningRows)
+            if (key.Length == 0 || row.Key == key) row.Status = text;
+    }
+
+    /// <summary>Each row's status follows what the row can do and whether mining runs.</summary>
+    private void UpdateGpuTuningStatuses()
+    {
+        foreach (var row in _gpuTuningRows)
+        {
+            row.Status = !row.SupportsPowerLimit ? Txt("Power limit not supported", "不支持功耗限制")
+                : !row.Enabled ? Txt("Not managed", "未启用")
+                : row.NotMining ? Txt("Saved; applies when mining starts", "已保存，开始挖矿时生效")
+                : Txt("Applied", "已应用");
+        }
+    }
 }
