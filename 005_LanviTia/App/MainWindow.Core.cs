@@ -321,8 +321,7 @@ public partial class MainWindow : Window
         _loading = true;
         try
         {
-            var transport = MiningNetworkSettings.NormalizeTransport(_settings.Transport);
-            SelectComboText(TransportBox, transport == "direct" && _settings.DirectTls ? "direct-tls" : transport);
+            SelectComboText(TransportBox, MiningNetworkSettings.UiMode(_settings));
             ProxyBox.Text = _settings.DirectProxyAddr ?? "";
             var coin = CurrentSelectedCoin();
             WalletBox.Text = !string.IsNullOrWhiteSpace(coin) && _settings.WalletByCoin.TryGetValue(coin, out var w)
