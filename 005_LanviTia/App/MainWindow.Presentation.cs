@@ -212,9 +212,19 @@ public partial class MainWindow
         return line.Contains("window-recovery", StringComparison.OrdinalIgnoreCase) ? null : LogSanitizer.StripGoLogTimestamp(line);
     }
 
-    private bool TryPublishKfPoolEvent(string line) =>
-        line.StartsWith("[pool]", StringComparison.OrdinalIgnoreCase) || line.StartsWith("pool event", StringComparison.OrdinalIgnoreCase);
+    /// <summary>
+    /// A pool-side failure (login, network) is the pool's event, not a kernel fault: it becomes
+    /// the last local failure and the line is logged as it is.
+    /// </summary>
+    private bool TryPublishKfPoolEvent(string line)
+    {
+        if (!MiningFailureClassifier.TryClassify(line, out var failure)
+            || !failure.Code.StartsWith("pool-", StringComparison.Ordinal)) return false;
+        SetLocalMiningError(line);
+        return true;
+    }
 
+    /// <summary>A hashing line is the driver watch's evidence that the GPUs are working.</summary>
     private void MaybePublishResidencyDetection(string line)
     {
         if (MiningNetworkRecoveryPolicy.IsActivelyHashing(line)) NoteDriverWatchPositiveLine();
