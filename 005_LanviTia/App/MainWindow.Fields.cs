@@ -109,7 +109,7 @@ public partial class MainWindow
     private bool _faultHeartbeatStarting;
     private DateTime _lastFaultHeartbeatStartUtc;
     private string? _lastFaultHeartbeatFailure;
-    private BoundedProcessOutput? _faultHeartbeatOutput;
+    private FaultTransportOutput? _faultHeartbeatOutput;
     private readonly StringBuilder _faultProcessOutput = new();
     private int _faultOutputBytes;
     private bool _faultOutputTruncated;
