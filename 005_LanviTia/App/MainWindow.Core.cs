@@ -81,6 +81,10 @@ public partial class MainWindow : Window
             InitDriverCrashWatch();
             InitGpuCapsTimer();
             InitThermalTimer();
+            // Miners of this install still running from before a reboot are ended first.
+            if (ProjectMinerProcessNames(true).SelectMany(Process.GetProcessesByName)
+                    .Any(p => !IsOwnedRootAlive(p.Id) && IsUnderOwnRoot(p)))
+                await ConfirmStartupMiningStoppedAsync();
             _startupHardwareRecoveryPending = false;
             _loading = false;
             IsEnabled = true;

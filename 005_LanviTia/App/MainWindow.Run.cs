@@ -248,16 +248,17 @@ public partial class MainWindow
         catch { return false; }
     }
 
-    /// <summary>The project's own miner and helper executables.</summary>
-    private static IEnumerable<string> ProjectMinerProcessNames(bool includeGpuTreeActivator)
-    {
-        var names = MinerMetadataCatalog.Active.SelectableMiners()
-            .SelectMany(m => MinerMetadataCatalog.Active.Get(m)?.ProcessNames ?? Array.Empty<string>())
-            .Append("obvitor-wrapper");
-        return includeGpuTreeActivator ? names.Append("obvitor-gpu-tree") : names;
-    }
+    /// <summary>
+    /// The project's miner executables and the wrapper. The GPU tree activator has no known
+    /// executable name in this version, so includeGpuTreeActivator adds none (open point).
+    /// </summary>
+    private static IEnumerable<string> ProjectMinerProcessNames(bool includeGpuTreeActivator) =>
+        MinerMetadataCatalog.Active.AllProcessNames()
+            .Select(n => n.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? n[..^4] : n)
+            .Append("obvitor-wrapper")
+            .Distinct(StringComparer.OrdinalIgnoreCase);
 
-    private bool IsOwnedRootAlive(Process process)
+    private bool IsUnderOwnRoot(Process process)
     {
         try { return ToolEnv.IsUnderRoot(_root, process.MainModule?.FileName ?? ""); }
         catch { return false; }
@@ -276,7 +277,7 @@ public partial class MainWindow
             {
                 try
                 {
-                    if (p.Id != Volatile.Read(ref _idleHeartbeatPid) && IsOwnedRootAlive(p)) p.Kill(true);
+                    if (!IsOwnedRootAlive(p.Id) && IsUnderOwnRoot(p)) p.Kill(true);
                 }
                 catch { }
                 finally { p.Dispose(); }
@@ -292,7 +293,7 @@ public partial class MainWindow
     {
         var foreign = ProjectMinerProcessNames(false)
             .SelectMany(Process.GetProcessesByName)
-            .Where(p => p.Id != Environment.ProcessId && !IsOwnedRootAlive(p))
+            .Where(p => !IsOwnedRootAlive(p.Id) && !IsUnderOwnRoot(p))
             .ToList();
         if (foreign.Count == 0) return true;
         var names = string.Join(", ", foreign.Select(p => p.ProcessName).Distinct());
