@@ -70,4 +70,35 @@ public partial class MainWindow
             set.KillAll(error => AppendLog(FailUi("Stopping the miner failed", "结束挖矿程序失败", error)));
         });
     }
+
+    // ---- the GPUs of this machine
+
+    /// <summary>The GPUs as the power query sees them, with the bus taken from the PCI id.</summary>
+    private static List<LocalGpu> ReadLocalFanCards() =>
+        GpuService.Query().Select(row => new LocalGpu(row.uuid, OcHelperClient.BusFromPciId(row.busId), row.name, "")).ToList();
+
+    private static Task<List<LocalGpu>> LocalGpusAsync() => Task.Run(ReadLocalFanCards);
+
+    /// <summary>The UUID of each GPU by bus; a bus that shows up twice is left out.</summary>
+    private static async Task<Dictionary<int, string>> LocalGpuUuidsByBusAsync() =>
+        (await LocalGpusAsync())
+            .Where(g => g.Bus >= 0)
+            .GroupBy(g => g.Bus)
+            .Where(g => g.Count() == 1)
+            .ToDictionary(g => g.Key, g => g.First().Uuid);
+
+    private static LocalGpu ToLocalGpu(GpuTuningRow row) =>
+        new(row.Uuid, OcHelperClient.BusFromPciId(row.BusId), row.Name, row.Key);
+
+    /// <summary>Two bus numbers name the same card only when both are known.</summary>
+    private static bool PciBusMatches(int bus, int other) => bus >= 0 && bus == other;
+
+    // ---- recovery reports
+
+    private void ReportHardwareRecoveryFault(string area, string code, int? bus, string? detail) =>
+        RecordClientFault("hardware-recovery-" + area, code,
+            bus is null ? detail : $"bus={bus}" + (string.IsNullOrEmpty(detail) ? "" : "\n" + detail));
+
+    /// <summary>The outcome of a clock recovery goes to the log.</summary>
+    private void LogClockRecovery(string message) => AppendLog(message);
 }
