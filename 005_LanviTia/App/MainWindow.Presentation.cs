@@ -99,13 +99,22 @@ public partial class MainWindow
         }
     }
 
-    /// <summary>Applies an optional host snapshot on the UI thread; a failing projection is recorded, not thrown.</summary>
+    /// <summary>
+    /// Applies an optional host snapshot on the UI thread, but only while the host epoch it was
+    /// read in is still the current one.
+    /// </summary>
     private async Task ApplyLatestOptionalSnapshotAsync(JsonElement snapshot, Action<JsonElement> apply)
     {
-        var copy = snapshot.Clone();
+        var pending = new ResidentSnapshotApply
+        {
+            Owner = this,
+            Epoch = _residentState?.Epoch,
+            Apply = apply,
+            Snapshot = snapshot.Clone(),
+        };
         await Dispatcher.InvokeAsync(() =>
         {
-            try { apply(copy); }
+            try { pending.ApplyIfCurrent(); }
             catch (Exception error) { RecordClientFault("ui-optional-apply", "projection_failed", error.GetType().Name); }
         });
     }

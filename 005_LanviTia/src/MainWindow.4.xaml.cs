@@ -10,6 +10,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
+using Torvovo.Control;
 
 namespace LanviTia;
 
@@ -301,7 +302,7 @@ public partial class MainWindow
             };
             RecordClientFault(
                 "mining-connect", "closed_before_mining_data",
-                FormattableString.Invariant(
+                (
                     $"side={key.Side}; reason={key.Reason}; transport={key.Transport}; " +
                     $"occurrences={seen.Count}; shortest_ms={seen.Minimum}; " +
                     $"longest_ms={seen.Maximum}; kernel_state={kernel}; " +
