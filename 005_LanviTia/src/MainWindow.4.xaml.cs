@@ -341,7 +341,7 @@ public partial class MainWindow
                 exceptionName = error.GetType().Name,
                 detail = RedactFaultOutput(truncated
                     ? detail[..(256 * 1024)] : detail)
-            }, new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+            }, new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
         TrimLocalFaults(directory);
     }
     /// <summary>
@@ -411,7 +411,7 @@ public partial class MainWindow
                 detail = RedactFaultOutput(phase.GetString() ?? ""),
                 logTail = RedactFaultOutput(logTail),
                 logTruncated
-            }, new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+            }, new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
         // The marker is written after the report. If the process stops between the two, the next
         // run re-imports, and the name check prevents a duplicate.
         FaultReportQueue.Write(markerPath, Encoding.UTF8.GetBytes(digest), durable: true);
@@ -506,7 +506,7 @@ public partial class MainWindow
                         code, exitCode, detail = longDetail,
                         clientOutput = Convert.ToBase64String(outputPart),
                         clientOutputTruncated = outputTruncated || output.Length != output2.Length
-                    }, new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+                    }, new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
                 TrimLocalFaults(directory);
             }
             finally { _faultQueueLock.Release(); }
