@@ -450,10 +450,13 @@ public partial class MainWindow : Window
         finally { _backendLaunchGate.Release(); }
     }
 
-    private Task<bool> EnsureBackendReadyCoreAsync()
+    private async Task<bool> EnsureBackendReadyCoreAsync()
     {
         _backendUserProxyAtLaunch = MiningNetworkSettings.EffectiveProxy(_settings);
-        return _backend.EnsureReadyAsync();
+        var ready = await _backend.EnsureReadyAsync();
+        // The server this client launched, so a later relaunch can end it.
+        _serverProcess = TrustedBackendProcess.Current()?.Process ?? _serverProcess;
+        return ready;
     }
 
     private async Task<T?> GetJsonAsync<T>(string pathAndQuery)

@@ -122,7 +122,7 @@ public partial class MainWindow
     private DispatcherTimer? _shortMiningFaultTimer;
     private DateTimeOffset _nextLocalServiceFault;
     private DateTimeOffset _nextResidentStatisticsFault;
-    private readonly DebouncedWriter _faultWrites = new();
+    private readonly SerialWorkQueue _faultWrites = new();
     private int _componentCheckPid;
     private int _updateDownloadPid;
 
