@@ -99,7 +99,10 @@ public partial class MainWindow : Window
             await RefreshAsync();
             // A start with Windows mines right away when the user asked for it.
             if (_settings.AutoMine || _settings.ExpectedMining)
+            {
+                SetExpectedMining(true);
                 StartMining(MiningStartSource.Background);
+            }
         }
         catch (Exception ex)
         {
