@@ -286,7 +286,7 @@ public partial class MainWindow
                 PoolBox.Items.Add(new ComboBoxItem { Content = $"{node.Id}  {node.Endpoint}", Tag = node.Id });
             SelectComboText(PoolBox, MiningNodeChoices.ResolvePoolNodeChoice(nodes, _pools, keepNode, "", automaticFallback: true));
             if (PoolBox.SelectedIndex < 0) PoolBox.SelectedIndex = 0;
-            PoolBox.IsEnabled = !relay;
+            ApplyTransportNodeVisibility();
         }
         finally
         {
@@ -319,5 +319,41 @@ public partial class MainWindow
         }
         UpdateRunButtonsForCompatibility();
         if (persist && !_loading) SaveSettingsFromUi(false);
+    }
+
+    /// <summary>
+    /// Selects a pool or node in the pool box: the preferred id, then the fallback, each also by a
+    /// matching endpoint; otherwise the automatic choice.
+    /// </summary>
+    private void SelectPoolNodeChoice(string preferred, string fallback)
+    {
+        var listed = PoolBox.Items.OfType<ComboBoxItem>()
+            .Select(i => i.Tag?.ToString() ?? "")
+            .Where(id => id.Length > 0)
+            .Select(id => _pools.FirstOrDefault(p => p.Id.Equals(id, StringComparison.OrdinalIgnoreCase)))
+            .OfType<PoolRow>()
+            .ToList();
+        SelectComboText(PoolBox, MiningNodeChoices.ResolvePoolNodeChoice(listed, _pools, preferred ?? "", fallback ?? "", automaticFallback: true));
+        if (PoolBox.SelectedIndex < 0 && PoolBox.Items.Count > 0) PoolBox.SelectedIndex = 0;
+    }
+
+    /// <summary>
+    /// Relay keeps the node field in place but disabled; the TLS choice and the custom node
+    /// button follow the connection.
+    /// </summary>
+    private void ApplyTransportNodeVisibility()
+    {
+        PoolBox.IsEnabled = ComboValue(TransportBox, "direct") != "relay" && !_isMining;
+        RefreshTlsModeAvailability();
+        RefreshCustomNodeUi();
+    }
+
+    private void WalletLockToggle_Click(object sender, RoutedEventArgs e) => ApplyWalletLock();
+
+    /// <summary>A locked wallet cannot be edited until it is unlocked again.</summary>
+    private void ApplyWalletLock()
+    {
+        WalletBox.IsReadOnly = WalletLockToggle.IsChecked == true;
+        UpdateWalletBoxValidity();
     }
 }

@@ -311,10 +311,10 @@ public partial class MainWindow : Window
         s.AutoApplyUpdates = AutoApplyUpdatesCheck.IsChecked == true;
         s.AutoRebootOnDriverCrash = AutoRebootOnDriverCrashCheck.IsChecked == true;
         s.NetbarSmartWatchInput = NetbarSmartWatchInputCheck.IsChecked == true;
-        s.NetbarMode = NetbarAvoidRadio.IsChecked == true ? "avoid"
-            : NetbarSmartRadio.IsChecked == true ? "smart"
-            : NetbarFullRadio.IsChecked == true ? "full"
-            : NetbarManualRadio.IsChecked == true ? "manual" : _settings.NetbarMode;
+        s.NetbarMode = NetbarAvoidRadio.IsChecked == true ? NetbarPolicy.ModeToString(NetbarMode.Avoid)
+            : NetbarSmartRadio.IsChecked == true ? NetbarPolicy.ModeToString(NetbarMode.Smart)
+            : NetbarFullRadio.IsChecked == true ? NetbarPolicy.ModeToString(NetbarMode.Full)
+            : NetbarManualRadio.IsChecked == true ? NetbarPolicy.ModeToString(NetbarMode.Manual) : _settings.NetbarMode;
         s.Language = _settings.Language;
         s.LanguageUserChosen = _settings.LanguageUserChosen;
         s.LanguageSchema = _settings.LanguageSchema;
@@ -342,13 +342,28 @@ public partial class MainWindow : Window
             SingleSilentCheck.IsChecked = _settings.SingleBackgroundSilent;
             AutoApplyUpdatesCheck.IsChecked = _settings.AutoApplyUpdates;
             AutoRebootOnDriverCrashCheck.IsChecked = _settings.AutoRebootOnDriverCrash;
-            NetbarSmartWatchInputCheck.IsChecked = _settings.NetbarSmartWatchInput;
-            var netbar = (_settings.NetbarMode ?? "").ToLowerInvariant();
-            NetbarAvoidRadio.IsChecked = netbar == "avoid";
-            NetbarSmartRadio.IsChecked = netbar == "smart";
-            NetbarFullRadio.IsChecked = netbar == "full";
-            NetbarManualRadio.IsChecked = netbar == "manual";
+            LoadNetbarUi();
             UseCustomKernelCheck.IsChecked = _settings.CustomKernelEnabled.GetValueOrDefault(CurrentKernelMiner());
+        }
+        finally
+        {
+            _loading = wasLoading;
+        }
+    }
+
+    /// <summary>The netbar mode and its input watch from the settings.</summary>
+    private void LoadNetbarUi()
+    {
+        var wasLoading = _loading;
+        _loading = true;
+        try
+        {
+            var mode = NetbarPolicy.ParseMode(_settings.NetbarMode);
+            NetbarAvoidRadio.IsChecked = mode == NetbarMode.Avoid;
+            NetbarSmartRadio.IsChecked = mode == NetbarMode.Smart;
+            NetbarFullRadio.IsChecked = mode == NetbarMode.Full;
+            NetbarManualRadio.IsChecked = mode == NetbarMode.Manual;
+            NetbarSmartWatchInputCheck.IsChecked = _settings.NetbarSmartWatchInput;
         }
         finally
         {

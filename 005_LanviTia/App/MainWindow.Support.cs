@@ -116,6 +116,18 @@ public partial class MainWindow
         AppendLog(Txt("Fleet message: ", "群控消息：") + text);
     }
 
+    /// <summary>A fleet notice: a known preset's text, or the text sent with it.</summary>
+    private (string? Error, string Detail) ShowOperatorNotice(string commandId, string preset, string text)
+    {
+        var known = string.IsNullOrWhiteSpace(preset) ? null : FleetNoticePresets.Text(preset);
+        var body = known is { } p ? Txt(p.En, p.Zh) : text;
+        if (string.IsNullOrWhiteSpace(body)) return ("empty_notice", "");
+        _noticeReadId = commandId;
+        ShowNotice(Txt(FleetNoticePresets.Title.En, FleetNoticePresets.Title.Zh), body);
+        AppendLog(Txt("Fleet message: ", "群控消息：") + body);
+        return (null, commandId);
+    }
+
     private void ShowNotice(string title, string markdown)
     {
         var body = new StackPanel();
