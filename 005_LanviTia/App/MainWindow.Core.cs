@@ -343,12 +343,20 @@ public partial class MainWindow : Window
             AutoApplyUpdatesCheck.IsChecked = _settings.AutoApplyUpdates;
             AutoRebootOnDriverCrashCheck.IsChecked = _settings.AutoRebootOnDriverCrash;
             LoadNetbarUi();
+            UpdateNetbarUpdateUi();
             UseCustomKernelCheck.IsChecked = _settings.CustomKernelEnabled.GetValueOrDefault(CurrentKernelMiner());
         }
         finally
         {
             _loading = wasLoading;
         }
+    }
+
+    /// <summary>Netbar clients do not update by themselves: the master image is updated instead.</summary>
+    private void UpdateNetbarUpdateUi()
+    {
+        AutoApplyUpdatesCheck.IsEnabled = !_settings.SingleBackgroundSilent;
+        AutoApplyUpdatesCheck.ToolTip = _settings.SingleBackgroundSilent ? NetbarUpdateGuidance() : null;
     }
 
     /// <summary>The netbar mode and its input watch from the settings.</summary>
