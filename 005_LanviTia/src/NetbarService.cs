@@ -62,11 +62,11 @@ internal sealed class NetbarOwnedProcessSet : IDisposable
     internal static bool Owns(string root, string? path, string name, ISet<string> names)
     {
         if (string.IsNullOrWhiteSpace(path)) return false;
-        path = Path.GetFullPath(path);
-        var normalizedRoot = Path.GetFullPath(root).TrimEnd('\\', '/') + '\\';
+        path = Path.GetFullPath(path).Replace('/', '\\');
+        var normalizedRoot = Path.GetFullPath(root).Replace('/', '\\').TrimEnd('\\') + '\\';
         return path.StartsWith(normalizedRoot, StringComparison.OrdinalIgnoreCase)
                 && (names.Contains(name)
-                    || path.StartsWith(Path.Combine(normalizedRoot, "downloads") + "\\",
+                    || path.StartsWith(normalizedRoot + "downloads\\",
                         StringComparison.OrdinalIgnoreCase));
     }
 
