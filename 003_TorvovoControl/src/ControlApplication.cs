@@ -41,10 +41,108 @@ public sealed class ControlApplication : IAsyncDisposable {
     public HostSystemSettingsService SystemSettings { get; }
     public HostDriverCrashService DriverCrash { get; }
     public HostFleetService? Fleet { get; private set; }
-    /// <summary>Builds every host service from the product options; written with the full application.</summary>
+    /// <summary>Builds every host service from the product options.</summary>
     public ControlApplication(ControlProductOptions options, Func<RuntimeCheckpoint, CancellationToken, Task> persistCheckpoint,
         RunIntent restoredIntent, long restoredRevision, LaunchPlan? restoredPlan, BackendProcessOwner? backend)
-        => throw new NotImplementedException("control_application_pending");
+        : this(options, persistCheckpoint, restoredIntent, restoredRevision, restoredPlan, backend, null) { }
+    internal ControlApplication(ControlProductOptions options, Func<RuntimeCheckpoint, CancellationToken, Task> persistCheckpoint,
+        RunIntent restoredIntent, long restoredRevision, LaunchPlan? restoredPlan, BackendProcessOwner? backend,
+        ControlApplicationDependencies? dependencies) {
+        dependencies ??= new();
+        _instance = new ExistingMiningInstanceOwner();
+        _miningComponent = options.Mining;
+        _backend = backend;
+        _restoreCheckpointOnly = options.RestoreCheckpointOnly;
+        _deviceId = options.DeviceId;
+        ProductVersion = options.ProductVersion;
+        ComponentVersion = options.ComponentVersion ?? options.ProductVersion;
+        var stateDirectory = Path.GetDirectoryName(Path.GetFullPath(options.StateFile))!;
+        var queueRoot = Environment.GetEnvironmentVariable("TORVOVO_FAULT_QUEUE_ROOT");
+        Events = new ControlEventJournal();
+        Settings = ControlSettingsOwner.Create(options.Root, Events, Report, options.SettingsDirectory);
+        Diagnostics = new ControlHostDiagnostics(Events, string.IsNullOrWhiteSpace(queueRoot) ? ClientProfile.FaultQueueRoot : queueRoot,
+            Path.Combine(stateDirectory, "control-faults.jsonl"), () => Settings.Current, () => DeviceId, ProductVersion, ComponentVersion);
+        AwaitAccountRegistration();
+        Health = new HostMiningHealthFacts(() => Mining.Metrics, () => Runtime.Snapshot, () => Mining.MetricsAt);
+        var driver = dependencies.HardwareDriver ?? new NativeHostOcDriver(
+            () => options.HelperExecutable is null ? null : new HostOcHelperBinding(options.HelperExecutable, options.HelperSha256!),
+            fault => Diagnostics.Record("oc-" + fault.Step, fault.Code, fault.Detail ?? ""));
+        var journals = dependencies.Journals ?? new OcRecoveryJournalStorage(
+            Path.Combine(stateDirectory, "oc-power-owned.json"), Path.Combine(stateDirectory, "oc-fan-owned.json"),
+            static bytes => bytes, static bytes => bytes, static (path, bytes) => FaultReportQueue.Write(path, bytes, true));
+        Hardware = new HostOcExecutionService(() => Settings.Current, (owned, _) => {
+                Settings.Update(settings => HostOcExecutionService.CopyOwnedState(owned, settings), "oc");
+                return Settings.FlushAsync(TimeSpan.FromSeconds(2));
+            }, driver, journals, PublishRunEvent,
+            privateFault: fault => Diagnostics.Record("oc-" + fault.Step, fault.Code, fault.Detail ?? ""));
+        _process = new ProcessMiningExecution(Report);
+        _managedExecution = new HardwareManagedMiningExecution(_process, Hardware, async ct => (await ReadCloudProfile(ct))!,
+            Health.Read, PublishRunEvent,
+            async ct => { await IdleHeartbeat.StopForMiningAsync(ct); return true; },
+            () => Runtime.Snapshot.Execution is not (ExecutionState.Starting or ExecutionState.Running));
+        Runtime = new ControlRuntime(_managedExecution, persistCheckpoint, (line, error) => Mining.Output(line, error),
+            restoredIntent, restoredRevision, Report, restoredPlan);
+        _startupRevision = Runtime.Snapshot.IntentRevision;
+        Runtime.Changed += Health.NoteRuntime;
+        IdleHeartbeat = new HostIdleHeartbeatService(() => Runtime.Snapshot, () => Mining.IdleHeartbeatPlan(), Report);
+        Mining = new HostMiningCoordinator(Runtime, Settings, Events, Diagnostics, Health, _miningComponent, IdleHeartbeat, Report);
+        Dispatcher = new ControlHostDispatcher(Runtime, Settings, Events,
+            () => _backend?.LastSnapshot is { } state ? new ControlBackendSnapshot(state.Available, state.Pid, state.Fault ?? state.RoutingFault) : null,
+            () => Mining.Snapshot, Diagnostics.UiFault);
+        Oc = new HostOcDomain(Runtime, Settings, Hardware, () => Mining.Snapshot!);
+        Updates = new HostComponentUpdateService(stateDirectory, Events);
+        BaseUpdateSource = new HostBaseUpdateSource(options.Root, ProductVersion, Report, stateDirectory);
+        DriverCrash = new HostDriverCrashService(Runtime, Settings, () => Mining.Metrics, () => Mining.MetricsAt,
+            dependencies.DriverEvidence ?? new NativeHostDriverCrashEvidence(OwnedPids, (code, detail) => Diagnostics.Record("driver-crash", code, detail)),
+            dependencies.DriverActions ?? new NativeHostDriverCrashActions(),
+            (revision, ct) => Runtime.PauseForRebootIfCurrentAsync(revision, ct),
+            (revision, ct) => Runtime.ResumeAfterRebootCancelledAsync(revision, ct),
+            async (revision, ct) => (await Mining.HandleAsync(new ControlRequest(Guid.NewGuid().ToString("N"), "mining.restart", null, null,
+                JsonSerializer.SerializeToElement(new ControlMiningStart("recovery", true, revision))), ct)).Ok,
+            Updates.RequestControlRestartAsync,
+            crash => Events.Publish("driver", crash.Code, crash.English, crash.Error, crash.Detail is null ? null : JsonSerializer.SerializeToElement(crash.Detail)),
+            diagnoseStop: (revision, code, ct) => Runtime.PauseForDiagnosisIfCurrentAsync(revision, code, ct));
+        // issue 9 writes these services and joins them here with what they need.
+        Netbar = new HostNetbarRestService();
+        Schedule = new HostScheduleService();
+        OperatorNotices = new HostOperatorNoticeService();
+        Logs = new HostRunLogJournal();
+        SystemSettings = new HostSystemSettingsService();
+        Dispatcher.Hardware = () => Oc.Projection;
+        Dispatcher.Tools = () => new ControlToolPaths(_miningComponent.Executable, _backend?.SelectedExecutable ?? "", options.HelperExecutable ?? "");
+        Dispatcher.BeforeReplacement = _ => Settings.FlushAsync(TimeSpan.FromSeconds(2));
+        Dispatcher.ReplacementConfirmed = () => {
+            Volatile.Write(ref _exitReason, "update");
+            Settings.Update(settings => settings.ExitedForUpdate = true, "host-replace");
+        };
+        Dispatcher.BeforeUserExit = () => {
+            Volatile.Write(ref _exitReason, "user");
+            if (!Settings.FlushAsync(TimeSpan.FromSeconds(2)).GetAwaiter().GetResult()) throw new IOException("exit_settings_save_failed");
+        };
+        Dispatcher.Register(Mining);
+        Dispatcher.Register(Oc);
+        Dispatcher.Register(Updates);
+        Dispatcher.Register(BaseUpdateSource);
+        // issue 9: the enable-startup step comes from HostSystemSettingsService.
+        Dispatcher.Register(new HostDriverCrashDomain(DriverCrash, Runtime, _ => throw new NotImplementedException("host_system_settings_pending")));
+    }
+    private void Report(string stage, Exception error) => Diagnostics?.Report(stage, error);
+    private void PublishRunEvent(HostRunEvent value) {
+        Health.NoteDomainEvent(value);
+        Events.Publish(value.Kind, value.Code, value.English, value.Error, value.Details is null ? null : JsonSerializer.SerializeToElement(value.Details));
+    }
+    /// <summary>The host's own children (miner, idle heartbeat, fault carrier) and their descendants.</summary>
+    private IReadOnlyCollection<int> OwnedPids() {
+        var owned = new HashSet<int>();
+        foreach (var pid in new[] { _process.Pid, IdleHeartbeat.Pid, Diagnostics.CarrierPid }.OfType<int>()) {
+            owned.Add(pid);
+            try {
+                using var root = System.Diagnostics.Process.GetProcessById(pid);
+                foreach (var child in ProcessDescendants.Capture(root)) using (child) owned.Add(child.Id);
+            } catch (Exception error) when (error is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception) { }
+        }
+        return owned;
+    }
     public void RegisterFleet(AccountSessionService accounts, IHostFleetExecution execution, string executedPath) { RegisterFleetAsync(accounts, execution, executedPath).GetAwaiter().GetResult(); }
     public async Task RegisterFleetAsync(AccountSessionService accounts, IHostFleetExecution execution, string executedPath, CancellationToken cancellation = default) {
         await _domainsLifecycle.WaitAsync(cancellation);
@@ -200,9 +298,7 @@ public sealed class ControlApplication : IAsyncDisposable {
             _managedExecution.StartHealthMonitor();
             _started = true;
         } finally { _domainsLifecycle.Release(); }
-        await Netbar.StartAsync(_stop.Token);
-        await Schedule.StartAsync(_stop.Token);
-        await Logs.StartAsync(_stop.Token);
+        // issue 9 adds the starts of Netbar, Schedule and Logs (await X.StartAsync(_stop.Token)).
         await IdleHeartbeat.StartAsync(_stop.Token);
         // A component validation or carrier start failure is reported and does not fail startup.
         try {
