@@ -103,12 +103,18 @@ public sealed class ControlApplication : IAsyncDisposable {
             crash => Events.Publish("driver", crash.Code, crash.English, crash.Error, crash.Detail is null ? null : JsonSerializer.SerializeToElement(crash.Detail)),
             diagnoseStop: (revision, code, ct) => Runtime.PauseForDiagnosisIfCurrentAsync(revision, code, ct));
         // issue 9 writes these services and joins them here with what they need.
-        Netbar = new HostNetbarRestService();
+        Netbar = new HostNetbarRestService(Runtime, Settings, Events, dependencies.NetbarSignals, _miningComponent.InstallRoot,
+            [Path.GetFileNameWithoutExtension(_miningComponent.Executable)]);
+        Dispatcher.Netbar = () => JsonSerializer.SerializeToElement(Netbar.Snapshot);
         Schedule = new HostScheduleService();
         OperatorNotices = new HostOperatorNoticeService();
         Logs = new HostRunLogJournal();
         SystemSettings = new HostSystemSettingsService();
-        Dispatcher.Hardware = () => Oc.Projection;
+        Dispatcher.Hardware = () => {
+            var hardware = System.Text.Json.Nodes.JsonObject.Create(Oc.Projection)!;
+            hardware["mining"] = Mining.Telemetry is { } telemetry ? System.Text.Json.Nodes.JsonNode.Parse(telemetry.GetRawText()) : null;
+            return JsonSerializer.SerializeToElement(hardware);
+        };
         Dispatcher.Tools = () => new ControlToolPaths(_miningComponent.Executable, _backend?.SelectedExecutable ?? "", options.HelperExecutable ?? "");
         Dispatcher.BeforeReplacement = _ => Settings.FlushAsync(TimeSpan.FromSeconds(2));
         Dispatcher.ReplacementConfirmed = () => {
@@ -298,7 +304,8 @@ public sealed class ControlApplication : IAsyncDisposable {
             _managedExecution.StartHealthMonitor();
             _started = true;
         } finally { _domainsLifecycle.Release(); }
-        // issue 9 adds the starts of Netbar, Schedule and Logs (await X.StartAsync(_stop.Token)).
+        await Netbar.StartAsync(_stop.Token);
+        // issue 9 adds the starts of Schedule and Logs (await X.StartAsync(_stop.Token)).
         await IdleHeartbeat.StartAsync(_stop.Token);
         // A component validation or carrier start failure is reported and does not fail startup.
         try {

@@ -6,6 +6,12 @@ namespace Torvovo.Control;
 /// <summary>Netbar activity signals the host reads (games, customer input); supplied by the application.</summary>
 public interface IHostNetbarSignals
 {
+    /// <summary>Whether a program on the avoid list (normalized exe names) runs.</summary>
+    bool AvoidRunning(ISet<string> avoidExeLower);
+    /// <summary>Seconds since the last keyboard or mouse input.</summary>
+    double InputIdleSeconds();
+    /// <summary>The highest 3D load programs other than ownedPids put on a GPU; null when unreadable.</summary>
+    double? OtherGpu3dPercent(IReadOnlyCollection<int> ownedPids);
 }
 
 /// <summary>Machine actions the fleet runtime performs on this platform; supplied by the application.</summary>
