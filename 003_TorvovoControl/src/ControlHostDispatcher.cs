@@ -175,12 +175,14 @@ public sealed class ControlHostDispatcher
                 var saved = await _runtime.FlushIntentAsync(TimeSpan.FromSeconds(2));
                 if (saved)
                     saved = await BeforeReplacement(cancellation);
+                RuntimeSnapshot? prepared = null;
                 if (saved)
-                    await _runtime.PrepareReplacementAsync(
+                    prepared = await _runtime.PrepareReplacementAsync(
                         cancellation, replacement?.ExpectedIntentRevision, replacement?.Rollback ?? false);
-                // Success requires a saved intent and a runtime still Running afterwards;
+                // Success requires a saved intent and a runtime the prepare handed over: its miner
+                // stopped (Exited) with the saved intent kept for the new host, not an exit;
                 // ReplacementConfirmed fires only in that case.
-                var ownerRunning = saved && _runtime.Snapshot.Execution == ExecutionState.Running;
+                var ownerRunning = saved && prepared is { Execution: ExecutionState.Exited, Intent: not RunIntent.Exiting };
                 if (ownerRunning) ReplacementConfirmed();
                 return new ControlResponse(request.Id, ownerRunning, _runtime.Snapshot,
                     ownerRunning ? null : saved ? "update_superseded" : "run_intent_save_failed");
