@@ -80,7 +80,7 @@ public sealed class ControlApplication : IAsyncDisposable {
             Health.Read, PublishRunEvent,
             async ct => { await IdleHeartbeat.StopForMiningAsync(ct); return true; },
             () => Runtime.Snapshot.Execution is not (ExecutionState.Starting or ExecutionState.Running));
-        Runtime = new ControlRuntime(_managedExecution, persistCheckpoint, (line, error) => Mining.Output(line, error),
+        Runtime = new ControlRuntime(_managedExecution, persistCheckpoint, (line, error) => { Logs.Output(line, error); Mining.Output(line, error); },
             restoredIntent, restoredRevision, Report, restoredPlan);
         _startupRevision = Runtime.Snapshot.IntentRevision;
         Runtime.Changed += Health.NoteRuntime;
@@ -102,14 +102,15 @@ public sealed class ControlApplication : IAsyncDisposable {
             Updates.RequestControlRestartAsync,
             crash => Events.Publish("driver", crash.Code, crash.English, crash.Error, crash.Detail is null ? null : JsonSerializer.SerializeToElement(crash.Detail)),
             diagnoseStop: (revision, code, ct) => Runtime.PauseForDiagnosisIfCurrentAsync(revision, code, ct));
-        // issue 9 writes these services and joins them here with what they need.
         Netbar = new HostNetbarRestService(Runtime, Settings, Events, dependencies.NetbarSignals, _miningComponent.InstallRoot,
             [Path.GetFileNameWithoutExtension(_miningComponent.Executable)]);
         Dispatcher.Netbar = () => JsonSerializer.SerializeToElement(Netbar.Snapshot);
-        Schedule = new HostScheduleService();
-        OperatorNotices = new HostOperatorNoticeService();
-        Logs = new HostRunLogJournal();
-        SystemSettings = new HostSystemSettingsService();
+        Schedule = new HostScheduleService(Runtime, Settings, Events, (action, ct) => Dispatcher.HandleAsync(
+            new ControlRequest(Guid.NewGuid().ToString("N"), action, null, null,
+                action == "mining.start" ? JsonSerializer.SerializeToElement(new ControlMiningStart("schedule")) : null), ct));
+        OperatorNotices = new HostOperatorNoticeService(Events, Path.Combine(stateDirectory, "operator-notices.json"));
+        Logs = new HostRunLogJournal(Events, options.Root);
+        SystemSettings = new HostSystemSettingsService(Settings, options.Root);
         Dispatcher.Hardware = () => {
             var hardware = System.Text.Json.Nodes.JsonObject.Create(Oc.Projection)!;
             hardware["mining"] = Mining.Telemetry is { } telemetry ? System.Text.Json.Nodes.JsonNode.Parse(telemetry.GetRawText()) : null;
@@ -129,8 +130,9 @@ public sealed class ControlApplication : IAsyncDisposable {
         Dispatcher.Register(Oc);
         Dispatcher.Register(Updates);
         Dispatcher.Register(BaseUpdateSource);
-        // issue 9: the enable-startup step comes from HostSystemSettingsService.
-        Dispatcher.Register(new HostDriverCrashDomain(DriverCrash, Runtime, _ => throw new NotImplementedException("host_system_settings_pending")));
+        Dispatcher.Register(OperatorNotices);
+        Dispatcher.Register(SystemSettings);
+        Dispatcher.Register(new HostDriverCrashDomain(DriverCrash, Runtime, SystemSettings.ApplyStartupAsync));
     }
     private void Report(string stage, Exception error) => Diagnostics?.Report(stage, error);
     private void PublishRunEvent(HostRunEvent value) {
@@ -305,7 +307,8 @@ public sealed class ControlApplication : IAsyncDisposable {
             _started = true;
         } finally { _domainsLifecycle.Release(); }
         await Netbar.StartAsync(_stop.Token);
-        // issue 9 adds the starts of Schedule and Logs (await X.StartAsync(_stop.Token)).
+        await Schedule.StartAsync(_stop.Token);
+        await Logs.StartAsync(_stop.Token);
         await IdleHeartbeat.StartAsync(_stop.Token);
         // A component validation or carrier start failure is reported and does not fail startup.
         try {
