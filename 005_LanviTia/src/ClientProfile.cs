@@ -128,4 +128,8 @@ public sealed class CloudOcGpu {
     [System.Text.Json.Serialization.JsonPropertyName("mem_lock")] public int MemLock { get; set; }
     [System.Text.Json.Serialization.JsonPropertyName("power_percent")] public int PowerPercent { get; set; } = 100;
     [System.Text.Json.Serialization.JsonPropertyName("fan")] public string Fan { get; set; } = "auto";
+    /// <summary>Set in the recovery journal once this target's clocks were written.</summary>
+    [System.Text.Json.Serialization.JsonPropertyName("succeeded")] public bool Succeeded { get; set; }
+    /// <summary>The power target as a percent of the card's default limit.</summary>
+    [System.Text.Json.Serialization.JsonIgnore] public int PowerLimit => PowerPercent;
 }

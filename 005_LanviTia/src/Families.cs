@@ -62,6 +62,11 @@ namespace LanviTia
             return targetUuids.Length == 0 || FanApplyExecution.All(targetUuids, well);
         }
 
+        /// <summary>Hands every owned fan back to the driver (automatic).</summary>
+        internal bool ReleaseAll() =>
+            Restore(GpuService.Query().Select(row => new LocalGpu(row.uuid, row.bus, row.name, "")).ToList(),
+                null, (bus, current) => NvapiFanControl.TrySetAutoForBus(bus, current), () => true);
+
         private static LocalGpu? ResolveByUuid(IReadOnlyList<LocalGpu> cards, string uuid)
         {
             LocalGpu? match = cards.FirstOrDefault(candidate =>

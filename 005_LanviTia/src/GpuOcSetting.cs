@@ -30,6 +30,8 @@ public sealed class GpuOcSetting
     public int OriginalMemLockMHz { get; set; }
     public bool OriginalMemLockHasDefault { get; set; }
 
+    /// <summary>The card's identity: its UUID.</summary>
+    [JsonIgnore] public string UniqueId => Uuid;
     [JsonIgnore] public bool AnyOffsetSet => CoreSet || MemSet;
     [JsonIgnore] public bool AnyLockSet => CoreLockSet || MemLockSet;
     [JsonIgnore] public bool AnySet => AnyOffsetSet || AnyLockSet;
@@ -43,6 +45,7 @@ public sealed class GpuCoreLockPending
     public int Bus { get; set; }
     public string Uuid { get; set; } = "";
     public int DeltaMHz { get; set; }
+    [JsonIgnore] public string UniqueId => Uuid;
 }
 
 /// <summary>The clocks a card was seen mining at without any lock or offset.</summary>
@@ -71,7 +74,16 @@ public sealed record LocalGpu(string Uuid, int Bus, string Name, string Key);
 
 /// <summary>What the driver lets a card lock: a core range and a list of memory clocks.</summary>
 public sealed record GpuClockCaps(int Index, int Bus, int CoreMinMHz, int CoreMaxMHz,
-    IReadOnlyList<int> MemClocksMHz, int CoreCurMHz, int MemCurMHz);
+    IReadOnlyList<int> MemClocksMHz, int CoreCurMHz, int MemCurMHz)
+{
+    private readonly string? _uuid;
+    /// <summary>The id nvidia-smi -i takes for this card: its UUID when read, else its index.</summary>
+    public string Uuid
+    {
+        get => string.IsNullOrWhiteSpace(_uuid) ? Index.ToString(CultureInfo.InvariantCulture) : _uuid;
+        init => _uuid = value;
+    }
+}
 
 public static class LocalGpuBinding
 {
@@ -92,6 +104,18 @@ public static class LocalGpuBinding
         var legacy = rows.Where(row => string.IsNullOrWhiteSpace(row.Key) && row.Bus == gpu.Bus
             && string.Equals(row.Model, gpu.Name, StringComparison.OrdinalIgnoreCase)).Take(2).ToArray();
         return legacy.Length == 1 ? legacy[0] : null;
+    }
+
+    /// <summary>
+    /// Per-card fan plan (bus, fan): each card's own saved fan where its tuning row names one,
+    /// else the shared fan. Cards with an unknown bus are left out.
+    /// </summary>
+    public static List<(int, string)> BuildFanPlan(IEnumerable<GpuTuningSetting>? saved, IEnumerable<LocalGpu> cards, string fan)
+    {
+        var rows = saved?.ToList() ?? [];
+        return cards.Where(card => card.Bus >= 0)
+            .Select(card => (card.Bus, MatchTuning(rows, card)?.Fan is { Length: > 0 } own ? own : fan))
+            .ToList();
     }
 }
 

@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 
 namespace LanviTia;
 
@@ -27,7 +28,15 @@ public static class GpuService
         bool supports,
         string busId = "",
         double drawW = 0,
-        string uuid = "");
+        string uuid = "")
+    {
+        /// <summary>The PCI bus number from busId, -1 when it is unknown.</summary>
+        public int bus => OcHelperClient.BusFromPciId(busId);
+        public int Bus => bus;
+        public int index => idx;
+        public string Name => name;
+        public string Uuid => uuid;
+    }
 
     public static List<GpuRow> Query()
     {
@@ -146,6 +155,54 @@ public static class GpuService
             return (false, "下发失败(需管理员权限)");
         return (true, "已设为 " + target + "W");
     }
+
+    /// <summary>Sets a card's limit to whole watts: by its physical UUID when given, else by index.</summary>
+    internal static (bool ok, string msg) SetGpuPowerLimit(int index, string? uuid, int watts)
+    {
+        if (watts <= 0) return (false, "无有效功耗上限");
+        return ApplyPowerLimit(IsPhysicalGpuUuid(uuid) ? uuid! : index.ToString(CultureInfo.InvariantCulture),
+            watts.ToString(CultureInfo.InvariantCulture));
+    }
+
+    /// <summary>
+    /// Every card's fan: a percent (1-100) sets it, null hands the fans back to the driver. True
+    /// only when every card with a known bus took it.
+    /// </summary>
+    internal static bool SetFanSpeed(int? percent)
+    {
+        var buses = Query().Select(row => row.bus).Where(bus => bus >= 0).Distinct().ToList();
+        if (buses.Count == 0) return false;
+        var ok = true;
+        foreach (var bus in buses)
+            ok &= percent is { } pct ? NvapiFanControl.TrySetFanPercentForBus(bus, pct) : NvapiFanControl.TrySetAutoForBus(bus);
+        return ok;
+    }
+
+    /// <summary>
+    /// Sets the one card on <paramref name="bus"/> to a percent of its default limit (at most the
+    /// default). False when no single writable card is on that bus or the write fails.
+    /// </summary>
+    internal static Task<bool> WritePowerLimitAsync(int bus, int percent) => Task.Run(() =>
+    {
+        var rows = Query().Where(row => bus >= 0 && row.bus == bus).Take(2).ToList();
+        if (rows.Count != 1 || !rows[0].supports || percent <= 0) return false;
+        var row = rows[0];
+        return (IsPhysicalGpuUuid(row.uuid)
+            ? ApplyByUuid(row.uuid, percent, row.defW, row.minW)
+            : Apply(row.idx, percent, row.defW, row.minW)).ok;
+    });
+
+    /// <summary>"auto" (or empty) hands the fan of the card on the bus back to the driver; a
+    /// percent 1-100 sets it. Anything else, or a refused write, is Failed.</summary>
+    internal static Task<FanWriteOutcome> WriteFanOutcomeAsync(int bus, string? fan) => Task.Run(() =>
+    {
+        var text = (fan ?? "").Trim().TrimEnd('%');
+        if (text.Length == 0 || text.Equals("auto", StringComparison.OrdinalIgnoreCase))
+            return NvapiFanControl.TrySetAutoForBus(bus) ? FanWriteOutcome.Automatic : FanWriteOutcome.Failed;
+        if (!int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var pct) || pct is < 1 or > 100)
+            return FanWriteOutcome.Failed;
+        return NvapiFanControl.TrySetFanPercentForBus(bus, pct) ? FanWriteOutcome.Applied : FanWriteOutcome.Failed;
+    });
 
     public static (bool ok, string msg) Restore(int index, double defaultW, double minW) =>
         Apply(index, 100, defaultW, minW);

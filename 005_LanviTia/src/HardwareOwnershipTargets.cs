@@ -84,6 +84,15 @@ internal sealed class HardwareOwnershipTargets(HardwareOwnershipJournal? journal
         }
     }
 
+    /// <summary>
+    /// Writes the card's exact default limit; once written the card is no longer an owned target.
+    /// </summary>
+    internal bool RestoreDefault(GpuService.GpuRow row, int bus)
+    {
+        if (!Valid(row.uuid, bus) || !GpuService.RestoreDefaultPowerByUuid(row.uuid, row.defW).ok) return false;
+        return Complete(row.uuid);
+    }
+
     internal bool Complete(string uuid)
     {
         if (!Load()) return false;
