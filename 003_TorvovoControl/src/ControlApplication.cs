@@ -90,7 +90,9 @@ public sealed class ControlApplication : IAsyncDisposable {
             () => _backend?.LastSnapshot is { } state ? new ControlBackendSnapshot(state.Available, state.Pid, state.Fault ?? state.RoutingFault) : null,
             () => Mining.Snapshot, Diagnostics.UiFault);
         Oc = new HostOcDomain(Runtime, Settings, Hardware, () => Mining.Snapshot!);
-        Updates = new HostComponentUpdateService(stateDirectory, Events);
+        Updates = new HostComponentUpdateService(stateDirectory, Events) {
+            InstallRoot = options.Root, Candidate = async ct => (await BaseUpdateSource.ReadAsync(ct)).Update
+        };
         BaseUpdateSource = new HostBaseUpdateSource(options.Root, ProductVersion, Report, stateDirectory);
         DriverCrash = new HostDriverCrashService(Runtime, Settings, () => Mining.Metrics, () => Mining.MetricsAt,
             dependencies.DriverEvidence ?? new NativeHostDriverCrashEvidence(OwnedPids, (code, detail) => Diagnostics.Record("driver-crash", code, detail)),

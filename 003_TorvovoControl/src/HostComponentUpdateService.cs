@@ -86,9 +86,9 @@ public sealed partial class HostComponentUpdateService(
         action == "updates.prefetch" ||
         action == "updates.apply";
 
-    public Task StartAsync(CancellationToken hostLifetime) => Task.CompletedTask;
+    public Task StartAsync(CancellationToken hostLifetime) => StartWorker(hostLifetime);
 
-    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    public ValueTask DisposeAsync() => StopWorkerAsync();
 
     public async Task<ControlResponse> HandleAsync(
         ControlRequest request, CancellationToken cancellation)
