@@ -414,10 +414,10 @@ public partial class MainWindow : Window
             // A bus without caps passes default limits to the lock checks.
             caps.TryGetValue(target.Bus, out var limits);
             var change = new OcChange(target.Bus,
-                ApplyClockFamily(target.CoreOffset, row.OC.Core.Found && row.OC.Core.Editable, "Core offset", unsupported, target),
-                ApplyClockFamily(target.MemOffset, row.OC.Mem.Found && row.OC.Mem.Editable, "Memory offset", unsupported, target),
-                ApplyLockFamily(target.CoreLock, true, unsupported, target, limits),
-                ApplyLockFamily(target.MemLock, false, unsupported, target, limits));
+                UnsupportedGroup(target.CoreOffset, row.OC.Core.Found && row.OC.Core.Editable, "Core offset", unsupported, target.Bus),
+                UnsupportedGroup(target.MemOffset, row.OC.Mem.Found && row.OC.Mem.Editable, "Memory offset", unsupported, target.Bus),
+                ClockClaim(target.CoreLock, true, unsupported, target.Bus, target.Name, limits),
+                ClockClaim(target.MemLock, false, unsupported, target.Bus, target.Name, limits));
             if (change.AnyOffset || change.AnyLock) plan.Add(change);
         }
         return plan;
