@@ -27,8 +27,9 @@ internal sealed class FleetClient
         string backendBase,
         HttpClient? httpClient = null,
         bool? requireCoreTransport = null,
-        FleetConnectionTrace? trace = null,
-        bool accountControl = false)
+        FleetConnectionTrace? connectionTrace = null,
+        bool accountControl = false,
+        bool heartbeatDeviceUuidInBody = false)
     {
         // Only a plain http loopback root is accepted: no credentials, query, fragment or
         // sub-path. Because path strings are appended directly to the trimmed base, this rule
@@ -44,8 +45,37 @@ internal sealed class FleetClient
         _http = httpClient ?? Http;
         // When not given explicitly, core transport is required in every build except test builds.
         _requireCoreTransport = requireCoreTransport ?? !ClientProfile.IsTestBuild;
-        _trace = trace;
+        _trace = connectionTrace;
         UsesAccountControl = accountControl;
+        _heartbeatDeviceUuidInBody = heartbeatDeviceUuidInBody;
+    }
+    readonly bool _heartbeatDeviceUuidInBody;
+    /// <summary>The account session last resumed through <see cref="ResumeAccountSessionAsync"/>.</summary>
+    internal FleetSessionData? Session { get; private set; }
+    /// <summary>The resumed session as the session file holds it; null before any resume.</summary>
+    internal string? SessionStateJson() => Session is null ? null : JsonSerializer.Serialize(Session);
+    /// <summary>
+    /// Resumes the account session of <paramref name="candidate"/> for its device. Only a reply
+    /// naming the same device and user with a 64-character token becomes <see cref="Session"/>.
+    /// </summary>
+    internal async Task<FleetSessionData?> ResumeAccountSessionAsync(FleetSessionData candidate,
+        CancellationToken cancellation)
+    {
+        var result = await ResumeAccountAsync(candidate.Token, candidate.DeviceUuid, cancellation).ConfigureAwait(false);
+        if (!result.IsOk || result.GetString("device_uuid") != candidate.DeviceUuid ||
+            result.GetString("token") is not { Length: 64 } bearer ||
+            !string.Equals(result.GetString("username"), candidate.Username, StringComparison.OrdinalIgnoreCase))
+            return null;
+        var resumed = new FleetSessionData
+        {
+            Username = candidate.Username, Token = bearer, DeviceUuid = candidate.DeviceUuid,
+            AccountId = result.GetString("account_id") ?? candidate.AccountId, AccountControl = true,
+            PortableSourceHash = FleetSession.AccountSourceHash(candidate.Token),
+            PollSeconds = result.GetInt("poll_seconds", candidate.PollSeconds),
+            LoggedInAt = DateTime.UtcNow.ToString("o")
+        };
+        Session = resumed;
+        return resumed;
     }
     public async Task<Result> LoginAsync(string username, string password, string deviceUuid,
         bool verifyExisting = false, bool deviceScoped = false, bool netbarImage = false)
@@ -231,6 +261,19 @@ internal sealed class FleetClient
                 parts,
                 fault_b64 = Convert.ToBase64String(bytes)
             }, token);
+    /// <summary>
+    /// A device's state check-in without taking commands. Servers before 0.3.36 know the device
+    /// by its token alone, so the device UUID goes in the body only when the client was built for
+    /// a newer one.
+    /// </summary>
+    internal Task<Result> DeviceHeartbeatAsync(string deviceToken, string deviceUuid, object? clientState,
+        CancellationToken cancellation)
+    {
+        var body = new Dictionary<string, object?> { ["device_token"] = deviceToken };
+        if (_heartbeatDeviceUuidInBody) body["device_uuid"] = deviceUuid;
+        if (clientState is not null) body["client_state"] = clientState;
+        return SendAsync(HttpMethod.Post, "/v1/client/device-poll", body, null, cancellation);
+    }
     public Task<Result> DeviceAckAsync(string deviceToken, string deviceUuid,
         string commandId, bool ok, string message) =>
         SendAsync(HttpMethod.Post, "/v1/client/device-ack", new Dictionary<string, object?> {
@@ -440,6 +483,8 @@ internal sealed class FleetClient
         /// Any 2xx status counts as success. Status 0 marks a transport failure or a timeout.
         /// </summary>
         public bool IsOk => Status is >= 200 and < 300;
+        /// <summary>The device the server names in the body (device_uuid).</summary>
+        public string? Device => GetString("device_uuid");
         /// <summary>
         /// A string "error" field in the body takes precedence over the locally set Error.
         /// </summary>

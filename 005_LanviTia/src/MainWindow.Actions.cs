@@ -128,7 +128,7 @@ public partial class MainWindow
         try
         {
             var result = IsControlHostUi
-                ? await HostFleetRequestAsync("account.recover-reset", new { email, code, password })
+                ? await HostFleetRequestAsync("account.recover-reset", new { email, code, new_password = password })
                 : await Fleet.RecoverResetAsync(email, code, password);
             // Failed attempts re-enable the button so the same code can be retried. Success leaves
             // it off.

@@ -244,7 +244,7 @@ public partial class MainWindow
     private int _fleetChannelGeneration;
     private Func<bool>? _fleetBatchCurrent;
     private FleetExecutedLog? _fleetExecuted;
-    private Func<object, Task<FleetNegotiatedPoll>>? _fleetExitPoll;
+    private Func<object, Task<FleetClient.Result>>? _fleetExitPoll;
     private bool _fleetExitSent;
     private bool _fleetFaultReportsSupported = true;
     private readonly FleetDeviceIdentityGate _fleetIdentity = new();

@@ -347,7 +347,7 @@ public partial class MainWindow
             // device-scoped.
             bool netbarImage = !deviceScoped && Fleet.UsesCoreCommands;
             var result = await Fleet.LoginAsync(username, password, deviceId,
-                verified: verifyingSession != null, deviceScoped: deviceScoped,
+                verifyExisting: verifyingSession != null, deviceScoped: deviceScoped,
                 netbarImage: netbarImage);
             // If the device ID changed while the request was out, the reply belongs to the old
             // identity and is ignored.
@@ -530,7 +530,7 @@ public partial class MainWindow
         {
             var result = IsControlHostUi
                 ? await HostFleetRequestAsync("account.register",
-                    new { username, password, email, code })
+                    new { username, password, email, email_code = code })
                 : await Fleet.RegisterAsync(username, password, email, code);
             if (result.Error != null)
             {

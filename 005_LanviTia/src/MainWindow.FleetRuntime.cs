@@ -222,6 +222,7 @@ public partial class MainWindow
             state => Task.FromResult(new FleetClient.Result(503, null, "unavailable")),
             (claimToken, commitLease, id) =>
             {
+                if (session != null) return Fleet.AckAsync(session.Token, claimToken, commitLease, id ?? "");
                 var (probe, heartbeat, _) = FleetDeviceBindings.Device(Fleet.UsesCoreCommands);
                 var req = (CancellationToken cancel) =>
                     probe(id, "poll", null, cancel, claimToken, commitLease);
@@ -238,11 +239,15 @@ public partial class MainWindow
                 : null,
             async state =>
             {
+                // An account session polls with its bearer as its device.
+                if (session != null)
+                    return new FleetNegotiatedPoll(await Fleet.PollAsync(session.Token, session.DeviceUuid, state,
+                        Fleet.UsesCoreCommands), Fleet.UsesCoreCommands);
                 var requestedChannel = _fleetDeviceChannel;
                 var wrapper = ResolveToolPath("obvitor-wrapper.exe");
                 var binding = await AdminController.ResolveDeviceBindingAsync(
                     wrapper, registeredBinding: SettingsAuthority.RegisteredBinding,
-                    handoffBooundDevice: SettingsAuthority.HandoffBooundDevice);
+                    handoffBoundDevice: SettingsAuthority.CurrentDeviceId);
                 // The channel or generation changed during the await, so the result is discarded.
                 if (!ReferenceEquals(_fleetDeviceChannel, requestedChannel) ||
                     !(_fleetBatchCurrent?.Invoke() ?? true))
@@ -289,9 +294,9 @@ public partial class MainWindow
             },
             async id =>
             {
-                // An account session polls with its bearer. Without one, the device-identity probe
-                // is used.
-                if (session != null) return await Fleet.PollAsync(session.Token, id, null, Fleet.UsesCoreCommands);
+                // An account session reports the unknown outcome with its bearer. Without one, the
+                // device-identity probe is used.
+                if (session != null) return await Fleet.AckUnknownAsync(session.Token, id);
                 var (probe, heartbeat, poll) = FleetDeviceBindings.Device(Fleet.UsesCoreCommands);
                 var req = (CancellationToken cancel) => probe(id, "poll", null, cancel);
                 var result = _fleetDeviceChannel == null

@@ -22,8 +22,19 @@ internal sealed record FleetPollFault(
         // "http-503".
         var code = result.FailureKind ?? $"http-{result.Status}";
         // A fresh fault counts one occurrence, and its first and last time and trace are the same.
-        return new FleetPollFault(code, result.Status, result.FailurePhase ?? "http-response", 1, now, now, trace, trace);
+        return new FleetPollFault(code, result.Status, result.FailurePhase ?? "http-response", 1, now, now, trace, trace)
+        {
+            Detail = result.ErrorText() ?? "",
+            RetryAfter = result.Body is { ValueKind: System.Text.Json.JsonValueKind.Object } body &&
+                body.TryGetProperty("retry_after", out var retry) && retry.TryGetInt32(out var seconds) ? seconds : null
+        };
     }
+
+    /// <summary>The server's error text for the fault, "" when it sent none.</summary>
+    public string Detail { get; init; } = "";
+
+    /// <summary>The seconds the server asked to wait (retry_after), when it sent them.</summary>
+    public int? RetryAfter { get; init; }
 
     /// <summary>
     /// Adds exactly one occurrence whatever next.Occurrences holds. The first time and trace stay

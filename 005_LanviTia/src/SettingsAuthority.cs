@@ -36,6 +36,9 @@ internal static class SettingsAuthority
     internal static void BindVerifiedDevice(string id, Func<bool> current)
         => Volatile.Write(ref _binding, string.IsNullOrWhiteSpace(id) ? null : new(id, current));
 
+    /// <summary>The device id last bound by BindVerifiedDevice, whether or not it is still current.</summary>
+    internal static string RegisteredBinding => Volatile.Read(ref _binding)?.Id;
+
     internal static string CurrentDeviceId
     {
         get
