@@ -11,6 +11,8 @@ internal sealed record FleetCoreExecution(bool Executed, bool Confirmed, string 
 internal sealed record MiningValidationResult(bool IsValid, string English, string Chinese)
 {
     internal static readonly MiningValidationResult Valid = new(true, "", "");
+
+    internal string Message(bool zh) => zh ? Chinese : English;
 }
 
 /// <summary>A custom direct-node list that cannot be launched; Code names the limit.</summary>

@@ -50,6 +50,12 @@ internal static class KernelFaultClassifier
     }
 }
 
+/// <summary>Where a miner line reached the kernel-fault watch from.</summary>
+internal enum TriggerSource { LiveOutput }
+
+/// <summary>One miner line for the kernel runs, with the catalog code it matched.</summary>
+internal readonly record struct KernelRunTransition(string Line, TriggerSource Source, string? CatalogCode);
+
 /// <summary>One finished kernel run: when it started and ended, its fault class and whether it hashed.</summary>
 internal sealed record KernelRun(DateTime StartUtc, DateTime EndUtc, KernelFaultClass Class, bool Hashed);
 
@@ -93,6 +99,10 @@ internal sealed class KernelRunTracker
     }
 
     public void NoteHashrate() => _currentHashed = true;
+
+    /// <summary>Reads one miner line; the window applies it to the runs (HandleKfTransition).</summary>
+    public KernelRunTransition Observe(string line, TriggerSource source) =>
+        new(line, source, ErrorCatalog.Match(line)?.Code);
 }
 
 /// <summary>

@@ -29,6 +29,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         _backend = new BackendService(_root);
+        _deviceSignRelaunch.DeviceSigned = () => _fleetSession != null;
         PerformanceGpuGrid.ItemsSource = _gpuTuningRows;
         PerformanceGpuCards.ItemsSource = _gpuTuningRows;
         _saveTimer.Tick += (_, _) =>
@@ -189,11 +190,10 @@ public partial class MainWindow : Window
         LogBox.ScrollToEnd();
     }
 
-    /// <summary>A line of miner output: checked for kernel faults, then shown in the log.</summary>
+    /// <summary>A line of miner output shown in the log (kernel faults go through HandleKfTransition).</summary>
     private void Log(string? line, bool isError)
     {
         if (string.IsNullOrWhiteSpace(line)) return;
-        NoteKernelFaultOutput(line, null);
         AppendLog(line);
     }
 
@@ -482,6 +482,7 @@ public partial class MainWindow : Window
         var ready = await _backend.EnsureReadyAsync();
         // The server this client launched, so a later relaunch can end it.
         _serverProcess = TrustedBackendProcess.Current()?.Process ?? _serverProcess;
+        _deviceSignRelaunch.NoteBackendLaunched(OwnedBackendPid());
         return ready;
     }
 

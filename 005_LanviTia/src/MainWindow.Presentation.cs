@@ -170,6 +170,7 @@ public partial class MainWindow
     /// <summary>Shows each running session's last hashrate and accepted/rejected shares.</summary>
     private void RenderSessions(List<SessionPayload> sessions)
     {
+        _sessions = sessions.Select(SessionRow.From).ToList();
         DirectNodeStatusText.ToolTip = sessions.Count == 0 ? null
             : string.Join("\n", sessions.Select(s =>
                 $"{s.PoolProfile} · {s.Miner}: {s.Metrics.LastHashrate} ({s.Metrics.Accepted}/{s.Metrics.Rejected})"));

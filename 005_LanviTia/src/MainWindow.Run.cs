@@ -117,6 +117,7 @@ public partial class MainWindow
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         _minerProcess = process;
+        _residency = new MinerResidencyMonitor(process);
         _isMining = true;
         _sessionKeepProfile = profile;
         _sessionMiner = miner;

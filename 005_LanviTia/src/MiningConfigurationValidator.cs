@@ -46,6 +46,10 @@ internal static class MiningConfigurationValidator
     internal static IReadOnlyList<string>? AllowedKernelVersions(string? coin, string? miner)
         => Coins.AllowedKernelVersions(coin, miner);
 
+    /// <summary>The declared default kernel version of a coin for a miner; empty when none.</summary>
+    internal static string DefaultKernelVersion(string? coin, string? miner)
+        => Coins.DefaultKernelVersion(coin, miner);
+
     /// <summary>The coin a wallet address belongs to; empty when unknown.</summary>
     internal static string CoinOfWallet(string? wallet) => Coins.CoinOfWallet(wallet, UsernameRegex);
 
