@@ -18,7 +18,7 @@ public partial class MainWindow
     private static readonly TimeSpan OcStopWaitLimit = TimeSpan.FromSeconds(15);
     private static readonly Random FleetJitter = new();
     private static readonly Regex AuthEmailRe = new(@"^[^@\s]+@[^@\s]+\.[^@\s]+$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
-    private static readonly Regex AuthUsernameRe = new(@"^[A-Za-z0-9][A-Za-z0-9_.-]{2,31}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    private static readonly Regex AuthUsernameRe = new(@"^[A-Za-z0-9_]+$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>A number typed in a box, read with the invariant culture; null when blank or not a number.</summary>
     private static double? Num(TextBox? box) =>
