@@ -79,6 +79,8 @@ public partial class MainWindow : Window
             UpdateWalletLabelForPool();
             UpdateWalletBoxValidity();
             CheckInstallIntegrity();
+            _ = SelfHeal().RunAsync();
+            InitUpdates();
             InitDriverCrashWatch();
             InitGpuCapsTimer();
             InitThermalTimer();
@@ -99,7 +101,7 @@ public partial class MainWindow : Window
             _poolStatsTimer.Start();
             await RefreshAsync();
             // A start with Windows mines right away when the user asked for it.
-            if (_settings.AutoMine || _settings.ExpectedMining)
+            if (_updates?.TakeMiningRestoreIntent() == true || _settings.AutoMine || _settings.ExpectedMining)
             {
                 SetExpectedMining(true);
                 StartMining(MiningStartSource.Background);

@@ -255,6 +255,7 @@ public partial class MainWindow
     /// </summary>
     private void ApplyServerControl(ServerControlResponse? control, string source)
     {
+        ObserveUpdateOffer(control, source);
         if (control?.ResumeMining is not { ValueKind: JsonValueKind.Object } resume) return;
         if (source == "remote" && !control.SignatureVerified) return;
         var id = ReadString(resume, "id");

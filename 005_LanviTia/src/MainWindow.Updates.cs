@@ -1,0 +1,45 @@
+using System.Net.Http;
+using System.Windows;
+
+namespace LanviTia;
+
+public partial class MainWindow
+{
+    private static readonly HttpClient UpdateHttp = new() { Timeout = TimeSpan.FromMinutes(10) };
+
+    /// <summary>Standalone: the update controller, and the outcome of an update this start follows.</summary>
+    private void InitUpdates()
+    {
+        var launcher = ClientSettingsPaths.ResolveLauncherPath();
+        _updates = new SeamlessUpdateController(Path.GetDirectoryName(launcher) ?? AppContext.BaseDirectory, launcher,
+            CurrentAppVersion, UpdateHttp, () => _settings.ExpectedMining || _isMining, s => AppendLog(s), ExitForUpdateAsync);
+        var outcome = _updates.ReadBackAfterRestart();
+        if (outcome != null) AppendLog(outcome);
+    }
+
+    /// <summary>
+    /// An update offered in a control answer (a remote one only when signed). With automatic
+    /// updates on it is applied right away; netbar machines update through their master image.
+    /// </summary>
+    private void ObserveUpdateOffer(ServerControlResponse? control, string source)
+    {
+        if (_updates is null || control is null || (source == "remote" && !control.SignatureVerified)) return;
+        if (_updates.ObserveControl(control) && _settings.AutoApplyUpdates && !_settings.SingleBackgroundSilent)
+            _ = _updates.RequestUpdateNowAsync();
+    }
+
+    /// <summary>The updater is running: stop the miner, save, and exit so it can replace the install.</summary>
+    private Task ExitForUpdateAsync() => Dispatcher.InvokeAsync(() =>
+    {
+        _allowExit = true;
+        _saveTimer.Stop();
+        try { SaveSettingsFromUi(false); } catch { }
+        if (IsMinerProcessRunning()) StopMining();
+        _pollTimer.Stop();
+        _poolStatsTimer.Stop();
+        _uptimeTimer.Stop();
+        DisposeTrayIcon();
+        UnregisterSilentHotkey();
+        Application.Current.Shutdown(0);
+    }).Task;
+}
