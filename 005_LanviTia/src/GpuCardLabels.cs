@@ -155,9 +155,9 @@ sealed class MemLockStability
         return s.LastOrDefault(sample => !sample.On).CurMemMHz;
     }
 
-    /// <summary>Parses CSV rows of bus, lock MHz, current memory MHz and an
-    /// "Enabled" flag.</summary>
-    internal static List<(int Bus, int LockMHz, int CurMemMHz, bool QBegin)> ParseRows(string output)
+    /// <summary>Parses CSV rows of bus, current memory MHz, utilization percent and the
+    /// display_active "Enabled" flag.</summary>
+    internal static List<(int Bus, int MemMHz, int UtilPercent, bool DisplayActive)> ParseRows(string output)
     {
         var rows = new List<(int, int, int, bool)>();
         foreach (var line in (output ?? "").Split('\n'))
@@ -182,8 +182,9 @@ sealed class MemLockStability
 
     /// <summary>Detail text and short chrome text for a verdict, in Chinese
     /// or through ClientI18n.</summary>
-    internal static (string Detail, string Chrome) Message(MemLockVerdict v, string gpuName, int bus, int lockMHz, int offMHz, bool displayActive, bool smart, bool zh)
+    internal static (string Log, string Ui) Message(MemLockVerdict v, string gpuName, int bus, int lockMHz, int offMHz, bool displayActive, bool smart, bool english = false)
     {
+        bool zh = !english;
         string lockStr = smart ? (zh ? "锁定值" : ClientI18n.Tr("the locked value")) : $"{lockMHz} MHz";
         // The leading space lives here, so with no off clock the text reads "actual)".
         string offStr = offMHz > 0 ? $" {offMHz} MHz" : "";

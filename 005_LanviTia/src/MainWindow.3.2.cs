@@ -343,7 +343,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
             // Power limits are applied 30 seconds later, only if the generation is unchanged and
             // mining is not running. The task result is discarded.
             _ = Task.Delay(TimeSpan.FromSeconds(30)).ContinueWith(_ =>
-                Live() && !_isMining ? ApplyPowerLimitsAsync() : Task.CompletedTask,
+                Live() && !_isMining ? ApplySavedTuningAsync() : Task.CompletedTask,
                 TaskScheduler.Default);
         }
         catch { }

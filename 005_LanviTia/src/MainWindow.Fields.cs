@@ -207,7 +207,7 @@ public partial class MainWindow
     private CloudOcIssue? _cloudOcIssue;
     private bool _cloudOcPartialControls;
     private bool _cloudOcHandledStart;
-    private List<GpuOcSetting> _cloudOcClockPlan = [];
+    private List<OcChange> _cloudOcClockPlan = [];
     private string? _cloudOcReadFailure;
     private long _cloudOcRevision;
     private string? _cloudOcDeviceId;

@@ -128,7 +128,7 @@ public partial class MainWindow
             {
                 // When off, the user's own power preset is reapplied, and manual OC is rewritten
                 // only if the snapshot had advanced mode on.
-                await ApplyPowerPresetBeforeMiningAsync();
+                await ApplySavedTuningAsync();
                 if (!StillOwn()) return "cancelled";
                 if (restoreManual is { AdvancedEnabled: true }) await ApplyOcForMiningStartAsync();
             }

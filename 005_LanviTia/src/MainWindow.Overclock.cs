@@ -203,4 +203,336 @@ public partial class MainWindow
             RefreshOcUi();
         }
     }
+    /// <summary>The caller's argument order of <see cref="ApplyOcChangeRevisionedAsync"/>: (error, detail), error null when applied.</summary>
+    internal async Task<(string, string)> ApplyOcAsync(IReadOnlyList<OcChange> changes, string origin,
+        IReadOnlyList<GpuOcSetting>? previousOverride, Func<bool>? shouldContinue, Func<bool>? prepareCloudClockStage)
+    {
+        var (status, detail) = await ApplyOcChangeRevisionedAsync(changes, origin, shouldContinue, prepareCloudClockStage, previousOverride);
+        return (status, detail);
+    }
+
+    /// <summary>All-default changes under the OC gate: the factory reset.</summary>
+    private Task<(string, string)> ResetOcToDefaultsLockedAsync(IReadOnlyList<OcChange> changes, string origin, Func<bool>? shouldContinue) =>
+        ResetOcToFactoryAsync(changes, origin, shouldContinue);
+
+    private static OcChange ToOcChange(GpuOcSetting g) => new(g.Bus,
+        g.CoreSet ? g.CoreMHz : null, g.MemSet ? g.MemMHz : null,
+        g.CoreLockSet ? g.CoreLockMHz : null, g.MemLockSet ? g.MemLockMHz : null);
+
+    /// <summary>
+    /// Applies changes with _ocGate held. Local, fleet and smart values start a trial (saved
+    /// before any write) that a running trial gives way to; cloud values are written under the
+    /// cloud recovery record. Offsets are written now, clock locks only while mining (mining
+    /// start applies them otherwise). A rejected write rolls the trial back.
+    /// </summary>
+    private async Task<(string, string)> ApplyOcLockedAsync(IReadOnlyList<OcChange> changes, string origin,
+        IReadOnlyList<GpuOcSetting>? previousOverride, Func<bool>? shouldContinue)
+    {
+        bool Cancelled() => shouldContinue?.Invoke() == false;
+        var cards = await LocalGpusAsync();
+        if (Cancelled()) return ("cancelled", "");
+        var requested = new List<GpuOcSetting>();
+        foreach (var change in changes)
+        {
+            var onBus = cards.Where(c => c.Bus == change.Bus).Take(2).ToArray();
+            if (onBus.Length != 1) return ("hardware_changed", $"bus {change.Bus}");
+            var setting = change.ToSetting();
+            setting.Name = onBus[0].Name;
+            setting.Uuid = onBus[0].Uuid;
+            requested.Add(setting);
+        }
+        bool cloud = origin == "cloud";
+        if (cloud)
+        {
+            if (_settings.CloudOcRecovery is not { } journal) return ("save_pending", "");
+            journal.ClocksStarted = true;
+            journal.Phase = "clock_applying";
+            if (!PersistOcState(report: false)) return ("save_pending", "");
+        }
+        else
+        {
+            if (_settings.GpuOcTrial is { } running)
+            {
+                var classified = OcTrialPolicy.Supersede(running,
+                    requested.Select(g => new OcDomains(g.Bus, g.CoreSet, g.MemSet, g.CoreLockSet, g.MemLockSet)));
+                await RollbackOcTrialLockedAsync(running, "replaced by new parameters", "被新的参数替换", null, false, false, shouldContinue, false);
+                if (Cancelled()) return ("cancelled", "");
+                if (_settings.GpuOcTrial != null) return ("reset_pending", "");
+                _settings.GpuOcKnownGood = OcTrialPolicy.RemoveDomains(_settings.GpuOcKnownGood, classified.ForgetFromKnownGood);
+                requested = OcTrialPolicy.Merge(classified.CarryOver, requested);
+            }
+            var previous = previousOverride?.Select(g => g.Clone()).ToList()
+                ?? (_settings.GpuOcKnownGood ?? new()).Where(g => requested.Any(r => r.Bus == g.Bus)).Select(g => g.Clone()).ToList();
+            _settings.GpuOcWatch = null;
+            _settings.GpuOcTrial = OcTrialPolicy.Start(requested, previous, cards.Count, DateTime.UtcNow, origin);
+            if (!PersistOcState(false))
+            {
+                _settings.GpuOcTrial = null;
+                return ("save_pending", "");
+            }
+            _ocTrialWatch.Reset();
+        }
+        var offsets = requested.Where(g => g.AnyOffsetSet).Select(g =>
+        {
+            var only = g.Clone();
+            only.CoreLockSet = only.MemLockSet = false;
+            return only;
+        }).ToList();
+        var failures = await WriteOcTargetsWithBusAsync(offsets, shouldContinue);
+        if (Cancelled()) return ("cancelled", "");
+        if (_isMining)
+            foreach (var g in requested.Where(g => g.AnyLockSet && failures.All(f => f.Item1 != g.Bus)))
+            {
+                var err = await ApplyClockLocksAsync(g.Bus, g.CoreLockSet ? g.CoreLockMHz : null, g.MemLockSet ? g.MemLockMHz : null, shouldContinue, g.Uuid);
+                if (err == "cancelled") return ("cancelled", "");
+                if (err != null) failures.Add((g.Bus, err));
+            }
+        foreach (var g in offsets.Where(g => failures.All(f => f.Item1 != g.Bus))) _ocAppliedThisSession.Add(g.Bus);
+        if (cloud && _settings.CloudOcRecovery is { } written)
+        {
+            foreach (var target in written.Targets.Where(t => requested.Any(r => r.Bus == t.Bus) && failures.All(f => f.Item1 != t.Bus)))
+                target.Succeeded = true;
+            if (!PersistOcState(report: false)) return ("save_pending", "");
+        }
+        string detail = string.Join(";", failures.Select(f => $"总线 {f.Item1}:{f.Item2}"));
+        if (failures.Count > 0 && !cloud && _settings.GpuOcTrial is { } trial)
+            await RollbackOcTrialLockedAsync(trial, "the driver rejected the new parameters", "驱动没接受新的参数", null, true, true, shouldContinue, true);
+        KickFleetReport();
+        RefreshOcUi();
+        if (failures.Count > 0) return (Txt("Some cards did not take the clocks: " + OcTextEn.Translate(detail), "部分显卡没接受频率:" + detail), detail);
+        return (null!, cloud ? "" : Txt($"Trial started ({_settings.GpuOcTrial?.Minutes} min of mining).", $"已开始试用({_settings.GpuOcTrial?.Minutes} 分钟挖矿)。"));
+    }
+
+    /// <summary>
+    /// Writes the trial's restore targets (its previous values, or defaults) and ends it; the
+    /// trial stays set (RollbackPending) when the driver refuses, so the rollback is retried.
+    /// </summary>
+    private async Task RollbackOcTrialLockedAsync(OcTrialRecord trial, string reasonEn, string reasonZh,
+        bool? defaults, bool failed, bool log, Func<bool>? shouldContinue, bool releaseLocks)
+    {
+        trial.RollbackPending = true;
+        trial.RollbackReason = reasonEn;
+        if (!PersistOcState(false)) return;
+        var restore = OcTrialPolicy.RestoreTargets(trial, defaults);
+        var failures = await WriteOcTargetsWithBusAsync(restore.Select(t =>
+        {
+            var only = t.Clone();
+            if (!releaseLocks) only.CoreLockSet = only.MemLockSet = false;
+            return only;
+        }).Where(t => t.AnySet), shouldContinue);
+        if (shouldContinue?.Invoke() == false) return;
+        if (failures.Count > 0)
+        {
+            if (log) AppendLog(Txt("Overclock trial rollback not accepted yet (" + reasonEn + "); retried.", "超频试用撤回暂未被驱动接受(" + reasonZh + "),稍后重试。"));
+            return;
+        }
+        _settings.GpuOcTrial = null;
+        _settings.GpuOcLastRollback = reasonEn;
+        if (!PersistOcState(false))
+        {
+            _settings.GpuOcTrial = trial;
+            return;
+        }
+        _ocTrialWatch.Reset();
+        if (failed) RecordClientFault("oc-trial", OcFailurePresentation.ClassifyRollback(reasonEn), reasonEn);
+        if (log) AppendLog(Txt("Overclock trial rolled back: " + reasonEn + ".", "超频试用已撤回:" + reasonZh + "。"));
+        KickFleetReport();
+    }
+
+    /// <summary>
+    /// Writes offsets through the helper and clock locks through nvidia-smi, card by card; the
+    /// failures come back by bus. A bus is recorded as holding offsets before a nonzero write.
+    /// </summary>
+    private async Task<List<(int, string)>> WriteOcTargetsWithBusAsync(IEnumerable<GpuOcSetting> targets, Func<bool>? shouldContinue)
+    {
+        var failures = new List<(int, string)>();
+        foreach (var target in targets.ToList())
+        {
+            if (shouldContinue?.Invoke() == false) break;
+            if (target.AnyOffsetSet)
+            {
+                var applied = _settings.GpuOcAppliedBuses ??= new();
+                bool nonzero = target.CoreSet && target.CoreMHz != 0 || target.MemSet && target.MemMHz != 0;
+                if (nonzero && !applied.Contains(target.Bus))
+                {
+                    applied.Add(target.Bus);
+                    if (!PersistOcState(false))
+                    {
+                        applied.Remove(target.Bus);
+                        failures.Add((target.Bus, "save_pending"));
+                        continue;
+                    }
+                }
+                var args = new List<string> { "set", "-bus", target.Bus.ToString(CultureInfo.InvariantCulture) };
+                if (target.CoreSet) { args.Add("-core"); args.Add(target.CoreMHz.ToString(CultureInfo.InvariantCulture)); }
+                if (target.MemSet) { args.Add("-mem"); args.Add(target.MemMHz.ToString(CultureInfo.InvariantCulture)); }
+                var outcome = await RunOcHelperAsync(args.ToArray());
+                if (!outcome.Ok)
+                {
+                    failures.Add((target.Bus, "驱动没接受(" + outcome.Error + ")"));
+                    continue;
+                }
+            }
+            if (target.AnyLockSet)
+            {
+                var err = await ApplyClockLocksAsync(target.Bus, target.CoreLockSet ? target.CoreLockMHz : null,
+                    target.MemLockSet ? target.MemLockMHz : null, shouldContinue, string.IsNullOrWhiteSpace(target.Uuid) ? null : target.Uuid);
+                if (err != null && err != "cancelled") failures.Add((target.Bus, err));
+            }
+        }
+        return failures;
+    }
+
+    /// <summary>
+    /// The factory target of one change: each asked offset the driver reports on that bus, and
+    /// each asked lock, at 0; named by the card's read name and identity.
+    /// </summary>
+    private static GpuOcSetting DefaultResetTarget(OcChange change, Dictionary<int, OcHelperClient.GpuInfo> byBus, Dictionary<int, string> identities)
+    {
+        byBus.TryGetValue(change.Bus, out var info);
+        return new GpuOcSetting
+        {
+            Bus = change.Bus,
+            Name = info?.Name ?? "",
+            Uuid = identities.GetValueOrDefault(change.Bus) ?? info?.Uuid ?? "",
+            CoreSet = change.CoreMHz.HasValue && info?.OC.Core.Found == true,
+            MemSet = change.MemMHz.HasValue && info?.OC.Mem.Found == true,
+            CoreLockSet = change.CoreLockMHz.HasValue,
+            MemLockSet = change.MemLockMHz.HasValue,
+        };
+    }
+
+    /// <summary>
+    /// What brings a recorded offset back to factory: each domain the record sets that still
+    /// reads nonzero, at 0. Done when every such domain could be read.
+    /// </summary>
+    private static (GpuOcSetting, bool) PlanOwnedOffsetReset(GpuOcSetting record, string? name, int? core, int? memory)
+    {
+        var target = new GpuOcSetting
+        {
+            Bus = record.Bus,
+            Name = name ?? record.Name,
+            Uuid = record.Uuid,
+            CoreSet = record.CoreSet && core is not null and not 0,
+            MemSet = record.MemSet && memory is not null and not 0,
+        };
+        bool done = name is not null && (!record.CoreSet || core is not null) && (!record.MemSet || memory is not null);
+        return (target, done);
+    }
+
+    /// <summary>Closes the offset record of a bus that reads back at factory; false when that could not be saved.</summary>
+    private bool CompleteOwnedOffsetReset(int bus)
+    {
+        var applied = _settings.GpuOcAppliedBuses ??= new();
+        bool had = applied.Remove(bus);
+        if (!PersistOcState(false))
+        {
+            if (had) applied.Add(bus);
+            return false;
+        }
+        _ocAppliedThisSession.Remove(bus);
+        return true;
+    }
+
+    private static async Task<List<string>> ResetOcDimensionsAsync(List<Func<Task<string?>>> resets)
+    {
+        var errors = new List<string>();
+        foreach (var reset in resets)
+            if (await reset() is { } error) errors.Add(error);
+        return errors;
+    }
+
+    /// <summary>
+    /// Releases both clock locks of a bus, then lets <paramref name="forget"/> drop its owners;
+    /// the bus stays locked while either step fails.
+    /// </summary>
+    private async Task<string?> ResetBothClockLocksAsync(int bus, List<int> lockedBuses, Func<bool>? shouldContinue,
+        Func<int, Task<string?>> forget, Func<bool> current)
+    {
+        var uuids = await LocalGpuUuidsByBusAsync();
+        if (!current()) return "cancelled";
+        if (!uuids.TryGetValue(bus, out var uuid) || string.IsNullOrWhiteSpace(uuid)) return "未能核对显卡身份，频率设置未更改。";
+        var errors = await ResetOcDimensionsAsync(new()
+        {
+            () => Task.Run(() => current() ? GpuClockLock.Apply(uuid, core: true, 0) : "cancelled"),
+            () => Task.Run(() => current() ? GpuClockLock.Apply(uuid, core: false, 0) : "cancelled"),
+        });
+        if (shouldContinue?.Invoke() == false || !current()) return "cancelled";
+        if (errors.Count > 0) return string.Join("; ", errors);
+        bool wasLocked = lockedBuses.Remove(bus);
+        var error = await forget(bus);
+        if (error != null && wasLocked && !lockedBuses.Contains(bus)) lockedBuses.Add(bus);
+        return error;
+    }
+
+    private OcClockDefaultRecoveryService? _clockDefaultRecovery;
+
+    /// <summary>The recovery of clock locks left at non-default values by an earlier run.</summary>
+    private OcClockDefaultRecoveryService ClockDefaultRecoveryService() => _clockDefaultRecovery ??= new(
+        () => _settings,
+        ReadOcRecoveryInventoryAsync,
+        (uuid, core, mhz) => GpuClockLock.Apply(uuid, core, mhz)!,
+        () => PersistOcState(false),
+        fault => ReportHardwareRecoveryFault(fault.Step, fault.Code, fault.Bus, fault.Detail));
+
+    /// <summary>Reads the cards' offsets and lockable clocks, so writes start from the driver's values.</summary>
+    private async Task ReadOcFromDriverAsync()
+    {
+        await RefreshOcQueryAsync();
+        await RefreshOcClockCapsAsync();
+    }
+
+    /// <summary>
+    /// Mining start with advanced overclock: the known-good offsets are written back, and values
+    /// of a trial paused at the last stop start their trial again. Null when done, else the reason.
+    /// </summary>
+    private async Task<string?> ReplayKnownGoodOcAsync(Func<bool>? shouldContinue)
+    {
+        if (!OcAdvancedOn() || SmartOcOn() || SyncCloudOcHardwareOwnership()) return null;
+        await _ocGate.WaitAsync();
+        try
+        {
+            var good = (_settings.GpuOcKnownGood ?? new()).Where(g => g.AnyOffsetSet).Select(g =>
+            {
+                var only = g.Clone();
+                only.CoreLockSet = only.MemLockSet = false;
+                return only;
+            }).ToList();
+            var failures = await WriteOcTargetsWithBusAsync(good, shouldContinue);
+            if (shouldContinue?.Invoke() == false) return "cancelled";
+            foreach (var g in good.Where(g => failures.All(f => f.Item1 != g.Bus))) _ocAppliedThisSession.Add(g.Bus);
+            string? reason = failures.Count == 0 ? null : string.Join(";", failures.Select(f => $"总线 {f.Item1}:{f.Item2}"));
+            if (_settings.OcTrialPaused is { Count: > 0 } paused && _settings.GpuOcTrial == null)
+            {
+                var resumed = paused.Select(ToOcChange).ToList();
+                _settings.OcTrialPaused = new();
+                var (error, _) = await ApplyOcLockedAsync(resumed, "startup-replay", null, shouldContinue);
+                if (error != null && error != "cancelled") reason = reason == null ? error : reason + ";" + error;
+            }
+            if (reason != null) AppendLog(Txt("Overclock replay: " + OcTextEn.Translate(reason), "超频写回:" + reason));
+            return reason;
+        }
+        finally { _ocGate.Release(); }
+    }
+
+    /// <summary>Mining start with manual advanced overclock: driver values, saved offsets, then clock locks.</summary>
+    private async Task<string?> ApplyOcForMiningStartAsync()
+    {
+        if (IsControlHostUi || !OcAdvancedOn() || SmartOcOn()) return null;
+        int generation = _miningReconnectGeneration;
+        await ReadOcFromDriverAsync();
+        var result = await ReplayKnownGoodOcAsync(() => generation == _miningReconnectGeneration);
+        await ApplyOcLocksForMiningAsync(generation);
+        RefreshOcUi();
+        return result;
+    }
+
+    /// <summary>A host overclock answer: an optimistic one was saved for the next start.</summary>
+    private void PresentDeferredOc(JsonElement? payload)
+    {
+        if (payload is not { ValueKind: JsonValueKind.Object } projection) return;
+        if (ResidentOcFlag("optimistic", projection))
+            AppendLog(Txt("Saved; the cards take it when mining next starts.", "已保存,下次开始挖矿时写入显卡。"));
+        ApplyResidentOcProjection(projection);
+    }
 }
