@@ -535,4 +535,130 @@ public partial class MainWindow
             AppendLog(Txt("Saved; the cards take it when mining next starts.", "已保存,下次开始挖矿时写入显卡。"));
         ApplyResidentOcProjection(projection);
     }
+    /// <summary>The fan presets (percent) of the fan boxes; a thermal hand-back snaps to the nearest.</summary>
+    internal static readonly int[] FanPresets = [30, 40, 50, 60, 70, 80, 90, 100];
+
+    private void ApplyFanSetting() => _ = ApplyFanToMinerAsync();
+
+    internal Task<FanApplyOutcome> ApplyFanSettingOutcomeAsync() => ApplyFanToMinerAsync();
+
+    /// <summary>The fan write off the UI thread: the per-GPU plan or the shared fan, under the fan gate.</summary>
+    private Task<FanApplyOutcome> ApplyFanToMinerCoreAsync(string fan, bool perGpu, List<GpuTuningSetting> savedTuning, int gen, int generation, bool stopped) =>
+        new FanApply { Owner = this, Gen = gen, Generation = generation, Stopped = stopped, PerGpu = perGpu, SavedTuning = savedTuning, Fan = fan }.RunAsync();
+
+    /// <summary>Each card's planned fan: "auto" hands an owned fan back, a percent sets it under ownership.</summary>
+    private bool ApplyPerGpuFanPlan(List<(int, string)> plan, List<LocalGpu> cards, Func<bool> current) =>
+        FanApplyExecution.All(plan, entry =>
+        {
+            var (bus, fan) = entry;
+            if (fan.Equals("auto", StringComparison.OrdinalIgnoreCase) || fan.Length == 0)
+                return _ownedFanControls.Restore(cards, bus, (b, cur) => NvapiFanControl.TrySetAutoForBus(b, cur), current);
+            return int.TryParse(fan, NumberStyles.Integer, CultureInfo.InvariantCulture, out var percent)
+                && _ownedFanControls.ApplyManual(cards, bus, percent, NvapiFanControl.TrySetFanPercentForBus, current);
+        });
+
+    /// <summary>Hands every fan this program set back to the driver.</summary>
+    private bool RestoreOwnedFans(Func<bool> current) =>
+        _ownedFanControls.Restore(ReadLocalFanCards(), null, (bus, cur) => NvapiFanControl.TrySetAutoForBus(bus, cur), current);
+
+    /// <summary>
+    /// A power write on a card this program then owns: the card is journaled as owned before
+    /// <paramref name="write"/> runs; null when it could not be claimed (stale caller, bad identity).
+    /// </summary>
+    private T? RunOwnedPowerWrite<T>(string uuid, string busId, Func<bool> current, Func<T> write,
+        Func<bool>? secondaryReady, Func<bool>? rollbackSecondary) where T : class
+    {
+        int bus = OcHelperClient.BusFromPciId(busId);
+        if (!_netbarPowerTargets.TryBeginWrite(uuid, bus, current, secondaryReady, rollbackSecondary)) return null;
+        return write();
+    }
+
+    /// <summary>Writes a tuning row's target watts (the drift watchdog's re-apply).</summary>
+    private CommandResult? ApplyGpuTuningRow(GpuTuningRow row) => new GpuPowerLimitWrite
+    {
+        Owner = this,
+        Generation = _miningReconnectGeneration,
+        Stopped = _userRequestedStop,
+        Row = row,
+        Watts = GpuPower.ResolveTargetWatts(row.TargetPercent, row.DefaultPowerW, row.MinPowerW),
+    }.Write();
+
+    /// <summary>Sets each listed card's limit; the first failing result, else the last one.</summary>
+    private static CommandResult? SetGpuPowerLimitsNow(IEnumerable<GpuPowerLimit> limits)
+    {
+        CommandResult? last = null;
+        foreach (var limit in limits)
+        {
+            last = GpuPowerExec.Apply(limit);
+            if (last is null || last.ExitCode != 0) return last;
+        }
+        return last;
+    }
+
+    /// <summary>The thermal baseline: the card's default limit times the baseline percent.</summary>
+    private static (bool, string) SetBasePowerLimit(GpuService.GpuRow row, ThermalSettings cfg) =>
+        GpuService.SetGpuPowerLimit(row.idx, row.uuid, (int)Math.Round(row.defW * cfg.BasePowerPct / 100));
+
+    /// <summary>
+    /// A cloud target is applied only while the recovery record is this profile's and lists the
+    /// target's bus; the record is saved before the write.
+    /// </summary>
+    private bool PersistCloudOcSelection(CloudOcProfile profile, CloudOcGpu target) =>
+        _settings.CloudOcRecovery is { } journal && journal.PolicyKey == profile.PolicyKey
+        && journal.Targets.Any(t => t.Bus == target.Bus) && PersistOcState(report: false);
+
+    private void ApplyGpuTuningLanguage(GpuTuningRow row)
+    {
+        row.Status = row.SupportsPowerLimit ? Txt("Ready", "就绪") : Txt("Read-only", "只读");
+        row.NotMiningText = Txt("not mining", "未挖矿");
+        row.SmartText = Txt("Smart", "智能");
+    }
+
+    /// <summary>Under the control host: the host's hardware readback (oc.read) into the OC projection.</summary>
+    private async Task RefreshResidentGpuReadbackAsync()
+    {
+        var response = await HostSendAsync("oc.read");
+        if (response.Payload is { } payload) ApplyResidentOcProjection(payload);
+    }
+
+    /// <summary>Tuning rows from the host's power readback (hardware.Power).</summary>
+    private List<GpuTuningRow> ResidentGpuTuningRows()
+    {
+        if (_residentOc is not { } projection || ResidentOcField(projection, "hardware") is not { ValueKind: JsonValueKind.Object } hardware
+            || ResidentOcField(hardware, "Power") is not { ValueKind: JsonValueKind.Array } power)
+            return new();
+        var rows = new List<GpuTuningRow>();
+        foreach (var card in power.EnumerateArray())
+        {
+            double Num(string name) => ResidentOcNumber(name, card);
+            string Text(string name) => ResidentOcField(card, name) is { ValueKind: JsonValueKind.String } v ? v.GetString() ?? "" : "";
+            bool supports = ResidentOcFlag("supports", card);
+            rows.Add(new GpuTuningRow
+            {
+                Enabled = true,
+                Index = (int)Num("idx"),
+                Vendor = Text("vendor"),
+                Name = Text("name"),
+                Uuid = Text("uuid"),
+                BusId = Text("busId"),
+                CurrentPowerW = Num("drawW"),
+                CurrentLimitW = Num("curW"),
+                DefaultPowerW = Num("defW"),
+                MinPowerW = Num("minW"),
+                MaxPowerW = Num("defW"),
+                TargetPercent = supports && Num("curW") > 0 && Num("defW") > 0 ? Num("curW") / Num("defW") * 100.0 : 100.0,
+                TemperatureC = Num("temp"),
+                FanPercent = Num("fan"),
+                CoreClockMhz = Num("core"),
+                MemoryClockMhz = Num("mem"),
+                SupportsPowerLimit = supports,
+                Status = supports ? "Ready" : "Read-only",
+            });
+        }
+        return rows.OrderBy(r => r.Index).ToList();
+    }
+
+    /// <summary>Power and fan through the host: oc.master, oc.power-defaults or oc.power-fan.</summary>
+    private Task ApplyResidentPowerFanAsync(bool master, bool restorePower, bool power, bool fan) =>
+        SendHostPowerFanAsync(power, fan, restorePower, master);
 }
