@@ -62,7 +62,8 @@ public sealed class ControlApplication : IAsyncDisposable {
         Settings = ControlSettingsOwner.Create(options.Root, Events, Report, options.SettingsDirectory);
         Diagnostics = new ControlHostDiagnostics(Events, string.IsNullOrWhiteSpace(queueRoot) ? ClientProfile.FaultQueueRoot : queueRoot,
             Path.Combine(stateDirectory, "control-faults.jsonl"), () => Settings.Current, () => DeviceId, ProductVersion, ComponentVersion);
-        AwaitAccountRegistration();
+        // Without an account no cloud profile is selected; RegisterFleet and AwaitAccountRegistration replace this.
+        CloudProfile = _ => Task.FromResult<CloudOcProfile?>(null);
         Health = new HostMiningHealthFacts(() => Mining.Metrics, () => Runtime.Snapshot, () => Mining.MetricsAt);
         var driver = dependencies.HardwareDriver ?? new NativeHostOcDriver(
             () => options.HelperExecutable is null ? null : new HostOcHelperBinding(options.HelperExecutable, options.HelperSha256!),

@@ -167,7 +167,8 @@ public sealed partial class HostOcExecutionService
         }
         else
         {
-        var pending = manual.Select(g => g.Clone()).ToList();
+        // A rollback restores what the cards ran at before: their known-good values, else defaults.
+        var pending = manual.Select(g => _working.GpuOcKnownGood.FirstOrDefault(k => k.Bus == g.Bus)?.Clone() ?? new GpuOcSetting { Bus = g.Bus }).ToList();
         _working.GpuOcWatch = null;
         _working.GpuOcTrial = OcTrialPolicy.Start(
             manual, pending, inventory.Cards.Count,

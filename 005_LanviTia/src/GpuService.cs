@@ -32,10 +32,11 @@ public static class GpuService
     {
         /// <summary>The PCI bus number from busId, -1 when it is unknown.</summary>
         public int bus => OcHelperClient.BusFromPciId(busId);
-        public int Bus => bus;
-        public int index => idx;
-        public string Name => name;
-        public string Uuid => uuid;
+        [System.Text.Json.Serialization.JsonIgnore] public int Bus => bus;
+        [System.Text.Json.Serialization.JsonIgnore] public int index => idx;
+        // Fields, so JSON binds the constructor's name and uuid to one member each.
+        public readonly string Name = name;
+        public readonly string Uuid = uuid;
     }
 
     public static List<GpuRow> Query()
