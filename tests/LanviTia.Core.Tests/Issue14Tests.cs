@@ -148,7 +148,10 @@ public sealed class Issue14Tests(Issue14Backend backend) : IClassFixture<Issue14
     {
         var fleet = new FleetClient(backend.Base);
         var (user, _) = Register(fleet);
-        var token = (await fleet.LoginAsync(user, Password, "dev-p")).GetString("token")!;
+        // The window's plain sign-in on a machine outside netbar mode is device-scoped.
+        var login = await fleet.LoginAsync(user, Password, "dev-p", deviceScoped: true);
+        Assert.True(login.GetBool("device_scoped") && login.Device == "dev-p" && login.GetString("refresh_credential") != null);
+        var token = login.GetString("token")!;
         var queued = backend.Console("POST", "/_stub/commands", new { device_uuid = "dev-p", type = "rename", @params = new { name = "rig-7" } });
         var actions = DispatchProxy.Create<IFleetActions, RecordingActions>();
         // As the window's loop with a session: the bearer polls, acks and reports unknown outcomes.
