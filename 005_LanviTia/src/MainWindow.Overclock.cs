@@ -661,4 +661,117 @@ public partial class MainWindow
     /// <summary>Power and fan through the host: oc.master, oc.power-defaults or oc.power-fan.</summary>
     private Task ApplyResidentPowerFanAsync(bool master, bool restorePower, bool power, bool fan) =>
         SendHostPowerFanAsync(power, fan, restorePower, master);
+    /// <summary>The run-start owner check used by smart OC at the local start: same run, no stop, no exit.</summary>
+    private bool LocalHardwareOwnerStillCurrent() => !_allowExit && !_userRequestedStop && _isMining;
+
+    /// <summary>Smart OC is configured: the fleet's parameters or the pool catalog's, marked available.</summary>
+    private static bool IsSmartOverclockConfigured() =>
+        (SmartOcConfig.Fleet ?? SmartOcConfig.Active) is { Available: true };
+
+    /// <summary>
+    /// Why smart OC cannot run on this machine (null when it can): no parameters, no driver
+    /// offsets, or no card of a series the parameters name.
+    /// </summary>
+    private string? SmartOcUnsupportedReason()
+    {
+        if (!IsSmartOverclockConfigured()) return Txt("Smart OS overclock is paused for now.", "智能OS超频暂时不可用。");
+        var cards = (_ocLastQuery ?? new()).Where(g => g.BusKnown).ToList();
+        if (cards.Count == 0) return Txt("No GPU reports clock offsets.", "没有显卡报告频率偏移。");
+        if (!cards.Any(g => g.OC.Core.Found && g.OC.Core.Editable && SmartOcPreset.For(g.Name) != null))
+            return Txt("Smart OS overclock supports RTX 30 / 40 / 50 series cards only.", "智能OS超频只支持 RTX 30 / 40 / 50 系显卡。");
+        return null;
+    }
+
+    /// <summary>The smart card list follows the helper's last read (with _ocGate held).</summary>
+    private async Task SyncSmartOcLockedAsync()
+    {
+        if (_ocClockCaps.Count == 0) await RefreshOcClockCapsAsync();
+        var smart = _settings.SmartOc ??= new SmartOcState();
+        var local = (_ocLastQuery ?? new()).Where(g => g.BusKnown && g.OC.Core.Found).Select(g =>
+        {
+            _ocClockCaps.TryGetValue(g.BusId, out var caps);
+            return new SmartOcLocalGpu(g.Uuid, g.BusId, g.Name, g.OC.Core.MinMHz, g.OC.Core.MaxMHz, g.OC.Core.CurMHz, caps?.CoreMinMHz ?? 0);
+        }).ToList();
+        SmartOcPolicy.Sync(smart, local);
+        PersistOcState(false);
+    }
+
+    /// <summary>
+    /// Writes each smart card's current step (core offset, core and memory lock) as a smart
+    /// trial, with _ocGate held; cards already at their step are left. Null when done.
+    /// </summary>
+    private async Task<string?> ApplySmartLockedAsync(Func<bool> current)
+    {
+        if (!IsSmartOverclockConfigured()) return Txt("Smart OS overclock is paused for now.", "智能OS超频暂时不可用。");
+        if (_isMining && (!SmartOcPreset.SupportsCoin(_sessionCoin) || !SmartOcPreset.SupportsMiner(_sessionMiner)))
+            return !SmartOcPreset.SupportsCoin(_sessionCoin) ? SmartOcUnsupportedCoinText(_sessionCoin) : SmartOcUnsupportedMinerText(_sessionMiner);
+        var query = await RefreshOcQueryAsync();
+        if (!current()) return "cancelled";
+        if (!query.Ok) return "读不到显卡驱动:" + query.Error;
+        await SyncSmartOcLockedAsync();
+        var changes = new List<OcChange>();
+        foreach (var card in _settings.SmartOc.Cards)
+        {
+            var read = _ocLastQuery!.Where(g => g.BusKnown && g.BusId == card.Bus).Take(2).ToList();
+            if (read.Count != 1 || !read[0].OC.Core.Found) continue;
+            int core = card.Stage == SmartOcStage.GaveUp ? 0 : card.CurrentMHz;
+            if (card.Stage != SmartOcStage.Trying && read[0].OC.Core.CurMHz == core) continue;
+            _ocClockCaps.TryGetValue(card.Bus, out var caps);
+            if (card.MemLockMHz > 0 && (caps == null || !caps.MemClocksMHz.Contains(card.MemLockMHz))) card.MemLockMHz = 0;
+            int coreLock = SmartOcPolicy.CoreLockNow(card);
+            changes.Add(new OcChange(card.Bus, core, null, coreLock > 0 ? coreLock : null, card.MemLockMHz > 0 ? card.MemLockMHz : null));
+        }
+        if (changes.Count == 0) { PersistOcState(false); return null; }
+        var (error, _) = await ApplyOcLockedAsync(changes, "smart", null, current);
+        return error == "cancelled" ? null : error;
+    }
+
+    /// <summary>Smart OC's clocks for the running miner, under _ocGate.</summary>
+    private async Task<string?> ApplySmartAsync(Func<bool> current)
+    {
+        await _ocGate.WaitAsync();
+        try { return await ApplySmartLockedAsync(current); }
+        finally { _ocGate.Release(); RefreshOcUi(); }
+    }
+
+    /// <summary>
+    /// Smart OS overclock on or off, with the fleet's parameters when given; under the control
+    /// host the host switches it (oc.smart).
+    /// </summary>
+    internal async Task<string?> SetSmartOcAsync(bool enabled, int? targetMHz, IReadOnlyDictionary<int, int>? perCard, string? fleetParams)
+    {
+        if (IsControlHostUi) return await SendResidentOcAsync("oc.smart", new { enabled, @params = fleetParams });
+        if (fleetParams != null)
+        {
+            if (SmartOcConfig.FromFleetParams(fleetParams) is not { } config) return "smart_parameters_unavailable";
+            SmartOcConfig.ConfigureFleet(config);
+            _settings.SmartOcFleetParams = fleetParams;
+        }
+        if (targetMHz is { } target) (_settings.SmartOc ??= new SmartOcState()).TargetMHz = target;
+        return await SetSmartOcCoreAsync(enabled, targetMHz, perCard ?? new Dictionary<int, int>());
+    }
+
+    /// <summary>The recorded stock clocks of the card on a bus (its UUID when known).</summary>
+    private GpuBaseClock? BaseClockOf(int bus) => OcBaseClock.Find(_settings.GpuMiningBase, bus, _busUuid.GetValueOrDefault(bus));
+
+    /// <summary>
+    /// A core lock asked as "base + delta" is resolved once the card's stock clock is measured:
+    /// it is applied (clamped to the card's range) and its pending entry dropped on success.
+    /// </summary>
+    private async Task ResolvePendingCoreLocksAsync()
+    {
+        if (!OcAdvancedOn() || _settings.GpuCoreLockPending is not { Count: > 0 } pending) return;
+        foreach (var entry in pending.ToList())
+        {
+            if (!string.IsNullOrEmpty(entry.Uuid) && !string.Equals(_busUuid.GetValueOrDefault(entry.Bus), entry.Uuid, StringComparison.OrdinalIgnoreCase)) continue;
+            if (BaseClockOf(entry.Bus) is not { CoreMHz: > 0 } baseline) continue;
+            int clock = baseline.CoreMHz + entry.DeltaMHz;
+            if (_ocClockCaps.TryGetValue(entry.Bus, out var caps) && caps.CoreMaxMHz > 0)
+                clock = Math.Clamp(clock, caps.CoreMinMHz, caps.CoreMaxMHz);
+            var (error, _) = await ApplyOcChangeRevisionedAsync(new[] { new OcChange(entry.Bus, null, null, clock) }, "local");
+            if (error != null) continue;
+            _settings.GpuCoreLockPending.RemoveAll(p => p.Bus == entry.Bus && p.DeltaMHz == entry.DeltaMHz && p.Uuid == entry.Uuid);
+            PersistOcState(false);
+        }
+    }
 }
