@@ -134,6 +134,10 @@ internal static class CustomKernelStore
         _ => throw new InvalidOperationException("This kernel type is not supported for custom import.")
     };
 
+    /// <summary>Imports the extracted folder holding the miner's executable into the client root's store.</summary>
+    internal static Task<string> ImportFromDirectoryAsync(string miner, string directory) =>
+        Task.Run(() => Import(ClientSettingsPaths.ClientRootDir(), miner, Path.Combine(directory, ExecutableName(miner))));
+
     public static string Import(string root, string miner, string executable)
     {
         if (!Supports(miner)) throw new InvalidOperationException("This kernel type is not supported for custom import.");

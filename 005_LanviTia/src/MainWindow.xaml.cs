@@ -60,7 +60,7 @@ public partial class MainWindow : Window
         var failure = CloudOcResponseFailure(result);
         if (failure != null)
         {
-            RecordClientFault("cloud-oc-read", failure, $"HTTP status: {result.Status}\nResponse size: {result.ResponseBytes}\nParse offset: {result.ParseOffset}", fault: FleetPollFault.FromResult(result, DateTimeOffset.UtcNow));
+            RecordClientFault("cloud-oc-read", failure, $"HTTP status: {result.Status}\nResponse size: {result.ResponseBytes}\nParse offset: {result.ParseOffset}", fleetFault: FleetPollFault.FromResult(result, DateTimeOffset.UtcNow));
             return (null, failure);
         }
         // The response must be an object with a string device_uuid and a profile property. The

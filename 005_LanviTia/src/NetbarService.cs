@@ -125,6 +125,13 @@ internal sealed class NetbarOwnedProcessSet : IDisposable
         }
     }
 
+    /// <summary>The owned processes still running, after a fresh look at the process list.</summary>
+    internal IReadOnlyList<INetbarObservedProcess> GetOwnedProcesses()
+    {
+        Refresh();
+        return processes.Values.Where(p => { try { return !p.HasExited; } catch { return true; } }).ToList();
+    }
+
     internal bool ConfirmExited()
     {
         // Re-enumerates so that processes started after the kill are also caught.

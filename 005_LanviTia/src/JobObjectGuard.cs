@@ -41,6 +41,13 @@ public sealed class JobObjectGuard : IDisposable
         return AssignProcessToJobObject(_handle, process.Handle);
     }
 
+    /// <summary>Ends every process in the job now; the guard stays open.</summary>
+    public void Kill()
+    {
+        var handle = _handle;
+        if (handle != 0) TerminateJobObject(handle, 1);
+    }
+
     public void Dispose()
     {
         var handle = Interlocked.Exchange(ref _handle, 0);
@@ -87,6 +94,9 @@ public sealed class JobObjectGuard : IDisposable
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool AssignProcessToJobObject(nint job, nint process);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool TerminateJobObject(nint job, uint exitCode);
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool CloseHandle(nint handle);
