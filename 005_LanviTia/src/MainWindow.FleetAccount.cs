@@ -44,17 +44,6 @@ public partial class MainWindow
         fired_for = string.IsNullOrEmpty(_settings.ScheduleFiredFor) ? null : _settings.ScheduleFiredFor,
     };
 
-    /// <summary>
-    /// A remote command started under <paramref name="session"/> may still credit its outcome: the
-    /// same account (a resumed or refreshed copy counts) still speaks for the device, or, started
-    /// without a session, still none does.
-    /// </summary>
-    internal static bool CloudOcSessionStillOwnsDevice(FleetSessionData? session, FleetSessionData? current, string deviceId)
-        => session is null
-            ? current is null
-            : current is not null && current.DeviceUuid == deviceId &&
-              string.Equals(current.Username, session.Username, StringComparison.OrdinalIgnoreCase);
-
     private sealed partial class FleetPollScope
     {
         /// <summary>
