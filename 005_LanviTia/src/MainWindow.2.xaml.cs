@@ -213,6 +213,7 @@ namespace LanviTia
                                 // power restore already failed, so the fan is reset even though
                                 // the job will stay pending. With &&, a failed power step would
                                 // skip the fan.
+                                var fans = new CardFanReset(matches[0].bus);
                                 try { ok = ok & await Task.Run(fans.ResetEco); }
                                 catch { ok = false; }
                             }

@@ -60,7 +60,7 @@ public partial class MainWindow
             {
                 if (CommitAdvancedOcPreference(OcAdvancedToggle?.IsChecked == true))
                 {
-                    await ApplyOcAdvancedSwitchAsync();
+                    await ApplyOcAdvancedToggleAsync();
                 }
             }
             catch (Exception ex)

@@ -774,4 +774,80 @@ public partial class MainWindow
             PersistOcState(false);
         }
     }
+    /// <summary>Saves the advanced-offsets preference and mirrors it in the toggle; false when it is unchanged or could not be saved.</summary>
+    internal bool CommitAdvancedOcPreference(bool enabled)
+    {
+        if (_settings.OcAdvancedEnabled == enabled && OcAdvancedToggle?.IsChecked == enabled) return false;
+        bool before = _settings.OcAdvancedEnabled;
+        _settings.OcAdvancedEnabled = enabled;
+        _loadingOcUi = true;
+        try { if (OcAdvancedToggle != null) OcAdvancedToggle.IsChecked = enabled; }
+        finally { _loadingOcUi = false; }
+        if (PersistOcState()) return true;
+        _settings.OcAdvancedEnabled = before;
+        return false;
+    }
+
+    internal CommandResult RunNvidiaSmi(IReadOnlyList<string> args) =>
+        RunProcessCapture(GpuService.ResolveNvidiaSmi(), args, 10000);
+
+    /// <summary>A fleet fan change: the fan is applied now; true when it took.</summary>
+    internal async Task<bool> ApplyFanSettingAsync() => (await ApplyFanToMinerAsync()).Applied;
+
+    /// <summary>A cloud target names this card: same PCI bus and the same model name.</summary>
+    internal static bool CloudOcTargetMatches(CloudOcGpu target, GpuService.GpuRow card) =>
+        PciBusMatches(card.bus, target.Bus) && card.name.Equals(target.Name, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Before a kernel restart for a cloud profile: any stop in flight finishes and an open cloud
+    /// recovery record is reset, so the new profile never lands on top of old cloud values.
+    /// </summary>
+    internal async Task<string?> CompleteCloudOcFlushAsync(string? expectedPolicyKey)
+    {
+        if (IsControlHostUi) return null;
+        if (!_ocStopTask.IsCompleted) await _ocStopTask;
+        if (_settings.CloudOcRecovery is { } journal && (expectedPolicyKey == null || journal.PolicyKey != expectedPolicyKey || !_cloudOcActive))
+        {
+            _cloudOcActive = false;
+            _cloudOcProfile = null;
+            MarkCloudOcResetStarted();
+            await RestoreCloudOcDefaultsAsync();
+        }
+        return _settings.CloudOcRecovery == null ? null : "cloud_oc_runtime_reset_pending";
+    }
+
+    /// <summary>One card's fan handed back to the driver (its automatic, quiet curve).</summary>
+    private sealed record CardFanReset(int Bus)
+    {
+        public bool ResetEco() => NvapiFanControl.TrySetAutoForBus(Bus);
+    }
+
+    /// <summary>The fleet report of one card's live overclock: offsets, locks, lock ranges, smart step.</summary>
+    private static object LiveOcGpu(OcHelperClient.GpuInfo g, Dictionary<int, int> indexByBus,
+        Dictionary<int, GpuOcSetting> locks, IReadOnlyDictionary<int, GpuClockCaps> caps, Settings s)
+    {
+        locks.TryGetValue(g.BusId, out var locked);
+        caps.TryGetValue(g.BusId, out var range);
+        var smart = s.SmartOc?.Cards.FirstOrDefault(c => c.Bus == g.BusId);
+        return new
+        {
+            bus = g.BusId,
+            index = indexByBus.TryGetValue(g.BusId, out var index) ? index : (int?)null,
+            name = g.Name,
+            core = g.OC.Core.Found ? new { cur = g.OC.Core.CurMHz, min = g.OC.Core.MinMHz, max = g.OC.Core.MaxMHz, editable = g.OC.Core.Editable } : null,
+            mem = g.OC.Mem.Found ? new { cur = g.OC.Mem.CurMHz, min = g.OC.Mem.MinMHz, max = g.OC.Mem.MaxMHz, editable = g.OC.Mem.Editable } : null,
+            core_lock_mhz = locked?.CoreLockSet == true ? locked.CoreLockMHz : 0,
+            mem_lock_mhz = locked?.MemLockSet == true ? locked.MemLockMHz : 0,
+            core_lock_min_mhz = range?.CoreMinMHz ?? 0,
+            core_lock_max_mhz = range?.CoreMaxMHz ?? 0,
+            mem_lock_clocks = range?.MemClocksMHz ?? Array.Empty<int>(),
+            smart_current_mhz = smart?.CurrentMHz,
+        };
+    }
+
+    /// <summary>The last trial rollback for the fleet: its known message, else the reason as recorded.</summary>
+    private static string LastRollbackText(string reason, bool english) =>
+        OcFailurePresentation.Message(OcFailurePresentation.ClassifyRollback(reason)) is { } text
+            ? english ? text.English : text.Chinese
+            : reason;
 }
