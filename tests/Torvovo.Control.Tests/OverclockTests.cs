@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -48,7 +49,7 @@ sealed class OcRig : IAsyncDisposable
     }
 
     /// <summary>A rig with the seed GPU state (edited by <paramref name="gpus"/>) and the given saved settings.</summary>
-    public static OcRig Start(Action<Settings>? settings = null, Action<JsonNode>? gpus = null)
+    public static OcRig Start(Action<Settings>? settings = null, Action<JsonNode>? gpus = null, bool open = true)
     {
         var dir = Path.Combine(Path.GetTempPath(), "torvovo-oc-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
@@ -64,7 +65,7 @@ sealed class OcRig : IAsyncDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(primary)!);
             File.WriteAllText(primary, JsonSerializer.Serialize(seed));
         }
-        rig.Open();
+        if (open) rig.Open();
         return rig;
     }
 
@@ -77,11 +78,23 @@ sealed class OcRig : IAsyncDisposable
             (_, _) => Task.CompletedTask, RunIntent.Stopped, 0, null, null);
     }
 
-    /// <summary>Drops the application and builds it again over what was saved: a host restart.</summary>
-    public async Task RestartAsync()
+    /// <summary>
+    /// The built host started as the README starts it: the stand-ins' folder first on PATH, the helper
+    /// passed with its SHA-256, this rig's GPU state and settings.
+    /// </summary>
+    public Process StartHost(string pipe)
     {
-        await App.DisposeAsync();
-        Open();
+        var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var name in _saved.Keys) start.Environment[name] = Environment.GetEnvironmentVariable(name);
+        string[] arguments = [HostProcess.Dll, "--pipe-name", pipe, "--state-file", Path.Combine(Dir, "state", "control-state.json"),
+            "--client-root", Path.Combine(Dir, "root"), "--settings-dir", Path.Combine(Dir, "settings"),
+            "--mining-component-file", "/bin/sleep", "--mining-component-sha", Convert.ToHexString(SHA256.HashData(File.ReadAllBytes("/bin/sleep"))),
+            "--oc-helper-file", Helper, "--oc-helper-sha", HelperSha];
+        foreach (var argument in arguments) start.ArgumentList.Add(argument);
+        var process = Process.Start(start)!;
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        return process;
     }
 
     public Settings Saved => App.Settings.Current;
@@ -95,7 +108,7 @@ sealed class OcRig : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        try { await App.DisposeAsync(); }
+        try { if (App is not null) await App.DisposeAsync(); }
         finally
         {
             foreach (var (name, value) in _saved) Environment.SetEnvironmentVariable(name, value);
@@ -131,6 +144,28 @@ public class OverclockTests
         Assert.Equal([(1, 0), (3, 0), (10, 55)], hardware.GetProperty("Offsets").EnumerateArray()
             .Select(card => (card.GetProperty("Bus").GetInt32(), card.GetProperty("Core").GetInt32())));
         Assert.Equal(2100, hardware.GetProperty("ClockCapabilities").GetProperty("10").GetProperty("CoreMaxMHz").GetInt32());
+    }
+
+    [Fact]
+    public async Task TheHostStartedWithTheStandInsAnswersOverThePipe()
+    {
+        await using var rig = OcRig.Start(Advanced, open: false);
+        var pipe = HostJobTests.NewPipe();
+        using var host = rig.StartHost(pipe);
+        try
+        {
+            var read = await HostProcess.SendAsync(pipe, new("read-1", "oc.read"));
+            Assert.True(read.Ok, read.Error);
+            Assert.Equal([1, 3, 10], read.Payload!.Value.GetProperty("hardware").GetProperty("Offsets").EnumerateArray().Select(card => card.GetProperty("Bus").GetInt32()));
+            var applied = await HostProcess.SendAsync(pipe, new("apply-1", "oc.apply", Payload: JsonSerializer.SerializeToElement(new { changes = new[] { Change(10, 40, 900) } })));
+            Assert.True(applied.Ok, applied.Error);
+            Assert.Equal((40, 900), rig.Offsets(2));
+        }
+        finally
+        {
+            host.Kill(true);
+            await host.WaitForExitAsync();
+        }
     }
 
     [Fact]
