@@ -799,6 +799,17 @@ public partial class MainWindow
         PciBusMatches(card.bus, target.Bus) && card.name.Equals(target.Name, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
+    /// A remote command started under <paramref name="session"/> may still credit its outcome: the
+    /// same account (a resumed or refreshed copy counts) still speaks for the device, or, started
+    /// without a session, still none does.
+    /// </summary>
+    internal static bool CloudOcSessionStillOwnsDevice(FleetSessionData? session, FleetSessionData? current, string deviceId)
+        => session is null
+            ? current is null
+            : current is not null && current.DeviceUuid == deviceId &&
+              string.Equals(current.Username, session.Username, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
     /// Before a kernel restart for a cloud profile: any stop in flight finishes and an open cloud
     /// recovery record is reset, so the new profile never lands on top of old cloud values.
     /// </summary>
