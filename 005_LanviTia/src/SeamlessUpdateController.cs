@@ -22,7 +22,7 @@ internal sealed class SeamlessUpdateController
     internal const string AttemptName = "update-attempt.json";
     internal const string RestoreMiningName = "update-restore-mining";
     internal const string FailureName = "update-failure.json";
-    internal const string UpdaterName = "norrerex.exe";
+    internal static readonly string UpdaterName = OperatingSystem.IsWindows() ? "norrerex.exe" : "norrerex";
 
     internal sealed record Offer(string Version, string Url, string Sha256, long Size);
     internal sealed record Attempt(string Version, string Sha256, DateTimeOffset At);
@@ -255,8 +255,13 @@ internal sealed class SeamlessUpdateController
         if (!IsNewer(offer.Version, _currentVersion)) return ("current", "Already on " + _currentVersion + ".");
         if (UpdateFailureMemory.ShouldHoldOff(ReadFailure()!, offer.Version, offer.Sha256, DateTime.UtcNow))
             return ("update_held_off", "Update " + offer.Version + " failed before; it is retried after the cool-down.");
-        if (ReadyVersion == offer.Version && File.Exists(PackagePath) && HashFile(PackagePath) == offer.Sha256)
+        // A package already in the cache with the offered checksum (an earlier prefetch) is used as it is.
+        if (File.Exists(PackagePath) && HashFile(PackagePath) == offer.Sha256)
+        {
+            ReadyVersion = offer.Version;
+            if (StatusState is not "applying") StatusState = "ready";
             return (null, "Update " + offer.Version + " is ready.");
+        }
         StatusState = "downloading";
         ReadyVersion = null;
         try
@@ -286,15 +291,23 @@ internal sealed class SeamlessUpdateController
         }
     }
 
-    /// <summary>The updater copied out of the install, since norrerex refuses to run from inside it.</summary>
+    /// <summary>
+    /// The updater (with its companion files) copied out of the install, since norrerex refuses
+    /// to run from inside the install it replaces.
+    /// </summary>
     private string? ResolveUpdater()
     {
         var source = ToolEnv.ResolveToolPath(_installRoot, UpdaterName);
         if (!File.Exists(source)) return null;
-        var copy = Path.Combine(_cacheRoot, "updater", UpdaterName);
-        Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
-        File.Copy(source, copy, true);
-        return copy;
+        var target = Path.Combine(_cacheRoot, "updater");
+        Directory.CreateDirectory(target);
+        foreach (var file in Directory.GetFiles(Path.GetDirectoryName(source)!, "norrerex*"))
+        {
+            var copy = Path.Combine(target, Path.GetFileName(file));
+            File.Copy(file, copy, true);
+            if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(copy, File.GetUnixFileMode(file));
+        }
+        return Path.Combine(target, UpdaterName);
     }
 
     private static string HashFile(string path)
