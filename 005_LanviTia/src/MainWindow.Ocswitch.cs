@@ -160,7 +160,7 @@ public partial class MainWindow
         var supported = string.Join(" 和 ", enList);
         var supportedEn = string.Join(" and ", enList);
         // The first supported miner is the one offered as recommended.
-        var rec = Nice(SmartOcPreset.SupportedMiners.First());
+        var rec = Nice(SmartOcPreset.SupportedMiners.FirstOrDefault() ?? "");
         return Txt($"Smart OS overclock does not support the {c} kernel; it supports only {supportedEn} ({rec} recommended). Choose another kernel, or switch to manual overclock mode.",
                    $"智能OS超频不支持 {c} 内核,只支持 {supported}(推荐 {rec})。请更换内核,或切换为手动超频模式");
     }
