@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -861,4 +862,131 @@ public partial class MainWindow
         OcFailurePresentation.Message(OcFailurePresentation.ClassifyRollback(reason)) is { } text
             ? english ? text.English : text.Chinese
             : reason;
+    private static int IndexOfArgument(List<string>? args, string flag) => CoreCli.IndexOf(args, flag);
+    private static void RemoveArgumentGroup(List<string>? args, string flag) => CoreCli.RemoveGroup(args, flag);
+    private static void InsertArgumentGroup(List<string> args, int at, string flag, string? value) => CoreCli.InsertGroup(args, at, flag, value);
+
+    private static JsonObject? CloneSetupConfig(JsonObject? config) => config?.DeepClone() as JsonObject;
+
+    /// <summary>Smart OC's target and first card's locks, to put back after a failed setup save.</summary>
+    private SmartOcPreset? GetSmartOcTripleOrNull() =>
+        _settings.SmartOc is { } smart
+            ? new SmartOcPreset(smart.TargetMHz, smart.Cards.FirstOrDefault()?.CoreLockMHz ?? 0, smart.Cards.FirstOrDefault()?.MemLockMHz ?? 0)
+            : null;
+
+    private void SetSmartOcTriple(SmartOcPreset triple)
+    {
+        var smart = _settings.SmartOc ??= new SmartOcState();
+        smart.TargetMHz = triple.TargetMHz;
+        foreach (var card in smart.Cards)
+        {
+            if (triple.CoreLockMHz > 0) card.CoreLockMHz = triple.CoreLockMHz;
+            if (triple.MemLockMHz > 0) card.MemLockMHz = triple.MemLockMHz;
+        }
+    }
+
+    /// <summary>Leaving smart OC for per-GPU power resets clocks to factory, so it waits for mining to stop.</summary>
+    private bool CanSwitchToPerGpuPower(bool smartOc) => !smartOc || !_isMining && !_startingMining;
+
+    private bool HighPerformanceRestartEnabled() => _settings.EnableAutoRestart;
+
+    /// <summary>
+    /// Saves what the thermal and power radios ask: the thermal mode, the power mode, smart OC
+    /// handed back to factory when asked, and the power guard in the applied policy. False when
+    /// it could not be saved (the caller restores the previous state).
+    /// </summary>
+    private bool ApplySetupIntent(SetupSaveIntent intent)
+    {
+        _settings.ThermalMode = intent.ThermalAuto ? "auto" : "manual";
+        _settings.ManualPowerMode = intent.ManualPowerMode == "manual" || intent.ThermalManualPower ? ManualPowerModePerGpu : ManualPowerModeOneClick;
+        if (intent.ResetSmartOcDefaults && _settings.SmartOc is { Enabled: true } smart)
+        {
+            smart.Enabled = false;
+            smart.PendingDefaultReset = true;
+        }
+        (_settings.SyncPolicy ??= new JsonObject()).SetPath("hw_tune.power_dynamic_guard", intent.ThermalAutoEnabled ? "thermal" : "manual");
+        _thermalForceApply = true;
+        return PersistOcState();
+    }
+
+    /// <summary>The radios follow the saved thermal and power modes.</summary>
+    private void SyncSetupControlsFromPolicy()
+    {
+        _loadingThermalUi = true;
+        try
+        {
+            if (ThermalAutoRadio != null) ThermalAutoRadio.IsChecked = ThermalAutoConfigured();
+            if (ThermalManualRadio != null) ThermalManualRadio.IsChecked = !ThermalAutoConfigured();
+            SyncManualPowerModeFromSettings();
+        }
+        finally { _loadingThermalUi = false; }
+    }
+
+    /// <summary>
+    /// The link's per-card start from the saved baseline while auto link owns power and fan;
+    /// null otherwise, so the next tick starts over.
+    /// </summary>
+    private List<ThermalCardState>? ReadThermalStateFromConfig()
+    {
+        if (!ThermalOwnsPowerAndFan()) return null;
+        var cfg = _settings.ThermalConfig ?? new ThermalSettings();
+        return _gpuTuningRows.Where(r => r.SupportsPowerLimit)
+            .Select(r => new ThermalCardState { Index = r.Index, PowerPct = cfg.BasePowerPct, FanPct = cfg.BaseFanPct }).ToList();
+    }
+
+    /// <summary>The saved power and fan reach the cards: through the host, or locally while mining.</summary>
+    private async Task ApplyCurrentSettingsAsync()
+    {
+        if (IsControlHostUi) { await ApplyResidentPowerFanAsync(false, false, true, true); return; }
+        if (!_isMining) return;
+        await ApplySavedTuningAsync();
+        await ApplyFanToMinerAsync();
+    }
+
+    /// <summary>The thermal rules are checked against the machine's power floor; an interactive check shows why.</summary>
+    private bool ValidateThermalPolicy(bool interactive)
+    {
+        var bad = ThermalLinkPolicy.Validate(_settings.ThermalConfig ?? new ThermalSettings(), out _, MachineMinPowerPct());
+        if (bad != null && interactive)
+        {
+            if (ThermalErrorText != null) ThermalErrorText.Text = bad;
+            AppendLog(Txt("Thermal link: " + bad, "温度联动:" + bad));
+        }
+        return bad == null;
+    }
+
+    /// <summary>A scheduled write of the power intent for the next start, made by a run that must still be current.</summary>
+    private sealed record WriteCoreIntentRun(int Generation, bool Stopped);
+
+    /// <summary>
+    /// Saves the power and thermal intent from the controls (the next mining start applies it);
+    /// skipped when the run that scheduled it is gone. True when saved.
+    /// </summary>
+    private async Task<bool> WriteCoreIntentAsyncForUi(WriteCoreIntentRun? run, bool restartMining)
+    {
+        if (run != null && !LocalHardwareCallerCurrent(run.Generation, run.Stopped)) return false;
+        SaveSettingsFromUi(restartMining, showChanges: false);
+        if (IsControlHostUi) return await _residentSaveTask! && !_residentSaveRejected;
+        return _settings.GpuTuning != null && PersistOcState();
+    }
+
+    /// <summary>
+    /// While mining, the manual tuning is saved and written to the cards (power, then fan);
+    /// under the control host the host applies it. True when it took.
+    /// </summary>
+    private async Task<bool> PublishMasterTuningAsync(string origin, bool publishMiningPolicy)
+    {
+        if (!await WriteCoreIntentAsyncForUi(null, restartMining: false)) return false;
+        if (!publishMiningPolicy) return true;
+        if (IsControlHostUi)
+        {
+            await ApplyResidentPowerFanAsync(false, false, true, true);
+            return _residentSaveFailure == null;
+        }
+        if (SyncCloudOcHardwareOwnership() || ThermalOwnsPowerAndFan()) return false;
+        await ApplySavedTuningAsync();
+        var fan = await ApplyFanToMinerAsync();
+        AppendLog(Txt($"Power tuning ({origin}) applied to the running miner.", $"功耗设置({origin})已应用到正在挖矿的显卡。"));
+        return fan.Applied || !OcMasterOn();
+    }
 }

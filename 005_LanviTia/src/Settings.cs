@@ -138,6 +138,14 @@ public sealed class Settings
     public string GpuOcLastRollback { get; set; } = "";
     public string ThermalMode { get; set; } = "manual";
     public ThermalSettings ThermalConfig { get; set; } = new();
+    /// <summary>"manual" while power is set per GPU, else "auto" (the one-click preset).</summary>
+    [JsonIgnore] public string ThermalControlMode => ManualPowerMode == "pergpu" ? "manual" : "auto";
+    public ThermalSettings EnsureThermal() => ThermalConfig ??= new();
+    /// <summary>The power policy the setup page applied, as the mining core reads it (hw_tune.*).</summary>
+    public System.Text.Json.Nodes.JsonObject? SyncPolicy { get; set; }
+    /// <summary>The mining core's argument groups kept by the setup page; null once the applied policy speaks for them.</summary>
+    public List<string>? Args { get; set; }
+    public bool EnableAutoRestart { get; set; } = true;
     public bool AutoRebootOnDriverCrash { get; set; }
     public bool RestEnabled { get; set; }
     public bool ScheduleEnabled { get; set; }
