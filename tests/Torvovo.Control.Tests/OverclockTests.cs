@@ -199,6 +199,11 @@ public class OverclockTests
         var set = await rig.SendAsync("oc.power-fan");
         Assert.True(set.Ok, set.Error);
         Assert.Equal([176.0, 160.0, 256.0], Enumerable.Range(0, 3).Select(i => (double)rig.Card(i)["power_limit"]!));
+        // The master switch hands the owned limits back through the recovery journal, and takes them again.
+        Assert.True((await rig.SendAsync("oc.master", new { enabled = false })).Ok);
+        Assert.Equal([220.0, 200.0, 320.0], Enumerable.Range(0, 3).Select(i => (double)rig.Card(i)["power_limit"]!));
+        Assert.True((await rig.SendAsync("oc.master", new { enabled = true })).Ok);
+        Assert.Equal(176.0, (double)rig.Card(0)["power_limit"]!);
         var back = await rig.SendAsync("oc.power-defaults");
         Assert.True(back.Ok, back.Error);
         Assert.Equal([220.0, 200.0, 320.0], Enumerable.Range(0, 3).Select(i => (double)rig.Card(i)["power_limit"]!));
