@@ -180,9 +180,10 @@ public sealed class ControlHostDispatcher
                     prepared = await _runtime.PrepareReplacementAsync(
                         cancellation, replacement?.ExpectedIntentRevision, replacement?.Rollback ?? false);
                 // Success requires a saved intent and a runtime the prepare handed over: its miner
-                // stopped (Exited) with the saved intent kept for the new host, not an exit;
-                // ReplacementConfirmed fires only in that case.
-                var ownerRunning = saved && prepared is { Execution: ExecutionState.Exited, Intent: not RunIntent.Exiting };
+                // stopped (Exited) at the expected revision, with the saved intent kept for the new
+                // host, not an exit; ReplacementConfirmed fires only in that case.
+                var ownerRunning = saved && prepared is { Execution: ExecutionState.Exited, Intent: not RunIntent.Exiting }
+                    && (replacement is null || prepared.IntentRevision == replacement.ExpectedIntentRevision);
                 if (ownerRunning) ReplacementConfirmed();
                 return new ControlResponse(request.Id, ownerRunning, _runtime.Snapshot,
                     ownerRunning ? null : saved ? "update_superseded" : "run_intent_save_failed");
