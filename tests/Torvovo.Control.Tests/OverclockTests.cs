@@ -8,8 +8,8 @@ using LanviTia;
 namespace Torvovo.Control.Tests;
 
 /// <summary>
-/// The GPU stand-ins read TORVOVO_GPU_STATE and are found on PATH from this process, so these tests
-/// run alone, one after another.
+/// The GPU stand-ins read TORVOVO_GPU_STATE and are found on PATH from this process, and the
+/// application holds the machine-wide instance mutex, so these tests run alone, one after another.
 /// </summary>
 [CollectionDefinition("gpu-stand-ins", DisableParallelization = true)]
 public sealed class GpuStandInCollection;
@@ -29,7 +29,6 @@ sealed class OcRig : IAsyncDisposable
     public readonly string Dir, GpuState;
     readonly Dictionary<string, string?> _saved = [];
     public ControlApplication App { get; private set; } = null!;
-    public HostOcDomain Oc => App.Oc;
     public HostOcExecutionService Hardware => App.Hardware;
     public ControlRuntime Runtime => App.Runtime;
 
