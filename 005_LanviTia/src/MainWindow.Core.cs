@@ -84,6 +84,7 @@ public partial class MainWindow : Window
             InitDriverCrashWatch();
             InitGpuCapsTimer();
             InitThermalTimer();
+            InitPerformanceTimer();
             // Miners of this install still running from before a reboot are ended first.
             if (ProjectMinerProcessNames(true).SelectMany(Process.GetProcessesByName)
                     .Any(p => !IsOwnedRootAlive(p.Id) && IsUnderOwnRoot(p)))

@@ -7,6 +7,7 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Threading;
 
 namespace LanviTia;
 
@@ -988,5 +989,140 @@ public partial class MainWindow
         var fan = await ApplyFanToMinerAsync();
         AppendLog(Txt($"Power tuning ({origin}) applied to the running miner.", $"功耗设置({origin})已应用到正在挖矿的显卡。"));
         return fan.Applied || !OcMasterOn();
+    }
+    private DispatcherTimer? _performanceTimer;
+    private bool _performanceTickBusy;
+    private static readonly TimeSpan PerformanceTickInterval = TimeSpan.FromSeconds(20);
+
+    /// <summary>
+    /// The GPU work that runs beside mining: live clocks and base-clock sampling, the power-drift
+    /// watchdog, the overclock trial judge and the performance tab's telemetry.
+    /// </summary>
+    private void InitPerformanceTimer()
+    {
+        _performanceTimer = new DispatcherTimer { Interval = PerformanceTickInterval };
+        _performanceTimer.Tick += async (_, _) =>
+        {
+            if (_performanceTickBusy || _allowExit) return;
+            _performanceTickBusy = true;
+            try
+            {
+                if (!IsControlHostUi)
+                {
+                    await RefreshLiveClocksAsync();
+                    await RunGpuPowerDriftWatchdogAsync();
+                    await OcTrialTickAsync();
+                }
+                await RefreshGpuTelemetryAsync();
+            }
+            catch (Exception ex) { AppendLog(Txt("GPU check failed: " + ex.Message, "显卡检查出错:" + ex.Message)); }
+            finally { _performanceTickBusy = false; }
+        };
+        _performanceTimer.Start();
+    }
+
+    /// <summary>
+    /// Judges a running overclock trial while mining: instability rolls it back to the previous
+    /// values; once it has mined its minutes its values become the known-good ones.
+    /// </summary>
+    private async Task OcTrialTickAsync()
+    {
+        var now = DateTime.UtcNow;
+        if (_settings.GpuOcTrial is not { RollbackPending: false } trial || !_isMining)
+        {
+            _ocTrialWatch.Tick(false, now);
+            return;
+        }
+        _ocTrialWatch.Tick(true, now);
+        OcHelperClient.Outcome query;
+        await _ocGate.WaitAsync();
+        try { query = await RefreshOcQueryAsync(); }
+        finally { _ocGate.Release(); }
+        if (!OcWatchPolicy.ShouldJudgeTick(query.Ok, ref _ocTrialWatch.DriverFailStreak)) return;
+        var rows = await Task.Run(GpuService.Query);
+        if (!ReferenceEquals(_settings.GpuOcTrial, trial) || !_isMining) return;
+        bool OffsetsHeld(GpuOcSetting pending)
+        {
+            var read = (_ocLastQuery ?? new()).Where(g => g.BusKnown && g.BusId == pending.Bus).Take(2).ToList();
+            if (read.Count != 1) return true;
+            return (!pending.CoreSet || OcOffsetOwnership.CoreReadback(read[0]) is not { } core || core == pending.CoreMHz)
+                && (!pending.MemSet || OcOffsetOwnership.MemoryReadback(read[0]) is not { } mem || mem == pending.MemMHz);
+        }
+        var health = new OcHealthSignals
+        {
+            DriverReadable = query.Ok,
+            VisibleGpuCount = query.Ok ? (_ocLastQuery?.Count ?? 0) : 0,
+            OffsetsMatchPending = !query.Ok || trial.Pending.Where(p => p.AnyOffsetSet).All(OffsetsHeld),
+            Mining = _isMining,
+            MinerRunning = IsMinerProcessRunning(),
+            MaxTempC = rows.Count > 0 ? rows.Max(r => r.temp) : 0,
+        };
+        var decision = OcTrialPolicy.Evaluate(trial, health, now - trial.StartedUtc, _ocTrialWatch.MinedSeconds);
+        if (decision.Verdict == OcTrialVerdict.Commit)
+        {
+            var knownGood = _settings.GpuOcKnownGood;
+            _settings.GpuOcKnownGood = OcTrialPolicy.Merge(knownGood, trial.Pending);
+            _settings.GpuOcTrial = null;
+            if (trial.Origin == "smart" && _settings.SmartOc is { Enabled: true } smart)
+                SmartOcPolicy.MarkStable(smart, trial.Pending.Where(p => p.CoreSet).Select(p => p.Bus));
+            if (!PersistOcState())
+            {
+                _settings.GpuOcKnownGood = knownGood;
+                _settings.GpuOcTrial = trial;
+                return;
+            }
+            _ocTrialWatch.Reset();
+            AppendLog(Txt("Overclock trial passed; these values are kept.", "超频试用通过,这组参数已记住。"));
+            KickFleetReport();
+            RefreshOcUi();
+        }
+        else if (decision.Verdict == OcTrialVerdict.Rollback)
+        {
+            await _ocGate.WaitAsync();
+            try { await RollbackOcTrialLockedAsync(trial, decision.ReasonEn, decision.ReasonZh, null, true, true, () => _isMining, true); }
+            finally { _ocGate.Release(); }
+            RefreshOcUi();
+        }
+    }
+
+    /// <summary>
+    /// The overclock part of a local mining start, before the miner runs: the cloud profile is
+    /// read and its power and fan applied, else the saved power targets and fan.
+    /// </summary>
+    private async Task PrepareOcForMiningStartAsync(bool isAutoReconnect, string? expectedCloudOcPolicyKey)
+    {
+        try
+        {
+            await PrepareCloudOcForStartAsync(isAutoReconnect, expectedCloudOcPolicyKey!);
+            await ApplySavedTuningAsync();
+            await ApplyFanToMinerAsync();
+        }
+        catch (Exception ex) { AppendLog(FailUi("Power and fan before mining", "挖矿前的功耗与风扇", ex)); }
+    }
+
+    /// <summary>
+    /// The clocks once the miner runs: the cloud profile's clocks, smart OC's steps, or the saved
+    /// manual offsets with their clock locks.
+    /// </summary>
+    private async Task ApplyOcAfterMiningStartAsync()
+    {
+        int generation = _miningReconnectGeneration;
+        try
+        {
+            if (_cloudOcActive) { await ApplyCloudOcClocksAsync(); return; }
+            if (SmartOcOn())
+            {
+                string? reason;
+                await _ocGate.WaitAsync();
+                try { reason = await ApplySmartAtLocalStartAsync(); }
+                finally { _ocGate.Release(); }
+                if (reason != null) AppendLog(Txt("Smart OS overclock: " + OcTextEn.Translate(reason), "智能OS超频:" + reason));
+                await ApplyOcLocksForMiningAsync(generation);
+                return;
+            }
+            await ApplyOcForMiningStartAsync();
+        }
+        catch (Exception ex) { AppendLog(FailUi("Clocks for mining", "挖矿的频率设置", ex)); }
+        finally { RefreshOcUi(); }
     }
 }

@@ -99,6 +99,8 @@ public partial class MainWindow
         var capabilities = await WrapperCapabilities.ReadAsync(wrapper);
         if (_activeMiningStartGeneration != _miningReconnectGeneration || StartCancelledByStopRequest()) return;
         TrustedBackendProcess.ConfigureWrapper(psi, capabilities.CoreBackendStdin);
+        await PrepareOcForMiningStartAsync(isAutoReconnect, expectedCloudOcPolicyKey);
+        if (_activeMiningStartGeneration != _miningReconnectGeneration || StartCancelledByStopRequest()) return;
 
         var process = new Process { StartInfo = psi, EnableRaisingEvents = true };
         process.OutputDataReceived += (_, ev) => { if (ev.Data != null) DispatchCurrentMinerOutput(process, ev.Data, false); };
@@ -129,6 +131,7 @@ public partial class MainWindow
         _uptimeTimer.Start();
         AppendLog(Txt($"Mining started: {_sessionCoin} · {PoolFamilyForProfile(profile)} · {FriendlyMinerName(miner)}.",
             $"已开始挖矿：{_sessionCoin} · {PoolFamilyForProfile(profile)} · {FriendlyMinerName(miner)}。"));
+        _ = ApplyOcAfterMiningStartAsync();
     }
 
     /// <summary>The miner ended: a wanted run is restarted after the policy's delay.</summary>
@@ -218,6 +221,7 @@ public partial class MainWindow
         var wasRunning = IsMinerProcessRunning();
         StopMinerProcess();
         _isMining = false;
+        if (wasRunning || _settings.CloudOcRecovery != null) _ocStopTask = StopOcForMiningAsync();
         _startingMining = false;
         _miningStartedUtc = null;
         _uptimeTimer.Stop();
