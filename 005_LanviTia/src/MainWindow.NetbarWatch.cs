@@ -19,6 +19,10 @@ public partial class MainWindow
         return set is null ? !IsMinerProcessRunning() : set.ConfirmExited();
     }
 
+    /// <summary>The netbar setup guide (three steps, the four modes and the avoid list).</summary>
+    private void NetbarGuide_Click(object sender, RoutedEventArgs e) =>
+        ShowNotice(Txt("Netbar mode", "网吧模式"), BuildNetbarGuideText());
+
     /// <summary>The reboot reason when the miner itself reported a hung GPU.</summary>
     private static (string En, string Zh) KernelGpuFaultReason =>
         ("The miner reported that a GPU stopped responding (hung), and restarting the miner did not help.",
