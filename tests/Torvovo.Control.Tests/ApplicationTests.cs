@@ -306,3 +306,89 @@ public class ApplicationTests
         Assert.Contains("\"--policy-url\"", rig.Runs("fault-heartbeat")[0]);
     }
 }
+
+/// <summary>The rules the application's jobs rest on, through the application as the host builds it.</summary>
+[Collection("control-application")]
+public class ApplicationRuleTests
+{
+    static JsonElement Json(object value) => JsonSerializer.SerializeToElement(value);
+
+    /// <summary>An application over the rig's folders with the given saved run intent and settings.</summary>
+    static ControlApplication Open(AppRig rig, RunIntent intent, Action<LanviTia.Settings> settings, bool checkpointOnly = false)
+    {
+        var seed = LanviTia.Settings.Default();
+        settings(seed);
+        var primary = Path.Combine(rig.Dir, "settings", "Torvovo", "settings.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(primary)!);
+        File.WriteAllText(primary, JsonSerializer.Serialize(seed));
+        return new ControlApplication(new ControlProductOptions(rig.Root, rig.StateFile,
+                new HostMiningComponent(AppRig.Wrapper, AppRig.Sha, rig.Root, "http://127.0.0.1:9/v1/policy"),
+                SettingsDirectory: Path.Combine(rig.Dir, "settings"), RestoreCheckpointOnly: checkpointOnly),
+            (_, _) => Task.CompletedTask, intent, 1, intent == RunIntent.Running ? new LaunchPlan(AppRig.Wrapper, rig.Root, ["--root", rig.Root]) : null, null);
+    }
+
+    [Theory]
+    [InlineData(RunIntent.Running, false, false, false, "avoid", false, true)]
+    [InlineData(RunIntent.Stopped, true, false, false, "avoid", false, true)]
+    [InlineData(RunIntent.Stopped, false, true, false, "avoid", false, true)]
+    [InlineData(RunIntent.Stopped, false, true, true, "manual", false, false)]
+    [InlineData(RunIntent.Stopped, false, true, true, "full", false, true)]
+    [InlineData(RunIntent.Stopped, true, true, false, "avoid", true, false)]
+    [InlineData(RunIntent.Running, false, false, false, "avoid", true, true)]
+    public async Task StartupRestoreFollowsSavedIntentAutoMineAndNetbarMode(RunIntent saved, bool expectedMining, bool autoMine,
+        bool netbar, string mode, bool checkpointOnly, bool mines)
+    {
+        await using var rig = new AppRig();
+        await using var app = Open(rig, saved, settings =>
+        {
+            (settings.Wallet, settings.ExpectedMining, settings.AutoMine) = ("obv-test-wallet-1", expectedMining, autoMine);
+            (settings.SingleBackgroundSilent, settings.NetbarMode, settings.ExitedForUpdate) = (netbar, mode, true);
+        }, checkpointOnly);
+        var state = await app.RestoreMiningIntentAsync(CancellationToken.None);
+        Assert.Equal(mines, state is { Intent: RunIntent.Running, Execution: ExecutionState.Running, MinerPid: not null });
+        // The update marker is cleared once the boot decision reads it; a checkpoint-only start
+        // with nothing saved to resume returns before that.
+        Assert.Equal(checkpointOnly && saved != RunIntent.Running, app.Settings.Current.ExitedForUpdate);
+    }
+
+    [Fact]
+    public async Task SavedMiningWithoutWalletIsNotRelaunched()
+    {
+        await using var rig = new AppRig();
+        await using var app = Open(rig, RunIntent.Running, settings => settings.Wallet = "");
+        var state = await app.RestoreMiningIntentAsync(CancellationToken.None);
+        Assert.Equal((RunIntent.Running, ExecutionState.Recovering, (int?)null), (state.Intent, state.Execution, state.MinerPid));
+    }
+
+    [Fact]
+    public void SettingsPatchNeedsTheCurrentRevisionOrAnUnchangedBaseValue()
+    {
+        var owner = new ControlSettingsOwner(LanviTia.Settings.Default(), (_, _) => Task.CompletedTask, new ControlEventJournal());
+        var first = owner.Patch(new(0, Json(new { Wallet = "a" })));
+        Assert.Equal((true, 1L), (first.Accepted, first.Snapshot.Revision));
+        Assert.Equal("settings_conflict", owner.Patch(new(0, Json(new { Worker = "w" }))).Error);
+        var unchangedBase = owner.Patch(new(0, Json(new { Worker = "w" }), Json(new { Worker = owner.Current.Worker })));
+        Assert.Equal((true, 2L), (unchangedBase.Accepted, unchangedBase.Snapshot.Revision));
+        Assert.Equal("settings_conflict", owner.Patch(new(2, Json(new { Wallet = "b" }), Json(new { Wallet = "x" }))).Error);
+        Assert.Equal("unknown_settings_field", owner.Patch(new(2, Json(new { Nope = 1 }))).Error);
+        Assert.Equal("settings_conflict", owner.Patch(new(2, Json(new { Wallet = "b" }), Epoch: "other")).Error);
+        var empty = owner.Patch(new(2, Json(new { })));
+        Assert.Equal((true, 2L, "a"), (empty.Accepted, empty.Snapshot.Revision, owner.Current.Wallet));
+    }
+
+    [Fact]
+    public async Task MinerStatusAndShareLinesFeedHealthFactsAndTelemetry()
+    {
+        await using var rig = new AppRig();
+        await using var app = Open(rig, RunIntent.Stopped, _ => { });
+        app.Mining.Output("API: [status-json] {\"hr\": 61000000, \"gpus\": [{\"id\": 0, \"hr\": \"30.5 MH/s\", \"w\": 180, \"t\": 64}, {\"id\": 1, \"hr\": 30500000, \"w\": 175, \"t\": 71}]}", false);
+        app.Mining.Output("pool share accepted gpu=0 accepted=4 rejected=1", false);
+        app.Mining.Output("API: [status-json] not json", false);
+        app.Mining.Output("GPU0: 30.50 MH/s, 64 C, 180 W", false);
+        Assert.Equal(71, app.Health.Read().MaxTempC);
+        var telemetry = app.Mining.Telemetry!.Value;
+        Assert.Equal(("61.0 MH/s", 4L, 1L), (telemetry.GetProperty("hashrate").GetString(), telemetry.GetProperty("accepted").GetInt64(), telemetry.GetProperty("rejected").GetInt64()));
+        Assert.Equal(4, telemetry.GetProperty("per_gpu")[0].GetProperty("accepted").GetInt64());
+        Assert.Equal("30.5 MH/s", telemetry.GetProperty("per_gpu")[1].GetProperty("hashrate").GetString());
+    }
+}
