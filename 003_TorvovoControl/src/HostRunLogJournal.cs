@@ -38,7 +38,7 @@ public sealed class HostRunLogJournal : IAsyncDisposable
             try
             {
                 System.IO.Directory.CreateDirectory(Directory);
-                File.AppendAllText(PathFor(now), $"[{now:HH:mm:ss}] {clean}\n", Encoding.UTF8);
+                File.AppendAllText(PathFor(now), $"[{now:HH:mm:ss}] {clean}\n", new UTF8Encoding(false));
             }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
         }
