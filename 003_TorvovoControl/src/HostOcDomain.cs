@@ -161,7 +161,8 @@ public sealed class HostOcDomain : IControlDomain
                 if (!enabled) result = await hardware.ResetSelectedClocksAsync(null, () => Current(), cancellation);
                 else
                 {
-                    savedOnly = deferred;
+                    // Without a miner nothing is applied, so the status of an earlier request is no error here.
+                    savedOnly = deferred || runtime.Snapshot.MinerPid is null;
                     if (!deferred && runtime.Snapshot.MinerPid is not null) await hardware.ApplyAfterStartAsync(() => Mutable(), cancellation);
                     result = hardware.Snapshot;
                 }

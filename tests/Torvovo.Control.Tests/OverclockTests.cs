@@ -241,13 +241,13 @@ public class OverclockTests
         var advanced = await rig.SendAsync("oc.advanced", new { enabled = false });
         Assert.True(advanced.Ok, advanced.Error);
         Assert.Equal((false, (0, 0)), (rig.Saved.OcAdvancedEnabled, rig.Offsets(0)));
+        var refused = await rig.SendAsync("oc.apply", new { changes = new[] { Change(1, 100, 500) } });
+        Assert.Equal((false, "disabled", (0, 0)), (refused.Ok, refused.Error, rig.Offsets(0)));
         Assert.True((await rig.SendAsync("oc.advanced", new { enabled = true })).Ok);
         await rig.SendAsync("oc.apply", new { changes = new[] { Change(3, 60, 0) } });
         var master = await rig.SendAsync("oc.master", new { enabled = false });
         Assert.True(master.Ok, master.Error);
         Assert.Equal((false, (0, 0)), (rig.Saved.OverclockEnabled, rig.Offsets(1)));
-        var refused = await rig.SendAsync("oc.apply", new { changes = new[] { Change(1, 100, 500) } });
-        Assert.Equal((false, "disabled", (0, 0)), (refused.Ok, refused.Error, rig.Offsets(0)));
         Assert.True((await rig.SendAsync("oc.master", new { enabled = true })).Ok);
         Assert.True(rig.Saved.OverclockEnabled);
     }
