@@ -318,6 +318,7 @@ public partial class MainWindow : Window
             : NetbarSmartRadio.IsChecked == true ? NetbarPolicy.ModeToString(NetbarMode.Smart)
             : NetbarFullRadio.IsChecked == true ? NetbarPolicy.ModeToString(NetbarMode.Full)
             : NetbarManualRadio.IsChecked == true ? NetbarPolicy.ModeToString(NetbarMode.Manual) : _settings.NetbarMode;
+        ReadPerformanceSettingsFromUi(s);
         s.Language = _settings.Language;
         s.LanguageUserChosen = _settings.LanguageUserChosen;
         s.LanguageSchema = _settings.LanguageSchema;
@@ -348,6 +349,7 @@ public partial class MainWindow : Window
             LoadNetbarUi();
             UpdateNetbarUpdateUi();
             UseCustomKernelCheck.IsChecked = _settings.CustomKernelEnabled.GetValueOrDefault(CurrentKernelMiner());
+            ApplyPerformanceSettingsToUi();
         }
         finally
         {
@@ -457,6 +459,7 @@ public partial class MainWindow : Window
         Nav.SetIsActive(FleetButton, mode == "fleet");
         Nav.SetIsActive(NavSettingsButton, mode == "settings");
         if (mode == "fleet") FleetPollText.Text = _fleetPollStatus;
+        if (mode == "performance" && _gpuTuningRows.Count == 0) _ = RefreshGpuTuningAsync();
     }
 
     private void BigMiningToggle_Click(object sender, RoutedEventArgs e)

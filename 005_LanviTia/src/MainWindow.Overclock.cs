@@ -7,6 +7,7 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Threading;
 
 namespace LanviTia;
@@ -1125,4 +1126,134 @@ public partial class MainWindow
         catch (Exception ex) { AppendLog(FailUi("Clocks for mining", "挖矿的频率设置", ex)); }
         finally { RefreshOcUi(); }
     }
+    /// <summary>The performance tab's controls into the settings being saved.</summary>
+    private void ReadPerformanceSettingsFromUi(Settings s)
+    {
+        if (EnableOverclockToggle != null) s.OverclockEnabled = EnableOverclockToggle.IsChecked == true;
+        if (OcAdvancedToggle != null && !SmartOcShown()) s.OcAdvancedEnabled = OcAdvancedToggle.IsChecked == true;
+        s.GpuTuningPreset = ComboValue(PerformancePresetBox, s.GpuTuningPreset);
+        s.FanSpeed = ComboValue(PerformanceFanBox, s.FanSpeed);
+        s.ManualPowerMode = ManualPerGpuRadio?.IsChecked == true ? ManualPowerModePerGpu
+            : ManualOneClickRadio?.IsChecked == true ? ManualPowerModeOneClick : s.ManualPowerMode;
+        if (_gpuTuningRows.Count > 0)
+            s.GpuTuning = _gpuTuningRows.Select(r => new GpuTuningSetting
+            {
+                Key = r.Key,
+                Fan = r.FanChoice,
+                Bus = OcHelperClient.BusFromPciId(r.BusId),
+                Model = r.Name,
+                Enabled = r.Enabled,
+                TargetPercent = r.IsCustomTargetMode ? r.TargetPercent : 0,
+                TargetPowerW = r.TargetPowerW,
+            }).ToList();
+    }
+
+    /// <summary>The saved performance settings into the tab's controls (while loading, so no handler fires).</summary>
+    private void ApplyPerformanceSettingsToUi()
+    {
+        if (EnableOverclockToggle != null) EnableOverclockToggle.IsChecked = _settings.OverclockEnabled;
+        if (OcAdvancedToggle != null) OcAdvancedToggle.IsChecked = _settings.OcAdvancedEnabled || SmartOcShown();
+        SelectComboText(PerformancePresetBox, _settings.GpuTuningPreset);
+        SelectComboText(PerformanceFanBox, string.IsNullOrWhiteSpace(_settings.FanSpeed) ? "auto" : _settings.FanSpeed);
+        SyncManualPowerModeFromSettings();
+        if (PowerSmartRadio != null) PowerSmartRadio.IsChecked = SmartOcShown();
+    }
+
+    private async void PerformanceApply_Click(object sender, RoutedEventArgs e) => await ApplyGpuTuningAsync(restoreDefault: false);
+
+    private async void PerformanceRestore_Click(object sender, RoutedEventArgs e) => await ApplyGpuTuningAsync(restoreDefault: true);
+
+    private async void PerformanceRefresh_Click(object sender, RoutedEventArgs e) => await RefreshGpuTuningAsync();
+
+    private void PerformanceSelectAll_Click(object sender, RoutedEventArgs e)
+    {
+        foreach (var row in _gpuTuningRows) row.Enabled = row.SupportsPowerLimit;
+    }
+
+    private void PerformanceClearSelection_Click(object sender, RoutedEventArgs e)
+    {
+        foreach (var row in _gpuTuningRows) row.Enabled = false;
+    }
+
+    /// <summary>
+    /// A preset percent becomes every supported card's target (custom keeps each card's own);
+    /// it is saved and applied shortly after, like a card switched on.
+    /// </summary>
+    private void PerformancePreset_Changed(object sender, SelectionChangedEventArgs e)
+    {
+        if (_loading || PerformancePresetBox == null) return;
+        bool preset = double.TryParse(ComboValue(PerformancePresetBox, "custom"), NumberStyles.Float, CultureInfo.InvariantCulture, out var pct);
+        foreach (var row in _gpuTuningRows.Where(r => r.SupportsPowerLimit))
+        {
+            row.IsCustomTargetMode = !preset;
+            if (preset) { row.TargetPercent = pct; row.TargetPowerW = 0; }
+        }
+        UpdatePerformanceTargetText();
+        SaveSettingsFromUi(false);
+        if (preset) ScheduleManualPowerApply(TimeSpan.FromMilliseconds(300));
+    }
+
+    private void PerformanceFan_Changed(object sender, SelectionChangedEventArgs e)
+    {
+        if (_loading) return;
+        SaveSettingsFromUi(false);
+        ApplyFanSetting();
+    }
+
+    private void ManualPowerMode_Changed(object sender, RoutedEventArgs e)
+    {
+        if (_loading || _loadingThermalUi) return;
+        SyncManualPowerModeFromRadios();
+        RefreshManualPowerModeUi();
+        UpdatePerformanceControlsEnabled();
+        SaveSettingsFromUi(false);
+    }
+
+    /// <summary>
+    /// The overclock master switch. On needs administrator; off resets clocks to factory and
+    /// hands fans and power back; on while mining applies the saved power, fan and clocks. Under
+    /// the control host the host switches it (oc.master).
+    /// </summary>
+    private async void OverclockToggle_Changed(object sender, RoutedEventArgs e)
+    {
+        if (_loading || _loadingOcUi || EnableOverclockToggle == null) return;
+        bool on = EnableOverclockToggle.IsChecked == true;
+        try
+        {
+            if (IsControlHostUi)
+            {
+                await ApplyResidentPowerFanAsync(true, false, false, false);
+                return;
+            }
+            if (on && !IsRunningAsAdministrator())
+            {
+                _loadingOcUi = true;
+                try { EnableOverclockToggle.IsChecked = false; } finally { _loadingOcUi = false; }
+                AppendLog(Txt("Overclocking needs Torvovo to run as administrator.", "OC超频需要以管理员身份运行 Torvovo。"));
+                return;
+            }
+            SaveSettingsFromUi(false);
+            if (!on)
+            {
+                var fault = await OnOcSwitchTurnedOffAsync(OcResetWhy.SwitchOff);
+                if (fault != null && fault != "cancelled") AppendLog(Txt("Overclocking off: " + OcTextEn.Translate(fault), "超频已关闭:" + fault));
+                await RestoreFanAndPowerAfterOcOffAsync();
+            }
+            else if (_isMining)
+            {
+                await ApplySavedTuningAsync();
+                await ApplyFanToMinerAsync();
+                await ApplyOcAfterMiningStartAsync();
+            }
+        }
+        catch (Exception ex) { AppendLog(FailUi("Overclock switch", "超频开关", ex)); }
+        finally
+        {
+            UpdatePerformanceControlsEnabled();
+            RefreshOcUi();
+            KickFleetReport();
+        }
+    }
+
+    private void OcAdvancedToggle_Changed(object sender, RoutedEventArgs e) => EnsureOcAdvancedStateAsync();
 }
