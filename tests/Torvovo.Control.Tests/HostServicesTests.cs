@@ -158,10 +158,15 @@ public class HostServicesTests
         File.Copy("/bin/sleep", game);
         File.SetUnixFileMode(game, UnixFileMode.UserRead | UnixFileMode.UserExecute);
         using var running = Process.Start(game, "60");
+        // A miner of this install (the component's name, under its root) that outlived its stop.
+        File.Copy("/bin/sleep", Path.Combine(rig.Root, "sleep"));
+        File.SetUnixFileMode(Path.Combine(rig.Root, "sleep"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        using var leftover = Process.Start(Path.Combine(rig.Root, "sleep"), "60");
         try
         {
             await rig.App.Netbar.TickAsync();
             Assert.Equal(RunIntent.Yielded, rig.App.Runtime.Snapshot.Intent);
+            Assert.True(leftover.WaitForExit(5000));
             // The Netbar part of state.
             var state = rig.App.Dispatcher.Netbar()!.Value;
             Assert.True(state.GetProperty("Yielded").GetBoolean());
@@ -171,7 +176,11 @@ public class HostServicesTests
             state = rig.App.Dispatcher.Netbar()!.Value;
             Assert.InRange(state.GetProperty("IdleRemainingSeconds").GetInt64(), 50, 60);
         }
-        finally { if (!running.HasExited) running.Kill(); }
+        finally
+        {
+            if (!running.HasExited) running.Kill();
+            if (!leftover.HasExited) leftover.Kill();
+        }
     }
 
     [Fact]
