@@ -148,7 +148,7 @@ public class OverclockTests
     [Fact]
     public async Task TheHostStartedWithTheStandInsAnswersOverThePipe()
     {
-        await using var rig = OcRig.Start(Advanced, open: false);
+        await using var rig = OcRig.Start(s => { Advanced(s); s.GpuOcKnownGood = [Saved(1, Gpu0, 100, 500)]; }, open: false);
         var pipe = HostJobTests.NewPipe();
         using var host = rig.StartHost(pipe);
         try
@@ -156,9 +156,13 @@ public class OverclockTests
             var read = await HostProcess.SendAsync(pipe, new("read-1", "oc.read"));
             Assert.True(read.Ok, read.Error);
             Assert.Equal([1, 3, 10], read.Payload!.Value.GetProperty("hardware").GetProperty("Offsets").EnumerateArray().Select(card => card.GetProperty("Bus").GetInt32()));
+            Assert.True((await HostProcess.SendAsync(pipe, new("start-1", "start", Miner()))).Ok);
+            Assert.Equal((100, 500), rig.Offsets(0));
             var applied = await HostProcess.SendAsync(pipe, new("apply-1", "oc.apply", Payload: JsonSerializer.SerializeToElement(new { changes = new[] { Change(10, 40, 900) } })));
             Assert.True(applied.Ok, applied.Error);
             Assert.Equal((40, 900), rig.Offsets(2));
+            Assert.True((await HostProcess.SendAsync(pipe, new("stop-1", "stop"))).Ok);
+            Assert.Equal([(0, 0), (0, 0)], [rig.Offsets(0), rig.Offsets(2)]);
         }
         finally
         {
