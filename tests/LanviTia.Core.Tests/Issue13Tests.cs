@@ -104,4 +104,51 @@ public sealed class Issue13Tests : IDisposable
         Assert.Equal("bus 1: Run Torvovo as administrator; save_pending", OcTextEn.JoinEn(["总线 1:需要以管理员身份运行 Torvovo", "save_pending"]));
         Assert.Equal("7", new GpuClockCaps(7, 3, 0, 0, [], 0, 0).Uuid);
     }
+    [Fact]
+    public void SetupRadiosShowTheStoredPolicyAndKeepCoreArgumentGroups()
+    {
+        Assert.True(PolicyControlsState.ThermalRadioPolicy(true));
+        Assert.True(PolicyControlsState.ManualPowerRadioPolicy(true, false));
+        Assert.False(PolicyControlsState.ManualPowerRadioPolicy(true, true));
+        var settings = new Settings { ManualPowerMode = "pergpu", ThermalConfig = null! };
+        Assert.Equal("manual", settings.ThermalControlMode);
+        Assert.Same(settings.EnsureThermal(), settings.ThermalConfig);
+
+        var args = new List<string> { "--a", CoreCli.SyncSmartOverclock, "thermal", "--b" };
+        int at = CoreCli.IndexOf(args, CoreCli.SyncSmartOverclock);
+        CoreCli.RemoveGroup(args, CoreCli.SyncSmartOverclock);
+        Assert.Equal(["--a", "--b"], args);
+        var policy = new System.Text.Json.Nodes.JsonObject();
+        policy.SetPath("hw_tune.power_dynamic_guard", "thermal");
+        CoreCli.InsertGroup(args, at, CoreCli.SyncSmartOverclock, policy.GetPath("hw_tune.power_dynamic_guard"));
+        Assert.Equal(["--a", CoreCli.SyncSmartOverclock, "thermal", "--b"], args);
+        Assert.Null(policy.GetPath("hw_tune.missing"));
+    }
+
+    [Fact]
+    public void TrialCountsMinedTimeWithGapsCapped()
+    {
+        var watch = new OcTrialWatch();
+        var t0 = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        watch.Tick(true, t0);
+        watch.Tick(true, t0.AddSeconds(20));
+        watch.Tick(true, t0.AddMinutes(30));
+        Assert.Equal(20 + OcTrialWatch.MaxTickGap.TotalSeconds, watch.MinedSeconds);
+        watch.Tick(false, t0.AddMinutes(31));
+        watch.Tick(true, t0.AddMinutes(40));
+        Assert.Equal(20 + OcTrialWatch.MaxTickGap.TotalSeconds, watch.MinedSeconds);
+        watch.DriverFailStreak = 1;
+        watch.Reset();
+        Assert.Equal((0d, 0), (watch.MinedSeconds, watch.DriverFailStreak));
+    }
+
+    [Fact]
+    public void MemoryLockWatchReadsItsQueryColumns()
+    {
+        var row = Assert.Single(MemLockStability.ParseRows("0x1A, 5001, 97, Enabled\n"));
+        Assert.Equal((26, 5001, 97, true), (row.Bus, row.MemMHz, row.UtilPercent, row.DisplayActive));
+        var en = MemLockStability.Message(MemLockVerdict.Never, "RTX", 26, 5001, 810, row.DisplayActive, false, english: true);
+        Assert.Contains("memory never locked", en.Log);
+        Assert.Contains("显存一直锁不上", MemLockStability.Message(MemLockVerdict.Never, "RTX", 26, 5001, 810, false, false).Log);
+    }
 }
