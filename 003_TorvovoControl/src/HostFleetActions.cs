@@ -75,12 +75,12 @@ internal sealed class HostFleetActions(
         Detail("upload_logs", new { commandId, hours });
 
     public Task<(string Error, string Detail)> SetPowerLimitAsync(IReadOnlyList<int> buses, int? gpu, bool all, int percent) =>
-        Detail("set_power_limit", new { buses, gpu, all, percent });
+        Detail("set_power_limit", new { buses, gpu, all, pct = percent });
 
     public Task<string> SetOverclockAsync(bool enabled) => Error("set_overclock", new { enabled });
 
     public Task<(string Error, string Detail)> SetManualTuningAsync(int percent, string fan) =>
-        Detail("set_manual_tuning", new { percent, fan });
+        Detail("set_manual_tuning", new { pct = percent, fan });
 
     public Task<string> SetOcAdvancedAsync(bool enabled) => Error("set_oc_advanced", new { enabled });
 
@@ -101,7 +101,7 @@ internal sealed class HostFleetActions(
         Detail("set_netbar_enabled", new { enabled, mode, lockHotkey });
 
     public Task<(string Error, string Detail)> SetGpuOffsetsAsync(IReadOnlyList<int> buses, int? gpuIndex, bool all, int? coreMHz, int? memMHz, int? coreLockMHz = null, int? memLockMHz = null) =>
-        Detail("set_gpu_offsets", new { buses, gpuIndex, all, coreMHz, memMHz, coreLockMHz, memLockMHz });
+        Detail("set_gpu_offsets", new { buses, gpu = gpuIndex, all, core = coreMHz, mem = memMHz, core_lock = coreLockMHz, mem_lock = memLockMHz });
 
     /// <summary>
     /// Sends only the settings named in given. Each name must be one of the seven keys below, or

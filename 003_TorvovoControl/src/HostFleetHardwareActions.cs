@@ -30,7 +30,7 @@ public sealed class HostFleetHardwareActions {
         ControlResponse response = await app.Oc.HandleAsync(new ControlRequest(Guid.NewGuid().ToString("N"), action, null, null, JsonSerializer.SerializeToElement(payload ?? new { })), cancellation);
         // A deferred apply still counts as success, with a note that it takes effect at the next
         // mining start.
-        if (response.Ok && response.Payload is JsonElement payloadValue && Get(payloadValue, "Deferred") is { ValueKind: JsonValueKind.True })
+        if (response.Ok && response.Payload is JsonElement payloadValue && Get(payloadValue, "optimistic") is { ValueKind: JsonValueKind.True })
             return new((string?)null, LanviTia.ClientI18n.FixedText(app.Settings.Current.Language, "GPU settings saved. They will apply the next time mining starts.", "显卡参数已保存，下次开挖时应用。"));
         // A failed response without its own error still yields a generic code, so the caller never
         // sees success.
@@ -171,7 +171,7 @@ public sealed class HostFleetHardwareActions {
                 MemLockSet = memoryLock != null,
                 MemLockMHz = memoryLock ?? 0
             }).ToArray();
-            return await Run("oc.apply", new { gpus = requests }, cancellation);
+            return await Run("oc.apply", new { changes = requests }, cancellation);
         }
         if (operation is not ("set_fan" or "set_power_limit" or "set_manual_tuning")) return new("unknown_hardware_action");
         // set_manual_tuning changes both power and fan. set_fan changes only fan, and

@@ -43,6 +43,9 @@ namespace Torvovo.Control
                         // journal cannot start, nothing is written.
                         if (target != 100 && !_power.TryBeginWrite(card.Uuid, card.Bus, current, () => true, () => true))
                         { Fault(new OcRecoveryFault("power", "power_journal_failed", card.Bus, _power.LastFailure)); }
+                        // A cloud write is recorded as attempted before it is made.
+                        else if (!CloudAttempt(card.Bus, true))
+                        { Fault(new OcRecoveryFault("power", "power_journal_failed", card.Bus, null)); }
                         else
                         {
                             var write = await _driver.WritePowerAsync(row, target, current);
@@ -58,7 +61,9 @@ namespace Torvovo.Control
                         string fan = cloud?.Fan ?? ((_working.ManualPowerMode == "pergpu" && !string.IsNullOrEmpty(tune?.Fan))
                             ? tune.Fan
                             : _working.FanSpeed);
-                        if (fan == "auto")
+                        if (!CloudAttempt(card.Bus, false))
+                            Fault(new OcRecoveryFault("fans", "fan_journal_failed", card.Bus, null));
+                        else if (fan == "auto")
                         {
                             if (_fans.HasTargets && !_fans.Restore(cards, card.Bus, _driver.RestoreFanAuto, current))
                                 Fault(new OcRecoveryFault("fans", "fan_auto_failed", card.Bus, _fans.LastFailure));
