@@ -100,10 +100,13 @@ public partial class MainWindow
         return outcome;
     }
 
-    /// <summary>Reads every card's offsets through the helper into _ocLastQuery.</summary>
+    /// <summary>
+    /// Reads every card's offsets into _ocLastQuery: through the helper, or under the control
+    /// host from its hardware readback (oc.read), which never touches the cards from here.
+    /// </summary>
     private async Task<OcHelperClient.Outcome> RefreshOcQueryAsync()
     {
-        var outcome = await RunOcHelperAsync("query");
+        var outcome = IsControlHostUi ? await ResidentOcQueryAsync() : await RunOcHelperAsync("query");
         if (outcome.Ok)
         {
             _ocLastQuery = outcome.Data?.Gpus ?? new();
@@ -115,9 +118,48 @@ public partial class MainWindow
         return outcome;
     }
 
+    /// <summary>The host's offset readback (hardware.Offsets) in the helper's query form.</summary>
+    private async Task<OcHelperClient.Outcome> ResidentOcQueryAsync()
+    {
+        try { await RefreshResidentGpuReadbackAsync(); }
+        catch (Exception ex) { return new OcHelperClient.Outcome { Ok = false, Error = ex.Message }; }
+        if (_residentOc is not { } projection || ResidentOcField(projection, "hardware") is not { ValueKind: JsonValueKind.Object } hardware
+            || ResidentOcField(hardware, "Offsets") is not { ValueKind: JsonValueKind.Array } offsets)
+            return new OcHelperClient.Outcome { Ok = false, Error = "oc_readback_unavailable" };
+        OcHelperClient.ClockDelta Delta(JsonElement card, string cur, string editable, string min, string max) => new()
+        {
+            Found = ResidentOcField(card, cur) is { ValueKind: JsonValueKind.Number },
+            Editable = ResidentOcFlag(editable, card),
+            CurMHz = (int)ResidentOcNumber(cur, card),
+            MinMHz = (int)ResidentOcNumber(min, card),
+            MaxMHz = (int)ResidentOcNumber(max, card),
+        };
+        var gpus = offsets.EnumerateArray().Select(card =>
+        {
+            var bus = (int)ResidentOcNumber("Bus", card);
+            var core = Delta(card, "Core", "CoreEditable", "CoreMin", "CoreMax");
+            var mem = Delta(card, "Memory", "MemoryEditable", "MemoryMin", "MemoryMax");
+            return new OcHelperClient.GpuInfo
+            {
+                PciId = $"00000000:{bus:X2}:00.0",
+                Name = ResidentOcField(card, "Name") is { ValueKind: JsonValueKind.String } n ? n.GetString() ?? "" : "",
+                Vendor = "NVIDIA",
+                OC = new OcHelperClient.OcInfo { Editable = core.Editable || mem.Editable, Core = core, Mem = mem },
+            };
+        }).ToList();
+        return new OcHelperClient.Outcome { Ok = true, Data = new OcHelperClient.OutcomeData { Ok = true, Gpus = gpus } };
+    }
+
     /// <summary>Reads the lockable clocks and merges them into _ocClockCaps, keyed by bus.</summary>
     private async Task RefreshOcClockCapsAsync()
     {
+        if (IsControlHostUi)
+        {
+            if (_residentOc is { } projection && ResidentOcField(projection, "hardware") is { ValueKind: JsonValueKind.Object } hardware
+                && ResidentOcField(hardware, "ClockCapabilities") is { ValueKind: JsonValueKind.Object } hostCaps)
+                _ocClockCaps = hostCaps.Deserialize<Dictionary<int, GpuClockCaps>>() ?? new();
+            return;
+        }
         var fresh = await Task.Run(GpuClockLock.Query);
         var uuids = await LocalGpuUuidsByBusAsync();
         foreach (var bus in fresh.Keys.ToList())
