@@ -211,6 +211,20 @@ public class Issue15RuleTests
     }
 
     [Fact]
+    public async Task AFolderImportNeedsTheMinersOwnExecutable()
+    {
+        var folder = Directory.CreateTempSubdirectory("kernel-").FullName;
+        try
+        {
+            File.WriteAllText(Path.Combine(folder, "other.exe"), "");
+            await Assert.ThrowsAsync<InvalidOperationException>(() => CustomKernelStore.ImportFromDirectoryAsync("wildrig", folder));
+            File.WriteAllText(Path.Combine(folder, "wildrig.exe"), "not a program");
+            await Assert.ThrowsAsync<KernelIdentityException>(() => CustomKernelStore.ImportFromDirectoryAsync("wildrig", folder));
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
     public void NetbarPolicyAndTuningFollowTheSavedSettings()
     {
         var settings = new Settings { NetbarListInitialized = false, NetbarD3dYieldPercent = 35 };
