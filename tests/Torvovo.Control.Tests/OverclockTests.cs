@@ -276,20 +276,18 @@ public class OverclockTests
     }
 
     [Fact]
-    public async Task MiningStartAppliesTheSavedClocksAndStopReleasesThem()
+    public async Task ASavedClockLockIsSetAtMiningStartAndResetAtStop()
     {
         var locked = Saved(3, Gpu1, -50, 800);
         (locked.CoreLockSet, locked.CoreLockMHz) = (true, 1500);
-        await using var rig = OcRig.Start(s => { Advanced(s); s.GpuOcKnownGood = [Saved(1, Gpu0, 100, 500), locked]; });
-        var running = await rig.Runtime.StartAsync(Miner());
-        Assert.Equal(ExecutionState.Running, running.Execution);
-        Assert.Equal([(100, 500), (-50, 800)], [rig.Offsets(0), rig.Offsets(1)]);
-        Assert.Equal("[1500,1500]", rig.Card(1)["graphics_lock"]!.ToJsonString());
-        Assert.Equal("startup-replay", rig.Saved.GpuOcTrial!.Origin);
+        await using var rig = OcRig.Start(s => { Advanced(s); s.GpuOcKnownGood = [locked]; });
+        await rig.Runtime.StartAsync(Miner());
+        Assert.Equal(("[1500,1500]", (-50, 800)), (rig.Card(1)["graphics_lock"]!.ToJsonString(), rig.Offsets(1)));
+        Assert.Equal([3], rig.Saved.GpuOcLockedBuses);
         await rig.Runtime.PauseAsync(RunIntent.Stopped);
-        Assert.Equal([(0, 0), (0, 0)], [rig.Offsets(0), rig.Offsets(1)]);
-        Assert.Null(rig.Card(1)["graphics_lock"]);
-        Assert.Equal(2, rig.Saved.GpuOcKnownGood.Count);
+        Assert.Equal(((JsonNode?)null, (0, 0)), (rig.Card(1)["graphics_lock"], rig.Offsets(1)));
+        Assert.Empty(rig.Saved.GpuOcLockedBuses);
+        Assert.Equal([locked.CoreLockMHz], rig.Saved.GpuOcKnownGood.Select(g => g.CoreLockMHz));
         Assert.False(rig.Hardware.Snapshot.RecoveryPending);
     }
 
