@@ -292,6 +292,34 @@ public class OverclockTests
     }
 
     [Fact]
+    public async Task AHostKilledDuringATrialRestoresTheCardsAtItsFirstStart()
+    {
+        await using var rig = OcRig.Start(Advanced, open: false);
+        var pipe = HostJobTests.NewPipe();
+        using (var killed = rig.StartHost(pipe))
+        {
+            var applied = await HostProcess.SendAsync(pipe, new("apply-1", "oc.apply", Payload: JsonSerializer.SerializeToElement(new { changes = new[] { Change(1, 100, 500), Change(3, -50, 800) } })));
+            Assert.True(applied.Ok, applied.Error);
+            killed.Kill(true);
+            await killed.WaitForExitAsync();
+        }
+        Assert.Equal([(100, 500), (-50, 800)], [rig.Offsets(0), rig.Offsets(1)]);
+        using var host = rig.StartHost(pipe);
+        try
+        {
+            Assert.True((await HostProcess.SendAsync(pipe, new("start-1", "start", Miner()))).Ok);
+            Assert.Equal([(0, 0), (0, 0)], [rig.Offsets(0), rig.Offsets(1)]);
+            var saved = JsonSerializer.Deserialize<Settings>(File.ReadAllText(Path.Combine(rig.Dir, "settings", "Torvovo", "settings.json")))!;
+            Assert.Equal((null, 0), (saved.GpuOcTrial, saved.GpuOcAppliedBuses.Count));
+        }
+        finally
+        {
+            host.Kill(true);
+            await host.WaitForExitAsync();
+        }
+    }
+
+    [Fact]
     public async Task AfterAHostRestartAnUnfinishedTrialIsRolledBack()
     {
         // What a host killed during a trial leaves: the trial saved, its offsets on the cards.
