@@ -1011,7 +1011,7 @@ public partial class MainWindow
         if (run != null && !LocalHardwareCallerCurrent(run.Generation, run.Stopped)) return false;
         SaveSettingsFromUi(restartMining, showChanges: false);
         if (IsControlHostUi) return await _residentSaveTask! && !_residentSaveRejected;
-        return _settings.GpuTuning != null && PersistOcState();
+        return PersistOcState();
     }
 
     /// <summary>
