@@ -10,10 +10,15 @@ using System.Text.Json;
 
 namespace Torvovo.Control.Tests;
 
+/// <summary>The full application holds a machine-wide single-instance lock, so these run alone.</summary>
+[CollectionDefinition("backend-account-hosts", DisableParallelization = true)]
+public sealed class BackendAccountHostCollection;
+
 /// <summary>
 /// Issue 10: the backend supervision (BackendProcessOwner) and the account session
 /// (AccountSessionService) as Program joins them, against stubs/obvitor-server.
 /// </summary>
+[Collection("backend-account-hosts")]
 public sealed class BackendAccountTests : IDisposable
 {
     const string Device = "dev-issue10";
@@ -31,6 +36,11 @@ public sealed class BackendAccountTests : IDisposable
     internal static string Server([CallerFilePath] string file = "") =>
         Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "../../stubs/obvitor-server/obvitor-server.exe"));
 
+    static string Wrapper([CallerFilePath] string file = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "../../stubs/obvitor-wrapper/obvitor-wrapper.exe"));
+
+    static string Sha(string path) => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path)));
+
     static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -45,14 +55,18 @@ public sealed class BackendAccountTests : IDisposable
         public Process Process { get; }
         public ConcurrentQueue<string> Errors { get; } = new();
 
-        public Host(BackendAccountTests test, string? sha = null)
+        /// <summary>Standalone unless <paramref name="full"/>; full without a device id is registration-only mode.</summary>
+        public Host(BackendAccountTests test, string? sha = null, bool full = false, string? device = Device)
         {
             var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
+            start.Environment["TORVOVO_FAULT_QUEUE_ROOT"] = Path.Combine(test._dir, "faults");
             foreach (var argument in new[] { HostProcess.Dll, "--pipe-name", Pipe, "--state-file", Path.Combine(test._dir, "state.json"),
                 "--client-root", Path.Combine(test._dir, "root"), "--settings-dir", Path.Combine(test._dir, "settings"),
-                "--backend-component-file", Server(), "--backend-component-sha", sha ?? Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Server()))),
+                "--backend-component-file", Server(), "--backend-component-sha", sha ?? Sha(Server()),
                 "--backend-listen", $"127.0.0.1:{test._port}", "--backend-public-peers", "",
-                "--account-backend", test.Origin + "/", "--device-id", Device, "--session-cache-dir", Path.Combine(test._dir, "cache") })
+                "--account-backend", test.Origin + "/", "--session-cache-dir", Path.Combine(test._dir, "cache") }
+                .Concat(device is null ? [] : ["--device-id", device])
+                .Concat(full ? ["--mining-component-file", Wrapper(), "--mining-component-sha", Sha(Wrapper())] : []))
                 start.ArgumentList.Add(argument);
             Process = Process.Start(start)!;
             Process.ErrorDataReceived += (_, e) => { if (e.Data is not null) Errors.Enqueue(e.Data); };
@@ -68,9 +82,9 @@ public sealed class BackendAccountTests : IDisposable
         {
             for (var attempt = 0; ; attempt++)
             {
-                var session = (await SendAsync("account.session")).Payload!.Value;
-                if (until(session)) return session;
-                Assert.True(attempt < 300, "account session never reached the expected state: " + session);
+                var reply = await SendAsync("account.session");
+                if (reply.Ok && until(reply.Payload!.Value)) return reply.Payload.Value;
+                Assert.True(attempt < 300, "account session never reached the expected state: " + reply.Payload);
                 await Task.Delay(50);
             }
         }
@@ -89,14 +103,14 @@ public sealed class BackendAccountTests : IDisposable
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { return null; }
     }
 
-    async Task<JsonElement> WaitHealthAsync(Func<JsonElement, bool> until)
+    async Task<JsonElement> WaitHealthAsync(Func<JsonElement, bool> until, Host? host = null)
     {
         for (var attempt = 0; attempt < 400; attempt++)
         {
             if (await HealthAsync() is { } health && until(health)) return health;
             await Task.Delay(50);
         }
-        throw new TimeoutException("backend never became healthy");
+        throw new TimeoutException("backend never became healthy " + string.Join('\n', host?.Errors ?? []));
     }
 
     static async Task WaitAsync(Func<bool> condition, string what)
@@ -194,6 +208,60 @@ public sealed class BackendAccountTests : IDisposable
         var explicitResume = await again.SendAsync("account.resume");
         Assert.True(explicitResume.Ok);
         Assert.True(explicitResume.Payload!.Value.GetProperty("generation").GetInt64() > resumed.GetProperty("generation").GetInt64());
+    }
+
+    async Task<string> MailedCodeAsync(string email, string purpose) =>
+        (await _http.GetFromJsonAsync<JsonElement>(Origin + "/_stub/outbox")).GetProperty("outbox").EnumerateArray()
+            .Last(m => m.GetProperty("to").GetString() == email && m.GetProperty("purpose").GetString() == purpose).GetProperty("code").GetString()!;
+
+    [Fact]
+    public async Task FullApplicationShowsTheBackendAndServesEveryAccountAction()
+    {
+        await using var host = new Host(this, full: true);
+        var pid = (await WaitHealthAsync(_ => true, host)).GetProperty("pid").GetInt32();
+        JsonElement backend = default;
+        for (var attempt = 0; attempt < 100 && !(backend.ValueKind == JsonValueKind.Object && backend.GetProperty("Available").GetBoolean()); attempt++, await Task.Delay(50))
+            backend = (await host.SendAsync("state")).Payload!.Value.GetProperty("Backend");
+        Assert.Equal(pid, backend.GetProperty("Pid").GetInt32());
+
+        Assert.True((await host.SendAsync("account.register-code", new { email = "full@example.test", lang = "en" })).Ok);
+        var registered = await host.SendAsync("account.register", new { username = "full_rig", password = "Secret123x", email = "full@example.test",
+            email_code = await MailedCodeAsync("full@example.test", "register") });
+        Assert.Equal((true, "full_rig"), (registered.Ok, registered.Payload!.Value.GetProperty("username").GetString()));
+
+        var wrong = await host.SendAsync("account.login", new { username = "full_rig", password = "Wrong123x" });
+        Assert.Equal((false, "invalid_credentials"), (wrong.Ok, wrong.Error));
+        Assert.True((await host.SendAsync("account.login", new { username = "full_rig", password = "Secret123x" })).Ok);
+        Assert.Equal("active", (await host.SessionAsync(_ => true)).GetProperty("state").GetString());
+        var me = (await host.SendAsync("account.me")).Payload!.Value;
+        Assert.Equal("full_rig", me.GetProperty("username").GetString());
+        Assert.Contains(me.GetProperty("devices").EnumerateArray(), d => d.GetProperty("device_uuid").GetString() == Device);
+
+        await PostAsync("/_stub/notices", new { title = "Maintenance", body = "Pool switch at noon" });
+        var notices = (await host.SendAsync("account.notices")).Payload!.Value.GetProperty("notices");
+        Assert.Equal("Maintenance", notices.EnumerateArray().Last().GetProperty("title").GetString());
+
+        Assert.True((await host.SendAsync("account.recover-request", new { email = "full@example.test" })).Ok);
+        Assert.True((await host.SendAsync("account.recover-reset", new { email = "full@example.test",
+            code = await MailedCodeAsync("full@example.test", "recover"), new_password = "Newpass123x" })).Ok);
+        Assert.False((await host.SendAsync("account.me")).Ok);
+        Assert.True((await host.SendAsync("account.login", new { username = "full_rig", password = "Newpass123x" })).Ok);
+        Assert.Equal("signed_out", (await host.SendAsync("account.logout")).Payload!.Value.GetProperty("state").GetString());
+    }
+
+    [Fact]
+    public async Task RegistrationOnlyModeEndsWithTheComponentsDeviceRegistered()
+    {
+        await using var host = new Host(this, full: true, device: null);
+        await WaitHealthAsync(_ => true);
+        var session = await host.SessionAsync(s => s.GetProperty("device_uuid").GetString() is { Length: > 0 });
+        var device = File.ReadAllText(Path.Combine(_dir, "root", "config", "obvitor-device-id")).Trim();
+        Assert.Equal(device, session.GetProperty("device_uuid").GetString());
+
+        await RegisterAsync("fresh_rig", "Secret123x", "fresh@example.test");
+        Assert.True((await host.SendAsync("account.login", new { username = "fresh_rig", password = "Secret123x" })).Ok);
+        var devices = (await host.SendAsync("account.me")).Payload!.Value.GetProperty("devices");
+        Assert.Contains(devices.EnumerateArray(), d => d.GetProperty("device_uuid").GetString() == device);
     }
 
     /// <summary>Answers each account request from a queue of canned server replies, noting when it was asked.</summary>
