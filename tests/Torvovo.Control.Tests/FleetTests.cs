@@ -284,9 +284,30 @@ public class FleetTests
         Assert.StartsWith("uploaded", (await rig.OkAsync("upload_logs", new { hours = 2 })).Message);
         Assert.Contains("miner started", File.ReadAllText((await new HttpClient().GetFromJsonAsync<JsonElement>(rig.Origin + "/_stub/uploads"))
             .GetProperty("uploads")[0].GetProperty("path").GetString()!));
+        // With no newer component offered, an update request settles as current once the worker has its receipt.
+        Assert.Equal(("ok", "current"), await rig.RunAsync("prefetch_update"));
+        Assert.Equal(("ok", "current"), await rig.RunAsync("update_now"));
         await rig.OkAsync("reboot");
         Assert.Equal("restart", JsonNode.Parse(File.ReadAllText(Path.Combine(rig.Dir, "shutdown-state.json")))!["pending"]!["action"]!.GetValue<string>());
         Assert.Equal("failed", (await rig.RunAsync("shutdown")).Status);
+    }
+
+    [Fact]
+    public async Task CloudProfileIsAppliedByARestartAndItsWritesAreJournaled()
+    {
+        await using var rig = await FleetRig.StartAsync();
+        await rig.OkAsync("start");
+        await rig.PostAsync("/_stub/cloud-oc", new { device_uuid = FleetRig.Device, profile = new { gpus = new[] {
+            new { bus = 1, name = "NVIDIA GeForce RTX 3070", power_percent = 60, fan = "auto", core_offset = 50, mem_offset = 300 } } } });
+        var read = await rig.SendAsync("fleet.cloud-oc");
+        Assert.Equal(1, read.Payload!.Value.GetProperty("profile").GetProperty("revision").GetInt64());
+        await rig.OkAsync("apply_cloud_oc", new { revision = "1" });
+        Assert.Equal((132.0, 50, 300), ((double)rig.Card(0)["power_limit"]!, (int)rig.Card(0)["core_offset"]!, (int)rig.Card(0)["mem_offset"]!));
+        Assert.Equal([1], rig.Saved.CloudOcRecovery!.PowerAttemptedBuses);
+        Assert.Equal([1], rig.Saved.CloudOcRecovery.FanAttemptedBuses);
+        // While the cloud profile manages the cards, local tuning commands are refused.
+        Assert.Equal("failed", (await rig.RunAsync("set_power_limit", new { all = true, pct = 90 })).Status);
+        Assert.Equal(132.0, (double)rig.Card(0)["power_limit"]!);
     }
 
     [Fact]
