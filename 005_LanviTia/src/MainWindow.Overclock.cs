@@ -1091,13 +1091,31 @@ public partial class MainWindow
             return (!pending.CoreSet || OcOffsetOwnership.CoreReadback(read[0]) is not { } core || core == pending.CoreMHz)
                 && (!pending.MemSet || OcOffsetOwnership.MemoryReadback(read[0]) is not { } mem || mem == pending.MemMHz);
         }
+        // Per-slot hashrate from the sessions, with the draw of the card of the same index.
+        static double Leading(string text) =>
+            double.TryParse(new string((text ?? "").Trim().TakeWhile(c => char.IsDigit(c) || c == '.').ToArray()),
+                NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : 0;
+        var readings = _latestGpuHashrates.Select(kv =>
+        {
+            var digits = new string(kv.Key.Reverse().TakeWhile(char.IsDigit).Reverse().ToArray());
+            var row = int.TryParse(digits, out var index) ? rows.FirstOrDefault(r => r.idx == index) : null;
+            return new ZeroAtHighPowerTracker.Reading(kv.Key, Leading(kv.Value), row?.drawW ?? 0);
+        }).ToList();
+        bool minerRunning = IsMinerProcessRunning();
+        double zeroAtPower = _ocTrialWatch.ZeroAtHighPower.Update(minerRunning, 0, readings, now);
+        _ocTrialWatch.PartialZero.Update(minerRunning, readings, now);
+        var partialZero = _ocTrialWatch.PartialZero.SlotsOver(180, now);
         var health = new OcHealthSignals
         {
             DriverReadable = query.Ok,
             VisibleGpuCount = query.Ok ? (_ocLastQuery?.Count ?? 0) : 0,
             OffsetsMatchPending = !query.Ok || trial.Pending.Where(p => p.AnyOffsetSet).All(OffsetsHeld),
             Mining = _isMining,
-            MinerRunning = IsMinerProcessRunning(),
+            MinerRunning = minerRunning,
+            ZeroAtHighPowerSeconds = zeroAtPower,
+            ZeroAtHighPowerSlots = _ocTrialWatch.ZeroAtHighPower.SlotsOver(120, now),
+            PartialZeroSeconds = partialZero.Count > 0 ? 180 : 0,
+            PartialZeroSlots = partialZero,
             MaxTempC = rows.Count > 0 ? rows.Max(r => r.temp) : 0,
         };
         var decision = OcTrialPolicy.Evaluate(trial, health, now - trial.StartedUtc, _ocTrialWatch.MinedSeconds);
