@@ -24,6 +24,11 @@ public sealed class HostMiningCoordinator : IControlDomain
     private readonly HostMiningComponent _component;
     private readonly HostIdleHeartbeatService _idleHeartbeat;
     private readonly Action<string, Exception> _fault;
+    private readonly Func<string?> _device;
+    private static readonly HttpClient Http = new(new SocketsHttpHandler { UseProxy = false, AllowAutoRedirect = false })
+    {
+        Timeout = TimeSpan.FromSeconds(5)
+    };
     private readonly TaskCompletionSource _startupDecided = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly string _workerSuffix = MiningLaunchChoices.GenerateRandomWorkerSuffix();
     private readonly object _gate = new();
@@ -33,11 +38,14 @@ public sealed class HostMiningCoordinator : IControlDomain
     private JsonElement? _metrics;
     private DateTimeOffset? _metricsAt;
     private long _generation = -1;
+    private HostMiningTelemetry? _observed;
+    private Task _poll = Task.CompletedTask;
 
     public HostMiningCoordinator(ControlRuntime runtime, ControlSettingsOwner settings, ControlEventJournal events,
         ControlHostDiagnostics diagnostics, HostMiningHealthFacts health, HostMiningComponent component,
-        HostIdleHeartbeatService idleHeartbeat, Action<string, Exception> fault)
+        HostIdleHeartbeatService idleHeartbeat, Action<string, Exception> fault, Func<string?>? device = null)
     {
+        _device = device ?? (static () => null);
         _runtime = runtime;
         _settings = settings;
         _events = events;
@@ -64,13 +72,19 @@ public sealed class HostMiningCoordinator : IControlDomain
     public JsonElement? Metrics { get { lock (_gate) return _metrics; } }
     public DateTimeOffset? MetricsAt { get { lock (_gate) return _metricsAt; } }
 
-    /// <summary>The run's hashrate and shares as the state shows them; null before the first report.</summary>
+    /// <summary>
+    /// The run's hashrate and shares as the state shows them: the local backend's observation of
+    /// this device's session while it is fresh, else what the miner's lines said; null before the
+    /// first report.
+    /// </summary>
     public JsonElement? Telemetry
     {
         get
         {
             lock (_gate)
             {
+                if (_observed is { } observed && _snapshot is not null && DateTimeOffset.UtcNow - observed.ObservedAt <= TimeSpan.FromSeconds(90))
+                    return observed.Metrics;
                 if (_metrics is null && _shares.Count == 0) return null;
                 var cards = _metrics is { } metrics && metrics.TryGetProperty("gpus", out var gpus) && gpus.ValueKind == JsonValueKind.Array
                     ? gpus.EnumerateArray().ToArray() : [];
@@ -104,11 +118,41 @@ public sealed class HostMiningCoordinator : IControlDomain
     }
 
     public bool CanHandle(string action) => action is "mining.start" or "mining.stop" or "mining.restart";
-    public Task StartAsync(CancellationToken hostLifetime) => Task.CompletedTask;
-    public ValueTask DisposeAsync()
+    public Task StartAsync(CancellationToken hostLifetime)
+    {
+        _poll = PollSessionsAsync(hostLifetime);
+        return Task.CompletedTask;
+    }
+    public async ValueTask DisposeAsync()
     {
         _startupDecided.TrySetResult();
-        return ValueTask.CompletedTask;
+        await _poll;
+    }
+
+    /// <summary>
+    /// While a miner runs, reads the sessions the mining component reports to the local backend
+    /// (GET /v1/sessions beside the policy URL) every 5 s and keeps this device's observation.
+    /// </summary>
+    private async Task PollSessionsAsync(CancellationToken lifetime)
+    {
+        if (!Uri.TryCreate(_component.PolicyUrl, UriKind.Absolute, out var policy)) return;
+        var sessions = new Uri(policy, "/v1/sessions");
+        while (!lifetime.IsCancellationRequested)
+        {
+            try { await Task.Delay(TimeSpan.FromSeconds(5), lifetime); }
+            catch (OperationCanceledException) { return; }
+            if (Snapshot is not { } mining || _device() is not { Length: > 0 } device) continue;
+            try
+            {
+                using var response = await Http.GetAsync(sessions, lifetime);
+                if (!response.IsSuccessStatusCode) continue;
+                using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(lifetime));
+                var observed = HostLocalMiningTelemetry.Read(document.RootElement, device, mining.Profile, mining.StartedUtc, DateTimeOffset.UtcNow);
+                lock (_gate) _observed = observed;
+            }
+            catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { return; }
+            catch (Exception error) when (error is HttpRequestException or JsonException or OperationCanceledException) { }
+        }
     }
     Task<ControlResponse> IControlDomain.HandleAsync(ControlRequest request, CancellationToken cancellation) => HandleAsync(request, cancellation);
 
@@ -153,6 +197,7 @@ public sealed class HostMiningCoordinator : IControlDomain
         }
         catch (IOException error) { return new ControlResponse(request.Id, false, before, error.Message); }
         RuntimeSnapshot after;
+        var launchedAt = DateTimeOffset.UtcNow;
         try
         {
             if (request.Action == "mining.restart")
@@ -174,7 +219,7 @@ public sealed class HostMiningCoordinator : IControlDomain
         if (after.IntentRevision == before.IntentRevision && !(after.Intent == RunIntent.Running && after.MinerPid is not null))
             return new ControlResponse(request.Id, false, after, "start_superseded");
         var running = after.Intent == RunIntent.Running && after.Execution == ExecutionState.Running;
-        if (running) Launched(plan, after);
+        if (running) Launched(plan, after, launchedAt);
         return new ControlResponse(request.Id, running, after, running ? null : after.FaultCode ?? "mining_start_not_confirmed");
     }
 
@@ -194,8 +239,9 @@ public sealed class HostMiningCoordinator : IControlDomain
             return before.Intent == RunIntent.Running ? await _runtime.RecoverInitialAsync(cancellation) : before;
         }
         SetExpectedMining(true);
+        var launchedAt = DateTimeOffset.UtcNow;
         var after = await _runtime.StartIfCurrentAsync(plan, before.IntentRevision, cancellation);
-        if (after.Intent == RunIntent.Running && after.Execution == ExecutionState.Running) Launched(plan, after);
+        if (after.Intent == RunIntent.Running && after.Execution == ExecutionState.Running) Launched(plan, after, launchedAt);
         _events.Publish("mining", "recovered", null, false, JsonSerializer.SerializeToElement(new { after.Intent, after.Execution }));
         return after;
     }
@@ -320,10 +366,10 @@ public sealed class HostMiningCoordinator : IControlDomain
             new ControlMiningSnapshot(name, miner, coin, worker, transport, kernel, DateTimeOffset.UtcNow));
     }
 
-    private void Launched(LaunchPlan plan, RuntimeSnapshot state)
+    private void Launched(LaunchPlan plan, RuntimeSnapshot state, DateTimeOffset launchedAt)
     {
         Volatile.Write(ref _plan, plan);
-        lock (_gate) _snapshot = plan.Mining! with { StartedUtc = DateTimeOffset.UtcNow };
+        lock (_gate) { _snapshot = plan.Mining! with { StartedUtc = launchedAt }; _observed = null; }
         _events.Publish("mining", "started", null, false, JsonSerializer.SerializeToElement(new
         {
             plan.Mining!.Profile, plan.Mining.Miner, plan.Mining.Coin, plan.Mining.Worker, state.MinerPid

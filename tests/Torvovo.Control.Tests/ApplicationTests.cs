@@ -314,7 +314,8 @@ public class ApplicationRuleTests
     static JsonElement Json(object value) => JsonSerializer.SerializeToElement(value);
 
     /// <summary>An application over the rig's folders with the given saved run intent and settings.</summary>
-    static ControlApplication Open(AppRig rig, RunIntent intent, Action<LanviTia.Settings> settings, bool checkpointOnly = false)
+    static ControlApplication Open(AppRig rig, RunIntent intent, Action<LanviTia.Settings> settings, bool checkpointOnly = false,
+        string policyUrl = "http://127.0.0.1:9/v1/policy", string? device = null)
     {
         var seed = LanviTia.Settings.Default();
         settings(seed);
@@ -322,8 +323,8 @@ public class ApplicationRuleTests
         Directory.CreateDirectory(Path.GetDirectoryName(primary)!);
         File.WriteAllText(primary, JsonSerializer.Serialize(seed));
         return new ControlApplication(new ControlProductOptions(rig.Root, rig.StateFile,
-                new HostMiningComponent(AppRig.Wrapper, AppRig.Sha, rig.Root, "http://127.0.0.1:9/v1/policy"),
-                SettingsDirectory: Path.Combine(rig.Dir, "settings"), RestoreCheckpointOnly: checkpointOnly),
+                new HostMiningComponent(AppRig.Wrapper, AppRig.Sha, rig.Root, policyUrl),
+                SettingsDirectory: Path.Combine(rig.Dir, "settings"), DeviceId: device, RestoreCheckpointOnly: checkpointOnly),
             (_, _) => Task.CompletedTask, intent, 1, intent == RunIntent.Running ? new LaunchPlan(AppRig.Wrapper, rig.Root, ["--root", rig.Root]) : null, null);
     }
 
@@ -390,5 +391,35 @@ public class ApplicationRuleTests
         Assert.Equal(("61.0 MH/s", 4L, 1L), (telemetry.GetProperty("hashrate").GetString(), telemetry.GetProperty("accepted").GetInt64(), telemetry.GetProperty("rejected").GetInt64()));
         Assert.Equal(4, telemetry.GetProperty("per_gpu")[0].GetProperty("accepted").GetInt64());
         Assert.Equal("30.5 MH/s", telemetry.GetProperty("per_gpu")[1].GetProperty("hashrate").GetString());
+    }
+
+    [Fact]
+    public async Task TelemetryFollowsTheSessionTheComponentReportsToTheBackend()
+    {
+        await using var rig = new AppRig();
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var server = Process.Start(new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(AppRig.Wrapper))!, "obvitor-server", "obvitor-server.exe"),
+            ["-listen", "127.0.0.1:" + port, "-root", rig.Root]) { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(rig.Root, "config"));
+            File.WriteAllText(Path.Combine(rig.Root, "config", "obvitor-device-id"), "device-under-test\n");
+            await using var app = Open(rig, RunIntent.Stopped, settings => (settings.Wallet, settings.AutoMine) = ("obv-test-wallet-1", true),
+                policyUrl: $"http://127.0.0.1:{port}/v1/policy", device: "device-under-test");
+            using var lifetime = new CancellationTokenSource();
+            await app.StartAsync(lifetime.Token);
+            Assert.Equal(ExecutionState.Running, (await app.RestoreMiningIntentAsync(CancellationToken.None)).Execution);
+            var telemetry = await rig.WaitAsync(() => Task.FromResult(app.Mining.Telemetry), value => value?.TryGetProperty("direct_pool", out _) == true);
+            Assert.Equal(3, telemetry!.Value.GetProperty("per_gpu").GetArrayLength());
+            Assert.EndsWith("MH/s", telemetry.Value.GetProperty("hashrate").GetString());
+        }
+        finally
+        {
+            server.Kill(true);
+            server.WaitForExit();
+        }
     }
 }
