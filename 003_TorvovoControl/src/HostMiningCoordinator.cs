@@ -219,7 +219,8 @@ public sealed class HostMiningCoordinator : IControlDomain
         if (after.IntentRevision == before.IntentRevision && !(after.Intent == RunIntent.Running && after.MinerPid is not null))
             return new ControlResponse(request.Id, false, after, "start_superseded");
         var running = after.Intent == RunIntent.Running && after.Execution == ExecutionState.Running;
-        if (running) Launched(plan, after, launchedAt);
+        // A start that found the miner already running leaves the run as it was.
+        if (running && after.IntentRevision != before.IntentRevision) Launched(plan, after, launchedAt);
         return new ControlResponse(request.Id, running, after, running ? null : after.FaultCode ?? "mining_start_not_confirmed");
     }
 
