@@ -122,11 +122,12 @@ public sealed class HostNetbarRestService : IAsyncDisposable
             }
             var watching = settings.SingleBackgroundSilent && mode is NetbarMode.Avoid or NetbarMode.Smart;
             var busy = watching && Someone(settings, mode, runtime);
-            bool holding;
-            lock (_gate) holding = _yieldRevision is not null;
+            bool holding, ownRest;
+            lock (_gate) { holding = _yieldRevision is not null; ownRest = _restRevision == runtime.IntentRevision; }
             if (!holding)
             {
-                if (busy && runtime.Intent is RunIntent.Running or RunIntent.Resting)
+                // A rest of this service gives way to a yield; a pause someone asked for stays theirs.
+                if (busy && (runtime.Intent == RunIntent.Running || runtime.Intent == RunIntent.Resting && ownRest))
                 {
                     await YieldAsync(runtime, cancellation);
                     return;

@@ -64,6 +64,11 @@ public class HostServiceRuleTests
         await netbar.TickAsync();
         Assert.Equal(RunIntent.Running, runtime.Snapshot.Intent);
         Assert.False(netbar.Snapshot.Yielded);
+        // A pause someone asked for is not turned into a yield the service would end.
+        await runtime.PauseAsync(RunIntent.Resting);
+        signals.Game = true;
+        await netbar.TickAsync();
+        Assert.Equal(RunIntent.Resting, runtime.Snapshot.Intent);
     }
 
     [Fact]
