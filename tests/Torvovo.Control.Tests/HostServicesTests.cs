@@ -22,9 +22,10 @@ sealed class HostServicesRig : IAsyncDisposable
 
     public readonly string Dir, Root;
     readonly Dictionary<string, string?> _saved = [];
-    public ControlApplication App { get; }
+    public ControlApplication App { get; } = null!;
 
-    public HostServicesRig(Action<Settings>? settings = null)
+    /// <param name="application">False for a rig whose host runs as its own process.</param>
+    public HostServicesRig(Action<Settings>? settings = null, bool application = true)
     {
         Dir = Path.Combine(Path.GetTempPath(), "torvovo-i9-tests", Guid.NewGuid().ToString("N"));
         Root = Path.Combine(Dir, "root");
@@ -41,6 +42,7 @@ sealed class HostServicesRig : IAsyncDisposable
         settings?.Invoke(seed);
         Directory.CreateDirectory(Path.Combine(Dir, "settings", "Torvovo"));
         File.WriteAllText(Path.Combine(Dir, "settings", "Torvovo", "settings.json"), JsonSerializer.Serialize(seed));
+        if (!application) return;
         // One host per machine holds the instance mutex; another test's host may still hold it.
         for (var deadline = DateTime.UtcNow.AddSeconds(60); ; Thread.Sleep(200))
             try
@@ -85,7 +87,7 @@ sealed class HostServicesRig : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        try { await App.DisposeAsync(); }
+        try { if (App is not null) await App.DisposeAsync(); }
         finally
         {
             foreach (var (name, value) in _saved) Environment.SetEnvironmentVariable(name, value);
@@ -144,6 +146,38 @@ sealed class CrashWatch
 [Collection("gpu-stand-ins")]
 public class HostServicesTests
 {
+    [Fact]
+    public async Task TheHostStartedWithTheMiningComponentAnswersTheseActionsOverThePipe()
+    {
+        await using var rig = new HostServicesRig(s => s.AutoStart = true, application: false);
+        var wrapper = Path.Combine(HostServicesRig.Stubs, "obvitor-wrapper", "obvitor-wrapper.exe");
+        var pipe = "i9-" + Guid.NewGuid().ToString("N")[..8];
+        string[] arguments = ["--pipe-name", pipe, "--state-file", Path.Combine(rig.StateDirectory, "control-state.json"), "--client-root", rig.Root,
+            "--mining-component-file", wrapper, "--mining-component-sha", Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(wrapper))),
+            "--settings-dir", Path.Combine(rig.Dir, "settings")];
+        HostProcess host;
+        // Another host on this machine may hold the instance mutex for a while.
+        for (var deadline = DateTime.UtcNow.AddSeconds(60); ; await Task.Delay(200))
+        {
+            host = HostProcess.Start(arguments);
+            await Task.Delay(1500);
+            if (!host.Process.HasExited || DateTime.UtcNow > deadline) break;
+            await host.DisposeAsync();
+        }
+        await using var running = host;
+        async Task<ControlResponse> Send(string action, object? payload = null) => await HostProcess.SendAsync(pipe,
+            new ControlRequest(action, action, Payload: payload is null ? null : JsonSerializer.SerializeToElement(payload)));
+        Assert.True((await Send("system.startup-sync")).Payload!.Value.GetProperty("autostart").GetBoolean());
+        Assert.True((await Send("notice.state")).Ok);
+        Assert.True((await Send("failure.configure", new { enabled = true })).Ok);
+        Assert.True((await Send("failure.read")).Payload!.Value.GetProperty("Enabled").GetBoolean());
+        Assert.Equal("idle", (await Send("updates.state")).Payload!.Value.GetProperty("Phase").GetString());
+        Assert.Equal("current", (await Send("updates.prefetch")).Payload!.Value.GetProperty("Phase").GetString());
+        Assert.Equal("0.3.38", (await Send("updates.base-source")).Payload!.Value.GetProperty("CurrentVersion").GetString());
+        var log = Path.Combine(rig.Root, "test-logs", $"torvovo-control-{DateTime.Now:yyyyMMdd}.log");
+        await HostServicesRig.UntilAsync(() => File.Exists(log) && File.ReadAllText(log).Contains("update current"));
+    }
+
     [Fact]
     public async Task AListedGameYieldsMiningAndStateShowsTheRest()
     {
