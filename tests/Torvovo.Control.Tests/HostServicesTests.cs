@@ -18,7 +18,9 @@ sealed class HostServicesRig : IAsyncDisposable
     static string Repo => RepoBeside();
     static string RepoBeside([CallerFilePath] string file = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", ".."));
     public static string Stubs => Path.Combine(Repo, "stubs");
-    public static string Updater => Path.Combine(Repo, "004_NorreRex", "bin", "Debug", "net10.0", "norrerex");
+    /// <summary>The updater as the solution's build leaves it (Debug or Release).</summary>
+    public static string Updater => Directory.EnumerateFiles(Path.Combine(Repo, "004_NorreRex", "bin"), "norrerex", SearchOption.AllDirectories)
+        .OrderByDescending(File.GetLastWriteTimeUtc).First();
 
     public readonly string Dir, Root;
     readonly Dictionary<string, string?> _saved = [];
