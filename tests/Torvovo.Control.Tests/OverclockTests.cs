@@ -64,7 +64,8 @@ sealed class OcRig : IAsyncDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(primary)!);
             File.WriteAllText(primary, JsonSerializer.Serialize(seed));
         }
-        if (open) rig.Open();
+        try { if (open) rig.Open(); }
+        catch { rig.DisposeAsync().AsTask().GetAwaiter().GetResult(); throw; }
         return rig;
     }
 
