@@ -143,16 +143,18 @@ sealed class FleetRig : IAsyncDisposable
         if (id is not null) body["id"] = id;
         if (expiresIn is not null) body["expires_in"] = expiresIn;
         if (redeliver) body["redeliver"] = true;
+        // The poll may answer before the console is read again, so the acknowledgements are counted before queueing.
+        var acks = id is null ? 0 : (await CommandsAsync()).Where(c => c.GetProperty("id").GetString() == id).Sum(c => c.GetProperty("acks").GetArrayLength());
         var queued = (await PostAsync("/_stub/commands", body)).GetProperty("id").GetString();
-        var acks = (await CommandsAsync()).Single(c => c.GetProperty("id").GetString() == queued).GetProperty("acks").GetArrayLength();
-        JsonElement command = default;
-        await Until(async () =>
+        for (var attempt = 0; ; attempt++)
         {
-            App.Fleet!.Wake();
-            command = (await CommandsAsync()).Single(c => c.GetProperty("id").GetString() == queued);
-            return command.GetProperty("acks").GetArrayLength() > acks;
-        }, type + " was never acknowledged");
-        return (command.GetProperty("status").GetString()!, command.GetProperty("message").GetString() ?? "");
+            Assert.True((await SendAsync("fleet.wake")).Ok);
+            var command = (await CommandsAsync()).Single(c => c.GetProperty("id").GetString() == queued);
+            if (command.GetProperty("acks").GetArrayLength() > acks)
+                return (command.GetProperty("status").GetString()!, command.GetProperty("message").GetString() ?? "");
+            Assert.True(attempt < 300, $"{type} was never acknowledged: {command} {(await SendAsync("fleet.state")).Payload}");
+            await Task.Delay(100);
+        }
     }
 
     public async Task<(string Status, string Message)> OkAsync(string type, object? parameters = null, string? id = null)
