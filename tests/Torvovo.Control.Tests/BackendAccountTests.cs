@@ -60,6 +60,8 @@ public sealed class BackendAccountTests : IDisposable
         {
             var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
             start.Environment["TORVOVO_FAULT_QUEUE_ROOT"] = Path.Combine(test._dir, "faults");
+            // The session storage also reads the user's shared session (%APPDATA%), so each host gets its own.
+            start.Environment["XDG_CONFIG_HOME"] = Path.Combine(test._dir, "config");
             foreach (var argument in new[] { HostProcess.Dll, "--pipe-name", Pipe, "--state-file", Path.Combine(test._dir, "state.json"),
                 "--client-root", Path.Combine(test._dir, "root"), "--settings-dir", Path.Combine(test._dir, "settings"),
                 "--backend-component-file", Server(), "--backend-component-sha", sha ?? Sha(Server()),
