@@ -95,7 +95,7 @@ sealed class FleetRig : IAsyncDisposable
         var code = (await _http.GetFromJsonAsync<JsonElement>(Origin + "/_stub/outbox")).GetProperty("outbox")[0].GetProperty("code").GetString();
         await PostAsync("/v1/fleet/register", new { username = User, password = Password, email = "fleet@example.test", email_code = code });
 
-        var seed = new Settings { Profile = "peak-kryptex", Wallet = Wallet, Worker = "rig01", WorkerPrefixEnabled = false, WorkerRandomEnabled = false };
+        var seed = new Settings { Profile = "peak-kryptex", MinerSoftware = "peakminer", Wallet = Wallet, Worker = "rig01", WorkerPrefixEnabled = false, WorkerRandomEnabled = false };
         Directory.CreateDirectory(Path.Combine(Dir, "settings", "Torvovo"));
         File.WriteAllText(Path.Combine(Dir, "settings", "Torvovo", "settings.json"), JsonSerializer.Serialize(seed));
         if (executed is not null)
@@ -229,10 +229,10 @@ public class FleetTests
         await rig.OkAsync("configure_mining", new { name = "rack07", mode = "direct" });
         Assert.Equal(("rack07", "direct", false), (rig.Saved.Worker, rig.Saved.Transport, rig.Saved.DirectTls));
         await rig.OkAsync("rename", new { name = "rack08" });
-        await rig.OkAsync("switch_kernel", new { kernel = "peakminer" });
+        await rig.OkAsync("switch_kernel", new { kernel = "auto" });
         Assert.Equal(("failed", "TLS unavailable for final pool"), await rig.RunAsync("switch_connection_mode", new { mode = "direct-tls" }));
         await rig.OkAsync("switch_wallet", new { wallet = "obv-other-wallet" });
-        Assert.Equal(("rack08", "peakminer", false, "obv-other-wallet"), (rig.Saved.Worker, rig.Saved.MinerSoftware, rig.Saved.DirectTls, rig.Saved.Wallet));
+        Assert.Equal(("rack08", "auto", false, "obv-other-wallet"), (rig.Saved.Worker, rig.Saved.MinerSoftware, rig.Saved.DirectTls, rig.Saved.Wallet));
         await rig.OkAsync("switch_wallet", new { coin = "RVN", wallet = "R1234567890abcdefghijKLMN" });
         Assert.Equal(("obv-other-wallet", "R1234567890abcdefghijKLMN"), (rig.Saved.Wallet, rig.Saved.WalletByCoin["RVN"]));
         await rig.OkAsync("switch_coin", new { coin = "RVN" });
@@ -254,6 +254,11 @@ public class FleetTests
         await rig.OkAsync("set_oc_advanced", new { enabled = true });
         await rig.OkAsync("set_gpu_offsets", new { buses = new[] { 3 }, core = 100, mem = 400 });
         Assert.Equal((100, 400), ((int)rig.Card(1)["core_offset"]!, (int)rig.Card(1)["mem_offset"]!));
+        await rig.OkAsync("set_smart_oc", new { enabled = true, @params = new { coins = new[] { "OBVITOR" }, miners = new[] { "peakminer" },
+            cards = new Dictionary<string, object> { ["30"] = new { target_mhz = 120, core_lock_mhz = 0, mem_lock_mhz = 0 } } } });
+        Assert.Equal((true, false), (rig.Saved.SmartOc.Enabled, rig.Saved.OcAdvancedEnabled));
+        await rig.OkAsync("set_smart_oc", new { enabled = false });
+        Assert.Equal((false, true), (rig.Saved.SmartOc.Enabled, rig.Saved.OcAdvancedEnabled));
         // A fan percent needs the NVIDIA fan library, which this machine lacks: the refusal is the acknowledged result.
         Assert.Equal(("failed", "partial_failure"), await rig.RunAsync("set_fan", new { buses = new[] { 1 }, pct = "65" }));
         await rig.OkAsync("set_thermal", new { trigger_c = 80 });
