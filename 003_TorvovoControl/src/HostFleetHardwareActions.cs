@@ -216,8 +216,9 @@ public sealed class HostFleetHardwareActions {
                 s.ThermalMode = "manual";
                 s.GpuTuningPreset = pct.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 s.FanSpeed = choice;
-            } else if (buses != null) {
-                // Any per-bus request switches to per-GPU power mode.
+            } else if (buses != null || power) {
+                // Any per-bus request, and any power limit, switches to per-GPU power mode, where the
+                // per-card targets set below are the ones applied.
                 s.ManualPowerMode = "pergpu";
             }
             // A fleet-wide fan choice is stored globally. Per-card fan is stored only for bus

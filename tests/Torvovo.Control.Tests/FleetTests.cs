@@ -248,9 +248,9 @@ public class FleetTests
         await rig.OkAsync("set_manual_tuning", new { pct = 80, fan = "auto" });
         Assert.True(rig.Saved.OverclockEnabled);
         var limit = (double)rig.Card(0)["power_limit"]!;
-        await rig.OkAsync("set_power_limit", new { buses = new[] { 1 }, pct = 70 });
+        await rig.OkAsync("set_power_limit", new { gpu = 0, pct = 70 });
         Assert.Equal(Math.Round((double)rig.Card(0)["power_default_limit"]! * 0.7), Math.Round((double)rig.Card(0)["power_limit"]!));
-        Assert.NotEqual(limit, (double)rig.Card(0)["power_limit"]!);
+        Assert.Equal((176.0, 160.0), (limit, (double)rig.Card(1)["power_limit"]!));
         await rig.OkAsync("set_oc_advanced", new { enabled = true });
         await rig.OkAsync("set_gpu_offsets", new { buses = new[] { 3 }, core = 100, mem = 400 });
         Assert.Equal((100, 400), ((int)rig.Card(1)["core_offset"]!, (int)rig.Card(1)["mem_offset"]!));
