@@ -38,6 +38,8 @@ public sealed class HostFleetRuntimeAdapter(ControlApplication application, stri
         var pools = LoadPools();
         var config = CurrentConfiguration(s, pools);
         var updates = application.Updates.Snapshot;
+        // The card readings come with the next check-in once read.
+        if (Volatile.Read(ref _readback) is null) _ = ReadHardwareAsync(CancellationToken.None);
         return new
         {
             mining = IsMining,
@@ -93,8 +95,7 @@ public sealed class HostFleetRuntimeAdapter(ControlApplication application, stri
         if (HostFleetHardwareActions.CanHandle(operation))
         {
             var result = await _hardware.ExecuteAsync(operation, arguments, cancellation);
-            try { Volatile.Write(ref _readback, await application.Hardware.ReadHardwareAsync(cancellation)); }
-            catch (Exception error) when (error is not OperationCanceledException) { }
+            await ReadHardwareAsync(cancellation);
             return result;
         }
         switch (operation)
@@ -230,6 +231,12 @@ public sealed class HostFleetRuntimeAdapter(ControlApplication application, stri
             default:
                 return new("unsupported: " + operation);
         }
+    }
+
+    private async Task ReadHardwareAsync(CancellationToken cancellation)
+    {
+        try { Volatile.Write(ref _readback, await application.Hardware.ReadHardwareAsync(cancellation)); }
+        catch (Exception error) when (error is not OperationCanceledException) { }
     }
 
     private async Task<HostFleetActionResult> MiningAsync(string action, ControlMiningStart? start, CancellationToken cancellation)

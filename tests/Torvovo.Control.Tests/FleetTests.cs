@@ -220,6 +220,7 @@ public class FleetTests
             .EnumerateArray().Single(d => d.GetProperty("device_uuid").GetString() == FleetRig.Device);
         Assert.Equal((false, "peak-hero", FleetRig.Wallet), (device.GetProperty("client_state").GetProperty("mining").GetBoolean(),
             device.GetProperty("client_state").GetProperty("runtime_profile").GetString(), device.GetProperty("payout_identity").GetString()));
+        Assert.Equal(3, device.GetProperty("client_state").GetProperty("oc_state").GetProperty("offsets").GetArrayLength());
     }
 
     [Fact]
