@@ -8,9 +8,10 @@ namespace Torvovo.Control;
 /// Carries the fleet's commands to the host's mining, settings and tuning (IHostFleetExecution).
 /// Program creates it over the application; hardware operations go through HostFleetHardwareActions,
 /// mining changes through the mining coordinator, the rest through settings, notices, updates and
-/// the system-settings service.
+/// the system-settings service. As a domain of the application it reads the cards from its start,
+/// so the check-ins carry them.
 /// </summary>
-public sealed class HostFleetRuntimeAdapter(ControlApplication application, string clientRoot) : IHostFleetExecution
+public sealed class HostFleetRuntimeAdapter(ControlApplication application, string clientRoot) : IHostFleetExecution, IControlDomain
 {
     private static readonly DateTime Started = DateTime.UtcNow;
     private readonly HostFleetHardwareActions _hardware = new(new HostHardwareActionContext(
@@ -19,6 +20,18 @@ public sealed class HostFleetRuntimeAdapter(ControlApplication application, stri
         () => application.CloudProfileScope!(), application.RestartWithCloudProfileAsync));
     private HostHardwareReadback? _readback;
     private string? _notice;
+    private Task _startRead = Task.CompletedTask;
+    private CancellationToken _lifetime;
+
+    public bool CanHandle(string action) => false;
+    public Task<ControlResponse> HandleAsync(ControlRequest request, CancellationToken cancellation) => throw new ArgumentException("unsupported_action");
+    public Task StartAsync(CancellationToken hostLifetime)
+    {
+        _lifetime = hostLifetime;
+        _startRead = ReadHardwareAsync(hostLifetime);
+        return Task.CompletedTask;
+    }
+    public async ValueTask DisposeAsync() => await _startRead;
 
     public bool IsMining => application.Runtime.Snapshot is { Intent: RunIntent.Running, MinerPid: not null };
     public bool CloudOcManaged => application.Hardware.Snapshot.CloudSelected;
@@ -38,8 +51,9 @@ public sealed class HostFleetRuntimeAdapter(ControlApplication application, stri
         var pools = LoadPools();
         var config = CurrentConfiguration(s, pools);
         var updates = application.Updates.Snapshot;
-        // The card readings come with the next check-in once read.
-        if (Volatile.Read(ref _readback) is null) _ = ReadHardwareAsync(CancellationToken.None);
+        // Until the cards were read once, each check-in tries again, so a later one carries them.
+        if (Volatile.Read(ref _readback) is null && _startRead.IsCompleted && !_lifetime.IsCancellationRequested)
+            _startRead = ReadHardwareAsync(_lifetime);
         return new
         {
             mining = IsMining,
@@ -235,8 +249,9 @@ public sealed class HostFleetRuntimeAdapter(ControlApplication application, stri
 
     private async Task ReadHardwareAsync(CancellationToken cancellation)
     {
+        // A failed or cancelled read keeps the readings the state had.
         try { Volatile.Write(ref _readback, await application.Hardware.ReadHardwareAsync(cancellation)); }
-        catch (Exception error) when (error is not OperationCanceledException) { }
+        catch (Exception) { }
     }
 
     private async Task<HostFleetActionResult> MiningAsync(string action, ControlMiningStart? start, CancellationToken cancellation)

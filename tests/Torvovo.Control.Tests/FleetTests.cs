@@ -215,12 +215,18 @@ public class FleetTests
         Assert.Equal(("peak-hero", RunIntent.Running), (rig.App.Mining.Snapshot?.Profile, rig.App.Runtime.Snapshot.Intent));
         await rig.OkAsync("stop");
         Assert.Equal((RunIntent.Stopped, (int?)null), (rig.App.Runtime.Snapshot.Intent, rig.App.Runtime.Snapshot.MinerPid));
-        // The rig's state reaches the stand-in with each poll.
-        var device = (await new HttpClient().GetFromJsonAsync<JsonElement>(rig.Origin + "/_stub/devices")).GetProperty("devices")
-            .EnumerateArray().Single(d => d.GetProperty("device_uuid").GetString() == FleetRig.Device);
+        // The rig's state reaches the stand-in with the polls, the card readings once they were read.
+        JsonElement device = default;
+        await FleetRig.Until(async () =>
+        {
+            await rig.SendAsync("fleet.wake");
+            device = (await new HttpClient().GetFromJsonAsync<JsonElement>(rig.Origin + "/_stub/devices")).GetProperty("devices")
+                .EnumerateArray().Single(d => d.GetProperty("device_uuid").GetString() == FleetRig.Device);
+            return device.GetProperty("client_state").GetProperty("oc_state").GetProperty("offsets") is { ValueKind: JsonValueKind.Array } cards
+                && cards.GetArrayLength() == 3;
+        }, "the card readings never reached the stand-in");
         Assert.Equal((false, "peak-hero", FleetRig.Wallet), (device.GetProperty("client_state").GetProperty("mining").GetBoolean(),
             device.GetProperty("client_state").GetProperty("runtime_profile").GetString(), device.GetProperty("payout_identity").GetString()));
-        Assert.Equal(3, device.GetProperty("client_state").GetProperty("oc_state").GetProperty("offsets").GetArrayLength());
     }
 
     [Fact]
