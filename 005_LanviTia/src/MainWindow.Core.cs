@@ -82,6 +82,7 @@ public partial class MainWindow : Window
             _ = SelfHeal().RunAsync();
             InitUpdates();
             InitDriverCrashWatch();
+            InitNetbarWatch();
             InitGpuCapsTimer();
             InitThermalTimer();
             InitPerformanceTimer();
