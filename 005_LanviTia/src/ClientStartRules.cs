@@ -31,6 +31,8 @@ internal static class DirectNodeLaunchLimits
 /// <summary>
 /// LAN sharing of verified downloads. Netbar clients share on the local network by default; the
 /// wrapper reports its sharing state in lan-share/state.json under the client root.
+/// The flag ("--lan-share netbar"), the state path and its 10-minute freshness are assumed: no file
+/// here shows the wrapper's own argument or state file.
 /// </summary>
 internal static class LanShare
 {
@@ -116,6 +118,8 @@ internal sealed class GuardBacklogRecovery
 {
     internal const int GuardLinesToRestart = 3;
     internal const int MaxRestarts = 2;
+    // The guard line's wording is assumed (no file here shows the relay's text); an accepted share
+    // matches the miners' "pool share accepted ... accepted=N" line.
     private static readonly Regex GuardLine = new(@"(?i)forward(?:ing)?[ _-]?(?:guard|protection)|relay[ _-]?guard|转发保护", RegexOptions.Compiled);
     private static readonly Regex AcceptedLine = new(@"(?i)share accepted|\baccepted[=:]\s*[1-9]|\baccepted\s*\(\s*[1-9]", RegexOptions.Compiled);
     private int _guardLines;

@@ -80,6 +80,8 @@ internal sealed class SeamlessUpdateController
 
     internal static Offer? ParseOffer(JsonElement? update)
     {
+        // url and sha256 as the host's component update reads them; version and size are assumed (no
+        // file here shows the backend's update object).
         if (update is not { ValueKind: JsonValueKind.Object } u) return null;
         string Text(string name) => u.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()!.Trim() : "";
         var version = Text("version");
