@@ -30,8 +30,6 @@ public sealed class GpuOcSetting
     public int OriginalMemLockMHz { get; set; }
     public bool OriginalMemLockHasDefault { get; set; }
 
-    /// <summary>The card's identity: its UUID.</summary>
-    [JsonIgnore] public string UniqueId => Uuid;
     [JsonIgnore] public bool AnyOffsetSet => CoreSet || MemSet;
     [JsonIgnore] public bool AnyLockSet => CoreLockSet || MemLockSet;
     [JsonIgnore] public bool AnySet => AnyOffsetSet || AnyLockSet;
@@ -45,7 +43,6 @@ public sealed class GpuCoreLockPending
     public int Bus { get; set; }
     public string Uuid { get; set; } = "";
     public int DeltaMHz { get; set; }
-    [JsonIgnore] public string UniqueId => Uuid;
 }
 
 /// <summary>The clocks a card was seen mining at without any lock or offset.</summary>

@@ -80,10 +80,10 @@ namespace LanviTia
                 // before any settings change.
                 if (origin == "cloud" && prepareCloudClockStage?.Invoke() != true) return ("save_pending", "");
                 var paused = _settings.OcTrialPaused;
-                // Clears this owner's paused-trial entry. Cloud requests must persist through
+                // Clears the changed cards' paused-trial entries. Cloud requests must persist through
                 // PersistOcState and return "save_pending" if that fails; other origins save
                 // settings directly.
-                if (paused != null && paused.Count > 0 && paused.RemoveAll(s => s.UniqueId == OwnerId) > 0)
+                if (paused != null && paused.Count > 0 && paused.RemoveAll(s => changes.Any(c => c.Bus == s.Bus)) > 0)
                 {
                     if (origin == "cloud")
                     {
@@ -92,7 +92,7 @@ namespace LanviTia
                     else SaveSettings(_settings);
                 }
                 var locked = _settings.GpuCoreLockPending;
-                if (locked != null && locked.Count > 0 && locked.RemoveAll(s => s.UniqueId == OwnerId) > 0)
+                if (locked != null && locked.Count > 0 && locked.RemoveAll(s => changes.Any(c => c.Bus == s.Bus)) > 0)
                 {
                     if (origin == "cloud")
                     {

@@ -21,9 +21,6 @@ public partial class MainWindow
     private bool _cloudOcOwnsHardware;
     private JsonElement? _residentOc;
 
-    /// <summary>Paused-trial and pending-lock entries recorded without a card identity.</summary>
-    private static string OwnerId => "";
-
     /// <summary>Smart OS overclock is chosen; the UI shows it even while OC is switched off.</summary>
     private bool SmartOcShown() => _settings.SmartOc?.Enabled == true;
 
