@@ -130,6 +130,12 @@ public partial class MainWindow : Window
             return;
         }
         e.Cancel = true;
+        ShutdownWindow();
+    }
+
+    /// <summary>Stops the miner and the timers, saves, and ends the application.</summary>
+    private void ShutdownWindow()
+    {
         _allowExit = true;
         _saveTimer.Stop();
         try { SaveSettingsFromUi(false); } catch { }

@@ -48,17 +48,5 @@ public partial class MainWindow
         };
 
     /// <summary>The updater is running: stop the miner, save, and exit so it can replace the install.</summary>
-    private Task ExitForUpdateAsync() => Dispatcher.InvokeAsync(() =>
-    {
-        _allowExit = true;
-        _saveTimer.Stop();
-        try { SaveSettingsFromUi(false); } catch { }
-        if (IsMinerProcessRunning()) StopMining();
-        _pollTimer.Stop();
-        _poolStatsTimer.Stop();
-        _uptimeTimer.Stop();
-        DisposeTrayIcon();
-        UnregisterSilentHotkey();
-        Application.Current.Shutdown(0);
-    }).Task;
+    private Task ExitForUpdateAsync() => Dispatcher.InvokeAsync(ShutdownWindow).Task;
 }
