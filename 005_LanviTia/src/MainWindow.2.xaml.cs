@@ -414,6 +414,7 @@ namespace LanviTia
             _poolStatsTimer.Interval = TimeSpan.FromSeconds(1);
             _poolStatsTimer.Start();
             _overlayTimer.Start();
+            InitPerformanceTimer();
             long replaceAfter = 0;
             await _controlHost.StartEventsAsync(async (item, cancellation) =>
             {
