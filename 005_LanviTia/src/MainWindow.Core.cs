@@ -102,6 +102,9 @@ public partial class MainWindow : Window
             _poolStatsTimer.Interval = TimeSpan.FromSeconds(1);
             _poolStatsTimer.Start();
             await RefreshAsync();
+            // The saved account session is checked with the server before its fleet poll starts.
+            _fleetSession = FleetSession.Load(ClientRootDir());
+            _ = VerifyFleetSessionAsync();
             // A start with Windows mines right away when the user asked for it.
             if (_updates?.TakeMiningRestoreIntent() == true || _settings.AutoMine || _settings.ExpectedMining)
             {
@@ -145,7 +148,26 @@ public partial class MainWindow : Window
         _uptimeTimer.Stop();
         DisposeTrayIcon();
         UnregisterSilentHotkey();
-        Application.Current.Shutdown(0);
+        _ = ShutdownAfterHardwareRestoreAsync();
+    }
+
+    /// <summary>
+    /// The application ends once the clocks (and a cloud profile's power and fans) are back: the stop's
+    /// reset is awaited, then the exit reset is retried until it holds, both within OcStopWaitLimit.
+    /// </summary>
+    private async Task ShutdownAfterHardwareRestoreAsync()
+    {
+        var until = DateTime.UtcNow + OcStopWaitLimit;
+        try
+        {
+            await Task.WhenAny(_ocStopTask, Task.Delay(OcStopWaitLimit));
+            await ExitHardwareCleanup.RunAsync(async () =>
+            {
+                await StopCloudOcForExitAsync();
+                return !_ocDefaultResetPending && _settings.CloudOcRecovery == null;
+            }, () => DateTime.UtcNow < until, () => Task.Delay(TimeSpan.FromSeconds(1)));
+        }
+        finally { Application.Current.Shutdown(0); }
     }
 
     // ---- language
