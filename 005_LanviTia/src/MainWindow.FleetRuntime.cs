@@ -197,6 +197,8 @@ public partial class MainWindow
         // No session means device-identity polling, which changes how FleetTimer_Tick handles a
         // 401.
         _fleetLoopIsDevice = session == null;
+        // The device loop's requests run one at a time on a channel that the next start or stop disposes.
+        if (session == null) _fleetDeviceChannel = new FleetDeviceChannel();
         if (_fleetControlModes == null)
         {
             _fleetControlModes = new FleetControlModeCache(
