@@ -215,7 +215,17 @@ public partial class MainWindow : Window
             Dispatcher.BeginInvoke(new Action(() => AppendLog(message)));
             return;
         }
-        var line = $"[{DateTime.Now:HH:mm:ss}] {message.Trim()}";
+        var now = DateTime.Now;
+        var line = $"[{now:HH:mm:ss}] {message.Trim()}";
+        // The day's UI log under test-logs is what a fleet log upload collects.
+        try
+        {
+            var dir = Path.Combine(_root, "test-logs");
+            Directory.CreateDirectory(dir);
+            File.AppendAllText(Path.Combine(dir, $"torvovo-ui-{now:yyyyMMdd}.log"), line + Environment.NewLine);
+        }
+        catch (IOException) { }
+        catch (UnauthorizedAccessException) { }
         if (LogBox.LineCount > MaxLogLines)
             LogBox.Text = LogBox.Text[(LogBox.Text.IndexOf('\n', LogBox.Text.Length / 2) + 1)..];
         LogBox.AppendText((LogBox.Text.Length > 0 ? Environment.NewLine : "") + line);
