@@ -243,8 +243,13 @@ public partial class MainWindow
             {
                 // An account session polls with its bearer as its device.
                 if (session != null)
-                    return new FleetNegotiatedPoll(await Fleet.PollAsync(session.Token, session.DeviceUuid, state,
-                        Fleet.UsesCoreCommands), Fleet.UsesCoreCommands);
+                {
+                    var polled = await Fleet.PollAsync(session.Token, session.DeviceUuid, state, Fleet.UsesCoreCommands);
+                    // Faults the poll shows are queued, one row per distinct failure in each window.
+                    foreach (var fault in pollFaults.Observe(polled, DateTimeOffset.UtcNow))
+                        RecordClientFault("fleet-poll", fault.Code, fault.Detail, fleetFault: fault);
+                    return new FleetNegotiatedPoll(polled, Fleet.UsesCoreCommands);
+                }
                 var requestedChannel = _fleetDeviceChannel;
                 var wrapper = ResolveToolPath("obvitor-wrapper.exe");
                 var binding = await AdminController.ResolveDeviceBindingAsync(
