@@ -112,6 +112,7 @@ public sealed class CustomPoolNode
             server_name = n.ServerName,
         }));
         if (Encoding.UTF8.GetByteCount(json) > MaxNodeJsonBytes) throw new DirectNodeConfigurationException("direct-node-json");
+        // The wrapper is an outside program and no file names its flag for custom nodes: assumed.
         string[] args = ["--direct-custom-nodes", json];
         // Each argument is quoted on the Windows command line, and every quote inside it escaped.
         var commandLine = args.Sum(a => a.Length + 3 + a.Count(c => c == '"'));

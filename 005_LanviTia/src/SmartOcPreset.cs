@@ -10,7 +10,8 @@ namespace LanviTia;
 /// supported. The parameters name them as
 /// {"coins": ["OBVITOR"], "miners": ["onezerominer"], "cards": {"30": {"target_mhz": 100, "core_lock_mhz": 1500, "mem_lock_mhz": 0}}},
 /// cards keyed by the RTX series the card name carries (the client sets "30 / 40 / 50 series"
-/// smart settings per card); the first miner listed is the recommended one.
+/// smart settings per card); the first miner listed is the recommended one. This shape is assumed:
+/// no file of the code settles it.
 /// </summary>
 public sealed record SmartOcPreset(int TargetMHz, int CoreLockMHz, int MemLockMHz)
 {
