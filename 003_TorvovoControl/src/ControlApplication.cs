@@ -119,7 +119,8 @@ public sealed class ControlApplication : IAsyncDisposable {
             hardware["mining"] = Mining.Telemetry is { } telemetry ? System.Text.Json.Nodes.JsonNode.Parse(telemetry.GetRawText()) : null;
             return JsonSerializer.SerializeToElement(hardware);
         };
-        Dispatcher.Tools = () => new ControlToolPaths(_miningComponent.Executable, _backend?.SelectedExecutable ?? "", options.HelperExecutable ?? "");
+        Dispatcher.Tools = () => new ControlToolPaths(Path.GetFullPath(_miningComponent.Executable), _backend?.SelectedExecutable ?? "",
+            options.HelperExecutable is null ? "" : Path.GetFullPath(options.HelperExecutable));
         Dispatcher.BeforeReplacement = _ => Settings.FlushAsync(TimeSpan.FromSeconds(2));
         Dispatcher.ReplacementConfirmed = () => {
             Volatile.Write(ref _exitReason, "update");

@@ -172,7 +172,11 @@ public sealed class HostMiningCoordinator : IControlDomain
         {
             SetExpectedMining(false);
             var stopped = await _runtime.PauseAsync(RunIntent.Stopped, cancellation);
-            lock (_gate) _snapshot = null;
+            lock (_gate)
+            {
+                (_snapshot, _metrics, _metricsAt, _observed) = (null, null, null, null);
+                _shares.Clear();
+            }
             return new ControlResponse(request.Id, true, stopped);
         }
         var payload = request.Payload is { ValueKind: JsonValueKind.Object } raw
@@ -360,9 +364,19 @@ public sealed class HostMiningCoordinator : IControlDomain
             throw new MiningStartRefused("relay_endpoint_missing");
         var worker = MiningLaunchChoices.Worker(settings, _workerSuffix, Environment.MachineName);
         var kernel = MiningLaunchChoices.ResolveKernelVersion(miner, settings.KernelVersions.GetValueOrDefault(miner), name);
+        // The saved node choice and custom nodes reach the wrapper as the client's direct start passes them.
+        var nodes = new List<string>();
+        try
+        {
+            if (transport == "direct")
+                nodes.AddRange([.. CustomPoolNode.LaunchArguments(settings.DirectNodeProfile, settings.CustomPoolNodes, settings.DirectTls),
+                    .. CustomPoolNode.RecoveryArguments(settings.CustomPoolNodes, string.IsNullOrWhiteSpace(profile.Coin) ? "OBVITOR" : profile.Coin,
+                        profile.PoolFamily, settings.DirectNodeProfile, settings.DirectTls)]);
+        }
+        catch (DirectNodeConfigurationException error) { throw new MiningStartRefused(error.Code); }
         var selected = new ApprovedMiningLaunchSnapshot(_component.InstallRoot, _component.PolicyUrl, name, miner, transport, worker,
             Devices(settings), settings.DirectTls, profile.PoolFamily, Language(settings),
-            kernel.Length > 0 ? ["--miner-version", kernel] : [], [], [], []);
+            kernel.Length > 0 ? ["--miner-version", kernel] : [], nodes, [], []);
         return new LaunchPlan(_component.Executable, _component.InstallRoot, [.. MiningLaunchPlanBuilder.Build(settings, selected)], null,
             new ControlMiningSnapshot(name, miner, coin, worker, transport, kernel, DateTimeOffset.UtcNow));
     }

@@ -49,7 +49,7 @@ sealed class AppRig : IAsyncDisposable
     public string[] Arguments => ["--pipe-name", Pipe, "--state-file", StateFile, "--client-root", Root,
         "--mining-component-file", Wrapper, "--mining-component-sha", Sha, "--settings-dir", Path.Combine(Dir, "settings")];
 
-    public HostProcess Start() => _host = HostProcess.Start(Arguments);
+    public HostProcess Start(string[]? arguments = null) => _host = HostProcess.Start(arguments ?? Arguments);
 
     /// <summary>Ends the host as a crash or power loss would, leaving the saved state as it was.</summary>
     public async Task KillAsync()
@@ -178,7 +178,9 @@ public class ApplicationTests
     public async Task ComponentPathsAndDownloadPolicy()
     {
         await using var rig = new AppRig();
-        rig.Start();
+        // Started with a relative component path, as the README starts it; the client takes only full paths.
+        var relative = Path.GetRelativePath(Environment.CurrentDirectory, AppRig.Wrapper);
+        rig.Start(rig.Arguments.Select(argument => argument == AppRig.Wrapper ? relative : argument).ToArray());
         var paths = (await rig.SendAsync("components.paths")).Payload!.Value.Deserialize<ControlToolPaths>()!;
         Assert.Equal(AppRig.Wrapper, paths.Mining);
         var policy = await rig.SendAsync("updates.component-download-policy");
@@ -391,6 +393,32 @@ public class ApplicationRuleTests
         Assert.Equal(("61.0 MH/s", 4L, 1L), (telemetry.GetProperty("hashrate").GetString(), telemetry.GetProperty("accepted").GetInt64(), telemetry.GetProperty("rejected").GetInt64()));
         Assert.Equal(4, telemetry.GetProperty("per_gpu")[0].GetProperty("accepted").GetInt64());
         Assert.Equal("30.5 MH/s", telemetry.GetProperty("per_gpu")[1].GetProperty("hashrate").GetString());
+    }
+
+    [Fact]
+    public async Task StopClearsTheRunsHashrateAndShares()
+    {
+        await using var rig = new AppRig();
+        await using var app = Open(rig, RunIntent.Stopped, _ => { });
+        app.Mining.Output("API: [status-json] {\"hr\": 61000000}", false);
+        app.Mining.Output("pool share accepted gpu=0 accepted=4 rejected=1", false);
+        Assert.NotNull(app.Mining.Telemetry);
+        app.Mining.CompleteStartupDecision();
+        Assert.True((await app.Mining.HandleAsync(new ControlRequest("stop", "mining.stop"), CancellationToken.None)).Ok);
+        Assert.Null(app.Mining.Telemetry);
+    }
+
+    [Fact]
+    public async Task TheSavedDirectNodeChoiceReachesTheComponent()
+    {
+        await using var rig = new AppRig();
+        var node = new LanviTia.CustomPoolNode { Coin = "OBVITOR", PoolFamily = "Kryptex", Host = "127.0.0.1", Port = 7777 };
+        await using var app = Open(rig, RunIntent.Stopped, settings =>
+            (settings.Wallet, settings.AutoMine, settings.DirectNodeProfile, settings.CustomPoolNodes) = ("obv-test-wallet-1", true, node.Id, [node]));
+        Assert.Equal(ExecutionState.Running, (await app.RestoreMiningIntentAsync(CancellationToken.None)).Execution);
+        var run = Assert.Single(await rig.WaitAsync(() => Task.FromResult(rig.Runs("mining")), runs => runs.Length > 0));
+        Assert.Contains($"\"--direct-node-profile\", \"{node.Id}\"", run);
+        Assert.Contains("\"--direct-custom-nodes\"", run);
     }
 
     [Fact]
