@@ -90,7 +90,7 @@ public sealed class HostNetbarRestService : IAsyncDisposable
                 try { await TickAsync(cancellation); }
                 catch (Exception error) when (error is not OperationCanceledException)
                 {
-                    _events.Publish("netbar", "netbar_watch_failed", LanviTia.LogSanitizer.Redact(error.Message, false), true);
+                    _events.Publish("netbar-rest", "netbar_watch_failed", LanviTia.LogSanitizer.Redact(error.Message, false), true);
                 }
             }
         }
@@ -98,7 +98,7 @@ public sealed class HostNetbarRestService : IAsyncDisposable
     }
 
     void Publish(string code, string text, bool error = false)
-        => _events.Publish("netbar", code, text, error, JsonSerializer.SerializeToElement(Snapshot));
+        => _events.Publish("netbar-rest", code, text, error, JsonSerializer.SerializeToElement(Snapshot));
 
     /// <summary>One decision: yield to a customer, resume after the idle time, start or end a rest.</summary>
     public async Task TickAsync(CancellationToken cancellation = default)
@@ -180,7 +180,7 @@ public sealed class HostNetbarRestService : IAsyncDisposable
         {
             using var owned = new NetbarOwnedProcessSet(_root, _ownedNames, pid => pid == Environment.ProcessId);
             owned.Refresh();
-            owned.KillAll(error => _events.Publish("netbar", "netbar_owned_kill_failed", LanviTia.LogSanitizer.Redact(error.Message, false), true));
+            owned.KillAll(error => _events.Publish("netbar-rest", "netbar_owned_kill_failed", LanviTia.LogSanitizer.Redact(error.Message, false), true));
             if (!owned.ConfirmExited()) Publish("netbar_owned_process_left", "A miner process of this install is still running after yielding.", true);
         }
         Publish("netbar_yielded", "Someone is using the PC; mining yields the GPU.");

@@ -26,7 +26,7 @@ sealed class NetbarSignals : IHostNetbarSignals
 [Collection("gpu-stand-ins")]
 public class HostServiceRuleTests
 {
-    static async Task<(ControlRuntime Runtime, NetbarMiner Miner, NetbarSignals Signals, HostNetbarRestService Netbar, Func<long, long> Advance)> NetbarAsync()
+    static async Task<(ControlRuntime Runtime, NetbarMiner Miner, NetbarSignals Signals, HostNetbarRestService Netbar, Func<long, long> Advance, ControlEventJournal Events)> NetbarAsync()
     {
         var events = new ControlEventJournal();
         var settings = new ControlSettingsOwner(new Settings { SingleBackgroundSilent = true, NetbarListInitialized = true, NetbarAvoidExes = ["n9game.exe"] },
@@ -36,18 +36,20 @@ public class HostServiceRuleTests
         await runtime.StartAsync(new LaunchPlan("miner", "/", []));
         var signals = new NetbarSignals();
         long ms = 1_000_000;
-        return (runtime, miner, signals, new HostNetbarRestService(runtime, settings, events, signals, monotonicMs: () => ms), by => ms += by);
+        return (runtime, miner, signals, new HostNetbarRestService(runtime, settings, events, signals, monotonicMs: () => ms), by => ms += by, events);
     }
 
     [Fact]
     public async Task NetbarYieldsToAGameAndResumesAfterAClearMinute()
     {
-        var (runtime, _, signals, netbar, advance) = await NetbarAsync();
+        var (runtime, _, signals, netbar, advance, events) = await NetbarAsync();
         await netbar.TickAsync();
         Assert.Equal(RunIntent.Running, runtime.Snapshot.Intent);
         signals.Game = true;
         await netbar.TickAsync();
         Assert.Equal(RunIntent.Yielded, runtime.Snapshot.Intent);
+        // The client shows the yield under the kind and code it reads.
+        Assert.Contains((await events.ReadAsync(new ControlEventQuery(0, 64, 0))).Events, e => e is { Kind: "netbar-rest", Code: "netbar_yielded" });
         signals.Game = false;
         await netbar.TickAsync();
         advance(30_000);
@@ -74,7 +76,7 @@ public class HostServiceRuleTests
     [Fact]
     public async Task NetbarStopsResumingAfterThreeFailures()
     {
-        var (runtime, miner, signals, netbar, advance) = await NetbarAsync();
+        var (runtime, miner, signals, netbar, advance, _) = await NetbarAsync();
         miner.Stubborn = true;
         signals.Game = true;
         await netbar.TickAsync();
