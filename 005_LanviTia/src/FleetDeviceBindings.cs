@@ -34,8 +34,8 @@ internal static class FleetDeviceBindings
     internal const string NoLocalDeviceId = "no_local_device_id";
     static FleetClient? _client;
 
-    // Servers from 0.3.36 on take the device UUID in a heartbeat body.
-    static FleetClient Client => _client ??= new FleetClient(ClientProfile.BackendBase,
+    // Servers from 0.3.36 on take the device UUID in a heartbeat body; account control as FleetRouting starts the backend.
+    static FleetClient Client => _client ??= new FleetClient(ClientProfile.BackendBase, accountControl: FleetRouting.AccountFleet,
         heartbeatDeviceUuidInBody: typeof(FleetDeviceBindings).Assembly.GetName().Version >= new Version(0, 3, 36));
 
     /// <summary>

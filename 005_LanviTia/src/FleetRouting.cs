@@ -69,11 +69,9 @@ internal static class FleetRouting
                 // Removes duplicates while keeping the configured order.
                 if (!gateways.Contains(gatewayUrl)) gateways.Add(gatewayUrl);
             }
-            var version = typeof(FleetRouting).Assembly.GetName().Version;
             // The account flag is used only when this assembly is at least 0.3.36 and the service
             // lists the flag. Otherwise device signing is required instead.
-            var hasAccountFlag = version is not null
-                && version >= new Version(0, 3, 36)
+            var hasAccountFlag = AccountFleet
                 && LocalServerFlags.UsageListsFlag(help, "local-account-fleet");
             if (!LocalServerFlags.UsageListsFlag(help, "fleet-core-only")
                 || !LocalServerFlags.UsageListsFlag(help, "fleet-core-gateway-urls")
@@ -142,6 +140,12 @@ internal static class FleetRouting
         }
         return true;
     }
+
+    /// <summary>
+    /// This assembly is at least 0.3.36: the backend is started with --local-account-fleet, and the
+    /// clients that talk to it run in account-control mode.
+    /// </summary>
+    internal static bool AccountFleet => typeof(FleetRouting).Assembly.GetName().Version >= new Version(0, 3, 36);
 
     internal static void DisableRemoteForChild(ProcessStartInfo psi) =>
         BackendLaunchPlanBuilder.DisableRemote(psi);

@@ -664,11 +664,12 @@ public partial class MainWindow
         : "https://console.fleet.example/";
     /// <summary>
     /// The device UUID goes in the heartbeat body only when the version parses and is at least
-    /// 0.3.36.
+    /// 0.3.36. Account control exactly when FleetRouting starts the backend with the account flag.
     /// </summary>
     FleetClient Fleet => _fleetClient ??= new(
         BackendBase, connectionTrace: new FleetConnectionTrace(
             Path.Combine(ClientProfile.LocalData, "Torvovo", "fleet-diagnostics")),
+        accountControl: FleetRouting.AccountFleet,
         heartbeatDeviceUuidInBody: Version.TryParse(CurrentAppVersion, out var version) &&
             version >= new Version(0, 3, 36));
 }
