@@ -28,6 +28,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        ApplyTelegramAlertButtonVisibility();
         _backend = new BackendService(_root);
         _deviceSignRelaunch.DeviceSigned = () => _fleetSession != null;
         PerformanceGpuGrid.ItemsSource = _gpuTuningRows;
