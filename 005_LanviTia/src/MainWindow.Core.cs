@@ -533,8 +533,10 @@ public partial class MainWindow : Window
 
     private async Task<T?> GetJsonAsync<T>(string pathAndQuery)
     {
-        var text = await _backend.GetJsonAsync(pathAndQuery);
-        return text is null ? default : JsonSerializer.Deserialize<T>(text, _json);
+        // The backend answers null for any failure; here that is an error (TryGetJsonAsync gives null).
+        var text = await _backend.GetJsonAsync(pathAndQuery)
+            ?? throw new HttpRequestException("local service gave no answer for " + pathAndQuery);
+        return JsonSerializer.Deserialize<T>(text, _json);
     }
 
     private async Task<T?> TryGetJsonAsync<T>(string pathAndQuery)
