@@ -422,6 +422,7 @@ public partial class MainWindow
     private void ApplyLocalSessionSnapshot(SessionsResponse sessions)
     {
         if (sessions == null) return;
+        LatestSessionsResponse = sessions;
         RenderSessions(sessions.Sessions ?? new());
         UpdateDirectNodeStatus(sessions.Sessions ?? new());
         // The raw list is passed, which may be null, unlike the two calls above.
