@@ -245,8 +245,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Lists the pool families of the coin that the miner can run, then the pools and nodes of the
-    /// chosen family for the chosen connection ("" = automatic choice).
+    /// Lists the pool families of the coin (whatever miner was chosen), then the pools and nodes of
+    /// the chosen family that the miner can run, for the chosen connection ("" = automatic choice).
     /// </summary>
     private void PopulatePoolChoices(string miner)
     {
@@ -254,7 +254,7 @@ public partial class MainWindow
         _updatingChoices = true;
         try
         {
-            var families = _pools.Where(p => !p.NodeOnly && !p.Hidden && CoinMatches(p) && IsPoolCompatibleWithMiner(p, miner))
+            var families = _pools.Where(p => !p.NodeOnly && !p.Hidden && CoinMatches(p) && IsPoolCompatibleWithMiner(p, "auto"))
                 .OrderBy(p => p.PoolHashrateRank > 0 ? p.PoolHashrateRank : int.MaxValue)
                 .Select(p => p.PoolFamily)
                 .Where(f => !string.IsNullOrWhiteSpace(f))
@@ -308,6 +308,8 @@ public partial class MainWindow
                 : ComboValue(MinerBox, "auto");
             PopulatePoolChoices(miner);
             PopulateMinerChoices(miner, ComboValue(PoolFamilyBox, ""));
+            // The nodes follow the miner re-resolved for the family.
+            PopulatePoolChoices(ComboValue(MinerBox, "auto"));
             RefreshTlsModeAvailability();
             UpdateMinerForPoolSelection(CurrentProfileForSave(), ComboValue(MinerBox, "auto"));
             UpdateWalletLabelForPool();
