@@ -64,6 +64,8 @@ public partial class MainWindow : Window
     {
         try
         {
+            // The miner choices follow this machine's cards.
+            _localGpu = LocalGpuCompatibility.FromNames((await Task.Run(GpuService.Query)).Select(row => row.name));
             if (IsControlHostUi)
             {
                 await StartResidentPresentationAsync();
