@@ -427,6 +427,8 @@ public partial class MainWindow
         UpdateDirectNodeStatus(sessions.Sessions ?? new());
         // The raw list is passed, which may be null, unlike the two calls above.
         _latestGpuHashrates = BuildGpuHashrateMap(sessions.Sessions);
+        // The cards with a positive rate feed the driver watch's below-peak timer.
+        if (_isMining) NoteDriverWatchGpuRows(_latestGpuHashrates.Values.Count(h => MiningHashrate.ParseHashrateValue(h).Value > 0));
         UpdateGpuTuningStatuses();
     }
 

@@ -161,6 +161,7 @@ public partial class MainWindow
         else _reconnectFaults = decision.FaultAttempts;
         if (decision.Stop)
         {
+            NoteDriverWatchKernelGaveUp();
             SetExpectedMining(false);
             AppendLog(Txt($"Mining stopped after repeated failures (exit code {exitCode}).",
                 $"多次失败后已停止挖矿（退出码 {exitCode}）。"));
