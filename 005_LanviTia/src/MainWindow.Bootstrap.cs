@@ -422,10 +422,13 @@ public partial class MainWindow
     private void ApplyLocalSessionSnapshot(SessionsResponse sessions)
     {
         if (sessions == null) return;
+        LatestSessionsResponse = sessions;
         RenderSessions(sessions.Sessions ?? new());
         UpdateDirectNodeStatus(sessions.Sessions ?? new());
         // The raw list is passed, which may be null, unlike the two calls above.
         _latestGpuHashrates = BuildGpuHashrateMap(sessions.Sessions);
+        // The cards with a positive rate feed the driver watch's below-peak timer.
+        if (_isMining) NoteDriverWatchGpuRows(_latestGpuHashrates.Values.Count(h => MiningHashrate.ParseHashrateValue(h).Value > 0));
         UpdateGpuTuningStatuses();
     }
 
