@@ -1200,7 +1200,7 @@ public partial class MainWindow
                 Bus = OcHelperClient.BusFromPciId(r.BusId),
                 Model = r.Name,
                 Enabled = r.Enabled,
-                TargetPercent = r.IsCustomTargetMode ? r.TargetPercent : 0,
+                TargetPercent = r.TargetPercent,
                 TargetPowerW = r.TargetPowerW,
             }).ToList();
     }
