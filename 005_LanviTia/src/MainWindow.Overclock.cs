@@ -1261,6 +1261,8 @@ public partial class MainWindow
     {
         if (_loading || _loadingThermalUi) return;
         SyncManualPowerModeFromRadios();
+        // Per GPU, each supported card's target cell is its own to edit.
+        if (IsPerGpuPowerMode()) foreach (var row in _gpuTuningRows.Where(r => r.SupportsPowerLimit)) row.IsCustomTargetMode = true;
         RefreshManualPowerModeUi();
         UpdatePerformanceControlsEnabled();
         SaveSettingsFromUi(false);
