@@ -199,12 +199,13 @@ public sealed class HostFleetRuntimeAdapter(ControlApplication application, stri
                 var after = 0;
                 var result = await SaveAsync(s =>
                 {
-                    var items = new HashSet<string>((s.NetbarAvoidExes ?? []).Select(NetbarPolicy.NormExe).Where(e => e.Length > 0));
+                    var items = NetbarPolicySettings.AvoidList(s);
                     before = items.Count;
                     if (op == "add") items.UnionWith(exes);
                     else if (op == "remove") items.ExceptWith(exes);
                     else items = [.. exes];
                     s.NetbarAvoidExes = [.. items];
+                    s.NetbarListInitialized = true;
                     after = items.Count;
                 }, cancellation);
                 return result.Error is null ? result with { Detail = $"{op}: {before} → {after}" } : result;

@@ -284,7 +284,7 @@ public class FleetTests
         await rig.OkAsync("set_netbar_enabled", new { enabled = true, lock_hotkey = true });
         await rig.OkAsync("edit_netbar_avoid", new { op = "add", exes = new[] { "Game.exe", "other.exe" } });
         Assert.Equal(("avoid", 30d, true, true), (rig.Saved.NetbarMode, rig.Saved.NetbarD3dYieldPercent, rig.Saved.SingleBackgroundSilent, rig.Saved.NetbarLockHotkey));
-        Assert.Equal(["game.exe", "other.exe"], rig.Saved.NetbarAvoidExes.Order());
+        Assert.Subset(NetbarPolicySettings.FromSettings(rig.Saved).AvoidExeLower, new HashSet<string> { "game.exe", "other.exe", "cs2.exe" });
         Assert.Equal("failed", (await rig.RunAsync("set_auto_update", new { enabled = true })).Status);
         await rig.OkAsync("set_automine", new { enabled = true });
         await rig.OkAsync("set_fault_restart", new { enabled = true });
