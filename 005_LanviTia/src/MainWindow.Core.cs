@@ -299,6 +299,7 @@ public partial class MainWindow : Window
         if (_loading) return;
         var candidate = ReadSettingsFromUi();
         var changed = JsonSerializer.Serialize(candidate) != JsonSerializer.Serialize(_settings);
+        var autostartChanged = ShouldApplyAutostart(candidate) != ShouldApplyAutostart(_settings);
         try
         {
             SaveSettings(candidate);
@@ -310,6 +311,7 @@ public partial class MainWindow : Window
             return;
         }
         if (IsControlHostUi) _residentMiningSettingsRejected = false;
+        if (autostartChanged) ApplyAutostartSetting(candidate);
         if (changed && showChanges) SettingsHintText.Text = Txt("Settings saved.", "设置已保存。");
         if (changed && restartMining && !IsControlHostUi && _isMining && IsMinerProcessRunning())
         {
@@ -317,6 +319,21 @@ public partial class MainWindow : Window
             StopMinerProcess();
             StartMining(MiningStartSource.LocalButton);
         }
+    }
+
+    /// <summary>
+    /// A changed "Start with Windows": under the control host the host syncs its Run entry once the
+    /// save is through; standalone the window writes the entry as the fleet's autostart does.
+    /// </summary>
+    private async void ApplyAutostartSetting(Settings saved)
+    {
+        if (IsControlHostUi) { await ApplyResidentStartupSettingsAsync(); return; }
+        try
+        {
+            if (await new FleetActions(this).SetAutostartAsync(ShouldApplyAutostart(saved)) is { } fault)
+                throw new InvalidOperationException(fault);
+        }
+        catch (Exception ex) { AppendLog(FailUi("Start with Windows", "开机启动", ex)); }
     }
 
     private Settings ReadSettingsFromUi()
