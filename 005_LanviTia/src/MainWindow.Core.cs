@@ -226,7 +226,8 @@ public partial class MainWindow : Window
         }
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
-        if (LogBox.LineCount > MaxLogLines)
+        // LineCount is -1 until the box has a layout (hidden or background), so the text's lines are counted.
+        if (LogBox.Text.AsSpan().Count('\n') >= MaxLogLines)
             LogBox.Text = LogBox.Text[(LogBox.Text.IndexOf('\n', LogBox.Text.Length / 2) + 1)..];
         LogBox.AppendText((LogBox.Text.Length > 0 ? Environment.NewLine : "") + line);
         LogBox.ScrollToEnd();
