@@ -123,7 +123,7 @@ public partial class MainWindow : Window
 
     private async void MainWindow_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
     {
-        if (_allowExit && !IsControlHostUi) return;
+        if (_allowExit && !IsControlHostUi) { SendFleetExitNotice("restart"); return; }
         if (IsControlHostUi)
         {
             // The host decides; the window closes once ExitResidentPresentationAsync shuts the app.
@@ -140,6 +140,7 @@ public partial class MainWindow : Window
     private void ShutdownWindow()
     {
         _allowExit = true;
+        SendFleetExitNotice("exit");
         _saveTimer.Stop();
         try { SaveSettingsFromUi(false); } catch { }
         if (IsMinerProcessRunning()) StopMining();
@@ -226,6 +227,7 @@ public partial class MainWindow : Window
         }
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
+        ReportLoggedFault(message);
         // LineCount is -1 until the box has a layout (hidden or background), so the text's lines are counted.
         if (LogBox.Text.AsSpan().Count('\n') >= MaxLogLines)
             LogBox.Text = LogBox.Text[(LogBox.Text.IndexOf('\n', LogBox.Text.Length / 2) + 1)..];
@@ -237,6 +239,9 @@ public partial class MainWindow : Window
     private void Log(string? line, bool isError)
     {
         if (string.IsNullOrWhiteSpace(line)) return;
+        CaptureFaultProcessOutput(line, isError);
+        // The mining component's short-connection event is a fault report, not a log line.
+        if (TryReadShortMiningFault(line, out var shortFault)) { ReportShortMiningFault(shortFault); return; }
         AppendLog(line);
     }
 
