@@ -126,7 +126,7 @@ public partial class MainWindow : Window
 
     private async void MainWindow_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
     {
-        if (_allowExit && !IsControlHostUi) return;
+        if (_allowExit && !IsControlHostUi) { SendFleetExitNotice("restart"); return; }
         if (IsControlHostUi)
         {
             // The host decides; the window closes once ExitResidentPresentationAsync shuts the app.
@@ -143,6 +143,7 @@ public partial class MainWindow : Window
     private void ShutdownWindow()
     {
         _allowExit = true;
+        SendFleetExitNotice("exit");
         _saveTimer.Stop();
         try { SaveSettingsFromUi(false); } catch { }
         if (IsMinerProcessRunning()) StopMining();
@@ -229,7 +230,9 @@ public partial class MainWindow : Window
         }
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
-        if (LogBox.LineCount > MaxLogLines)
+        ReportLoggedFault(message);
+        // LineCount is -1 until the box has a layout (hidden or background), so the text's lines are counted.
+        if (LogBox.Text.AsSpan().Count('\n') >= MaxLogLines)
             LogBox.Text = LogBox.Text[(LogBox.Text.IndexOf('\n', LogBox.Text.Length / 2) + 1)..];
         LogBox.AppendText((LogBox.Text.Length > 0 ? Environment.NewLine : "") + line);
         LogBox.ScrollToEnd();
@@ -239,6 +242,9 @@ public partial class MainWindow : Window
     private void Log(string? line, bool isError)
     {
         if (string.IsNullOrWhiteSpace(line)) return;
+        CaptureFaultProcessOutput(line, isError);
+        // The mining component's short-connection event is a fault report, not a log line.
+        if (TryReadShortMiningFault(line, out var shortFault)) { ReportShortMiningFault(shortFault); return; }
         AppendLog(line);
     }
 
@@ -302,6 +308,7 @@ public partial class MainWindow : Window
         if (_loading) return;
         var candidate = ReadSettingsFromUi();
         var changed = JsonSerializer.Serialize(candidate) != JsonSerializer.Serialize(_settings);
+        var autostartChanged = ShouldApplyAutostart(candidate) != ShouldApplyAutostart(_settings);
         try
         {
             SaveSettings(candidate);
@@ -313,6 +320,7 @@ public partial class MainWindow : Window
             return;
         }
         if (IsControlHostUi) _residentMiningSettingsRejected = false;
+        if (autostartChanged) ApplyAutostartSetting(candidate);
         if (changed && showChanges) SettingsHintText.Text = Txt("Settings saved.", "设置已保存。");
         if (changed && restartMining && !IsControlHostUi && _isMining && IsMinerProcessRunning())
         {
@@ -320,6 +328,21 @@ public partial class MainWindow : Window
             StopMinerProcess();
             StartMining(MiningStartSource.LocalButton);
         }
+    }
+
+    /// <summary>
+    /// A changed "Start with Windows": under the control host the host syncs its Run entry once the
+    /// save is through; standalone the window writes the entry as the fleet's autostart does.
+    /// </summary>
+    private async void ApplyAutostartSetting(Settings saved)
+    {
+        if (IsControlHostUi) { await ApplyResidentStartupSettingsAsync(); return; }
+        try
+        {
+            if (await new FleetActions(this).SetAutostartAsync(ShouldApplyAutostart(saved)) is { } fault)
+                throw new InvalidOperationException(fault);
+        }
+        catch (Exception ex) { AppendLog(FailUi("Start with Windows", "开机启动", ex)); }
     }
 
     private Settings ReadSettingsFromUi()

@@ -1200,7 +1200,7 @@ public partial class MainWindow
                 Bus = OcHelperClient.BusFromPciId(r.BusId),
                 Model = r.Name,
                 Enabled = r.Enabled,
-                TargetPercent = r.IsCustomTargetMode ? r.TargetPercent : 0,
+                TargetPercent = r.TargetPercent,
                 TargetPowerW = r.TargetPowerW,
             }).ToList();
     }
@@ -1261,6 +1261,8 @@ public partial class MainWindow
     {
         if (_loading || _loadingThermalUi) return;
         SyncManualPowerModeFromRadios();
+        // Per GPU, each supported card's target cell is its own to edit.
+        if (IsPerGpuPowerMode()) foreach (var row in _gpuTuningRows.Where(r => r.SupportsPowerLimit)) row.IsCustomTargetMode = true;
         RefreshManualPowerModeUi();
         UpdatePerformanceControlsEnabled();
         SaveSettingsFromUi(false);
