@@ -81,7 +81,7 @@ public sealed class ControlApplication : IAsyncDisposable {
             Health.Read, PublishRunEvent,
             async ct => { await IdleHeartbeat.StopForMiningAsync(ct); return true; },
             () => Runtime.Snapshot.Execution is not (ExecutionState.Starting or ExecutionState.Running));
-        Runtime = new ControlRuntime(_managedExecution, persistCheckpoint, (line, error) => { Logs.Output(line, error); Mining.Output(line, error); },
+        Runtime = new ControlRuntime(_managedExecution, persistCheckpoint, (line, error) => { Mining.Output(line, error); DriverCrash.NoteOutput(line); },
             restoredIntent, restoredRevision, Report, restoredPlan);
         _startupRevision = Runtime.Snapshot.IntentRevision;
         Runtime.Changed += Health.NoteRuntime;
@@ -92,7 +92,7 @@ public sealed class ControlApplication : IAsyncDisposable {
             () => Mining.Snapshot, Diagnostics.UiFault);
         Oc = new HostOcDomain(Runtime, Settings, Hardware, () => Mining.Snapshot!);
         Updates = new HostComponentUpdateService(stateDirectory, Events) {
-            InstallRoot = options.Root, Candidate = async ct => (await BaseUpdateSource.ReadAsync(ct)).Update
+            InstallRoot = options.Root, Candidate = ct => BaseUpdateSource.ReadAsync(ct)
         };
         BaseUpdateSource = new HostBaseUpdateSource(options.Root, ProductVersion, Report, stateDirectory);
         DriverCrash = new HostDriverCrashService(Runtime, Settings, () => Mining.Metrics, () => Mining.MetricsAt,

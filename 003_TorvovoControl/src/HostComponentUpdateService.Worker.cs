@@ -12,8 +12,8 @@ namespace Torvovo.Control;
 /// </summary>
 public sealed partial class HostComponentUpdateService
 {
-    /// <summary>The update element of the verified source, or null when none is offered.</summary>
-    public Func<CancellationToken, Task<JsonElement?>>? Candidate { get; init; }
+    /// <summary>The verified source's read: its update element (null when none is offered) or its error code.</summary>
+    public Func<CancellationToken, Task<HostBaseUpdateSourceSnapshot>>? Candidate { get; init; }
     /// <summary>The live install the updater replaces (it holds Torvovo.exe).</summary>
     public string? InstallRoot { get; init; }
     /// <summary>The updater program: $TORVOVO_UPDATER, else norrerex from PATH.</summary>
@@ -94,7 +94,11 @@ public sealed partial class HostComponentUpdateService
         // Restarting the control host belongs to the program that started it.
         if (request.Operation is not ("apply" or "prefetch"))
             return new("failed", request.Id, Error: "update_operation_unsupported", CurrentDigest: current);
-        JsonElement? offered = Candidate is null ? null : await Candidate(cancellation);
+        var read = Candidate is null ? null : await Candidate(cancellation);
+        // A failed read of the source settles as failed with the source's code.
+        if (read?.Error is { } sourceError)
+            return SaveStatus(new("failed", request.Id, Error: sourceError, CurrentDigest: current));
+        var offered = read?.Update;
         if (offered is not { ValueKind: JsonValueKind.Object } update
             || !update.TryGetProperty("url", out var urlValue) || urlValue.GetString() is not { Length: > 0 } url
             || !update.TryGetProperty("sha256", out var shaValue) || shaValue.GetString()?.ToLowerInvariant() is not { Length: 64 } digest)

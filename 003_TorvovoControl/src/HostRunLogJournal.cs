@@ -4,7 +4,7 @@ using Torvovo.ControlProtocol;
 namespace Torvovo.Control;
 
 /// <summary>
-/// Owns the run log written from the miner's output and the host's events: daily files
+/// Owns the run log written from the host's events (the miner's lines among them, masked): daily files
 /// torvovo-control-yyyyMMdd.log under &lt;root&gt;/test-logs, lines "[HH:mm:ss] ..." in local time,
 /// which RigLogCollector collects as torvovo-control.
 /// </summary>
@@ -25,9 +25,6 @@ public sealed class HostRunLogJournal : IAsyncDisposable
     public string Directory { get; }
 
     public string PathFor(DateTime localDay) => Path.Combine(Directory, $"torvovo-control-{localDay:yyyyMMdd}.log");
-
-    /// <summary>One miner output line.</summary>
-    public void Output(string line, bool error) => Append((error ? "miner! " : "miner ") + line);
 
     void Append(string text)
     {

@@ -133,7 +133,7 @@ public class HostServiceRuleTests
         {
             var digest = new string('a', 64);
             JsonElement? offer = null;
-            await using var updates = new HostComponentUpdateService(dir, new ControlEventJournal()) { Candidate = _ => Task.FromResult(offer) };
+            await using var updates = new HostComponentUpdateService(dir, new ControlEventJournal()) { Candidate = _ => Task.FromResult(new HostBaseUpdateSourceSnapshot("1.0.0", Update: offer)) };
             var pending = await updates.RequestFleetAsync("cmd-1", "apply", null, CancellationToken.None);
             Assert.Equal("update_pending", pending.Error);
             // A retry of the same command resumes the same request rather than adding one.

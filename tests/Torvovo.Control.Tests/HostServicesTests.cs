@@ -286,7 +286,7 @@ public class HostServicesTests
         await using var updates = new HostComponentUpdateService(rig.StateDirectory, rig.App.Events)
         {
             InstallRoot = install, Updater = HostServicesRig.Updater,
-            Candidate = _ => Task.FromResult<JsonElement?>(JsonSerializer.SerializeToElement(new { url = new Uri(package).AbsoluteUri, sha256 = digest, version = "2.0.0" }))
+            Candidate = _ => Task.FromResult(new HostBaseUpdateSourceSnapshot("1.0.0", Update: JsonSerializer.SerializeToElement(new { url = new Uri(package).AbsoluteUri, sha256 = digest, version = "2.0.0" })))
         };
         await updates.StartAsync(CancellationToken.None);
         async Task<ControlResponse> Send(string action) => await updates.HandleAsync(new ControlRequest(Guid.NewGuid().ToString("N"), action,
@@ -313,6 +313,10 @@ public class HostServicesTests
         File.WriteAllBytes(Path.Combine(rig.Root, "config", "broadcast-v033.bin"), new byte[100]);
         var bad = (await rig.SendAsync("updates.base-source")).Payload!.Value;
         Assert.Equal("base_source_invalid_data", bad.GetProperty("Error").GetString());
+        // An update request over the failed read settles as failed with the source's code.
+        await rig.App.Updates.StartAsync(CancellationToken.None);
+        var prefetch = await rig.SendAsync("updates.prefetch");
+        Assert.Equal(("failed", "base_source_invalid_data"), (prefetch.Payload!.Value.GetProperty("Phase").GetString(), prefetch.Error));
     }
 
     [Fact]
@@ -325,6 +329,29 @@ public class HostServicesTests
         await HostServicesRig.UntilAsync(() => File.Exists(file) && File.ReadAllText(file).Contains("settings changed"));
         // RigLogCollector reads a line's time from "[HH:mm:ss]" at its start.
         Assert.Contains(File.ReadAllLines(file), line => line.Contains("settings changed") && line[0] == '[' && line[9] == ']');
+    }
+
+    [Fact]
+    public async Task TheMinersLinesReachTheDriverCrashWatch()
+    {
+        await using var rig = new HostServicesRig();
+        Assert.True((await rig.SendAsync("start", launch: new LaunchPlan("/bin/sh", rig.Dir,
+            ["-c", "sleep 1; for i in 1 2 3; do echo 'watchdog: miner stalled, relaunching'; done; sleep 600"]))).Ok);
+        // Three kernel relaunches within ten minutes bring the watch's reminder.
+        await HostServicesRig.UntilAsync(() => rig.App.Events.ReadAsync(new ControlEventQuery(0, 256, 0)).Result.Events
+            .Any(item => item.Kind == "driver" && item.Code == "kernel_restarts_frequent"));
+    }
+
+    [Fact]
+    public async Task EachMinerLineReachesTheRunLogOnceMasked()
+    {
+        await using var rig = new HostServicesRig(s => s.Wallet = "rigwallet42");
+        await rig.App.Logs.StartAsync(CancellationToken.None);
+        Assert.True((await rig.SendAsync("start", launch: new LaunchPlan("/bin/sh", rig.Dir, ["-c", "echo worker: --wallet rigwallet42; sleep 600"]))).Ok);
+        var file = rig.App.Logs.PathFor(DateTime.Now);
+        await HostServicesRig.UntilAsync(() => File.Exists(file) && File.ReadAllText(file).Contains("worker:"));
+        await Task.Delay(500);
+        Assert.DoesNotContain("rigwallet42", Assert.Single(File.ReadAllLines(file), line => line.Contains("worker:")));
     }
 
     [Fact]
