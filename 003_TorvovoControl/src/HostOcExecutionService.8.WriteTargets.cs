@@ -4,9 +4,11 @@ namespace Torvovo.Control;
 
 // Left out of the build: the older copy of WriteTargetsLockedAsync, moved unchanged from
 // HostOcExecutionService.8.cs. It refuses to write unless the card already reads back the target;
-// the build uses the copy in HostOcExecutionService.9.cs.
+// the build uses the copy in HostOcExecutionService.9.cs. The enum Selection, moved unchanged from
+// HostOcExecutionService.cs, clashes with the record Selection of HostOcExecutionService.4.cs.
 public sealed partial class HostOcExecutionService
 {
+    enum Selection { None, Gpu, Cloud, Both }
     /// <summary>
     /// Returns false at the first target that is not current, has no single card matching both bus
     /// and UUID, or fails a write or lock; later targets are not attempted.

@@ -53,19 +53,39 @@ internal static class LogSanitizer
         => string.IsNullOrEmpty(line) ? "" : GoLogTimestamp.Replace(line, "", 1);
 }
 
-/// <summary>Fault text for reports: the caller's private values (such as the wallet) are masked
-/// first, then the public-context redaction applies.</summary>
+/// <summary>Fault text for reports; the body is the first commit's RedactFaultOutput of
+/// MainWindow.2.2.cs, moved unchanged.</summary>
 internal static class FaultTextSanitizer
 {
-    internal static string Redact(string? text, params string[] privateValues)
+    // 启发式脱敏:隐藏给定的私密值、密钥块、认证头、URL 凭据和各类口令/令牌/钱包字段。
+    internal static string Redact(string output, params string[] privateValues)
     {
-        if (string.IsNullOrEmpty(text)) return "";
-        var value = text;
-        foreach (var secret in privateValues ?? [])
+        foreach (string value in privateValues)
         {
-            var s = (secret ?? "").Trim();
-            if (s.Length >= 3) value = value.Replace(s, LogSanitizer.Mask, StringComparison.OrdinalIgnoreCase);
+            if (!string.IsNullOrWhiteSpace(value))
+            {
+                // Caller-supplied secrets are replaced first and case-insensitively, before
+                // the patterns below can break them apart. Blank values are skipped, since an
+                // empty search string cannot be replaced and whitespace would hide ordinary
+                // spacing.
+                output = output.Replace(value, "[hidden]", StringComparison.OrdinalIgnoreCase);
+            }
         }
-        return LogSanitizer.Redact(value, false);
+        // A key block with no END line is hidden up to the end of the text (\z).
+        output = Regex.Replace(output, @"(?is)-----BEGIN [^-\r\n]+-----.*?(?:-----END [^-\r\n]+-----|\z)", "[hidden]");
+        output = Regex.Replace(output, @"(?im)\b(?:authorization|proxy-authorization|set-cookie|cookie)\s*:\s*[^\r\n]*", "[hidden]");
+        output = Regex.Replace(output, @"(?i)\b([a-z][a-z0-9+.-]*://)[^/\s@]+@", "$1[hidden]@");
+        // The key, the separator and the value are all replaced. Quoted values are taken
+        // whole, and unquoted ones run up to whitespace, ',' or ';'.
+        output = Regex.Replace(output, @"(?im)\b(?:password|passwd|pwd|cookie|session|api[_-]?key|[a-z0-9_-]*token|device[_-]?key|private[_-]?key|wallet|username|user)""?\s*[:=]\s*(?:""[^""\r\n]*""|'[^'\r\n]*'|[^\s,;]+)", "[hidden]");
+        // Long hex (40 or more characters) or base64-like runs (64 or more characters) are
+        // hidden as likely keys or hashes.
+        output = Regex.Replace(output, @"(?i)\b(?:[a-f0-9]{40,}|[a-z0-9_+/=-]{64,})\b", "[hidden]");
+        // Control characters are removed except tab, LF and CR, so the line split below still
+        // works.
+        output = Regex.Replace(output, @"[\x00-\x08\x0b\x0c\x0e-\x1f]", "");
+        // Each line is run through LogSanitizer separately, after the whole-text patterns
+        // above.
+        return string.Join("\n", output.Split('\n').Select(line => LogSanitizer.Redact(line, false)));
     }
 }

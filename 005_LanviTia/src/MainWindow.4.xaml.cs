@@ -302,7 +302,7 @@ public partial class MainWindow
             };
             RecordClientFault(
                 "mining-connect", "closed_before_mining_data",
-                (
+                string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"side={key.Side}; reason={key.Reason}; transport={key.Transport}; " +
                     $"occurrences={seen.Count}; shortest_ms={seen.Minimum}; " +
                     $"longest_ms={seen.Maximum}; kernel_state={kernel}; " +

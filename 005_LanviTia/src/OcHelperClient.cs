@@ -76,6 +76,18 @@ public static class OcHelperClient
         public string GfxMode { get; set; } = "";
         public AdlxRange? VramMax { get; set; }
         public string VramMode { get; set; } = "";
+        public AdlxRange? GfxVolt { get; set; }
+        public string VoltMode { get; set; } = "";
+        public AdlxRange? Power { get; set; }
+        public string? Source { get; set; }
+    }
+
+    /// <summary>The helper's own power-limit range in percent, where it reports one.</summary>
+    public sealed class PowerPercent
+    {
+        public double Cur { get; set; }
+        public double Min { get; set; }
+        public double Max { get; set; }
     }
 
     public sealed class GpuInfo
@@ -87,6 +99,8 @@ public static class OcHelperClient
         public string Vendor { get; set; } = "";
         public OcInfo OC { get; set; } = new();
         public AmdInfo? Amd { get; set; }
+        public PowerPercent? PowerPct { get; set; }
+        public string? Error { get; set; }
         public int BusId => BusFromPciId(PciId);
         public bool BusKnown => BusId >= 0;
     }

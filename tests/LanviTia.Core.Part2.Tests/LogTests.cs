@@ -28,8 +28,9 @@ public class LogTests
     [Fact]
     public void FaultTextMasksThePrivateValuesTheCallerNames()
     {
-        Assert.Equal("pool rejected user [redacted].worker1", FaultTextSanitizer.Redact("pool rejected user krxMiner01.worker1", "KRXMINER01", ""));
-        Assert.Equal("password=[redacted]", FaultTextSanitizer.Redact("password=abc"));
+        Assert.Equal("pool rejected user [hidden].worker1", FaultTextSanitizer.Redact("pool rejected user krxMiner01.worker1", "KRXMINER01", ""));
+        Assert.Equal("[hidden] [hidden] ssh://[hidden]@rig\nok [hidden]", FaultTextSanitizer.Redact(
+            "wallet=w1 user=\"bob\" ssh://bob@rig\nok\u0007 -----BEGIN RSA PRIVATE KEY-----\nMIIE\n-----END RSA PRIVATE KEY-----"));
     }
 
     [Theory]

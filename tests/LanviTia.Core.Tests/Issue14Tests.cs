@@ -265,4 +265,17 @@ public sealed class Issue14Tests(Issue14Backend backend) : IClassFixture<Issue14
         Assert.Equal((JsonValueKind.Null, JsonValueKind.Null, false), (orphan.GetProperty("bus").ValueKind, orphan.GetProperty("minPct").ValueKind,
             orphan.GetProperty("ocEditable").GetBoolean()));
     }
+
+    [Fact]
+    public void Without_watts_a_gpu_capability_takes_the_helpers_power_percent_and_the_amd_ranges()
+    {
+        var gpus = OcHelperClient.ParseOutcome("""{"ok":true,"gpus":[{"pciId":"0000:01:00.0","powerPct":{"cur":-10,"min":-50,"max":20},"oc":{"editable":true}},""" +
+            """{"pciId":"0000:02:00.0","error":"adlx_partial","amd":{"power":{"ok":true,"cur":90},"gfxVolt":{"ok":true,"cur":1100,"max":1200},"voltMode":"offset","source":"adlx"}}]}""", 0).Data!.Gpus;
+        var nvidia = JsonSerializer.SerializeToElement(FleetGpuCapabilities.CapEntry(0, 1, "RTX", "NVIDIA", null, gpus[0]));
+        Assert.Equal((-10.0, -50.0, 20.0, "delta"), (nvidia.GetProperty("curPct").GetDouble(), nvidia.GetProperty("minPct").GetDouble(),
+            nvidia.GetProperty("maxPct").GetDouble(), nvidia.GetProperty("pctMode").GetString()));
+        var amd = JsonSerializer.SerializeToElement(FleetGpuCapabilities.CapEntry(null, 2, "RX", "AMD", null, gpus[1]));
+        Assert.Equal((90.0, 1200, "offset", "adlx_partial", "adlx"), (amd.GetProperty("curPct").GetDouble(), amd.GetProperty("volt").GetProperty("max").GetInt32(),
+            amd.GetProperty("volt").GetProperty("mode").GetString(), amd.GetProperty("error").GetString(), amd.GetProperty("source").GetString()));
+    }
 }
