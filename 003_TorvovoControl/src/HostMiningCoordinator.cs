@@ -66,8 +66,6 @@ public sealed class HostMiningCoordinator : IControlDomain
                     : _snapshot with { WaitingForServer = _metrics is null && _shares.Count == 0 };
         }
     }
-    public string Coin => Snapshot?.Coin ?? "";
-    public string Miner => Snapshot?.Miner ?? "";
     /// <summary>The miner's last status line: {"hr", "gpus": [{"id", "hr", "w", "t"}]}.</summary>
     public JsonElement? Metrics { get { lock (_gate) return _metrics; } }
     public DateTimeOffset? MetricsAt { get { lock (_gate) return _metricsAt; } }

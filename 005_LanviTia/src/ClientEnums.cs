@@ -8,7 +8,6 @@ internal enum ErrorSeverity
     Error,
     Fatal,
     Hidden,
-    Critical = Fatal,
 }
 
 /// <summary>How a public runtime message affects the run (PublicRuntimeMessages.Classify).</summary>

@@ -1,14 +1,10 @@
 namespace LanviTia;
 
 /// <summary>
-/// Which devices are pinned to account control, read and written through the given pin store,
-/// and the binding of a claimed device to its session.
+/// The binding of a claimed device to its session; callers hand it the account-control pin store.
 /// </summary>
 internal sealed class FleetControlModeCache(Func<string, bool> isPinned, Func<string, bool> pin)
 {
-    private readonly Func<string, bool> _isPinned = isPinned;
-    private readonly Func<string, bool> _pin = pin;
-
     /// <summary>A claim moved the session's account onto this device: the session now speaks for it.</summary>
     internal static void BindClaimedDevice(FleetSessionData session, string deviceId) => session.DeviceUuid = deviceId;
 }

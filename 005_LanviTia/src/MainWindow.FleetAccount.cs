@@ -44,44 +44,6 @@ public partial class MainWindow
         fired_for = string.IsNullOrEmpty(_settings.ScheduleFiredFor) ? null : _settings.ScheduleFiredFor,
     };
 
-    private sealed partial class FleetPollScope
-    {
-        /// <summary>
-        /// One poll of this scope: a session's bearer polls as this machine's device, else the device
-        /// itself with the signed policy's heartbeat token (core commands need none). The polled
-        /// device is the one acks go to; a device poll that worked keeps its credentials for them,
-        /// a failed one keeps the earlier ones only when asked to. Faults the poll shows are queued.
-        /// </summary>
-        private async Task<FleetNegotiatedPoll> PollAsync(object state, bool keepIdentity)
-        {
-            var fleet = Owner.Fleet;
-            var core = fleet.UsesCoreCommands;
-            var stale = new FleetNegotiatedPoll(new FleetClient.Result(503, null, "unavailable"), core);
-            if (!IsCurrent()) return stale;
-            var device = await Owner.ResolveFleetDeviceIdAsync();
-            if (!IsCurrent()) return stale;
-            if (device is null) return new(new FleetClient.Result(0, null, NoLocalDeviceIdMarker), core);
-            FleetClient.Result result;
-            if (Session is not null)
-                result = await fleet.PollAsync(Session.Token, device, state, core);
-            else
-            {
-                var credentials = new FleetDeviceCredentials(device,
-                    core ? "" : UnifiedBroadcastCache.ReadHeartbeatToken(ClientRootDir()));
-                if (!core && credentials.Token.Length == 0)
-                    return new(new FleetClient.Result(0, null, FleetDeviceCommandChannel.MissingPolicy), core);
-                result = await fleet.DevicePollAsync(credentials.Token, device, state, core);
-                if (result.IsOk) PolledIdentity = credentials;
-                else if (!keepIdentity) PolledIdentity = null;
-            }
-            if (!IsCurrent()) return stale;
-            BatchDevice = device;
-            foreach (var fault in PollFaults?.Observe(result, DateTimeOffset.UtcNow) ?? [])
-                Owner.RecordClientFault("fleet-poll", fault.Code, fault.Detail, fleetFault: fault);
-            return new(result, core);
-        }
-    }
-
     private sealed partial class FleetActions
     {
         /// <summary>

@@ -1,3 +1,3 @@
 namespace LanviTia;
 
-internal enum UpdateDownloadOutcomeKind { Unavailable, Downloaded, RetryAfter }
+internal enum UpdateDownloadOutcomeKind { }
