@@ -86,7 +86,7 @@ public sealed class ControlApplication : IAsyncDisposable {
         _startupRevision = Runtime.Snapshot.IntentRevision;
         Runtime.Changed += Health.NoteRuntime;
         IdleHeartbeat = new HostIdleHeartbeatService(() => Runtime.Snapshot, () => Mining.IdleHeartbeatPlan(), Report);
-        Mining = new HostMiningCoordinator(Runtime, Settings, Events, Diagnostics, Health, _miningComponent, IdleHeartbeat, Report, () => DeviceId);
+        Mining = new HostMiningCoordinator(Runtime, Settings, Events, Diagnostics, Health, _miningComponent, Report, () => DeviceId);
         Dispatcher = new ControlHostDispatcher(Runtime, Settings, Events,
             () => _backend?.LastSnapshot is { } state ? new ControlBackendSnapshot(state.Available, state.Pid, state.Fault ?? state.RoutingFault) : null,
             () => Mining.Snapshot, Diagnostics.UiFault);

@@ -22,7 +22,6 @@ public sealed class HostMiningCoordinator : IControlDomain
     private readonly ControlHostDiagnostics _diagnostics;
     private readonly HostMiningHealthFacts _health;
     private readonly HostMiningComponent _component;
-    private readonly HostIdleHeartbeatService _idleHeartbeat;
     private readonly Action<string, Exception> _fault;
     private readonly Func<string?> _device;
     private static readonly HttpClient Http = new(new SocketsHttpHandler { UseProxy = false, AllowAutoRedirect = false })
@@ -43,7 +42,7 @@ public sealed class HostMiningCoordinator : IControlDomain
 
     public HostMiningCoordinator(ControlRuntime runtime, ControlSettingsOwner settings, ControlEventJournal events,
         ControlHostDiagnostics diagnostics, HostMiningHealthFacts health, HostMiningComponent component,
-        HostIdleHeartbeatService idleHeartbeat, Action<string, Exception> fault, Func<string?>? device = null)
+        Action<string, Exception> fault, Func<string?>? device = null)
     {
         _device = device ?? (static () => null);
         _runtime = runtime;
@@ -52,7 +51,6 @@ public sealed class HostMiningCoordinator : IControlDomain
         _diagnostics = diagnostics;
         _health = health;
         _component = component;
-        _idleHeartbeat = idleHeartbeat;
         _fault = fault;
     }
 

@@ -91,16 +91,12 @@ internal static class InstallIntegrity
 /// <summary>One running session as the window lists it.</summary>
 internal sealed class SessionRow
 {
-    public string PoolProfile { get; init; } = "";
-    public string Miner { get; init; } = "";
     public long Accepted { get; init; }
     public long Rejected { get; init; }
     public string LastHashrate { get; init; } = "";
 
     internal static SessionRow From(SessionPayload session) => new()
     {
-        PoolProfile = session.PoolProfile,
-        Miner = session.Miner,
         Accepted = session.Metrics.Accepted,
         Rejected = session.Metrics.Rejected,
         LastHashrate = session.Metrics.LastHashrate,
@@ -128,21 +124,17 @@ internal sealed class GuardBacklogRecovery
     private bool _active;
 
     public int RestartCount { get; private set; }
-    public DateTimeOffset IntentStartedAt { get; private set; }
-    public DateTimeOffset ProcessStartedAt { get; private set; }
 
     public void BeginIntent(DateTimeOffset now)
     {
         _active = true;
         RestartCount = 0;
-        IntentStartedAt = now;
         BeginProcess(now);
     }
 
     /// <summary>A new miner process of the same intent: its lines are counted afresh.</summary>
     public void BeginProcess(DateTimeOffset now)
     {
-        ProcessStartedAt = now;
         _guardLines = 0;
         _accepted = false;
         _pending = false;
@@ -200,11 +192,10 @@ internal sealed class DeviceSignRelaunch
         ownedBackendPid != 0 && !busy && ownedBackendPid == _launchedPid && !_launchedSigned && DeviceSigned();
 }
 
-/// <summary>Samples the miner process's resident memory each time it prints; keeps the peak and the last sample time.</summary>
+/// <summary>Samples the miner process's resident memory each time it prints and keeps the peak.</summary>
 internal sealed class MinerResidencyMonitor(Process process)
 {
     public long PeakWorkingSetBytes { get; private set; }
-    public DateTime LastSampleUtc { get; private set; }
 
     public void Sample()
     {
@@ -213,7 +204,6 @@ internal sealed class MinerResidencyMonitor(Process process)
             process.Refresh();
             if (process.HasExited) return;
             PeakWorkingSetBytes = Math.Max(PeakWorkingSetBytes, process.WorkingSet64);
-            LastSampleUtc = DateTime.UtcNow;
         }
         catch (Exception error) when (error is InvalidOperationException or System.ComponentModel.Win32Exception) { }
     }
