@@ -69,9 +69,11 @@ internal static class FleetRouting
                 // Removes duplicates while keeping the configured order.
                 if (!gateways.Contains(gatewayUrl)) gateways.Add(gatewayUrl);
             }
+            var version = typeof(FleetRouting).Assembly.GetName().Version;
             // The account flag is used only when this assembly is at least 0.3.36 and the service
             // lists the flag. Otherwise device signing is required instead.
-            var hasAccountFlag = AccountFleet
+            var hasAccountFlag = version is not null
+                && version >= new Version(0, 3, 36)
                 && LocalServerFlags.UsageListsFlag(help, "local-account-fleet");
             if (!LocalServerFlags.UsageListsFlag(help, "fleet-core-only")
                 || !LocalServerFlags.UsageListsFlag(help, "fleet-core-gateway-urls")

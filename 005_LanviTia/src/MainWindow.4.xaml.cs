@@ -664,7 +664,8 @@ public partial class MainWindow
         : "https://console.fleet.example/";
     /// <summary>
     /// The device UUID goes in the heartbeat body only when the version parses and is at least
-    /// 0.3.36. Account control from 0.3.36 on, the version from which FleetRouting starts the backend with the account flag.
+    /// 0.3.36.
+    /// Account control from 0.3.36 on, the version from which FleetRouting starts the backend with the account flag.
     /// </summary>
     FleetClient Fleet => _fleetClient ??= new(
         BackendBase, connectionTrace: new FleetConnectionTrace(
