@@ -241,9 +241,10 @@ public partial class MainWindow
                 : null,
             async state =>
             {
-                // An account session polls with its bearer as its device.
+                // An account session polls with its bearer as its device, once this machine's device is resolved.
                 if (session != null)
                 {
+                    await ResolveFleetDeviceIdAsync();
                     var polled = await Fleet.PollAsync(session.Token, session.DeviceUuid, state, Fleet.UsesCoreCommands);
                     // Faults the poll shows are queued, one row per distinct failure in each window.
                     foreach (var fault in pollFaults.Observe(polled, DateTimeOffset.UtcNow))

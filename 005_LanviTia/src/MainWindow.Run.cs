@@ -107,6 +107,7 @@ public partial class MainWindow
         process.ErrorDataReceived += (_, ev) => { if (ev.Data != null) DispatchCurrentMinerOutput(process, ev.Data, true); };
         process.Exited += (_, _) => Dispatcher.BeginInvoke(new Action(() => OnMinerExited(process)));
         _wrapperRawTail.Clear();
+        ResetFaultProcessOutput();
         process.Start();
         TrustedBackendProcess.AttachWrapper(process, capabilities.CoreBackendStdin);
         try
@@ -146,6 +147,7 @@ public partial class MainWindow
         _uptimeTimer.Stop();
         SetMiningState(false);
         if (_userRequestedStop || _allowExit || !_settings.ExpectedMining) return;
+        RecordClientFault("mining", "miner_exited", exitCode: exitCode, includeProcessOutput: true);
         var kind = MiningNetworkRecoveryPolicy.ClassifyExit(_wrapperRawTail);
         if (kind == MiningExitKind.PermanentFailure)
         {
