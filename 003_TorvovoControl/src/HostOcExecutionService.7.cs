@@ -32,7 +32,7 @@ namespace Torvovo.Control
                     // then an enabled per-GPU tune, then the global preset.
                     double target = cloud?.PowerPercent ?? (_working.SmartOc.Enabled ? 100
                         : (perGpu && tune != null && tune.Enabled ? tune.TargetPercent : pct));
-                    var row = rows.SingleOrDefault(r => OcHelperClient.BusFromPciId(r.busId) == card.Bus);
+                    var row = rows.SingleOrDefault(r => r.bus == card.Bus);
                     // A per-GPU tune that is present but disabled skips power; a missing tune does
                     // not. With drift set, the card is rewritten only when DriftNeedsReapply
                     // reports its current watts off the resolved target.

@@ -24,7 +24,7 @@ public sealed partial class HostOcExecutionService
             // Offsets need a complete inventory and exactly one card matching the target's logical
             // identity. Otherwise they are skipped as ambiguous, but the clock lock below still
             // runs.
-            if (target.AnyOffsetSet && (!inventory.Complete || inventory.Cards.Count(candidate => LogicalIdentityMatches(target, candidate)) != 1))
+            if (target.AnyOffsetSet && (!inventory.Complete || inventory.Cards.Count(candidate => OcOffsetOwnership.LogicalIdentityMatches(target, candidate)) != 1))
             {
                 Fault(new OcRecoveryFault("offsets", "offset_target_ambiguous", target.Bus));
                 complete = false;
@@ -34,7 +34,7 @@ public sealed partial class HostOcExecutionService
                 var offsets = await _driver.ReadOffsetsAsync();
                 // Two matches are enough to tell a unique driver entry from a duplicate; a
                 // duplicate leaves driverCard null.
-                var matches = offsets.Cards.Where(entry => DriverIdentityMatches(target, entry)).Take(2).ToArray();
+                var matches = offsets.Cards.Where(entry => OcOffsetOwnership.DriverIdentityMatches(target, entry)).Take(2).ToArray();
                 var driverCard = matches.Length == 1 ? matches[0] : null;
                 int? core = target.CoreSet ? target.CoreMHz : null;
                 int? memory = target.MemSet ? target.MemMHz : null;

@@ -115,9 +115,10 @@ internal static class BackendLaunchPlanBuilder
         return true;
     }
 
-    /// <summary>Leaves the service without remote Fleet peers.</summary>
     internal static void DisableRemote(ProcessStartInfo psi)
     {
+        // The peers variable is set to empty, not removed, presumably to override an inherited
+        // value.
         psi.Environment["TORVOVO_FLEET_HTTPS_PEERS"] = "";
         psi.Environment.Remove("OBVITOR_FLEET_URL");
         psi.Environment.Remove("OBVITOR_FLEET_PEER_URL");

@@ -58,7 +58,6 @@ internal sealed class FleetExecutedLog : IFleetExecutedStore
             // _loaded stays false on any parse error, so Reserve then returns Unavailable for
             // every command.
             _loaded = true;
-            LoadCloudFailures();
         }
         catch (FileNotFoundException)
         {
@@ -180,36 +179,8 @@ internal sealed class FleetExecutedLog : IFleetExecutedStore
             File.Move(temp, _path, overwrite: true);
             _entries.Clear();
             foreach (var item in next) _entries.Add(item.Key, item.Value);
-            SaveCloudFailures();
             return true;
         }
         catch { return false; }
-    }
-
-    // Cloud failure details live beside the ledger; losing them only loses the detail text of a
-    // repeated acknowledgement, never an outcome.
-    private string CloudFailurePath => _path + ".failures";
-
-    private void LoadCloudFailures()
-    {
-        try
-        {
-            var failures = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(CloudFailurePath));
-            foreach (var (id, failure) in failures ?? [])
-                if (_entries.TryGetValue(id, out Entry entry) && entry.Outcome == FleetLegacyExecution.Failed)
-                    _entries[id] = entry with { CloudFailure = failure };
-        }
-        catch { }
-    }
-
-    private void SaveCloudFailures()
-    {
-        try
-        {
-            var failures = _entries.Where(e => e.Value.CloudFailure != null).ToDictionary(e => e.Key, e => e.Value.CloudFailure!);
-            if (failures.Count == 0) File.Delete(CloudFailurePath);
-            else File.WriteAllText(CloudFailurePath, JsonSerializer.Serialize(failures));
-        }
-        catch { }
     }
 }

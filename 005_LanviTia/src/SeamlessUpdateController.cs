@@ -258,7 +258,7 @@ internal sealed class SeamlessUpdateController
         if (UpdateFailureMemory.ShouldHoldOff(ReadFailure()!, offer.Version, offer.Sha256, DateTime.UtcNow))
             return ("update_held_off", "Update " + offer.Version + " failed before; it is retried after the cool-down.");
         // A package already in the cache with the offered checksum (an earlier prefetch) is used as it is.
-        if (File.Exists(PackagePath) && HashFile(PackagePath) == offer.Sha256)
+        if (File.Exists(PackagePath) && CoreBinaryStash.Sha256Hex(PackagePath) == offer.Sha256)
         {
             ReadyVersion = offer.Version;
             if (StatusState is not "applying") StatusState = "ready";
@@ -310,12 +310,6 @@ internal sealed class SeamlessUpdateController
             if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(copy, File.GetUnixFileMode(file));
         }
         return Path.Combine(target, UpdaterName);
-    }
-
-    private static string HashFile(string path)
-    {
-        using var stream = File.OpenRead(path);
-        return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
     }
 
     private (string? Code, string Message) Failed(string code, string message)

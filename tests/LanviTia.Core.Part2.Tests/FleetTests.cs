@@ -74,7 +74,8 @@ public sealed class FleetTests : IDisposable
         Assert.Equal("c1", acks[0].Id);
         Assert.True(acks[0].Ok);
         Assert.StartsWith("duplicate", acks[0].Message);
-        Assert.Equal(("c2", false, "cloud_oc_not_applied"), acks[1]);
+        Assert.Equal(("c2", false), (acks[1].Id, acks[1].Ok));
+        Assert.StartsWith("duplicate", acks[1].Message);
     }
 
     [Fact]

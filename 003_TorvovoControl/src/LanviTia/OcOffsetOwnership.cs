@@ -92,4 +92,13 @@ internal static class OcOffsetOwnership
             && (!settings.Any(g => g.CoreSet) || core == 0)
             && (!settings.Any(g => g.MemSet) || memory == 0);
     }
+
+    /// <summary>
+    /// The inventory card a target means: the one with its stored id, or, for a target saved
+    /// without one, the card on its bus.
+    /// </summary>
+    internal static bool LogicalIdentityMatches(GpuOcSetting target, LocalGpu candidate) =>
+        string.IsNullOrWhiteSpace(target.Uuid)
+            ? candidate.Bus == target.Bus
+            : string.Equals(candidate.Uuid, target.Uuid, StringComparison.OrdinalIgnoreCase);
 }
