@@ -4,6 +4,10 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using NorreRex;
 
+// norrerex fails an update while another norrerex it cannot inspect (one that is just exiting) is up, so the jobs run one
+// after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace NorreRex.Tests;
 
 /// <summary>
