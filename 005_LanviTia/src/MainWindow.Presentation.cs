@@ -216,8 +216,7 @@ public partial class MainWindow
     private string? StripWindowRecoveryNoise(string? line)
     {
         if (line is null) return null;
-        _wrapperRawTail.Enqueue(line);
-        while (_wrapperRawTail.Count > 50) _wrapperRawTail.Dequeue();
+        WrapperExitWatch.AppendRawTail(_wrapperRawTail, line);
         CaptureLocalMiningFailureSignal(line);
         return line.Contains("window-recovery", StringComparison.OrdinalIgnoreCase) ? null : LogSanitizer.StripGoLogTimestamp(line);
     }

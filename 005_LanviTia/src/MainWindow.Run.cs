@@ -139,6 +139,10 @@ public partial class MainWindow
     private async void OnMinerExited(Process process)
     {
         if (!ReferenceEquals(process, _minerProcess)) return;
+        // Exited is raised before the last redirected lines are read; a child can hold the pipes open.
+        using (var drain = new CancellationTokenSource(TimeSpan.FromSeconds(3)))
+            try { await process.WaitForExitAsync(drain.Token); } catch (OperationCanceledException) { }
+        if (!ReferenceEquals(process, _minerProcess)) return;
         int exitCode;
         try { exitCode = process.ExitCode; } catch { exitCode = -1; }
         _minerProcess = null;
@@ -147,8 +151,9 @@ public partial class MainWindow
         _uptimeTimer.Stop();
         SetMiningState(false);
         if (_userRequestedStop || _allowExit || !_settings.ExpectedMining) return;
-        RecordClientFault("mining", "miner_exited", exitCode: exitCode, includeProcessOutput: true);
+        WrapperExitWatch.AppendCrashNote(WrapperExitWatch.BuildCrashNote(exitCode, _wrapperRawTail, DateTimeOffset.Now));
         var kind = MiningNetworkRecoveryPolicy.ClassifyExit(_wrapperRawTail);
+        RecordClientFault("mining", MiningNetworkRecoveryPolicy.ExitFaultCode(kind, exitCode), exitCode: exitCode, includeProcessOutput: true);
         if (kind == MiningExitKind.PermanentFailure)
         {
             SetExpectedMining(false);

@@ -10,9 +10,10 @@ public partial class MainWindow
 {
     internal const string ManualPowerModeOneClick = "oneclick";
     internal const string ManualPowerModePerGpu = "pergpu";
-    // One uploaded fault part, and the most process output a fault report keeps.
+    // One uploaded fault part, and the most process output a fault report keeps from the run's
+    // start; with the limit marker and the last 25 lines it still fits in one part.
     private const int FaultPartSize = 32 * 1024;
-    private const int MaxFaultOutputBytes = 64 * 1024;
+    private const int MaxFaultOutputBytes = 16 * 1024;
     private const string NoLocalDeviceIdMarker = "no_local_device_id";
     private static readonly TimeSpan ThermalTickInterval = TimeSpan.FromSeconds(10);
     private static readonly TimeSpan OcStopWaitLimit = TimeSpan.FromSeconds(15);
