@@ -454,6 +454,7 @@ public partial class MainWindow : Window
     {
         if (_loading || _updatingChoices) return;
         if (ReferenceEquals(sender, WalletBox)) UpdateWalletBoxValidity();
+        NoteDriverCrashPrerequisiteChanged(sender);
         if (ReferenceEquals(sender, SingleSilentCheck) && !_applyingSilentPrerequisites
             && SingleSilentCheck.IsChecked == true && !ApplySilentModePrerequisites())
             return;

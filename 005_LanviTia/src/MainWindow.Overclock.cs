@@ -476,13 +476,8 @@ public partial class MainWindow
         return true;
     }
 
-    private static async Task<List<string>> ResetOcDimensionsAsync(List<Func<Task<string?>>> resets)
-    {
-        var errors = new List<string>();
-        foreach (var reset in resets)
-            if (await reset() is { } error) errors.Add(error);
-        return errors;
-    }
+    private static Task<List<string>> ResetOcDimensionsAsync(List<Func<Task<string?>>> resets) =>
+        OcClockLockService.ResetDimensionsAsync(resets!);
 
     /// <summary>
     /// Releases both clock locks of a bus, then lets <paramref name="forget"/> drop its owners;
@@ -1088,16 +1083,10 @@ public partial class MainWindow
             return (!pending.CoreSet || OcOffsetOwnership.CoreReadback(read[0]) is not { } core || core == pending.CoreMHz)
                 && (!pending.MemSet || OcOffsetOwnership.MemoryReadback(read[0]) is not { } mem || mem == pending.MemMHz);
         }
-        // Per-slot hashrate from the sessions, with the draw of the card of the same index.
-        static double Leading(string text) =>
-            double.TryParse(new string((text ?? "").Trim().TakeWhile(c => char.IsDigit(c) || c == '.').ToArray()),
-                NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : 0;
-        var readings = _latestGpuHashrates.Select(kv =>
-        {
-            var digits = new string(kv.Key.Reverse().TakeWhile(char.IsDigit).Reverse().ToArray());
-            var row = int.TryParse(digits, out var index) ? rows.FirstOrDefault(r => r.idx == index) : null;
-            return new ZeroAtHighPowerTracker.Reading(kv.Key, Leading(kv.Value), row?.drawW ?? 0);
-        }).ToList();
+        // Per-card hashrate from the sessions, with the draw of the card of the same index.
+        var readings = GpuHashrateMatcher.MatchByIndex(rows.Select(r => r.idx), _latestGpuHashrates)
+            .Select(kv => new ZeroAtHighPowerTracker.Reading(kv.Key.ToString(CultureInfo.InvariantCulture), kv.Value,
+                rows.First(r => r.idx == kv.Key).drawW)).ToList();
         bool minerRunning = IsMinerProcessRunning();
         double zeroAtPower = _ocTrialWatch.ZeroAtHighPower.Update(minerRunning, 0, readings, now);
         _ocTrialWatch.PartialZero.Update(minerRunning, readings, now);

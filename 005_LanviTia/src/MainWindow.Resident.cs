@@ -534,11 +534,7 @@ namespace LanviTia
                         () => CustomKernelStore.ImportFromDirectoryAsync(miner, Path.GetDirectoryName(dialog.FileName) ?? ""),
                         () => !StillChanged(),
                         descriptor => afterDecision = CommitCustomKernelChoice(miner, descriptor, true),
-                        path =>
-                        {
-                            _settings.CustomKernels[miner] = path;
-                            _settings.CustomKernelEnabled[miner] = true;
-                        }))
+                        path => CustomKernelStore.DiscardUnpublishedImport(ClientSettingsPaths.ClientRootDir(), miner, path)))
                 {
                     AppendLog(Txt(
                         "Custom kernel selection was not changed because mining or the selected miner changed during import. Stop mining and import again.",
