@@ -201,7 +201,7 @@ public sealed class ControlHostDiagnostics : IAsyncDisposable
                     at = fault.At, productVersion = _productVersion,
                     componentVersion = _componentVersion, stage = fault.Stage, code = fault.Code,
                     detail, output, truncated = fault.Truncated,
-                    deviceToken = device ?? "", deviceTokenPresent = !string.IsNullOrWhiteSpace(device),
+                    deviceToken = "", deviceTokenPresent = !string.IsNullOrWhiteSpace(device),
                     processStart,
                     droppedBeforeThis = Interlocked.Exchange(ref _dropped, 0)
                 }, new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
