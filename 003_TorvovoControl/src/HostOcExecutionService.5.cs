@@ -59,6 +59,7 @@ public sealed partial class HostOcExecutionService
 				// Any fault recorded after this snapshot makes the final status partial_failure,
 				// including faults raised inside WriteTargetsLockedAsync.
 				var faultSequence = Interlocked.Read(in _faultSequence);
+				var keepStatus = false;
 				var inventory = await _driver.ReadInventoryAsync();
 				var query = await _driver.ReadOffsetsAsync();
 				_offsets = query.Cards;
@@ -209,7 +210,10 @@ public sealed partial class HostOcExecutionService
 					_trialMinedSeconds = 0;
 					Event("trial_started", null, false);
 					if (!await WriteTargetsLockedAsync(requested, StillCurrent))
+					{
 						_status = "partial_failure";
+						keepStatus = true;
+					}
 				}
 				var finalRecovery = _working.CloudOcRecovery;
 				if (finalRecovery != null)
@@ -219,10 +223,11 @@ public sealed partial class HostOcExecutionService
 					{
 						_recoveryPending = true;
 						_status = "save_pending";
+						keepStatus = true;
 					}
 				}
-				// An earlier partial_failure or save_pending is kept rather than overwritten.
-				if (_status != "partial_failure" && _status != "save_pending")
+				// A partial_failure or save_pending set earlier in this call is kept rather than overwritten.
+				if (!keepStatus)
 					_status = _powerFanPartial
 						|| faultSequence != Interlocked.Read(in _faultSequence)
 						? "partial_failure"
