@@ -134,6 +134,8 @@ namespace Torvovo.Control
                             queue.Enqueue(candidatePid);
                         }
                         catch (ArgumentException) { }
+                        catch (InvalidOperationException) { }
+                        catch (Win32Exception) { }
                         finally
                         {
                             if (!added)
