@@ -54,7 +54,7 @@ internal sealed class OwnerHandoff
             try
             {
                 // When both files exist, cancel wins over commit.
-                if (File.Exists(Path.Combine(_directory, "cancel"))) throw new UpdaterFailException("owner cancelled replacement");
+                if (File.Exists(Path.Combine(_directory, "cancel")) && File.ReadAllText(Path.Combine(_directory, "cancel")) == _nonce) throw new UpdaterFailException("owner cancelled replacement");
                 if (File.Exists(Path.Combine(_directory, "commit")) && File.ReadAllText(Path.Combine(_directory, "commit")) == _nonce)
                 {
                     // After commit, this waits up to 30 seconds for the owner to exit; an owner
