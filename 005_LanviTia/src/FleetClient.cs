@@ -499,12 +499,12 @@ internal sealed class FleetClient
             Body is { ValueKind: JsonValueKind.Object } b &&
             b.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
         /// <summary>
-        /// The fallback is returned when the body is not an object, the field is missing, or its
-        /// value does not fit in an Int32.
+        /// The fallback is returned when the body is not an object, the field is missing or not a
+        /// number, or its value does not fit in an Int32.
         /// </summary>
         public int GetInt(string name, int fallback) =>
             Body is { ValueKind: JsonValueKind.Object } b &&
-            b.TryGetProperty(name, out var v) && v.TryGetInt32(out var i) ? i : fallback;
+            b.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var i) ? i : fallback;
         /// <summary>
         /// Only a JSON true counts. A string "true" or the number 1 yields false.
         /// </summary>

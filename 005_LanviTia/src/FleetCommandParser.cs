@@ -16,7 +16,8 @@ internal static class FleetCommandParser
             return (commands, poll, serverTime);
         // A value outside 5..600 or not an int32 keeps the default rather than being clamped: 3 →
         // default.
-        if (root.TryGetProperty("poll_seconds", out var pe) && pe.TryGetInt32(out var n) &&
+        if (root.TryGetProperty("poll_seconds", out var pe) &&
+            pe.ValueKind == JsonValueKind.Number && pe.TryGetInt32(out var n) &&
             n >= 5 && n <= 600)
             poll = n;
         // A time without an offset is taken as UTC; one with an offset is converted, so the result
