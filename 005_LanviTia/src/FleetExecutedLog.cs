@@ -141,7 +141,7 @@ internal sealed class FleetExecutedLog : IFleetExecutedStore
         {
             // Ignores a confirmation whose outcome differs from the stored one, or one that was
             // already confirmed.
-            if (!_entries.TryGetValue(id, out Entry entry) || entry.Outcome != outcome || entry.AckConfirmed) return;
+            if (!_loaded || !_entries.TryGetValue(id, out Entry entry) || entry.Outcome != outcome || entry.AckConfirmed) return;
             var next = new Dictionary<string, Entry>(_entries, StringComparer.Ordinal);
             next[id] = entry with { AckConfirmed = true };
             TryCommit(next);
