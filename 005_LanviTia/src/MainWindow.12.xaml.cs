@@ -108,8 +108,9 @@ namespace LanviTia
                         else
                         {
                             // The fan is set to 0 first, then handed back to automatic control;
-                            // only RestoreAutoFan's result decides success.
-                            try { ok &= await Task.Run(() => { GpuService.SetFan(candidates[0].uuid, 0); return GpuService.RestoreAutoFan(candidates[0].uuid); }); }
+                            // if that handover fails it is tried once more, and only
+                            // RestoreAutoFan's result decides success.
+                            try { ok &= await Task.Run(() => { try { GpuService.SetFan(candidates[0].uuid, 0); if (GpuService.RestoreAutoFan(candidates[0].uuid)) { return true; } } catch { } return GpuService.RestoreAutoFan(candidates[0].uuid); }); }
                             catch { ok = false; }
                         }
                     }
