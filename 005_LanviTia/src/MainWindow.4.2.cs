@@ -113,8 +113,8 @@ public partial class MainWindow : System.Windows.Window
         // radios are re-synced to the stored mode.
         if (!autoIntent && powerIntent == wasManualPower)
         {
-            if (ManualOneClickRadio != null) ManualOneClickRadio.IsChecked = wasManualPower;
-            if (ManualPerGpuRadio != null) ManualPerGpuRadio.IsChecked = !wasManualPower;
+            if (ManualOneClickRadio != null) ManualOneClickRadio.IsChecked = !wasManualPower;
+            if (ManualPerGpuRadio != null) ManualPerGpuRadio.IsChecked = wasManualPower;
             AppendLog(Txt(
                 "Power limit is already configured per GPU; turning off Smart OC only removes the factory clock layer.",
                 "功耗已由逐卡上限控制;关闭智能超频只会关闭出厂频率层。"));
