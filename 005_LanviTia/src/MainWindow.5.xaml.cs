@@ -158,7 +158,8 @@ public partial class MainWindow : Window
     private static double ResidentOcNumber(string name, JsonElement oc)
     {
         JsonElement? field = ResidentOcField(oc, name);
-        return field.HasValue && field.Value.TryGetDouble(out double number) ? number : 0d;
+        return field.HasValue && field.Value.ValueKind == JsonValueKind.Number
+            && field.Value.TryGetDouble(out double number) ? number : 0d;
     }
 
     /// <summary>
