@@ -612,7 +612,7 @@ public partial class MainWindow : Window
                 Username = result.GetString("username") ?? username,
                 Token = token!,
                 DeviceUuid = deviceId,
-                PollSeconds = result.GetInt("poll_seconds", OcStepMHz),
+                PollSeconds = result.GetInt("poll_seconds", new FleetSessionData().PollSeconds),
                 LoggedInAt = DateTime.UtcNow.ToString("o"),
                 CoreCommands = Fleet.UsesCoreCommands,
                 DeviceScoped = deviceScoped,

@@ -947,7 +947,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IStyleConnector
                 DeviceUuid = id,
                 AccountControl = true,
                 PortableSourceHash = FleetSession.AccountSourceHash(source.Token),
-                PollSeconds = response.GetInt("poll_seconds", OcStepMHz),
+                PollSeconds = response.GetInt("poll_seconds", new FleetSessionData().PollSeconds),
                 LoggedInAt = DateTime.UtcNow.ToString("o")
             };
             FleetSession.SaveResumedAccount(current);

@@ -395,7 +395,7 @@ public partial class MainWindow
                 // The per-install device identity, never the server's account
                 // claim.
                 DeviceUuid = deviceId,
-                PollSeconds = result.GetInt("poll_seconds", OcStepMHz),
+                PollSeconds = result.GetInt("poll_seconds", new FleetSessionData().PollSeconds),
                 LoggedInAt = DateTime.UtcNow.ToString("o"),
                 CoreCommands = Fleet.UsesCoreCommands,
                 DeviceScoped = deviceScoped,
