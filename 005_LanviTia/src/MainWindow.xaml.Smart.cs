@@ -96,14 +96,6 @@ public partial class MainWindow
         if (_loadingThermalUi || _loading) return;
         var on = PowerSmartRadio?.IsChecked == true;
         if (on == (_settings.SmartOc?.Enabled ?? false)) return;
-        // Whenever the switch differs from the saved Smart OC state, this branch only refreshes
-        // the UI and returns.
-        if (on || (_settings.SmartOc?.Enabled ?? false))
-        {
-            RefreshOcUi();
-            RefreshThermalUi();
-            return;
-        }
 
         try
         {
