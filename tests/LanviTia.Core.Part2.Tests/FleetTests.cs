@@ -96,6 +96,24 @@ public sealed class FleetTests : IDisposable
 
         File.WriteAllText(path, "[\"?a\"]");
         Assert.Equal(FleetLegacyExecution.Unavailable, new FleetExecutedLog(path).Reserve("b"));
+
+        // A late acknowledgement of a record read before the corrupt one leaves the ledger as it is.
+        const string corrupt = "[\"a\",\"+a\",\"?b\"]";
+        File.WriteAllText(path, corrupt);
+        new FleetExecutedLog(path).Confirm("a", FleetLegacyExecution.Ok);
+        Assert.Equal(corrupt, File.ReadAllText(path));
+    }
+
+    [Fact]
+    public async Task APollWithANonNumberCadenceStillRunsItsCommandsAtTheDefaultCadence()
+    {
+        var (actions, _) = RecordingActions.Create();
+        var body = Ok(new { poll_seconds = (int?)null, commands = new object[] { new { id = "n1", type = "start" } } });
+        var loop = new FleetPollLoop(_ => Task.FromResult(body), (id, ok, _) => Task.FromResult(Ok(new { id, status = "ok" })),
+            actions, new FleetExecutedLog(Path.Combine(_dir, "n.json")));
+        var outcome = await loop.RunOnceAsync();
+        Assert.Equal((FleetPollStatus.Ok, 1), (outcome.Status, outcome.Executed));
+        Assert.Equal(FleetPollLoop.DefaultPollSeconds, loop.PollSeconds);
     }
 
     [Fact]

@@ -196,6 +196,8 @@ public class OwnerHandoffJob
         var (scene, handoff, updater, owner) = Begin(client, restart: true);
         using (scene) using (updater) using (owner)
         {
+            // A cancel left by another run does not carry this nonce and cancels nothing.
+            File.WriteAllText(Path.Combine(handoff, "cancel"), "fedcba9876543210fedcba9876543210");
             File.WriteAllText(Path.Combine(handoff, "commit"), Nonce);
             owner.Kill();
             Assert.True(updater.WaitForExit(90_000));

@@ -157,4 +157,20 @@ public class HostServiceRuleTests
         }
         finally { Directory.Delete(dir, true); }
     }
+
+    [Fact]
+    public async Task AQueuedFaultReportNotesTheDeviceTokenWithoutHoldingIt()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "torvovo-fault-tests", Guid.NewGuid().ToString("N"));
+        try
+        {
+            await using (var diagnostics = new ControlHostDiagnostics(new ControlEventJournal(), dir, Path.Combine(dir, "journal.jsonl"),
+                Settings.Default, () => "device-token-secret"))
+                diagnostics.Record("mining", "miner_exited", "exit 3");
+            var report = JsonDocument.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(dir, "local"), "*.json"))));
+            Assert.True(report.RootElement.GetProperty("deviceTokenPresent").GetBoolean());
+            Assert.DoesNotContain("device-token-secret", report.RootElement.GetRawText());
+        }
+        finally { Directory.Delete(dir, true); }
+    }
 }
