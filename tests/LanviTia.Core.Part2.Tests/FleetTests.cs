@@ -29,6 +29,8 @@ public class RecordingActions : DispatchProxy
     }
 }
 
+internal interface IUpdatingFleetActions : IFleetActions, IFleetComponentUpdateActions { }
+
 public sealed class FleetTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("fleet-part2-").FullName;
@@ -102,6 +104,23 @@ public sealed class FleetTests : IDisposable
         File.WriteAllText(path, corrupt);
         new FleetExecutedLog(path).Confirm("a", FleetLegacyExecution.Ok);
         Assert.Equal(corrupt, File.ReadAllText(path));
+    }
+
+    [Fact]
+    public async Task AnUpdateOfUnknownOutcomeRunsAgainOnlyForAPoolThatTakesUnknownAcks()
+    {
+        var actions = DispatchProxy.Create<IUpdatingFleetActions, RecordingActions>();
+        var record = (RecordingActions)(object)actions;
+        var ledger = Path.Combine(_dir, "u.json");
+        File.WriteAllText(ledger, "[\"!u1\",\"?u1\"]");
+        async Task Poll(bool unknownAcks) => await new FleetPollLoop(
+            _ => Task.FromResult(Ok(new { legacy_command_unknown = unknownAcks, commands = new object[] { new { id = "u1", type = "update_now" } } })),
+            (id, ok, _) => Task.FromResult(Ok(new { id, status = "ok" })), actions, new FleetExecutedLog(ledger)).RunOnceAsync();
+
+        await Poll(false);
+        Assert.DoesNotContain("UpdateAsync", record.Calls);
+        await Poll(true);
+        Assert.Contains("UpdateAsync", record.Calls);
     }
 
     [Fact]
