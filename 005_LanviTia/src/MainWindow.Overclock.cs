@@ -13,7 +13,7 @@ using System.Windows.Threading;
 namespace LanviTia;
 
 /// <summary>
-/// The overclock members the window files call (issue 13): OC state and ownership, the helper
+/// The overclock members the window files call: OC state and ownership, the helper
 /// query and writes, clock caps, cloud OC bookkeeping and the switch-off reset.
 /// </summary>
 public partial class MainWindow

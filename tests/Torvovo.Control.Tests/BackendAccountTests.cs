@@ -15,13 +15,13 @@ namespace Torvovo.Control.Tests;
 public sealed class BackendAccountHostCollection;
 
 /// <summary>
-/// Issue 10: the backend supervision (BackendProcessOwner) and the account session
+/// The backend supervision (BackendProcessOwner) and the account session
 /// (AccountSessionService) as Program joins them, against stubs/obvitor-server.
 /// </summary>
 [Collection("backend-account-hosts")]
 public sealed class BackendAccountTests : IDisposable
 {
-    const string Device = "dev-issue10";
+    const string Device = "dev-backend";
     readonly string _dir = Directory.CreateTempSubdirectory("torvovo-backend-account-").FullName;
     readonly int _port = FreePort();
     readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(5) };

@@ -12,7 +12,7 @@ using LanviTia;
 namespace Torvovo.Control.Tests;
 
 /// <summary>
-/// Issue 11: the control host as Program joins it with an account (ControlApplication, the account
+/// The control host as Program joins it with an account (ControlApplication, the account
 /// session, HostFleetService over HostFleetRuntimeAdapter), polling the fleet of the obvitor-server
 /// stand-in; commands are queued on the stand-in's console as the fleet console queues them. The
 /// mining component, GPU, shutdown.exe and reg.exe stand-ins are found through PATH and their state
@@ -20,7 +20,7 @@ namespace Torvovo.Control.Tests;
 /// </summary>
 sealed class FleetRig : IAsyncDisposable
 {
-    public const string Device = "dev-issue11", User = "fleet_rig", Password = "Secret123x", Wallet = "obv-fleet-wallet";
+    public const string Device = "dev-fleet", User = "fleet_rig", Password = "Secret123x", Wallet = "obv-fleet-wallet";
     static string Repo([CallerFilePath] string file = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", ".."));
     static string Stub(params string[] parts) => Path.Combine([Repo(), "stubs", .. parts]);
     static string Sha(string path) => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path)));

@@ -129,7 +129,7 @@ public class HostServiceRuleTests
     [Fact]
     public async Task UpdateReceiptsSettleOnlyTheRequestTheyName()
     {
-        var dir = Path.Combine(Path.GetTempPath(), "torvovo-i9-tests", Guid.NewGuid().ToString("N"));
+        var dir = Path.Combine(Path.GetTempPath(), "torvovo-host-services-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         try
         {

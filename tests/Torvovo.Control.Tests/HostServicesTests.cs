@@ -9,7 +9,7 @@ using LanviTia;
 namespace Torvovo.Control.Tests;
 
 /// <summary>
-/// The control host's application with the stand-ins of issue 9 (shutdown.exe, powershell.exe,
+/// The control host's application with the netbar and system stand-ins (shutdown.exe, powershell.exe,
 /// reg.exe) on PATH and state files of its own; env vars are process-wide, so these tests run in
 /// the stand-in collection.
 /// </summary>
@@ -29,7 +29,7 @@ sealed class HostServicesRig : IAsyncDisposable
     /// <param name="application">False for a rig whose host runs as its own process.</param>
     public HostServicesRig(Action<Settings>? settings = null, bool application = true)
     {
-        Dir = Path.Combine(Path.GetTempPath(), "torvovo-i9-tests", Guid.NewGuid().ToString("N"));
+        Dir = Path.Combine(Path.GetTempPath(), "torvovo-host-services-tests", Guid.NewGuid().ToString("N"));
         Root = Path.Combine(Dir, "root");
         Directory.CreateDirectory(Root);
         File.WriteAllText(Path.Combine(Root, "Torvovo.exe"), "launcher");
@@ -153,7 +153,7 @@ public class HostServicesTests
     {
         await using var rig = new HostServicesRig(s => s.AutoStart = true, application: false);
         var wrapper = Path.Combine(HostServicesRig.Stubs, "obvitor-wrapper", "obvitor-wrapper.exe");
-        var pipe = "i9-" + Guid.NewGuid().ToString("N")[..8];
+        var pipe = "host-services-" + Guid.NewGuid().ToString("N")[..8];
         string[] arguments = ["--pipe-name", pipe, "--state-file", Path.Combine(rig.StateDirectory, "control-state.json"), "--client-root", rig.Root,
             "--mining-component-file", wrapper, "--mining-component-sha", Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(wrapper))),
             "--settings-dir", Path.Combine(rig.Dir, "settings")];
@@ -324,7 +324,7 @@ public class HostServicesTests
     {
         await using var rig = new HostServicesRig();
         await rig.App.Logs.StartAsync(CancellationToken.None);
-        rig.App.Settings.Update(s => s.Worker = "rig-9", "i9-test");
+        rig.App.Settings.Update(s => s.Worker = "rig-9", "host-services-test");
         var file = rig.App.Logs.PathFor(DateTime.Now);
         await HostServicesRig.UntilAsync(() => File.Exists(file) && File.ReadAllText(file).Contains("settings changed"));
         // RigLogCollector reads a line's time from "[HH:mm:ss]" at its start.

@@ -7,7 +7,7 @@ using Torvovo.Control;
 
 namespace LanviTia.Core.Tests;
 
-public class Issue15UpdateTests
+public class ClientUpdateTests
 {
     static ServerControlResponse Control(string version, string url, string sha) => new()
     {
@@ -101,7 +101,7 @@ public class Issue15UpdateTests
     }
 }
 
-public class Issue15RuleTests
+public class ClientRuleTests
 {
     const string Guard = "relay guard: forwarding protection engaged, backlog 12";
 

@@ -7,18 +7,18 @@ namespace LanviTia.Core.Tests;
 [CollectionDefinition(nameof(GpuStandIn), DisableParallelization = true)]
 public sealed class GpuStandIn;
 
-/// <summary>Issue 13: the library side of the client's power, fan and overclock jobs.</summary>
+/// <summary>The library side of the client's power, fan and overclock jobs.</summary>
 [Collection(nameof(GpuStandIn))]
-public sealed class Issue13Tests : IDisposable
+public sealed class ClientHardwareTests : IDisposable
 {
     const string Card0 = "GPU-5f3c1a2e-8b7d-4c6e-9a1f-2d3e4b5c6a71";
-    readonly string _dir = Path.Combine(Path.GetTempPath(), "torvovo-issue13", Guid.NewGuid().ToString("N"));
+    readonly string _dir = Path.Combine(Path.GetTempPath(), "torvovo-client-hardware", Guid.NewGuid().ToString("N"));
     readonly string? _path = Environment.GetEnvironmentVariable("PATH"), _state = Environment.GetEnvironmentVariable("TORVOVO_GPU_STATE");
 
     static string Stubs([CallerFilePath] string file = "") =>
         Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", "..", "stubs"));
 
-    public Issue13Tests()
+    public ClientHardwareTests()
     {
         Directory.CreateDirectory(_dir);
         File.Copy(Path.Combine(Stubs(), "nvidia-smi", "gpu-state.default.json"), Path.Combine(_dir, "gpu-state.json"));

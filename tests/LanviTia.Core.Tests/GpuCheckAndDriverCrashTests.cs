@@ -3,9 +3,9 @@ using LanviTia;
 
 namespace LanviTia.Core.Tests;
 
-/// <summary>Issues 19 and 22: the library side of the window's GPU check and driver-crash watch.</summary>
+/// <summary>The library side of the window's GPU check and driver-crash watch.</summary>
 [Collection(nameof(GpuStandIn))]
-public sealed class Issue19And22Tests
+public sealed class GpuCheckAndDriverCrashTests
 {
     static string Stubs([CallerFilePath] string file = "") =>
         Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", "..", "stubs"));

@@ -11,16 +11,16 @@ using LanviTia;
 namespace LanviTia.Core.Tests;
 
 /// <summary>The backend stand-in stubs/obvitor-server, started as the standalone client finds it (core transport).</summary>
-public sealed class Issue14Backend : IDisposable
+public sealed class BackendStandIn : IDisposable
 {
-    readonly string _dir = Directory.CreateTempSubdirectory("i14-").FullName;
+    readonly string _dir = Directory.CreateTempSubdirectory("backend-").FullName;
     readonly Process _server;
     public string Base { get; }
 
     static string StubPath([CallerFilePath] string file = "") =>
         Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "../../stubs/obvitor-server/obvitor-server.exe"));
 
-    public Issue14Backend()
+    public BackendStandIn()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -82,7 +82,7 @@ public class RecordingActions : DispatchProxy
     }
 }
 
-public sealed class Issue14Tests(Issue14Backend backend) : IClassFixture<Issue14Backend>
+public sealed class AccountAndFleetTests(BackendStandIn backend) : IClassFixture<BackendStandIn>
 {
     static int _users;
     const string Password = "Passw0rdOk";
@@ -188,7 +188,7 @@ public sealed class Issue14Tests(Issue14Backend backend) : IClassFixture<Issue14
         Assert.Same(resumed, fleet.Session);
         Assert.NotEqual(portable.Token, resumed!.Token);
         Assert.Equal(FleetSession.AccountSourceHash(portable.Token), resumed.PortableSourceHash);
-        var cache = Directory.CreateTempSubdirectory("i14-session-").FullName;
+        var cache = Directory.CreateTempSubdirectory("session-").FullName;
         Assert.True(FleetSession.InCacheDirectory(cache, () => FleetPairingStore.Save(fleet.SessionStateJson())));
         Assert.Equal(resumed.Token, FleetSession.InCacheDirectory(cache, () => FleetSession.Load(cache, false))!.Token);
         Assert.False(FleetPairingStore.Save("{not json"));
@@ -231,7 +231,7 @@ public sealed class Issue14Tests(Issue14Backend backend) : IClassFixture<Issue14
     public async Task The_device_id_is_what_the_wrapper_prints_and_a_failing_wrapper_binds_nothing()
     {
         if (OperatingSystem.IsWindows()) return;
-        var dir = Directory.CreateTempSubdirectory("i14-wrapper-").FullName;
+        var dir = Directory.CreateTempSubdirectory("wrapper-").FullName;
         string Wrapper(string name, string body)
         {
             var path = Path.Combine(dir, name);
