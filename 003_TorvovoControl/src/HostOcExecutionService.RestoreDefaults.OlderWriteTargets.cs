@@ -3,9 +3,10 @@ using LanviTia;
 namespace Torvovo.Control;
 
 // Left out of the build: the older copy of WriteTargetsLockedAsync, moved unchanged from
-// HostOcExecutionService.8.cs. It refuses to write unless the card already reads back the target;
-// the build uses the copy in HostOcExecutionService.9.cs. The enum Selection, moved unchanged from
-// HostOcExecutionService.cs, clashes with the record Selection of HostOcExecutionService.4.cs.
+// HostOcExecutionService.RestoreDefaults.cs. It refuses to write unless the card already reads back
+// the target; the build uses the copy in HostOcExecutionService.WriteTargets.cs. The enum Selection,
+// moved unchanged from HostOcExecutionService.cs, clashes with the record Selection of
+// HostOcExecutionService.RestorePower.cs.
 public sealed partial class HostOcExecutionService
 {
     enum Selection { None, Gpu, Cloud, Both }
