@@ -46,7 +46,7 @@ using Timer = System.Threading.Timer;
 
 namespace LanviTia;
 
-// Repeats of members kept in another built file; moved here unchanged from MainWindow.5.xaml.cs. Not compiled.
+// Repeats of members kept in another built file; moved here unchanged from MainWindow.Helpers.cs. Not compiled.
 public partial class MainWindow
 {
     internal readonly record struct ShortMiningFault(string Side, string Reason, string Transport, int ElapsedMs, bool? KernelRunning);
