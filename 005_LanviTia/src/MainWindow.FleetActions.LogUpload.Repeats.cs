@@ -23,7 +23,7 @@ using Microsoft.Win32;
 
 namespace LanviTia;
 
-// Repeats of members kept in another built file; moved here unchanged from MainWindow.7.xaml.cs. Not compiled.
+// Repeats of members kept in another built file; moved here unchanged from MainWindow.FleetActions.LogUpload.cs. Not compiled.
 public partial class MainWindow
 {
     private sealed partial class FleetActions
