@@ -20,7 +20,7 @@ using SysTask = System.Threading.Tasks.Task;
 
 namespace LanviTia;
 
-// Repeats of members kept in another built file; moved here unchanged from MainWindow.11.xaml.cs. Not compiled.
+// Repeats of members kept in another built file; moved here unchanged from MainWindow.OffsetRestore.cs. Not compiled.
 public partial class MainWindow
 {
     private enum OcResetWhy { MiningStopped, LockError, AppExit, OfferDecline, VerifyFailed, UrlNegotiationFailed }
