@@ -8,7 +8,7 @@ using System.Windows.Controls;
 
 namespace LanviTia;
 
-// Repeats of members kept in another built file; moved here unchanged from MainWindow.Fleet.2.cs. Not compiled.
+// Repeats of members kept in another built file; moved here unchanged from MainWindow.FleetActions.ClientState.cs. Not compiled.
 public partial class MainWindow
 {
     private sealed partial class FleetActions

@@ -1,6 +1,6 @@
 namespace LanviTia;
 
-// Left out of the build: FleetPollScope, moved unchanged from MainWindow.axaml.cs. Nothing creates
+// Left out of the build: FleetPollScope, moved unchanged from MainWindow.Operations.cs. Nothing creates
 // one, and its PollResponseAsync and PollKeepingIdentityAsync call a PollAsync no folder holds.
 public partial class MainWindow
 {
