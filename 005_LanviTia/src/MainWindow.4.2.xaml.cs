@@ -1127,9 +1127,9 @@ public partial class MainWindow : Window, System.Windows.Markup.IStyleConnector
                 if (session == null && IsSingleSilentModeEnabled()
                     && DateTimeOffset.UtcNow >= nextEnrollmentAttempt)
                 {
-                    // Enrollment is throttled: after each attempt, the next one waits OcStepMHz
+                    // Enrollment is throttled: after each attempt, the next one waits 10
                     // seconds.
-                    nextEnrollmentAttempt = DateTimeOffset.UtcNow.AddSeconds(OcStepMHz);
+                    nextEnrollmentAttempt = DateTimeOffset.UtcNow.AddSeconds(10);
                     FleetClient.Result enrollment = await EnrollAsync(CancellationToken.None);
                     string? id = enrollment.GetString("device_uuid");
                     // A pending or approved status counts only if the client ID and request

@@ -494,7 +494,7 @@ Set power, fans, core and memory offsets, and clock locks on the OC page. When y
 
         private void AddLinkCard(StackPanel parent, string title, string host, string url)
         {
-            var normal = Color.FromArgb(MainWindow.OcStepMHz, 255, 255, 255);
+            var normal = Color.FromArgb(10, 255, 255, 255);
             var hover = Color.FromArgb(26, 255, 255, 255);
             var card = new Border
             {

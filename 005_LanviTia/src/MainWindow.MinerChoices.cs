@@ -73,9 +73,9 @@ public partial class MainWindow : Window
     {
         string key = profile.ToLowerInvariant();
         // 亚洲在前(对中国用户距离近:港新),美/加次之,欧洲再后,其它兜底.
-        if (key.Contains("hk")) { return OcStepMHz; }
+        if (key.Contains("hk")) { return 10; }
         if (key.Contains("sg")) { return 20; }
-        if (key.Contains("us1")) { return RestTickSeconds; }
+        if (key.Contains("us1")) { return 30; }
         if (key.Contains("us2")) { return 31; }
         if (key.Contains("us")) { return 32; }
         if (key.Contains("ca")) { return 33; }

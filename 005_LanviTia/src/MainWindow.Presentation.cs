@@ -13,7 +13,6 @@ namespace LanviTia;
 public partial class MainWindow
 {
     private const int OcStepMHz = 10;
-    private const int RestTickSeconds = 30;
     private const string KryptexPromoUrl = "https://pool.kryptex.com";
     private static string BackendBase => ClientProfile.BackendBase;
     private SessionsResponse? LatestSessionsResponse { get; set; }

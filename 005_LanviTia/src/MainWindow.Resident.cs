@@ -63,9 +63,9 @@ namespace LanviTia
             {
                 var priceCurrent = await RefreshPriceAsync();
                 // After a successful refresh the next one waits 300 seconds (5 minutes). Otherwise
-                // it retries after RestTickSeconds. If RefreshPriceAsync throws, the time stays
+                // it retries after 30 seconds. If RefreshPriceAsync throws, the time stays
                 // unchanged, so the next tick tries again straight away.
-                _residentPriceNextRefresh = DateTimeOffset.UtcNow.AddSeconds(priceCurrent ? 300 : RestTickSeconds);
+                _residentPriceNextRefresh = DateTimeOffset.UtcNow.AddSeconds(priceCurrent ? 300 : 30);
             }
             finally
             {
