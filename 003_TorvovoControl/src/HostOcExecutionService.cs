@@ -46,8 +46,8 @@ public sealed partial class HostOcExecutionService
             // OC is selected.
             if (_cloudSelected || _working.SmartOc.Enabled) return;
             var trusted = _working.GpuOcKnownGood.Concat(_working.GpuOcTrial?.Pending ?? new()).ToArray();
-            var resonant = _working.GpuOcLockOwners;
-            var table = _working.GpuMiningBase;
+            var lockOwners = _working.GpuOcLockOwners;
+            var miningBase = _working.GpuMiningBase;
             var changed = false;
             foreach (var sample in samples)
             {
@@ -56,17 +56,17 @@ public sealed partial class HostOcExecutionService
                 // treated differently.
                 var locked = _working.GpuOcLockedBuses.Contains(bus) || trusted.Any(g => g.Bus == bus && g.AnyLockSet);
                 bool loadTrusted = trusted.Any(g => g.Bus == bus && (g.CoreSet && g.CoreMHz != 0 || g.MemSet && g.MemMHz != 0 || g.AnyLockSet));
-                var record = OcBaseClock.ShouldRecord(sample.Utilization, locked, loadTrusted, sample.CoreMHz);
-                var lock1 = resonant.Any(g => g.Bus == bus && g.CoreLockSet) || trusted.Any(g => g.Bus == bus && g.CoreLockSet && g.CoreLockMHz > 0);
-                var offset1 = trusted.Any(g => g.Bus == bus && g.CoreSet && g.CoreMHz != 0);
+                var recordFull = OcBaseClock.ShouldRecord(sample.Utilization, locked, loadTrusted, sample.CoreMHz);
+                var coreLocked = lockOwners.Any(g => g.Bus == bus && g.CoreLockSet) || trusted.Any(g => g.Bus == bus && g.CoreLockSet && g.CoreLockMHz > 0);
+                var coreOffsetSet = trusted.Any(g => g.Bus == bus && g.CoreSet && g.CoreMHz != 0);
                 var pendingUsable = _working.GpuCoreLockPending.Any(g => g.Bus == bus);
-                var current1 = OcBaseClock.Find(table, bus, sample.Uuid);
+                var storedBase = OcBaseClock.Find(miningBase, bus, sample.Uuid);
                 // Fallback for a card with a pending lock but no usable baseline. It records core
                 // only, under the lock and offset tests, and keeps the stored memory clock or 0.
-                var clock = !record && pendingUsable && (current1 == null || current1.CoreMHz <= 0) &&
-                    OcBaseClock.ShouldRecord(sample.Utilization, lock1, offset1, sample.CoreMHz);
-                if (record || clock)
-                    changed |= OcBaseClock.Record(table, bus, sample.CoreMHz, record ? sample.MemoryMHz : current1?.MemMHz ?? 0, DateTime.UtcNow, sample.Uuid);
+                var recordCoreOnly = !recordFull && pendingUsable && (storedBase == null || storedBase.CoreMHz <= 0) &&
+                    OcBaseClock.ShouldRecord(sample.Utilization, coreLocked, coreOffsetSet, sample.CoreMHz);
+                if (recordFull || recordCoreOnly)
+                    changed |= OcBaseClock.Record(miningBase, bus, sample.CoreMHz, recordFull ? sample.MemoryMHz : storedBase?.MemMHz ?? 0, DateTime.UtcNow, sample.Uuid);
             }
             // A failed commit stops here, so pending locks are never resolved against a baseline
             // that was not saved.
@@ -82,7 +82,7 @@ public sealed partial class HostOcExecutionService
                     (string.IsNullOrEmpty(pending.Uuid) || sample.Uuid.Equals(pending.Uuid, StringComparison.OrdinalIgnoreCase))).Take(2).ToArray();
                 if (matches.Length != 1) continue;
                 var sample = matches[0];
-                var baseline = OcBaseClock.Find(table, sample.Bus, sample.Uuid);
+                var baseline = OcBaseClock.Find(miningBase, sample.Bus, sample.Uuid);
                 if (baseline is not { CoreMHz: > 0 }) continue;
                 // Worked number: baseline 1800 with delta -200 gives 1600. It is clamped only when
                 // a cap with a positive max is known, e.g. min 210 and max 2100.
@@ -93,7 +93,7 @@ public sealed partial class HostOcExecutionService
             }
         }
         catch(Exception exception)
-        { const string card = "mining-default", code = "mining_default_sample_failed"; var error = exception.GetType().Name; Fault(new(card, code, null, error)); }
+        { Fault(new("mining-default", "mining_default_sample_failed", null, exception.GetType().Name)); }
         finally { Refresh(); _owner.Release(); }
         // Resolutions are applied after _owner is released, one card per call. A run that stops
         // being current stops the rest.
@@ -177,7 +177,7 @@ public sealed partial class HostOcExecutionService
             return BuildSnapshot();
         }
         catch (Exception exception)
-        { const string card = "defaults", code = "explicit_gpu_restore_failed"; var error = exception.GetType().Name; Fault(new(card, code, Detail: error)); _status = "reset_pending"; return BuildSnapshot(); }
+        { Fault(new("defaults", "explicit_gpu_restore_failed", Detail: exception.GetType().Name)); _status = "reset_pending"; return BuildSnapshot(); }
         finally { Refresh(); _owner.Release(); }
     }
     private HostOcSnapshot _snapshot = new(false, false, null, "idle", false, false, false, Array.Empty<HostOcOffsetCard>());
@@ -219,7 +219,7 @@ public sealed partial class HostOcExecutionService
         // Blocks on the async commit and never cancels it. A throw becomes a fault and returns
         // false.
         try { return _commit(Copy(_working), CancellationToken.None).ConfigureAwait(false).GetAwaiter().GetResult(); }
-        catch (Exception exception) { const string card="journal", code="settings_commit_failed"; var error=exception.GetType().Name; Fault(new(card, code, Detail:error)); return false; }
+        catch (Exception exception) { Fault(new("journal", "settings_commit_failed", Detail: exception.GetType().Name)); return false; }
     }
     /// <summary>
     /// Any of these means the hardware may not be at defaults.
