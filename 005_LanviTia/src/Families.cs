@@ -39,7 +39,7 @@ namespace LanviTia
         {
             _restoreFailures.Clear();
             if (!_owned.Loaded) return false;
-            bool well(string uuid)
+            bool RestoreOwned(string uuid)
             {
                 LocalGpu? card = ResolveByUuid(cards, uuid);
                 if (card == null) _restoreFailures.Add((_owned.RecordedBusOf(uuid), "fan_target_unresolved"));
@@ -59,7 +59,7 @@ namespace LanviTia
             }
             var targetUuids = _owned.SnapshotUuids();
             // With no owned targets there is nothing to restore, which counts as success.
-            return targetUuids.Length == 0 || FanApplyExecution.All(targetUuids, well);
+            return targetUuids.Length == 0 || FanApplyExecution.All(targetUuids, RestoreOwned);
         }
 
         /// <summary>Hands every owned fan back to the driver (automatic).</summary>
