@@ -1,7 +1,7 @@
 namespace LanviTia;
 
-/// <summary>One GPU's entry in the capabilities the fleet state reports (gpus[]); CapEntry is the first
-/// commit's body of MainWindow.5.2.xaml.cs, moved unchanged.</summary>
+/// <summary>One GPU's entry in the capabilities the fleet state reports (gpus[]); CapEntry is the body of
+/// CapEntry in MainWindow.5.2.xaml.cs, moved unchanged.</summary>
 internal static class FleetGpuCapabilities
 {
     /// <summary>

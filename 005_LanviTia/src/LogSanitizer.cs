@@ -53,7 +53,7 @@ internal static class LogSanitizer
         => string.IsNullOrEmpty(line) ? "" : GoLogTimestamp.Replace(line, "", 1);
 }
 
-/// <summary>Fault text for reports; the body is the first commit's RedactFaultOutput of
+/// <summary>Fault text for reports; the body is RedactFaultOutput of
 /// MainWindow.2.2.cs, moved unchanged.</summary>
 internal static class FaultTextSanitizer
 {
