@@ -101,9 +101,9 @@ public static class OcFailurePresentation
     /// <summary>Classifies a local rollback reason into a message code without exposing the raw sentence.</summary>
     public static string ClassifyRollback(string reason)
     {
-        const string wellbeingPrefix = "after the trial: ";
+        const string afterTrialPrefix = "after the trial: ";
         // The prefix is stripped once, so post-trial reasons classify the same as in-trial ones.
-        if (reason.StartsWith(wellbeingPrefix, StringComparison.Ordinal)) reason = reason[wellbeingPrefix.Length..];
+        if (reason.StartsWith(afterTrialPrefix, StringComparison.Ordinal)) reason = reason[afterTrialPrefix.Length..];
         if (reason.StartsWith("overheating", StringComparison.OrdinalIgnoreCase)) return "overheat";
         if (reason.StartsWith("driver reset", StringComparison.OrdinalIgnoreCase)) return "driver_reset";
         if (reason.StartsWith("GPU driver", StringComparison.OrdinalIgnoreCase) ||
