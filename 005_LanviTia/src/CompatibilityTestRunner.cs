@@ -192,11 +192,11 @@ internal static class CompatibilityTestRunner
             try { process.WaitForExitAsync(graceCts.Token).GetAwaiter().GetResult(); }
             catch (OperationCanceledException) { }
         }
-        string output_;
+        string outputText;
         bool kernelStarted;
         lock (output)
         {
-            output_ = output.ToString();
+            outputText = output.ToString();
             kernelStarted = watch.KernelStarted;
         }
         // An early-stopped process was killed by us, so its exit code means nothing and 0 is
@@ -206,16 +206,16 @@ internal static class CompatibilityTestRunner
         {
             // The stop fired while the kernel had still not launched, so there is no attempt
             // to judge -- this is a startup failure, distinct from candidate-failed.
-            var evidence = LastEvidence(output_);
+            var evidence = LastEvidence(outputText);
             var detail = $"startup checks did not finish within {(int)startupBudget.TotalSeconds}s";
             return new TestResult("kernel-not-started", exitCode,
                 evidence.Length > 0 ? detail + ": " + evidence : detail);
         }
-        var r = classify(output_, exitCode);
+        var r = classify(outputText, exitCode);
         // A failed or unclear run whose kernel never launched is reported as its own verdict
         // rather than as a failed candidate.
         if (!kernelStarted && (r.Status == "failed" || r.Status == "no-clear-signal"))
-            return new TestResult("kernel-not-started", exitCode, LastEvidence(output_));
+            return new TestResult("kernel-not-started", exitCode, LastEvidence(outputText));
         return r;
     }
 

@@ -93,9 +93,9 @@ namespace LanviTia
             var statusBytes = await ReadBoundedAsync(status, cancellation).ConfigureAwait(false);
             if (statusBytes is null || !status.IsSuccessStatusCode || !current()) return false;
             using var document = JsonDocument.Parse(statusBytes);
-            var st = document.RootElement;
-            if (st.GetProperty("protocol").GetString() != Protocol) return false;
-            var instance = st.GetProperty("instance").GetString();
+            var statusRoot = document.RootElement;
+            if (statusRoot.GetProperty("protocol").GetString() != Protocol) return false;
+            var instance = statusRoot.GetProperty("instance").GetString();
             if (string.IsNullOrEmpty(instance) || !current()) return false;
             var body = accountControl
                 ? JsonSerializer.Serialize(new { protocol = Protocol, instance, generation, device, token, account_control = true })
@@ -109,10 +109,10 @@ namespace LanviTia
             var bytes = await ReadBoundedAsync(response, cancellation).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode || bytes is null || !current()) return false;
             using var receipt = JsonDocument.Parse(bytes);
-            var r = receipt.RootElement;
+            var receiptRoot = receipt.RootElement;
             // The receipt must echo the same instance and generation, and report active exactly
             // when a token was sent; an empty token therefore expects active to be false.
-            return r.GetProperty("protocol").GetString() == Protocol && r.GetProperty("instance").GetString() == instance && r.GetProperty("generation").GetUInt64() == generation && r.GetProperty("active").GetBoolean() == (token.Length > 0);
+            return receiptRoot.GetProperty("protocol").GetString() == Protocol && receiptRoot.GetProperty("instance").GetString() == instance && receiptRoot.GetProperty("generation").GetUInt64() == generation && receiptRoot.GetProperty("active").GetBoolean() == (token.Length > 0);
         }
         private static async Task<byte[]?> ReadBoundedAsync(HttpResponseMessage response, CancellationToken cancellation)
         {

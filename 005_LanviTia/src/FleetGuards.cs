@@ -38,21 +38,21 @@ internal static class FleetGuards
         // marker, without powerError's text.
         if (fanError is not null)
         {
-            var fanError2 = "manual_tuning_incomplete: fan_failed";
-            if (powerError is not null) fanError2 += "; power_failed";
-            if (thermalTurnedOff) fanError2 += "; thermal_disabled";
-            if (overclockTurnedOn) fanError2 += "; overclock_enabled";
-            return (fanError2, detail);
+            var fanFailure = "manual_tuning_incomplete: fan_failed";
+            if (powerError is not null) fanFailure += "; power_failed";
+            if (thermalTurnedOff) fanFailure += "; thermal_disabled";
+            if (overclockTurnedOn) fanFailure += "; overclock_enabled";
+            return (fanFailure, detail);
         }
         // Fan and power both succeeded: no error, and the joined notes come back as detail.
         if (powerError is null) return (null, detail);
         // powerDetail 的每个片段都以 ": failed" 收尾才算全部失败,否则算 partial。
-        var base_ = AllPowerCardsFailed(powerDetail)
+        var message = AllPowerCardsFailed(powerDetail)
             ? $"failed: 所有显卡功耗都没设上({powerError});风扇已按要求设置"
             : $"partial: 有显卡功耗没设上({powerError});风扇已按要求设置";
-        if (overclockTurnedOn) base_ += ";超频总开关已被打开";
-        if (thermalTurnedOff) base_ += ";注意:自动温度功耗联动已切成手动,温度保护已停";
-        return ($"{base_}{(detail.Length > 0 ? ";明细:" + detail : "")}", detail);
+        if (overclockTurnedOn) message += ";超频总开关已被打开";
+        if (thermalTurnedOff) message += ";注意:自动温度功耗联动已切成手动,温度保护已停";
+        return ($"{message}{(detail.Length > 0 ? ";明细:" + detail : "")}", detail);
     }
 
     /// <summary>powerDetail 的每枚片段以 ": failed" 收尾(= 纯失败面,无 skipped/cancelled)。</summary>

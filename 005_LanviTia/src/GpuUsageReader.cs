@@ -139,7 +139,7 @@ internal sealed class GpuUsageReader : IDisposable
                     if (eng.Equals("3D", StringComparison.OrdinalIgnoreCase))
                         by3d[pid] = by3d.TryGetValue(pid, out var ex) ? ex + v : v;
                     else if (eng.Equals("VideoDecode", StringComparison.OrdinalIgnoreCase))
-                        byDecode[pid] = byDecode.TryGetValue(pid, out var dex) ? dex + v : v;
+                        byDecode[pid] = byDecode.TryGetValue(pid, out var decodeSoFar) ? decodeSoFar + v : v;
                 }
                 var dwm = MaxExcludingDwm(by3d);
                 var d = MaxExcludingDwm(byDecode);

@@ -22,14 +22,14 @@ static class MiningPoolSelection
             || (MinerMetadataCatalog.Active.Get(NormalizeMiner(p.Miner))?.Hidden ?? false);
 
         // 当前选中的那一格（keepProfile）即使被标记隐藏也保留下来。
-        var base_ = profiles
+        var visibleProfiles = profiles
             .Where(kv => !IsHidden(kv.Value)
                          || (!string.IsNullOrWhiteSpace(keepProfile)
                              && kv.Key.Equals(keepProfile, StringComparison.OrdinalIgnoreCase)))
             .ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.Ordinal);
         // Callers never get an empty set while profiles exist. The filtered copy uses ordinal
         // keys, but the fallback keeps the caller's dictionary and comparer.
-        return base_.Count > 0 ? base_ : profiles;
+        return visibleProfiles.Count > 0 ? visibleProfiles : profiles;
     }
 
     // 按币种、矿池家族和矿工筛选：preferredPool 仍在候选中时优先保留，否则按算力排名选第一个。

@@ -93,18 +93,18 @@ internal sealed class FleetPollFaults
         if (result.IsOk) return ready;
 
         var fault = FleetPollFault.FromResult(result, now);
-        var key2 = (fault.Code, fault.Status, fault.Phase);
-        if (_windows.TryGetValue(key2, out var existing))
+        var faultKey = (fault.Code, fault.Status, fault.Phase);
+        if (_windows.TryGetValue(faultKey, out var existing))
         {
             // Count repeats within the open window, keeping the first repeat's timestamp and trace.
-            _windows[key2] = (existing.WindowEnds, existing.Aggregate?.Include(fault) ?? fault);
+            _windows[faultKey] = (existing.WindowEnds, existing.Aggregate?.Include(fault) ?? fault);
         }
         else
         {
             // The first fault opens a five-minute window and is returned at once. Example: faults
             // at 0:00, 1:00 and 2:00 return the first immediately. The next Observe at or after
             // 5:00 returns one aggregate with Occurrences 2.
-            _windows[key2] = (now + Window, null);
+            _windows[faultKey] = (now + Window, null);
             ready.Add(fault);
         }
         return ready;

@@ -54,8 +54,8 @@ internal static class ResidentFleetRpc
 
         // A non-object payload is replaced by an empty object. "error" is added only when the
         // payload has none, and it defaults to "account_request_failed".
-        var object_ = response.Payload.Value.Deserialize<JsonNode>() as JsonObject ?? new JsonObject();
-        object_["error"] ??= response.Error ?? "account_request_failed";
+        var payload = response.Payload.Value.Deserialize<JsonNode>() as JsonObject ?? new JsonObject();
+        payload["error"] ??= response.Error ?? "account_request_failed";
         // The status comes from "http_status" when it is an integer, otherwise 400. For example,
         // {"http_status":409} with error "conflict" gives 409 and a payload containing
         // "error":"conflict".
@@ -63,6 +63,6 @@ internal static class ResidentFleetRpc
             response.Payload.Value.TryGetProperty("http_status", out var value) &&
             value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out int parsed)
                 ? parsed : 400;
-        return new(status, JsonSerializer.SerializeToElement(object_), null);
+        return new(status, JsonSerializer.SerializeToElement(payload), null);
     }
 }
