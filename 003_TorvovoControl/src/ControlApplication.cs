@@ -239,7 +239,7 @@ public sealed class ControlApplication : IAsyncDisposable {
             // started twice or skipped.
             if (_started) {
                 await Fleet.StartAsync(_stop.Token);
-                if (execution is IControlDomain owned2) await owned2.StartAsync(_stop.Token);
+                if (execution is IControlDomain domain) await domain.StartAsync(_stop.Token);
             }
         } finally { _domainsLifecycle.Release(); }
     }

@@ -254,11 +254,11 @@ public sealed class HostFleetHardwareActions {
         // Known-good settings merged with any pending trial, keeping only entries with a clock
         // lock, keyed by bus. A duplicate bus would throw.
         var effective = LanviTia.OcTrialPolicy.Merge(settings.GpuOcKnownGood, trial?.Pending ?? new List<LanviTia.GpuOcSetting>()).Where(g => g.AnyLockSet).ToDictionary(g => g.Bus);
-        var amd = new HashSet<int>();
+        var amdBuses = new HashSet<int>();
         // A display card with an "amd" object marks its bus as AMD, and such buses are left out of
         // the offsets list.
-        if (cached?.DisplayCards is { ValueKind: JsonValueKind.Array } cards) foreach (var card in cards.EnumerateArray()) if (card.TryGetProperty("amd", out var source) && source.ValueKind == JsonValueKind.Object && card.TryGetProperty("bus_id", out var bus) && bus.TryGetInt32(out int amdBus)) amd.Add(amdBus);
-        var offsets = cached?.Offsets.Where(row => !amd.Contains(row.Bus)).Select(row => {
+        if (cached?.DisplayCards is { ValueKind: JsonValueKind.Array } cards) foreach (var card in cards.EnumerateArray()) if (card.TryGetProperty("amd", out var amdInfo) && amdInfo.ValueKind == JsonValueKind.Object && card.TryGetProperty("bus_id", out var bus) && bus.TryGetInt32(out int amdBus)) amdBuses.Add(amdBus);
+        var offsets = cached?.Offsets.Where(row => !amdBuses.Contains(row.Bus)).Select(row => {
             int? idx = power.FirstOrDefault(card => LanviTia.OcHelperClient.BusFromPciId(card.busId) == row.Bus)?.idx;
             bool editable = row.CoreEditable || row.MemoryEditable;
             var live = state.LiveClocks.FirstOrDefault(value => value.Bus == row.Bus);

@@ -9,7 +9,7 @@ namespace Torvovo.Control;
 /// </summary>
 public sealed class HostOperatorNoticeService : IControlDomain
 {
-    const int Kept = 20;
+    const int MaxNotices = 20;
     readonly object _gate = new();
     readonly ControlEventJournal _events;
     readonly string? _file;
@@ -43,7 +43,7 @@ public sealed class HostOperatorNoticeService : IControlDomain
             if (_notices.Any(item => item.CommandId == commandId)) return (null, commandId);
             notice = new HostOperatorNotice(commandId, preset, body, false, DateTimeOffset.UtcNow);
             _notices.Add(notice);
-            if (_notices.Count > Kept) _notices.RemoveRange(0, _notices.Count - Kept);
+            if (_notices.Count > MaxNotices) _notices.RemoveRange(0, _notices.Count - MaxNotices);
             SaveLocked();
         }
         _events.Publish("operator-notice", "shown", body, false, JsonSerializer.SerializeToElement(notice));
