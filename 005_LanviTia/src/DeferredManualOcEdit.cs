@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net.Http;
 using Task = System.Threading.Tasks.Task;
-using TaskCanceled = System.Threading.Tasks.TaskCanceledException;
 
 namespace LanviTia;
 
