@@ -25,7 +25,7 @@ public class RecordingActions : DispatchProxy
     internal static (IFleetActions Actions, RecordingActions Record) Create()
     {
         var actions = DispatchProxy.Create<IFleetActions, RecordingActions>();
-        return (actions, (RecordingActions)(object)actions);
+        return (actions, (RecordingActions)actions);
     }
 }
 
@@ -110,7 +110,7 @@ public sealed class FleetTests : IDisposable
     public async Task AnUpdateOfUnknownOutcomeRunsAgainOnlyForAPoolThatTakesUnknownAcks()
     {
         var actions = DispatchProxy.Create<IUpdatingFleetActions, RecordingActions>();
-        var record = (RecordingActions)(object)actions;
+        var record = (RecordingActions)actions;
         var ledger = Path.Combine(_dir, "u.json");
         File.WriteAllText(ledger, "[\"!u1\",\"?u1\"]");
         async Task Poll(bool unknownAcks) => await new FleetPollLoop(

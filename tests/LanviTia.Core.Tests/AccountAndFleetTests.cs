@@ -165,7 +165,7 @@ public sealed class AccountAndFleetTests(BackendStandIn backend) : IClassFixture
 
         Assert.Equal(FleetPollStatus.Ok, outcome.Status);
         Assert.Equal(1, outcome.Executed);
-        Assert.Contains(((RecordingActions)(object)actions).Calls, c => c.Name == nameof(IFleetActions.RenameAsync) && (string?)c.Args[0] == "rig-7");
+        Assert.Contains(((RecordingActions)actions).Calls, c => c.Name == nameof(IFleetActions.RenameAsync) && (string?)c.Args[0] == "rig-7");
         var id = queued.GetProperty("id").GetString();
         var command = backend.Console("GET", "/_stub/commands?device_uuid=dev-p").GetProperty("commands").EnumerateArray()
             .Single(c => c.GetProperty("id").GetString() == id);

@@ -17,7 +17,7 @@ public class ClientUpdateTests
     /// <summary>A live install (Torvovo.exe is a shell script) and the update cache in a temporary folder.</summary>
     sealed class Install : IDisposable
     {
-        internal readonly string Dir = Directory.CreateTempSubdirectory("update15-").FullName;
+        internal readonly string Dir = Directory.CreateTempSubdirectory("client-update-").FullName;
         internal string Live => Path.Combine(Dir, "root", "Torvovo");
         internal string Cache => Path.Combine(Dir, "cache");
         internal string Launcher => Path.Combine(Live, "Torvovo.exe");
