@@ -1,6 +1,6 @@
 using LanviTia;
 
-namespace LanviTia.Core.Part2.Tests;
+namespace LanviTia.Core.Rules.Tests;
 
 public class LogTests
 {

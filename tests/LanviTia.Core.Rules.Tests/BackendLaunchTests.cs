@@ -5,11 +5,11 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using LanviTia;
 
-namespace LanviTia.Core.Part2.Tests;
+namespace LanviTia.Core.Rules.Tests;
 
 public sealed class BackendLaunchTests : IDisposable
 {
-    readonly string _root = Directory.CreateTempSubdirectory("backend-part2-").FullName;
+    readonly string _root = Directory.CreateTempSubdirectory("backend-rules-").FullName;
     public void Dispose() => Directory.Delete(_root, true);
 
     static string Server([CallerFilePath] string file = "") =>

@@ -2,7 +2,7 @@ using System.Globalization;
 using LanviTia;
 using Torvovo.Control;
 
-namespace LanviTia.Core.Part2.Tests;
+namespace LanviTia.Core.Rules.Tests;
 
 [Collection("validator")]
 public class MiningTests

@@ -3,7 +3,7 @@ using System.Text;
 using System.Text.Json;
 using LanviTia;
 
-namespace LanviTia.Core.Part2.Tests;
+namespace LanviTia.Core.Rules.Tests;
 
 /// <summary>IFleetActions as the poll loop sees it: every action succeeds and is counted;
 /// ApplyCloudOc answers with a recognised cloud reason.</summary>
@@ -33,7 +33,7 @@ internal interface IUpdatingFleetActions : IFleetActions, IFleetComponentUpdateA
 
 public sealed class FleetTests : IDisposable
 {
-    readonly string _dir = Directory.CreateTempSubdirectory("fleet-part2-").FullName;
+    readonly string _dir = Directory.CreateTempSubdirectory("fleet-rules-").FullName;
     public void Dispose() => Directory.Delete(_dir, true);
 
     static FleetClient.Result Ok(object body) => new(200, JsonSerializer.SerializeToElement(body), null);
