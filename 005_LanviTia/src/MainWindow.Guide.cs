@@ -471,7 +471,7 @@ Set power, fans, core and memory offsets, and clock locks on the OC page. When y
                 return;
             // The inactive state uses a fully transparent colour (alpha 0), not a null brush.
             button.Background = new SolidColorBrush(active
-                ? Color.FromRgb(88, (byte)MainWindow.ClaimErrorMaxChars, 245)
+                ? Color.FromRgb(88, 160, 245)
                 : Color.FromArgb(0, 255, 255, 255));
             button.Foreground = new SolidColorBrush(active
                 ? Color.FromRgb(5, 9, 16)
@@ -523,7 +523,7 @@ Set power, fans, core and memory offsets, and clock locks on the OC page. When y
             {
                 Text = host,
                 FontSize = 12,
-                Foreground = new SolidColorBrush(Color.FromRgb(88, (byte)MainWindow.ClaimErrorMaxChars, 245)),
+                Foreground = new SolidColorBrush(Color.FromRgb(88, 160, 245)),
                 Margin = new Thickness(0, 2, 0, 0)
             });
             Grid.SetColumn(left, 0);
