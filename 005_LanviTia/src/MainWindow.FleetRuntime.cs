@@ -215,7 +215,7 @@ public partial class MainWindow
             var result = _fleetDeviceChannel == null
                 ? await req(CancellationToken.None)
                 : await _fleetDeviceChannel.RequestAsync(
-                    (runCancel, controler) => _fleetDeviceChannel.ExitOnceAsync(req, runCancel, controler));
+                    (runCancel, owner) => _fleetDeviceChannel.ExitOnceAsync(req, runCancel, owner));
             // A null result from the channel becomes 502 in core-command mode and 503 otherwise.
             return result ?? new FleetClient.Result(
                 Fleet.UsesCoreCommands ? 502 : 503, null, "unavailable");
@@ -229,8 +229,8 @@ public partial class MainWindow
                 var req = (CancellationToken cancel) =>
                     probe(id, "poll", null, cancel, claimToken, commitLease);
                 return _fleetDeviceChannel != null
-                    ? _fleetDeviceChannel.RequestAsync((runCancel, controler) =>
-                        _fleetDeviceChannel.EnrollmentOnceAsync(req, runCancel, controler))
+                    ? _fleetDeviceChannel.RequestAsync((runCancel, owner) =>
+                        _fleetDeviceChannel.EnrollmentOnceAsync(req, runCancel, owner))
                     : req(CancellationToken.None);
             },
             actions,
@@ -286,7 +286,7 @@ public partial class MainWindow
                 var negotiation = _fleetDeviceChannel == null
                     ? await req(CancellationToken.None)
                     : await _fleetDeviceChannel.RequestAsync(
-                        (runCancel, claimToken) => _fleetDeviceChannel.NegotiateOnceAsync(req, runCancel, claimToken));
+                        (runCancel, owner) => _fleetDeviceChannel.NegotiateOnceAsync(req, runCancel, owner));
                 if (!ReferenceEquals(_fleetDeviceChannel, requestedChannel) ||
                     !(_fleetBatchCurrent?.Invoke() ?? true))
                 {
@@ -310,7 +310,7 @@ public partial class MainWindow
                 var result = _fleetDeviceChannel == null
                     ? await req(CancellationToken.None)
                     : await _fleetDeviceChannel.RequestAsync(
-                        (runCancel, controler) => _fleetDeviceChannel.PollAsync(req, runCancel, controler));
+                        (runCancel, owner) => _fleetDeviceChannel.PollAsync(req, runCancel, owner));
                 return result ?? new FleetClient.Result(
                     Fleet.UsesCoreCommands ? 502 : 503, null, "unavailable");
             },
