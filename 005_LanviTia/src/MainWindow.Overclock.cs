@@ -867,7 +867,7 @@ public partial class MainWindow
     /// <summary>One card's fan handed back to the driver (its automatic, quiet curve).</summary>
     private sealed record CardFanReset(int Bus)
     {
-        public bool ResetEco() => NvapiFanControl.TrySetAutoForBus(Bus);
+        public bool RestoreAutoFan() => NvapiFanControl.TrySetAutoForBus(Bus);
     }
 
     /// <summary>The fleet report of one card's live overclock: offsets, locks, lock ranges, smart step.</summary>

@@ -209,12 +209,12 @@ namespace LanviTia
                                 ok = false;
                             else
                             {
-                                // The single & is deliberate: ResetEco still runs when an earlier
+                                // The single & is deliberate: RestoreAutoFan still runs when an earlier
                                 // power restore already failed, so the fan is reset even though
                                 // the job will stay pending. With &&, a failed power step would
                                 // skip the fan.
-                                var fans = new CardFanReset(matches[0].bus);
-                                try { ok = ok & await Task.Run(fans.ResetEco); }
+                                var fanReset = new CardFanReset(matches[0].bus);
+                                try { ok = ok & await Task.Run(fanReset.RestoreAutoFan); }
                                 catch { ok = false; }
                             }
                         }
