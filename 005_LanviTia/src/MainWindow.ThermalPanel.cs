@@ -360,13 +360,13 @@ public partial class MainWindow : System.Windows.Window
         foreach (var c in new Control[] { ThermalManualRadio, ThermalAutoRadio })
             if (c != null) c.IsEnabled = on;
         // Only the selected thermal provider is usable — grey the other one out
-        bool tOn = on && auto;
-        if (ThermalBody != null) { ThermalBody.IsEnabled = tOn; ThermalBody.Opacity = tOn ? 1.0 : 0.4; }
-        ThermalStatusText.Foreground = (Brush)FindResource(tOn ? "TextSecondary" : "TextMuted");
-        bool pOn = on && !auto;
+        bool thermalActive = on && auto;
+        if (ThermalBody != null) { ThermalBody.IsEnabled = thermalActive; ThermalBody.Opacity = thermalActive ? 1.0 : 0.4; }
+        ThermalStatusText.Foreground = (Brush)FindResource(thermalActive ? "TextSecondary" : "TextMuted");
+        bool manualPowerActive = on && !auto;
         var green = (Brush)FindResource("AccentGreen");
         var softBorder = (Brush)FindResource("BorderBrushSoft");
-        var mutedText = (Brush)FindResource("TextSecondary");
+        var secondaryText = (Brush)FindResource("TextSecondary");
         if (AutoSection != null) AutoSection.Visibility = auto ? Visibility.Visible : Visibility.Collapsed;
         if (ManualSection != null) ManualSection.Visibility = auto ? Visibility.Collapsed : Visibility.Visible;
         bool smart = SmartOcShown();
@@ -374,14 +374,14 @@ public partial class MainWindow : System.Windows.Window
         if (SmartOcBody != null) SmartOcBody.Visibility = smart ? Visibility.Visible : Visibility.Collapsed;
         RefreshManualPowerModeUi();
         // The section you are using glows: auto link / manual power (per-GPU)
-        if (AutoSection != null) AutoSection.BorderBrush = tOn ? green : softBorder;
-        if (AutoSectionTitle != null) AutoSectionTitle.Foreground = tOn ? green : (Brush)mutedText;
-        if (ManualSection != null) ManualSection.BorderBrush = pOn ? green : softBorder;
-        if (ManualPowerTitle != null) ManualPowerTitle.Foreground = pOn ? green : (Brush)mutedText;
+        if (AutoSection != null) AutoSection.BorderBrush = thermalActive ? green : softBorder;
+        if (AutoSectionTitle != null) AutoSectionTitle.Foreground = thermalActive ? green : secondaryText;
+        if (ManualSection != null) ManualSection.BorderBrush = manualPowerActive ? green : softBorder;
+        if (ManualPowerTitle != null) ManualPowerTitle.Foreground = manualPowerActive ? green : secondaryText;
         // The panel greys when manual power is not in use
-        if (ManualBody != null) ManualBody.Opacity = pOn ? 1.0 : 0.4;
+        if (ManualBody != null) ManualBody.Opacity = manualPowerActive ? 1.0 : 0.4;
         // Status text is shown only when auto link is active and overclocking is on.
-        if (!tOn)
+        if (!thermalActive)
         {
             ThermalStatusText.Text = "";
             ThermalStatusText.Visibility = Visibility.Collapsed;
