@@ -581,7 +581,7 @@ public partial class MainWindow
 
     /// <summary>The fan write off the UI thread: the per-GPU plan or the shared fan, under the fan gate.</summary>
     private Task<FanApplyOutcome> ApplyFanToMinerCoreAsync(string fan, bool perGpu, List<GpuTuningSetting> savedTuning, int gen, int generation, bool stopped) =>
-        new FanApply { Owner = this, Gen = gen, Generation = generation, Stopped = stopped, PerGpu = perGpu, SavedTuning = savedTuning, Fan = fan }.RunAsync();
+        new FanApply { Owner = this, FanApplyGeneration = gen, ReconnectGeneration = generation, Stopped = stopped, PerGpu = perGpu, SavedTuning = savedTuning, Fan = fan }.RunAsync();
 
     /// <summary>Each card's planned fan: "auto" hands an owned fan back, a percent sets it under ownership.</summary>
     private bool ApplyPerGpuFanPlan(List<(int, string)> plan, List<LocalGpu> cards, Func<bool> current) =>
