@@ -328,7 +328,7 @@ public partial class MainWindow
     /// Monotonic milliseconds since boot, so wall-clock changes cannot distort the watch timers.
     /// Zero serves as "not set" for _dcGaveUpMs, _dcBelowPeakSinceMs and _dcLastAnyPositiveMs.
     /// </summary>
-    private static long DcNowMs() => Environment.TickCount64;
+    private static long MonotonicNowMs() => Environment.TickCount64;
     /// <summary>
     /// Uptime subtracted from the current UTC time gives the instant this boot began. For example,
     /// 3,600,000 ms of uptime at 12:00 UTC gives a boot time of 11:00. DriverCrashBlockedBootUtc is
@@ -388,7 +388,7 @@ public partial class MainWindow
         _dcSession++;
         _dcUserWantsMining = true;
         _dcHadPositive = false;
-        _dcActiveSinceMs = DcNowMs();
+        _dcActiveSinceMs = MonotonicNowMs();
         _dcLastAnyPositiveMs = 0;
         _dcPeakPositiveGpus = 0;
         _dcBelowPeakSinceMs = 0;
@@ -399,7 +399,7 @@ public partial class MainWindow
         _dcBaseline = null;
         _kfTracker.Reset(DateTime.UtcNow);
         _kfGpuFaultLogged = false;
-        _kfLastOutputMs = DcNowMs();
+        _kfLastOutputMs = MonotonicNowMs();
         if (_settings.AutoRebootOnDriverCrash)
         {
             // The baseline is read without awaiting, tagged with the session number that started
@@ -420,12 +420,12 @@ public partial class MainWindow
         // Only the first give-up time of a session is kept.
         if (_dcUserWantsMining && _dcGaveUpMs == 0)
         {
-            _dcGaveUpMs = DcNowMs();
+            _dcGaveUpMs = MonotonicNowMs();
         }
     }
     private void NoteDriverWatchResumed()
     {
-        _dcActiveSinceMs = DcNowMs();
+        _dcActiveSinceMs = MonotonicNowMs();
         _dcBelowPeakSinceMs = 0;
         _dcGaveUpMs = 0;
         _dcEvidence = null;
@@ -436,7 +436,7 @@ public partial class MainWindow
         {
             return;
         }
-        _dcLastAnyPositiveMs = DcNowMs();
+        _dcLastAnyPositiveMs = MonotonicNowMs();
         _dcHadPositive = true;
         _kfTracker.NoteHashrate();
     }
@@ -446,7 +446,7 @@ public partial class MainWindow
         {
             return;
         }
-        var nowMs = DcNowMs();
+        var nowMs = MonotonicNowMs();
         if (positiveGpus > 0)
         {
             _dcLastAnyPositiveMs = nowMs;
@@ -501,7 +501,7 @@ public partial class MainWindow
     private void NoteKernelFaultOutput(string line, string? catalogCode)
     {
         // Stamped before the mining check so that any miner output counts as recent output.
-        _kfLastOutputMs = DcNowMs();
+        _kfLastOutputMs = MonotonicNowMs();
         if (!_dcUserWantsMining)
         {
             return;

@@ -318,7 +318,7 @@ public partial class MainWindow : Window
     /// Monotonic milliseconds since boot, unaffected by wall-clock changes; zero in the _dc fields
     /// means "not set".
     /// </summary>
-    private static long DcNowMs() => Environment.TickCount64;
+    private static long MonotonicNowMs() => Environment.TickCount64;
 
     /// <summary>
     /// Boot time is estimated as now minus uptime, so two reads within one boot agree only roughly;
@@ -363,7 +363,7 @@ public partial class MainWindow : Window
         _dcSession++;
         _dcUserWantsMining = true;
         _dcHadPositive = false;
-        _dcActiveSinceMs = DcNowMs();
+        _dcActiveSinceMs = MonotonicNowMs();
         _dcLastAnyPositiveMs = 0;
         _dcPeakPositiveGpus = 0;
         _dcBelowPeakSinceMs = 0;
@@ -374,7 +374,7 @@ public partial class MainWindow : Window
         _dcBaseline = null;
         _kfTracker.Reset(DateTime.UtcNow);
         _kfGpuFaultLogged = false;
-        _kfLastOutputMs = DcNowMs();
+        _kfLastOutputMs = MonotonicNowMs();
         if (_settings.AutoRebootOnDriverCrash)
             ReadDriverCrashBaselineAsync(_dcSession);
     }
@@ -392,12 +392,12 @@ public partial class MainWindow : Window
         // Only the first give-up time is kept, so the delay before acting is measured from when
         // the miner first stopped recovering.
         if (_dcUserWantsMining && _dcGaveUpMs == 0)
-            _dcGaveUpMs = DcNowMs();
+            _dcGaveUpMs = MonotonicNowMs();
     }
 
     private void NoteDriverWatchResumed()
     {
-        _dcActiveSinceMs = DcNowMs();
+        _dcActiveSinceMs = MonotonicNowMs();
         _dcBelowPeakSinceMs = 0;
         _dcGaveUpMs = 0;
         _dcEvidence = null;
@@ -407,7 +407,7 @@ public partial class MainWindow : Window
     {
         if (!_dcUserWantsMining)
             return;
-        _dcLastAnyPositiveMs = DcNowMs();
+        _dcLastAnyPositiveMs = MonotonicNowMs();
         _dcHadPositive = true;
         _kfTracker.NoteHashrate();
     }
@@ -416,7 +416,7 @@ public partial class MainWindow : Window
     {
         if (!_dcUserWantsMining)
             return;
-        long now = DcNowMs();
+        long now = MonotonicNowMs();
         if (positiveGpus > 0)
         {
             _dcLastAnyPositiveMs = now;
@@ -465,7 +465,7 @@ public partial class MainWindow : Window
     {
         // Output time is recorded even when mining is not wanted, so a later start never sees a
         // stale silence gap.
-        _kfLastOutputMs = DcNowMs();
+        _kfLastOutputMs = MonotonicNowMs();
         if (!_dcUserWantsMining)
             return;
         // A relaunch line closes a run and may raise a reminder; any other line only refines the
