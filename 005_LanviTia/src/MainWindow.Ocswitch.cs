@@ -41,9 +41,9 @@ public partial class MainWindow
             await _ocGate.WaitAsync();
             try
             {
-                var outc = await RefreshOcQueryAsync();
+                var query = await RefreshOcQueryAsync();
                 if (!StillOwn()) return "cancelled";
-                if (!outc.Ok) return "读不到显卡驱动:" + outc.Error;
+                if (!query.Ok) return "读不到显卡驱动:" + query.Error;
                 var machineReason = SmartOcUnsupportedReason();
                 if (machineReason != null) return machineReason;
                 if (_isMining && !SmartOcPreset.SupportsCoin(_sessionCoin)) return SmartOcUnsupportedCoinText(_sessionCoin);
@@ -154,15 +154,15 @@ public partial class MainWindow
     {
         // When the friendly name gives back the raw id unchanged, this miner still gets a cased
         // display name.
-        static string Nice(string m) => m == "onezerominer" && FriendlyMinerName(m) == m ? "OneZeroMiner" : FriendlyMinerName(m);
-        var c = Nice(miner ?? "");
-        var enList = SmartOcPreset.SupportedMiners.Select(Nice).ToList();
-        var supported = string.Join(" 和 ", enList);
-        var supportedEn = string.Join(" and ", enList);
+        static string DisplayName(string m) => m == "onezerominer" && FriendlyMinerName(m) == m ? "OneZeroMiner" : FriendlyMinerName(m);
+        var minerName = DisplayName(miner ?? "");
+        var names = SmartOcPreset.SupportedMiners.Select(DisplayName).ToList();
+        var supported = string.Join(" 和 ", names);
+        var supportedEn = string.Join(" and ", names);
         // The first supported miner is the one offered as recommended.
-        var rec = Nice(SmartOcPreset.SupportedMiners.FirstOrDefault() ?? "");
-        return Txt($"Smart OS overclock does not support the {c} kernel; it supports only {supportedEn} ({rec} recommended). Choose another kernel, or switch to manual overclock mode.",
-                   $"智能OS超频不支持 {c} 内核,只支持 {supported}(推荐 {rec})。请更换内核,或切换为手动超频模式");
+        var recommended = DisplayName(SmartOcPreset.SupportedMiners.FirstOrDefault() ?? "");
+        return Txt($"Smart OS overclock does not support the {minerName} kernel; it supports only {supportedEn} ({recommended} recommended). Choose another kernel, or switch to manual overclock mode.",
+                   $"智能OS超频不支持 {minerName} 内核,只支持 {supported}(推荐 {recommended})。请更换内核,或切换为手动超频模式");
     }
 
     /// <summary>
