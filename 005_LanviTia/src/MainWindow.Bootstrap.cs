@@ -230,7 +230,7 @@ public partial class MainWindow
     {
         // The items are built once. A menu that already has children is left alone.
         if (LanguageMenu == null || LanguageMenu.Children.Count > 0) return;
-        foreach (var (_, code2, native, _) in ClientI18n.Languages)
+        foreach (var (_, twoLetterCode, native, _) in ClientI18n.Languages)
         {
             var content = new Grid();
             content.Children.Add(new TextBlock { Text = native, FontSize = 14, VerticalAlignment = VerticalAlignment.Center });
@@ -248,7 +248,7 @@ public partial class MainWindow
             });
             var item = new Button
             {
-                Tag = code2,
+                Tag = twoLetterCode,
                 Content = content,
                 Height = 34,
                 Cursor = Cursors.Hand,
@@ -292,8 +292,8 @@ public partial class MainWindow
     {
         if (LanguagePopup != null) LanguagePopup.IsOpen = false;
         // A button without a string Tag falls back to English.
-        var code2 = (sender as Button)?.Tag as string ?? "en";
-        var code = ClientI18n.FullCode(code2);
+        var twoLetterCode = (sender as Button)?.Tag as string ?? "en";
+        var code = ClientI18n.FullCode(twoLetterCode);
         // This is marked even when the current language is picked again, before the early return.
         _settings.LanguageUserChosen = true;     // a deliberate pick now overrides any system default
         if (string.Equals(_settings.Language, code, StringComparison.OrdinalIgnoreCase)) return;

@@ -572,13 +572,13 @@ namespace LanviTia
 
             private async Task<string> CommitSelectionAsync(SelectionSnapshot before, string whatEn, string what)
             {
-                var objection = FleetConfigRules.CheckSelection(
+                var selectionError = FleetConfigRules.CheckSelection(
                     _w.CurrentSelectedCoin(), _w.CurrentPoolFamilyForWallet(), _w.WalletBox.Text,
                     false);
-                if (objection != null)
+                if (selectionError != null)
                 {
                     RestoreSelection(before);
-                    return objection;
+                    return selectionError;
                 }
                 Settings candidate = null;
                 try
@@ -624,12 +624,12 @@ namespace LanviTia
             {
                 var before = TakeSelection();
                 // The kernel is only checked once the pool was found.
-                var objection = SelectPool(pool) ?? (kernel != null ? SelectKernel(kernel, null) : null);
-                if (objection != null)
+                var selectionError = SelectPool(pool) ?? (kernel != null ? SelectKernel(kernel, null) : null);
+                if (selectionError != null)
                 {
                     // 不可执行 = 无副作用:进程内还原。
                     RestoreSelection(before);
-                    return objection;
+                    return selectionError;
                 }
                 return await CommitSelectionAsync(before,
                     "pool → " + pool + (kernel != null ? ", miner → " + kernel : ""),
@@ -640,18 +640,18 @@ namespace LanviTia
             {
                 var before = TakeSelection();
                 _w.SelectComboText(_w.CoinBox, coin);
-                var objection = Selected(_w.CoinBox, coin)
+                var selectionError = Selected(_w.CoinBox, coin)
                     ? null
                     : "unknown coin: 本机池表里没有币种 " + coin;
-                // Each step runs only while there is no objection. Coin goes first because the
+                // Each step runs only while there is no selection error. Coin goes first because the
                 // pool and kernel lists depend on it.
-                objection ??= pool != null ? SelectPool(pool) : null;
-                objection ??= kernel != null ? SelectKernel(kernel, null) : null;
-                if (objection != null)
+                selectionError ??= pool != null ? SelectPool(pool) : null;
+                selectionError ??= kernel != null ? SelectKernel(kernel, null) : null;
+                if (selectionError != null)
                 {
                     // 同 SwitchPool,进程内还原。
                     RestoreSelection(before);
-                    return objection;
+                    return selectionError;
                 }
                 return await CommitSelectionAsync(before,
                     "coin → " + coin, "币种 → " + coin);

@@ -77,9 +77,9 @@ public partial class MainWindow
                 return;
             }
 
-            var currents = await Task.Run(QueryGpuTuningRows);
+            var currentRows = await Task.Run(QueryGpuTuningRows);
             // Duplicate Index values make ToDictionary throw, which the outer catch logs.
-            var currentByIndex = currents.ToDictionary(row => row.Index);
+            var currentByIndex = currentRows.ToDictionary(row => row.Index);
             if (!Alive()) return;
 
             // This lock is shared with fan application, so power writes never run at the same time
