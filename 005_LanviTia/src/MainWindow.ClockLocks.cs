@@ -19,49 +19,6 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Runtime.CompilerServices;
-using WinDragDrop = System.Windows.DragDrop;
-using WinDataObject = System.Windows.DataObject;
-using WinDragEventArgs = System.Windows.DragEventArgs;
-using WinDragEventHandler = System.Windows.DragEventHandler;
-using WinDragDropEffects = System.Windows.DragDropEffects;
-using WinControls = System.Windows.Controls;
-using WinMedia = System.Windows.Media;
-using WinMouse = System.Windows.Input.Mouse;
-using WinMouseEventArgs = System.Windows.Input.MouseEventArgs;
-using WinKeyboard = System.Windows.Input.Keyboard;
-using WinKeyEventArgs = System.Windows.Input.KeyEventArgs;
-using WinModifierKeys = System.Windows.Input.ModifierKeys;
-using WinCursorIcon = System.Windows.Input.Cursors;
-using WinPoint = System.Windows.Point;
-using WinSize = System.Windows.Size;
-using WinThickness = System.Windows.Thickness;
-using WinRect = System.Windows.Rect;
-using WinTextRange = System.Windows.Documents.TextRange;
-using WinFlowDocument = System.Windows.Documents.FlowDocument;
-using WinParagraph = System.Windows.Documents.Paragraph;
-using WinFlowRun = System.Windows.Documents.Run;
-using WinWindowStyle = System.Windows.WindowStyle;
-using WinHorizontalAlignment = System.Windows.HorizontalAlignment;
-using WinVerticalAlignment = System.Windows.VerticalAlignment;
-using WinWindowsPanel = System.Windows.Controls.Panel;
-using WinVisibility = System.Windows.Visibility;
-using WinWindowStartupLocation = System.Windows.WindowStartupLocation;
-using WinTextWrapping = System.Windows.TextWrapping;
-using WinGrid = System.Windows.Controls.Grid;
-using WinTextBlock = System.Windows.Controls.TextBlock;
-using WinCheckBox = System.Windows.Controls.CheckBox;
-using WinComboBox = System.Windows.Controls.ComboBox;
-using WinButtonBase = System.Windows.Controls.Primitives.ButtonBase;
-using WinImage = System.Windows.Controls.Image;
-using WinPanel = System.Windows.Controls.Panel;
-using WinIntervalTimer = System.Windows.Threading.DispatcherTimer;
-using WinDispatcherPriority = System.Windows.Threading.DispatcherPriority;
-using WinBrushConverter = System.Windows.Media.BrushConverter;
-using WinSolidColorBrush = System.Windows.Media.SolidColorBrush;
-using WinBrush = System.Windows.Media.Brush;
-using WinColor = System.Windows.Media.Color;
-using WinFontFamily = System.Windows.Media.FontFamily;
-using WinStopwatch = System.Diagnostics.Stopwatch;
 
 namespace LanviTia;
 
@@ -474,7 +431,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
         // active.
         StopMemLockWatch();
         _memLockSince = DateTime.UtcNow;
-        _memLockTimer = new WinIntervalTimer { Interval = TimeSpan.FromSeconds(20) };
+        _memLockTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(20) };
         _memLockTimer.Tick += async (_, _) => await MemLockWatchTickAsync().ConfigureAwait(true);
         _memLockTimer.Start();
     }

@@ -16,7 +16,6 @@ using System.Windows.Media;
 using Forms = System.Windows.Forms;
 using Brushes = System.Windows.Media.Brushes;
 using MessageBox = System.Windows.MessageBox;
-using SysTask = System.Threading.Tasks.Task;
 
 namespace LanviTia;
 

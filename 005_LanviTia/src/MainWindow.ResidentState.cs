@@ -37,14 +37,8 @@ using Application = System.Windows.Application;
 using Cursors = System.Windows.Input.Cursors;
 using FontFamily = System.Windows.Media.FontFamily;
 using MenuItem = System.Windows.Controls.MenuItem;
-using SaveFileDialog = System.Windows.Forms.SaveFileDialog;
-using OpenFileDialog = System.Windows.Forms.OpenFileDialog;
-using OnlyForm = System.Windows.Forms.Form;
 using Orientation = System.Windows.Controls.Orientation;
-using Screen = System.Windows.Forms.Screen;
 using SystemParameters = System.Windows.SystemParameters;
-using NoOpenFileDialog = Microsoft.Win32.OpenFileDialog;
-using NoSaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using Torvovo.Control;
 
 namespace LanviTia
