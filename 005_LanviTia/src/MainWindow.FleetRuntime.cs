@@ -185,9 +185,7 @@ public partial class MainWindow
         // Each start takes a new generation. The closure below is true only until the next start
         // or stop.
         var generation = ++_fleetChannelGeneration;
-        string? batchDevice = null;
         _fleetBatchCurrent = () => generation == _fleetChannelGeneration;
-        string? polledIdentity = null;
         // Account-control mode never polls without a session.
         if (Fleet.UsesAccountControl && session == null)
         {
@@ -205,7 +203,6 @@ public partial class MainWindow
                 id => FleetControlPins.Contains(ClientRootDir(), id),
                 id => FleetControlPins.Add(ClientRootDir(), id));
         }
-        var nextEnrollmentAttempt = DateTimeOffset.MinValue;
         var pollFaults = new FleetPollFaults();
         _fleetExitPoll = async state =>
         {
@@ -276,10 +273,6 @@ public partial class MainWindow
                         return null;
                     }
                 }
-                var scoped = (state as FleetLinkState)?.ScopedSession ??
-                    (_fleetSession is { DeviceScoped: true } scopedSession &&
-                        binding != null && scopedSession.DeviceUuid == binding.DeviceId
-                        ? scopedSession : null);
                 var (probe, heartbeat, poll) = FleetDeviceBindings.Device(Fleet.UsesCoreCommands);
                 var req = (CancellationToken cancel) =>
                     probe(null, "negotiate", state, cancel);

@@ -157,7 +157,6 @@ namespace LanviTia
                                 // target's stable UUID reported at its saved bus.
                                 string uuid = journal.TargetUuids?.GetValueOrDefault(target.Bus) ??
                                     _netbarPowerTargets.UniqueUuidAtRecordedBus(target.Bus);
-                                var mayWrite = uuid != null;
                                 if (uuid == null)
                                 {
                                     // Take(2) detects ambiguity: a row counts only when exactly
