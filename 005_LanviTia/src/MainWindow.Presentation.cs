@@ -12,7 +12,6 @@ namespace LanviTia;
 /// </summary>
 public partial class MainWindow
 {
-    private const int OcStepMHz = 10;
     private const string KryptexPromoUrl = "https://pool.kryptex.com";
     private static string BackendBase => ClientProfile.BackendBase;
     private SessionsResponse? LatestSessionsResponse { get; set; }
