@@ -297,11 +297,11 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
             else AppendLog(Txt("Clock locks applied for mining: " + string.Join("; ", notesEn), "开始挖矿,锁定频率:" + string.Join(";", notes)));
             // 有显存锁的卡:挖矿期间定时检查显存频率是否稳定。
             if (locks.Any(g => g.MemLockSet)) StartMemLockWatch();
-            // Power limits are applied 30 seconds later, only if the generation is unchanged and
-            // mining is not running. The task result is discarded.
+            // Power limits are applied 30 seconds later on the UI thread, only if the generation is
+            // unchanged and mining still runs. The task result is discarded.
             _ = Task.Delay(TimeSpan.FromSeconds(30)).ContinueWith(_ =>
-                Live() && !_isMining ? ApplySavedTuningAsync() : Task.CompletedTask,
-                TaskScheduler.Default);
+                Live() && _isMining ? ApplySavedTuningAsync() : Task.CompletedTask,
+                TaskScheduler.FromCurrentSynchronizationContext());
         }
         catch { }
         finally { _ocGate.Release(); }
